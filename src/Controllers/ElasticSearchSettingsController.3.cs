@@ -1,0 +1,357 @@
+using MelveVo.Plugin.Search.Elastic.Domain;
+using MelveVo.Plugin.Search.Elastic.Models;
+using MelveVo.Plugin.Search.Elastic.Services.Diagnostics;
+using MelveVo.Plugin.Search.Elastic.Services.Sorting;
+using Microsoft.AspNetCore.Mvc;
+using Nop.Services.Security;
+using Nop.Web.Areas.Admin.Controllers;
+using Nop.Web.Framework.Controllers;
+using Nop.Web.Framework.Mvc.Filters;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
+
+namespace MelveVo.Plugin.Search.Elastic.Controllers
+{
+    public partial class ElasticSearchSettingsController : BaseAdminController
+    {
+        [HttpPost]
+        [ActionName("Configure")]
+        [FormValueRequired("addsynonym")]
+        [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
+        public async Task<IActionResult> AddSynonym(ConfigurationModel model)
+        {
+            try
+            {
+                var synonymRule = (model.NewSynonymRule ?? string.Empty).Trim();
+                string validationError;
+
+                if (synonymRule.Length == 0)
+                    validationError = await this.GetResourceAsync("ZENDATRA_SearchElastic.Synonyms.RuleRequired");
+                else if (synonymRule.Length > 2000)
+                    validationError = await this.GetResourceAsync("ZENDATRA_SearchElastic.Synonyms.Errors.RuleTooLong", new object[] { FormatNumber(2000) });
+                else
+                    validationError = bg.Validate(synonymRule);
+
+                var languages = await gma.GetAllLanguagesAsync(true);
+                if (string.IsNullOrEmpty(validationError) &&
+                    model.NewSynonymLanguageId != 0 &&
+                    !languages.Any(language => language.Id == model.NewSynonymLanguageId))
+                {
+                    var languageText = await this.GetResourceAsync("Common.UnknownColumn");
+                    validationError = await this.GetResourceAsync("ZENDATRA_SearchElastic.Synonyms.Errors.LanguageInvalid", new object[] { languageText });
+                }
+
+                if (!string.IsNullOrEmpty(validationError))
+                {
+                    ModelState.AddModelError(string.Empty, validationError);
+                    return await Configure(model);
+                }
+
+                var existingSynonyms = await bg.GetAllAsync();
+                var synonyms = existingSynonyms ?? new List<ElasticSynonym>();
+                await bg.InsertAsync(new ElasticSynonym
+                {
+                    LanguageId = model.NewSynonymLanguageId,
+                    Rule = synonymRule,
+                    Enabled = true,
+                    DisplayOrder = synonyms.Any() ? synonyms.Max(synonym => synonym.DisplayOrder) + 1 : 1
+                });
+
+                var message = await this.GetResourceAsync("ZENDATRA_SearchElastic.Synonyms.Added");
+                await AddNotificationAsync(message);
+                await this.SuccessNotificationAsync("ZENDATRA_SearchElastic.Synonyms.Added", new object[0]);
+            }
+            catch (Exception exception)
+            {
+                await LogExceptionAsync("ZENDATRA_SearchElastic.Errors.AddSynonym", exception);
+            }
+
+            return RedirectToConfiguration();
+        }
+
+        [HttpPost]
+        [ActionName("Configure")]
+        [FormValueRequired("deletesynonym")]
+        [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
+        public async Task<IActionResult> DeleteSynonym(int deletesynonym)
+        {
+            try
+            {
+                var synonyms = await bg.GetAllAsync();
+                var synonym = (synonyms ?? new List<ElasticSynonym>()).FirstOrDefault(item => item.Id == deletesynonym);
+
+                if (synonym == null)
+                {
+                    await ErrorNotificationAsync("ZENDATRA_SearchElastic.Synonyms.NotFound", new object[0]);
+                    return RedirectToConfiguration();
+                }
+
+                await bg.DeleteAsync(synonym);
+
+                var message = await this.GetResourceAsync("ZENDATRA_SearchElastic.Synonyms.Deleted");
+                await AddNotificationAsync(message);
+                await this.SuccessNotificationAsync("ZENDATRA_SearchElastic.Synonyms.Deleted", new object[0]);
+            }
+            catch (Exception exception)
+            {
+                await LogExceptionAsync("ZENDATRA_SearchElastic.Errors.DeleteSynonym", exception);
+            }
+
+            return RedirectToConfiguration();
+        }
+
+        [HttpPost]
+        [ActionName("Configure")]
+        [FormValueRequired("togglesynonym")]
+        [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
+        public async Task<IActionResult> ToggleSynonym(int togglesynonym)
+        {
+            try
+            {
+                var synonyms = await bg.GetAllAsync();
+                var synonym = (synonyms ?? new List<ElasticSynonym>()).FirstOrDefault(item => item.Id == togglesynonym);
+
+                if (synonym == null)
+                {
+                    await ErrorNotificationAsync("ZENDATRA_SearchElastic.Synonyms.NotFound", new object[0]);
+                    return RedirectToConfiguration();
+                }
+
+                synonym.Enabled = !synonym.Enabled;
+                await bg.UpdateAsync(synonym);
+
+                var message = await this.GetResourceAsync("ZENDATRA_SearchElastic.Synonyms.Updated");
+                await AddNotificationAsync(message);
+                await this.SuccessNotificationAsync("ZENDATRA_SearchElastic.Synonyms.Updated", new object[0]);
+            }
+            catch (Exception exception)
+            {
+                await LogExceptionAsync("ZENDATRA_SearchElastic.Errors.UpdateSynonym", exception);
+            }
+
+            return RedirectToConfiguration();
+        }
+
+        [HttpPost]
+        [ActionName("Configure")]
+        [FormValueRequired("importsynonyms")]
+        [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
+        public async Task<IActionResult> ImportSynonyms(ConfigurationModel model)
+        {
+            try
+            {
+                if (string.IsNullOrWhiteSpace(model.SynonymsImportText))
+                {
+                    await ErrorNotificationAsync("ZENDATRA_SearchElastic.Synonyms.ImportEmpty", new object[0]);
+                    return RedirectToConfiguration();
+                }
+
+                var importedCount = await bg.ImportCsvAsync(model.SynonymsImportText);
+                if (importedCount > 0)
+                {
+                    var message = await this.GetResourceAsync("ZENDATRA_SearchElastic.Synonyms.ImportSuccess");
+                    await AddNotificationAsync(message);
+                }
+
+                await this.SuccessNotificationAsync("ZENDATRA_SearchElastic.Synonyms.Imported", new object[] { FormatNumber(importedCount) });
+            }
+            catch (Exception exception)
+            {
+                await LogExceptionAsync("ZENDATRA_SearchElastic.Errors.ImportSynonyms", exception);
+            }
+
+            return RedirectToConfiguration();
+        }
+
+        [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
+        public async Task<IActionResult> ExportSynonyms()
+        {
+            try
+            {
+                var csvContent = await bg.ExportCsvAsync();
+                var bytes = new UTF8Encoding(false).GetBytes(csvContent ?? string.Empty);
+                return base.File(bytes, "text/csv", "elastic-synonyms.csv");
+            }
+            catch (Exception exception)
+            {
+                await LogExceptionAsync("ZENDATRA_SearchElastic.Errors.ExportSynonyms", exception);
+                return RedirectToConfiguration();
+            }
+        }
+
+        [HttpPost]
+        [ActionName("Configure")]
+        [FormValueRequired("runconsole")]
+        [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
+        public async Task<IActionResult> RunConsole(ConfigurationModel model)
+        {
+            try
+            {
+                var query = (model.ConsoleQuery ?? string.Empty).Trim();
+                if (query.Length > 400)
+                    query = query.Substring(0, 400);
+
+                var request = new ConsoleRequest
+                {
+                    Query = query,
+                    PageType = glu.Contains(model.ConsolePageTypeId) ? (ListingPageType)model.ConsolePageTypeId : ListingPageType.Search,
+                    EntityId = Math.Max(0, model.ConsoleEntityId),
+                    SortId = ZendatraSortIds.IsKnown(model.ConsoleSortId) ? model.ConsoleSortId : 0,
+                    StoreId = model.ConsoleStoreId,
+                    LanguageId = model.ConsoleLanguageId,
+                    CustomerRoleIds = (model.ConsoleRoleIds ?? new List<int>()).Where(id => id > 0).Distinct().ToList(),
+                    PageSize = 20
+                };
+
+                var consoleResult = await bk.RunAsync(request);
+                if (consoleResult == null)
+                    consoleResult = new ConsoleResult
+                    {
+                        Success = false,
+                        Error = await this.GetResourceAsync("Common.UnknownColumn")
+                    };
+
+                consoleResult.Hits = (consoleResult.Hits ?? new List<ConsoleHit>()).Where(hit => hit != null).ToList();
+                model.ConsoleResult = consoleResult;
+            }
+            catch (Exception exception)
+            {
+                await this.LogErrorAsync("ZENDATRA_SearchElastic.Errors.RunConsole" + exception?.ToString());
+                model.ConsoleResult = new ConsoleResult
+                {
+                    Success = false,
+                    Error = exception.Message
+                };
+            }
+
+            return await Configure(model);
+        }
+
+        [HttpPost]
+        [ActionName("Configure")]
+        [FormValueRequired("runanalyze")]
+        [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
+        public async Task<IActionResult> RunAnalyze(ConfigurationModel model)
+        {
+            try
+            {
+                var text = (model.AnalyzeText ?? string.Empty).Trim();
+                var field = (model.AnalyzeField ?? string.Empty).Trim();
+                var analyzer = (model.AnalyzeAnalyzer ?? string.Empty).Trim();
+
+                if (text.Length == 0)
+                {
+                    model.AnalyzeResult = new AnalyzeResult
+                    {
+                        Success = false,
+                        Error = await this.GetResourceAsync("ZENDATRA_SearchElastic.Analyze.TextRequired")
+                    };
+                    return await Configure(model);
+                }
+
+                if (field.Length == 0 && analyzer.Length == 0)
+                {
+                    model.AnalyzeResult = new AnalyzeResult
+                    {
+                        Success = false,
+                        Error = await this.GetResourceAsync("ZENDATRA_SearchElastic.Analyze.FieldOrAnalyzerRequired")
+                    };
+                    return await Configure(model);
+                }
+
+                if (text.Length > 1000)
+                    text = text.Substring(0, 1000);
+
+                var analyzeResult = await bk.AnalyzeAsync(text, field.Length > 0 ? field : null, analyzer.Length > 0 ? analyzer : null);
+                if (analyzeResult == null)
+                    analyzeResult = new AnalyzeResult
+                    {
+                        Success = false,
+                        Error = await this.GetResourceAsync("Common.UnknownColumn")
+                    };
+
+                if (analyzeResult.Tokens == null)
+                    analyzeResult.Tokens = new List<string>();
+
+                model.AnalyzeResult = analyzeResult;
+            }
+            catch (Exception exception)
+            {
+                await this.LogErrorAsync("ZENDATRA_SearchElastic.Errors.RunAnalyzer" + exception?.ToString());
+                model.AnalyzeResult = new AnalyzeResult
+                {
+                    Success = false,
+                    Error = exception.Message
+                };
+            }
+
+            return await Configure(model);
+        }
+
+        [HttpPost]
+        [ActionName("Configure")]
+        [FormValueRequired("deletegolden")]
+        [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
+        public async Task<IActionResult> DeleteGoldenQuery(int deletegolden)
+        {
+            try
+            {
+                var goldenQuery = await bj.GetByIdAsync(deletegolden, null, true);
+
+                if (goldenQuery == null)
+                {
+                    await ErrorNotificationAsync("ZENDATRA_SearchElastic.GoldenSet.NotFound", new object[0]);
+                    return RedirectToConfiguration();
+                }
+
+                await bj.DeleteAsync(goldenQuery);
+                await this.SuccessNotificationAsync("ZENDATRA_SearchElastic.GoldenSet.Deleted", new object[0]);
+            }
+            catch (Exception exception)
+            {
+                await LogExceptionAsync("ZENDATRA_SearchElastic.Errors.DeleteGoldenQuery", exception);
+            }
+
+            return RedirectToConfiguration();
+        }
+
+        [HttpPost]
+        [ActionName("Configure")]
+        [FormValueRequired("rungolden")]
+        [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
+        public async Task<IActionResult> RunGoldenSet(ConfigurationModel model)
+        {
+            try
+            {
+                var report = await bl.RunAsync();
+                if (report == null)
+                    report = new GoldenSetReport
+                    {
+                        Error = await this.GetResourceAsync("Common.UnknownColumn")
+                    };
+
+                report.Results = (report.Results ?? new List<GoldenQueryResult>()).Where(result => result != null).ToList();
+                foreach (var result in report.Results)
+                {
+                    result.ExpectedProductIds ??= new List<int>();
+                    result.ActualProductIds ??= new List<int>();
+                }
+
+                model.GoldenReport = report;
+            }
+            catch (Exception exception)
+            {
+                await this.LogErrorAsync("ZENDATRA_SearchElastic.Errors.RunGoldenSet" + exception?.ToString());
+                model.GoldenReport = new GoldenSetReport
+                {
+                    Error = exception.Message
+                };
+            }
+
+            return await Configure(model);
+        }
+    }
+}

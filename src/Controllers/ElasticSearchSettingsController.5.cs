@@ -1,0 +1,144 @@
+using MelveVo.Plugin.Search.Elastic.Consumers;
+using MelveVo.Plugin.Search.Elastic.Models;
+using Nop.Services.Plugins;
+using Nop.Web.Areas.Admin.Controllers;
+
+namespace MelveVo.Plugin.Search.Elastic.Controllers;
+
+/// <summary>
+/// Provides the Elasticsearch configuration management.
+/// </summary>
+public partial class ElasticSearchSettingsController : BaseAdminController
+{
+    #region Methods
+
+    /// <summary>
+    /// Prepare the golden query and zero result lists
+    /// </summary>
+    /// <param name="model">Configuration model</param>
+    /// <param name="storeNames">Store names by identifier</param>
+    /// <param name="languageNames">Language names by identifier</param>
+    /// <returns>A task that represents the asynchronous operation</returns>
+    private async Task PrepareQueryReportsAsync(ConfigurationModel model, IDictionary<int, string> storeNames, IDictionary<int, string> languageNames)
+    {
+        async Task GoldenQueries()
+        {
+            var goldenQueries = await (from goldenQuery in goldenQueryRepository.Table
+                                       orderby goldenQuery.DisplayOrder, goldenQuery.Id
+                                       select goldenQuery).ToListAsync();
+
+            model.GoldenQueries = [.. goldenQueries.Select(query => new GoldenQueryRowModel
+            {
+                Id = query.Id,
+                Query = query.Query,
+                StoreId = query.StoreId,
+                StoreName = storeNames.TryGetValue(query.StoreId, out var storeName) ? storeName : GetObjectWasDeletedMessage(query.StoreId),
+                LanguageId = query.LanguageId,
+                LanguageName = languageNames.TryGetValue(query.LanguageId, out var languageName) ? languageName : GetObjectWasDeletedMessage(query.LanguageId),
+                ExpectedProductIds = query.ExpectedProductIds,
+                Notes = query.Notes,
+                DisplayOrder = query.DisplayOrder
+            })];
+        }
+
+        async Task ZeroResults()
+        {
+            var zeroResults = await (from zeroResult in zeroResultRepository.Table
+                                     orderby zeroResult.Count descending, zeroResult.LastSearchedOnUtc descending
+                                     select zeroResult).Take(50).ToListAsync();
+
+            model.ZeroResults = [.. zeroResults.Select(zeroResult => new ZeroResultRowModel
+            {
+                Query = zeroResult.Query,
+                StoreName = storeNames.TryGetValue(zeroResult.StoreId, out var storeName) ? storeName : GetObjectWasDeletedMessage(zeroResult.StoreId),
+                LanguageName = languageNames.TryGetValue(zeroResult.LanguageId, out var languageName) ? languageName : GetObjectWasDeletedMessage(zeroResult.LanguageId),
+                Count = zeroResult.Count,
+                LastSearchedOn = ToUserDate(zeroResult.LastSearchedOnUtc)
+            })];
+        }
+
+        await Task.WhenAll(
+            GoldenQueries(),
+            ZeroResults());
+    }
+
+    /// <summary>
+    /// Prepare the config settings model
+    /// </summary>
+    /// <param name="model">Configuration model</param>
+    /// <returns>A task that represents the asynchronous operation</returns>
+    private async Task PrepareConfigurationModelAsync(ConfigurationModel model)
+    {
+        Task AttributeNamesFuture()
+        {
+            model.AliasName = aliasNameProvider.GetAliasName();
+            return Task.CompletedTask;
+        }
+
+        async Task CountQuery()
+        {
+            model.EligibleProductCount = await productRepository.Table
+                .CountAsync(x => x.Published && !x.Deleted && x.VisibleIndividually);
+        }
+
+        async Task Telemetry()
+        {
+            model.StatsReady = await graph.IsStatsReadyAsync();
+            model.RatingMean = (await graph.GetRatingMeanAsync()).ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
+        }
+
+        async Task Watermarks()
+        {
+            model.LastQueueRun = ToUserDate(await settings.GetDateAsync(ElasticDefaults.LastQueueRunStartKey));
+            model.LastReconcile = ToUserDate(await settings.GetDateAsync(ElasticDefaults.LastReconcileStartKey));
+            model.LastStatsRun = ToUserDate(await settings.GetDateAsync(ElasticDefaults.LastStatsRunStartKey));
+            model.Watermark = ToUserDate(await settings.GetDateAsync(ElasticDefaults.WatermarkKey));
+            var rebuildReason = SystemWarningCreatedEventConsumer.GetRebuildRequiredReason(
+                await settings.GetAsync(ElasticDefaults.RebuildProductBucketHashesStatusKey));
+            model.RebuildRequired = rebuildReason is not null;
+            model.RebuildRequiredReason = rebuildReason;
+        }
+
+        async Task ScheduleTasks()
+        {
+            (string Type, string FallbackName)[] specs =
+            [
+                (ElasticDefaults.InboxProcessorTaskType, ElasticDefaults.InboxProcessorTaskName),
+                (ElasticDefaults.ReconcilerTaskType, ElasticDefaults.ReconcilerTaskName),
+                (ElasticDefaults.StatsRefreshTaskType, ElasticDefaults.StatsRefreshTaskName)
+            ];
+            var utcNow = DateTime.UtcNow;
+            foreach (var spec in specs)
+            {
+                var task = await scheduleTaskService.GetTaskByTypeAsync(spec.Type);
+                model.ScheduleTasks.Add(new ScheduleTaskStatusModel
+                {
+                    Name = task?.Name ?? spec.FallbackName,
+                    Found = task is not null,
+                    Enabled = task?.Enabled ?? false,
+                    Seconds = task?.Seconds ?? 0,
+                    LastStart = ToUserDate(task?.LastStartUtc),
+                    LastSuccess = ToUserDate(task?.LastSuccessUtc),
+                    IsLagging = SystemWarningCreatedEventConsumer.IsTaskLagging(task, utcNow)
+                });
+            }
+        }
+
+        async Task OfficialPlugin()
+        {
+            model.OfficialPluginInstalled = await pluginManager.GetPluginDescriptorBySystemNameAsync<IPlugin>(OfficialDefaults.ElasticPluginSystemName) is not null;
+            model.OfficialPluginActive = string.Equals(model.ActiveSearchProviderSystemName, OfficialDefaults.ElasticPluginSystemName, StringComparison.InvariantCultureIgnoreCase);
+            var officialSettings = await officialSearchSettingService.GetSettingByKeyAsync<string>(OfficialDefaults.ElasticSettingsKey);
+            model.OfficialSettingsFound = !string.IsNullOrWhiteSpace(officialSettings);
+        }
+
+        await Task.WhenAll(
+            AttributeNamesFuture(),
+            CountQuery(),
+            Telemetry(),
+            Watermarks(),
+            ScheduleTasks(),
+            OfficialPlugin());
+    }
+    #endregion
+}

@@ -1,0 +1,137 @@
+using Nop.Core.Infrastructure;
+
+namespace MelveVo.Plugin.Search.Elastic.Logger;
+
+/// <summary>
+/// Specialized logger for diagnosing Elasticsearch connectivity issues.
+/// Writes to <pluginSystemName>_debug.txt in the NopCommerce Logs folder.
+/// When showDebugInfo is false, LogMessageAsync writes nothing.
+/// </summary>
+public class ZENDATRALogger
+{
+    private const long MaxLogFileSizeBytes = 10 * 1024 * 1024; // 10 MB
+
+    private readonly bool _enabled;
+    private static string? _logFilePath;
+
+    private static readonly SemaphoreSlim _writeLock = new(1, 1);
+
+    public ZENDATRALogger(bool showDebugInfo = false)
+    {
+        _enabled = showDebugInfo;
+    }
+
+    private static string ResolveLogFilePath()
+    {
+        if (_logFilePath is not null)
+            return _logFilePath;
+
+        var elasticName = PluginLog.SystemName.Replace("ZENDATRA.Search.", "");
+
+        if (elasticName.Length == 0)
+            elasticName = "es";
+
+        var fileProvider = EngineContext.Current.Resolve<INopFileProvider>();
+
+        _logFilePath = fileProvider.MapPath($"~/Logs/{elasticName}_debug.txt");
+        
+        return _logFilePath;
+    }
+
+    /// <summary>
+    /// Appends a timestamped line to the debug log file asynchronously.
+    /// Silently swallows I/O errors to avoid disrupting the calling search flow.
+    /// No-op when <c>showDebugInfo</c> is false.
+    /// </summary>
+    public async Task LogMessageAsync(string message)
+    {
+        try
+        {
+            if (!_enabled)
+                return;
+
+            message = $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff}]{Environment.NewLine}{message}";
+
+            await _writeLock.WaitAsync();
+
+            try
+            {
+                var file = new FileInfo(ResolveLogFilePath());
+
+                if (file.Exists && file.Length > MaxLogFileSizeBytes)
+                    file.Delete();
+
+                await using var fs = new FileStream(file.FullName, FileMode.Append, FileAccess.Write, FileShare.Read);
+                await using var sw = new StreamWriter(fs);
+
+                await sw.WriteLineAsync(message);
+            }
+            finally
+            {
+                _writeLock.Release();
+            }
+        }
+        catch
+        {
+            // Silently ignore file I/O errors: never disrupt the search flow
+        }
+    }
+
+    /// <summary>
+    /// Deletes the current debug log file so that a fresh test cycle starts clean.
+    /// Silently ignores I/O errors.
+    /// </summary>
+    public void ClearLogFile()
+    {
+        _writeLock.Wait();
+
+        try
+        {
+            var file = new FileInfo(ResolveLogFilePath());
+
+            if (file.Exists)
+                file.Delete();
+        }
+        catch
+        {
+            // Silently ignore file I/O errors
+        }
+        finally
+        {
+            _writeLock.Release();
+        }
+    }
+
+    /// <summary>
+    /// Returns the absolute path of the debug log file.
+    /// </summary>
+    public string GetLogFilePath()
+        => ResolveLogFilePath();
+
+    /// <summary>
+    /// Reads the debug log file into a byte array asynchronously,
+    /// or returns <c>null</c> when the file does not exist.
+    /// </summary>
+    public async Task<byte[]?> ReadAllBytesAsync()
+    {
+        await _writeLock.WaitAsync();
+
+        try
+        {
+            var path = ResolveLogFilePath();
+
+            if (!File.Exists(path))
+                return null;
+
+            return await File.ReadAllBytesAsync(path);
+        }
+        catch
+        {
+            return null;
+        }
+        finally
+        {
+            _writeLock.Release();
+        }
+    }
+}

@@ -1,0 +1,48 @@
+using MelveVo.Plugin.Search.Elastic.Domain;
+
+namespace MelveVo.Plugin.Search.Elastic.Services.Diagnostics;
+
+/// <summary>
+/// Full-fidelity input for the admin search console. Every knob the storefront feeds the
+/// search service is exposed here, so the console shows how a real request would behave —
+/// the store, the page type and the sort together select the product ranking exactly as
+/// they do in the storefront.
+/// </summary>
+public class ConsoleRequest
+{
+    public string Query { get; set; }
+    public int EntityId { get; set; }
+    public int SortId { get; set; }
+    public int StoreId { get; set; }
+    public int LanguageId { get; set; }
+    public ListingPageType PageType { get; set; } = ListingPageType.Search;
+    public IList<int> CustomerRoleIds { get; set; } = new List<int>();
+    public int PageSize { get; set; } = 20;
+}
+
+public class ConsoleResult
+{
+    public bool Success { get; set; }
+    public string Error { get; set; }
+    public long TookMs { get; set; }
+    public int TotalCount { get; set; }
+    public IList<ConsoleHit> Hits { get; set; } = new List<ConsoleHit>();
+
+    /// <summary>Which tier's filter shape produced this answer.</summary>
+    public SearchStage Stage { get; set; }
+
+    /// <summary>A text the final relaxation tier offers when the request had terms to give up.</summary>
+    public string Suggestion { get; set; }
+
+    /// <summary>The body that was sent, for the console's request pane.</summary>
+    public string RequestJson { get; set; }
+}
+
+public class ConsoleHit
+{
+    public int Position { get; set; }
+    public int ProductId { get; set; }
+    public string Name { get; set; }
+    public string Sku { get; set; }
+    public bool Published { get; set; }
+}

@@ -1,0 +1,6 @@
+namespace MelveVo.Plugin.Search.Elastic.Services.Index;
+
+public interface IIndexSchemaBuilder
+{
+    string BuildCreateIndexBody(IndexSchemaContext context);
+}

@@ -1,0 +1,103 @@
+using System.Net;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using MelveVo.Plugin.Search.Elastic.Configuration;
+using MelveVo.Plugin.Search.Elastic.Services.Engine;
+using Nop.Core;
+using Nop.Core.Domain.Stores;
+using Nop.Services.Configuration;
+using Nop.Services.Logging;
+using Nop.Services.Stores;
+
+namespace MelveVo.Plugin.Search.Elastic.Services.Index;
+
+public partial class IndexManager
+{
+    private async Task<bool> DeleteIndexAsync(string indexName, CancellationToken cancellationToken = default)
+    {
+        var deleteResponse = await SendRequestAsync(EngineRequest.Delete(indexName, EngineRequestKind.Admin), cancellationToken);
+        if (!deleteResponse.IsSuccess && deleteResponse.StatusCode != (int)HttpStatusCode.NotFound)
+        {
+            await LogFailureAsync($"Failed to delete previous index '{indexName}'.", deleteResponse, null);
+            return false;
+        }
+
+        var activeIndex = await _keyValueStore.GetAsync("IndexActiveName");
+        if (string.Equals(activeIndex?.Trim(), indexName, StringComparison.Ordinal))
+            await _keyValueStore.RemoveAsync("IndexActiveName");
+
+        if (_settings.showDebugInfo)
+            await _logger.LogMessageAsync($"Previous index '{indexName}' removed due to new index creation error.");
+
+        return true;
+    }
+
+    private async Task<string?> CreateIndexAsync(string indexName, CancellationToken cancellationToken = default)
+    {
+        var mapping = new JsonObject
+        {
+            ["name"] = indexName,
+            ["number_of_replicas"] = 0,
+            ["expand_wildcards"] = true
+        }.ToJsonString();
+
+        var response = await SendRequestAsync(
+            EngineRequest.Post("_create", mapping, EngineRequestKind.Admin, "application/json"),
+            cancellationToken);
+
+        return response.IsSuccess
+            ? ParseIndexName(response.Body) ?? "FALSE"
+            : $"ERR: Cannot create index. Error: {Summarize(response)}.";
+    }
+
+    /// <summary>
+    /// Resolves every concrete index behind an alias.
+    /// </summary>
+    private async Task<(IList<string> Indices, EngineResponse Response)> GetAliasIndicesAsync(
+        string alias,
+        EngineRequestKind kind,
+        CancellationToken cancellationToken = default)
+    {
+        var response = await SendRequestAsync(EngineRequest.Get($"_alias/{alias}", kind), cancellationToken);
+
+        if (response.StatusCode == (int)HttpStatusCode.NotFound)
+            return (new List<string>(), response);
+        if (!response.IsSuccess)
+            return (null!, response);
+
+        try
+        {
+            using var document = JsonDocument.Parse(response.Body ?? string.Empty);
+            if (document.RootElement.ValueKind != JsonValueKind.Object)
+                return (null!, response);
+
+            var names = document.RootElement.EnumerateObject().Select(static property => property.Name).ToList();
+
+            return (FilterAliasIndices(names, alias), response);
+        }
+        catch (JsonException)
+        {
+            return (null!, response);
+        }
+    }
+
+    private async Task<string?> GetIndexPatternAsync(CancellationToken cancellationToken = default)
+    {
+        if (_indexBaseName == null)
+        {
+            var prefix = NormalizePrefix(_settings.IndexPrefix);
+            var store = string.IsNullOrEmpty(prefix) ? await GetDefaultStoreAsync() : null;
+            _indexBaseName = BuildIndexBaseName(store);
+        }
+
+        return $"{_indexBaseName}*";
+    }
+
+    private async Task<Store?> GetDefaultStoreAsync()
+    {
+        return _defaultStore ??= (await _storeService.GetAllStoresAsync())
+            .OrderBy(static store => store.DisplayOrder)
+            .ThenBy(static store => store.Id)
+            .FirstOrDefault();
+    }
+}

@@ -1,0 +1,77 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using MelveVo.Plugin.Search.Elastic.Domain;
+using LinqToDB;
+using Nop.Core.Domain.Catalog;
+using Nop.Core.Domain.Localization;
+using Nop.Core.Domain.Media;
+using Nop.Data;
+using Nop.Services.Catalog;
+using Nop.Services.Html;
+using Nop.Services.Localization;
+using Nop.Services.Seo;
+using Nop.Services.Vendors;
+
+namespace MelveVo.Plugin.Search.Elastic.Services.Index;
+
+public partial class ProductDocumentBuilder : IProductDocumentBuilder
+{
+    public async Task<int> CountAsync(CancellationToken cancellationToken)
+    {
+        return await _productRepository.Table
+            .Where(p => p.Published && !p.Deleted && p.VisibleIndividually)
+            .CountAsync(cancellationToken);
+    }
+
+    public async Task<IList<int>> GetProductIdsAsync(int afterId, int take, CancellationToken cancellationToken)
+    {
+        if (take <= 0)
+            return new List<int>();
+
+        return await _productRepository.Table
+            .Where(p => p.Published && !p.Deleted && p.VisibleIndividually && p.Id > afterId)
+            .OrderBy(p => p.Id)
+            .Select(p => p.Id)
+            .Take(take)
+            .ToListAsync(cancellationToken);
+    }
+
+    private static IEnumerable<string> GetSpecificationValues(
+        IEnumerable<ProductSpecificationAttribute> mappings,
+        int languageId,
+        SpecificationData data)
+    {
+        foreach (var mapping in mappings)
+        {
+            if (!data.OptionsById.TryGetValue(mapping.SpecificationAttributeOptionId, out var option))
+                continue;
+
+            string value;
+            switch (mapping.AttributeTypeId)
+            {
+                case (int)SpecificationAttributeType.Option:
+                    value = Sanitize(data.OptionLocalizedValues.GetLocalizedValue(option.Id, languageId, nameof(SpecificationAttributeOption.Name), option.Name));
+                    break;
+
+                case (int)SpecificationAttributeType.CustomText:
+                case (int)SpecificationAttributeType.CustomHtmlText:
+                    value = SanitizeCustomValue(data.MappingLocalizedValues.GetLocalizedValue(mapping.Id, languageId, nameof(ProductSpecificationAttribute.CustomValue), mapping.CustomValue));
+                    break;
+
+                default:
+                    continue;
+            }
+
+            if (value.Length == 0)
+                continue;
+
+            var groupName = data.AttributesById.TryGetValue(option.SpecificationAttributeId, out var attribute)
+                ? Sanitize(data.AttributeLocalizedValues.GetLocalizedValue(attribute.Id, languageId, nameof(SpecificationAttribute.Name), attribute.Name))
+                : string.Empty;
+
+            yield return groupName.Length > 0 ? $"{groupName}: {value}" : value;
+        }
+    }
+}

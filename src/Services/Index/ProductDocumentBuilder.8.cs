@@ -1,0 +1,113 @@
+using MelveVo.Plugin.Search.Elastic.Domain;
+using LinqToDB;
+using Nop.Core.Domain.Catalog;
+
+namespace MelveVo.Plugin.Search.Elastic.Services.Index;
+
+public partial class ProductDocumentBuilder : IProductDocumentBuilder {
+
+    private async Task<Dictionary<int, tl>> LoadCategoriesAsync(CancellationToken cancellationToken = default) {
+        var rows = await this.ehz.Table
+            .Where(category => !category.Deleted)
+            .Select(category => new cm<int, string, int, bool>(category.Id, category.Name, category.ParentCategoryId, category.Published))
+            .ToListAsync(cancellationToken);
+
+        return rows.ToDictionary(
+            row => row.Id,
+            row => new tl {
+                a = row.Name,
+                b = row.ParentCategoryId,
+                c = row.Published
+            });
+    }
+
+    private static async Task<List<T>> QueryInChunksAsync<T>(IEnumerable<int> ids, Func<List<int>, IQueryable<T>> buildQuery, CancellationToken cancellationToken = default) {
+        var rows = new List<T>();
+
+        foreach (var chunk in SplitIntoChunks(ids)) {
+            var page = await buildQuery(chunk).ToListAsync(cancellationToken);
+
+            rows.AddRange(page);
+        }
+
+        return rows;
+    }
+
+    private static IEnumerable<List<int>> SplitIntoChunks(IEnumerable<int> ids) {
+        if (ids == null) {
+            yield break;
+        }
+
+        var size = new List<int>();
+
+        foreach (var id in ids.Distinct()) {
+            size.Add(id);
+
+            if (size.Count >= 1000) {
+                yield return size;
+
+                size = new List<int>();
+            }
+        }
+
+        if (size.Count > 0) {
+            yield return size;
+        }
+    }
+
+    private async Task<ILookup<int, ElasticProductStats>> LoadStatsAsync(IEnumerable<int> productIds) {
+        var rows = new List<ElasticProductStats>();
+
+        foreach (var chunk in SplitIntoChunks(productIds)) {
+            var page = await ag.GetStatsAsync(chunk);
+
+            if (page != null) {
+                rows.AddRange(page.Where(row => row is not null));
+            }
+        }
+
+        return rows
+            .OrderBy(row => row.StoreId)
+            .ThenBy(row => row.Id)
+            .ToLookup(row => row.ProductId);
+    }
+
+    private async Task<tk> LoadLocalizedValuesAsync(string localeKeyGroup, List<string> localeKeys, to data, IEnumerable<int> entityIds, CancellationToken cancellationToken = default) {
+        var values = new tk();
+
+        if (!data.b) {
+            return values;
+        }
+
+        var languageIds = data.a;
+
+        var rows = await QueryInChunksAsync(entityIds, ids => from localized in _localizedPropertyRepository.Table
+            where ids.Contains(localized.EntityId)
+                && localized.LocaleKeyGroup == localeKeyGroup
+                && localeKeys.Contains(localized.LocaleKey)
+                && languageIds.Contains(localized.LanguageId)
+            select new cl<int, int, int, string, string>(localized.Id, localized.EntityId, localized.LanguageId, localized.LocaleKey, localized.LocaleValue), cancellationToken);
+
+        foreach (var item in rows.OrderBy(localized => localized.Id)) {
+            values.a(item.EntityId, item.LanguageId, item.LocaleKey, item.LocaleValue);
+        }
+
+        return values;
+    }
+
+    private async Task<decimal?> GetFallbackRatingMeanAsync(ILookup<int, ElasticProductStats> stats, IList<Product> products) {
+        var minReviews = o();
+
+        var hasEligibleProducts = products.Any(product =>
+            product.ApprovedTotalReviews >= minReviews &&
+            !stats[product.Id].Any(row => row.StoreId == 0 && row.RatingBayes.HasValue));
+
+        if (!hasEligibleProducts) {
+            return null;
+        }
+
+        var mean = await ag.GetRatingMeanAsync();
+
+        return mean > decimal.Zero ? mean : 4m;
+    }
+}

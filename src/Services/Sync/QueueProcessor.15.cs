@@ -1,0 +1,71 @@
+using MelveVo.Plugin.Search.Elastic.Domain;
+using LinqToDB;
+using Nop.Data;
+
+namespace MelveVo.Plugin.Search.Elastic.Services.Sync;
+
+public partial class QueueProcessor : IQueueProcessor
+{
+    private async Task ReleaseClaimsAsync(string token, IEnumerable<int> claimedIds)
+    {
+        foreach (var chunk in claimedIds.Chunk(500))
+        {
+            await Query<ElasticQueueItem>(_repo)
+                .Where(q => chunk.Contains(q.Id) && q.ClaimToken == token)
+                .Set(q => q.ClaimToken, (string?)null)
+                .Set(q => q.ClaimedOnUtc, (DateTime?)null)
+                .UpdateAsync();
+        }
+    }
+
+    private async Task ApplyOperationsAsync(IList<Operation> applied, IDictionary<int, MelveVo.Plugin.Search.Elastic.Domain.ElasticDocState> states, DateTime nowUtc)
+    {
+        var deletedIds = applied.Where(operation => operation.Deleted).Select(operation => operation.ProductId).ToArray();
+        if (deletedIds.Any())
+            await _docState.DeleteAsync(docState => deletedIds.Contains(docState.ProductId));
+
+        var docStatesForUpdate = new List<ElasticDocState>();
+        var docStatesForInsert = new List<ElasticDocState>();
+
+        foreach (var operation in applied.Where(operation => !operation.Deleted))
+        {
+            if (string.IsNullOrEmpty(operation.DocHash) || operation.DocHash.Length > 64)
+                continue;
+
+            if (states.TryGetValue(operation.ProductId, out var state))
+            {
+                state.DocHash = operation.DocHash;
+                state.IndexedOnUtc = nowUtc;
+                docStatesForUpdate.Add(state);
+                continue;
+            }
+
+            docStatesForInsert.Add(new ElasticDocState
+            {
+                ProductId = operation.ProductId,
+                DocHash = operation.DocHash!,
+                IndexedOnUtc = nowUtc
+            });
+        }
+
+        if (docStatesForUpdate.Any())
+            await _docState.UpdateAsync(docStatesForUpdate, publishEvent: false);
+
+        if (docStatesForInsert.Any())
+        {
+            var bulkInsertSucceeded = true;
+            try
+            {
+                await _docState.InsertAsync(docStatesForInsert, false);
+            }
+            catch
+            {
+                bulkInsertSucceeded = false;
+            }
+
+            if (!bulkInsertSucceeded)
+                foreach (var state in docStatesForInsert)
+                    await UpsertDocStateAsync(state.ProductId, state.DocHash, nowUtc);
+        }
+    }
+}

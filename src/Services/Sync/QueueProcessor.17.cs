@@ -1,0 +1,119 @@
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using MelveVo.Plugin.Search.Elastic.Domain;
+using MelveVo.Plugin.Search.Elastic.Services.Elastic;
+using LinqToDB;
+
+namespace MelveVo.Plugin.Search.Elastic.Services.Sync;
+
+public partial class QueueProcessor : IQueueProcessor
+{
+    private async Task<bool> TryRebuildAsync(QueueRunResult result, int productCount)
+    {
+        var threshold = _settings.MassChangeRebuildThreshold;
+        if (threshold <= 0 || productCount <= threshold || !_settings.AutoRebuild)
+            return false;
+
+        try
+        {
+            var rebuildState = await _rebuildStateService.GetStateAsync();
+            var currentRebuildTotal = rebuildState?.Total ?? 0;
+            var effectiveLimit = Math.Max(threshold, GetMinimumRebuildThreshold(currentRebuildTotal));
+
+            if (productCount <= effectiveLimit)
+                return false;
+
+            // Rebuild already running — skip
+            if (IsRebuildActive(rebuildState))
+            {
+                await LogErrorAsync(
+                    $"Queue run detected {productCount} changes > threshold {effectiveLimit}; rebuild already in progress (finished={rebuildState.FinishedOnUtc.Value:o}). Skipping.");
+                return false;
+            }
+
+            var started = await _rebuildStateService.StartAsync("Mass change detected during queue run; automatic rebuild started.");
+            if (!started)
+                return false;
+
+            result.RebuildStarted = true;
+
+            await LogErrorAsync($"Queue run detected {productCount} changes > threshold {effectiveLimit}; auto-starting rebuild.");
+
+            return true;
+        }
+        catch (Exception ex)
+        {
+            await LogErrorAsync("Mass-change detection failed; proceeding with incremental sync.", "Mass-change detection", ex);
+            return false;
+        }
+    }
+
+    private async Task<int> UpdateDocStateAsync(int productId, string hash, DateTime nowUtc)
+    {
+        return await GetQueryable(_docStateTable)
+            .Where(x => x.ProductId == productId)
+            .Set(x => x.DocHash, hash)
+            .Set(x => x.IndexedOnUtc, nowUtc)
+            .UpdateAsync();
+    }
+
+    /// <summary>
+    /// Checks total pending vs threshold BEFORE claiming items, so a mass change
+    /// spanning multiple edits across runs isn't masked by batch limits.
+    /// </summary>
+    private async Task<bool> TriggerRebuildBySettingsAsync(QueueRunResult result)
+    {
+        var limit = _settings.MassChangeRebuildThreshold;
+
+        if (limit <= 0)
+        {
+            await ClearManualRebuildRequestAsync();
+            return false;
+        }
+
+        var pending = QueueStatus.Pending;
+        var pendingCount = await _queue.Table
+            .CountAsync(x => x.Status == pending);
+
+        if (pendingCount <= limit)
+        {
+            await ClearManualRebuildRequestAsync();
+            return false;
+        }
+
+        var rebuildState = await _rebuildStateService.GetStateAsync();
+        var effectiveLimit = Math.Max(limit, GetMinimumRebuildThreshold(rebuildState?.Total ?? 0));
+
+        if (pendingCount <= effectiveLimit)
+        {
+            await ClearManualRebuildRequestAsync();
+            return false;
+        }
+
+        if (!_settings.AutoRebuild)
+        {
+            await EnqueueManualRebuildAsync(pendingCount, effectiveLimit);
+            return false;
+        }
+
+        if (IsRebuildActive(rebuildState))
+        {
+            await LogErrorAsync(
+                $"{pendingCount} pending changes > threshold {effectiveLimit}; rebuild already running (finished={rebuildState.FinishedOnUtc.Value:o}). Skipping.");
+            return false;
+        }
+
+        var started = await _rebuildStateService.StartAsync("Mass change detected in pending queue; automatic rebuild started.");
+
+        if (!started)
+            return false;
+
+        result.RebuildStarted = true;
+        result.Message = $"{pendingCount} pending items > threshold {effectiveLimit} — auto-starting rebuild";
+
+        await LogErrorAsync(result.Message);
+
+        return true;
+    }
+}

@@ -1,0 +1,29 @@
+using MelveVo.Plugin.Search.Elastic.Domain;
+
+namespace MelveVo.Plugin.Search.Elastic.Services.Sync;
+
+public partial class QueueProcessor : IQueueProcessor
+{
+    public async Task ProcessProductAsync(int productId, string hash, DateTime nowUtc)
+    {
+        var inLang = await EnsureLanguageAlignedAsync(productId, hash, nowUtc);
+        if (inLang > 0)
+            return;
+
+        try
+        {
+            await _docStateRepo.InsertAsync(new ElasticDocState
+            {
+                ProductId = productId,
+                DocHash = hash,
+                IndexedOnUtc = nowUtc
+            }, false);
+        }
+        catch (Exception)
+        {
+            inLang = await EnsureLanguageAlignedAsync(productId, hash, nowUtc);
+            if (inLang == 0)
+                throw;
+        }
+    }
+}

@@ -1,0 +1,68 @@
+using MelveVo.Plugin.Search.Elastic.Domain.ElasticIndex;
+using MelveVo.Plugin.Search.Elastic.Services.Sync.Interface;
+using MelveVo.Plugin.Search.Elastic.Host.Interface;
+using MelveVo.Plugin.Search.Elastic.Host.Interface.Dtos;
+using Nop.Core;
+using Nop.Data;
+using Nop.Services.Logging;
+using MelveVo.Plugin.Search.Elastic.Domain;
+
+namespace MelveVo.Plugin.Search.Elastic.Services.Sync;
+
+public partial class RebuildService : IRebuildService
+{
+    #region Methods
+
+    public async Task EnsureRebuiltAsync(string indexName)
+    {
+        if (string.Equals((await _settings.GetAsync("CurrentRebuiltIndex"))?.Trim(), indexName, StringComparison.Ordinal))
+            return;
+
+        try
+        {
+            await _elasticIndexService.DeleteIndexAsync(indexName);
+        }
+        catch (Exception ex)
+        {
+            await LogErrorAsync($"索引 {indexName} 重建使用CreateIndexAsync失敗。錯誤:{ex.Message}");
+
+            return;
+        }
+    }
+
+    public async Task<int> DrainPendingAsync(IList<(int eid, DateTime stamp)> coveredRows)
+    {
+        var pending = 0;
+        var deleted = 0;
+
+        foreach (var chunk in coveredRows.OrderBy(row => row.stamp).ThenBy(row => row.eid).Chunk(500))
+        {
+            var ids = chunk.Select(row => row.eid).ToArray();
+            var fingerprint = await _elasticQueueItemRepository.Table
+                .Where(x => ids.Contains(x.Id) && x.Status == pending)
+                .Select(x => new { Id = x.Id, EnqueuedOnUtc = x.EnqueuedOnUtc })
+                .ToListAsync();
+
+            var stampsAtStart = chunk.ToDictionary(row => row.eid, row => row.stamp);
+            var unchanged = fingerprint
+                .Where(item => stampsAtStart.TryGetValue(item.Id, out var startStamp) && item.EnqueuedOnUtc == startStamp)
+                .ToList();
+
+            if (unchanged.Count == 0)
+                continue;
+
+            var unchangedIds = unchanged.Select(item => item.Id).ToArray();
+            var minStamp = unchanged.Min(item => item.EnqueuedOnUtc);
+            var maxStamp = unchanged.Max(item => item.EnqueuedOnUtc);
+
+            deleted += await _elasticQueueItemRepository.DeleteAsync(x => unchangedIds.Contains(x.Id)
+                                                     && x.Status == pending
+                                                     && x.EnqueuedOnUtc >= minStamp
+                                                     && x.EnqueuedOnUtc <= maxStamp);
+        }
+
+        return deleted;
+    }
+
+    #endregion
+}
