@@ -144,6 +144,118 @@ public static class IndexFields
 
     public const string SubShingle = "shingle";
 
+    // The names the query side reads, each pointing at the field the document writes.
+    public const string Brands = Brand;
+
+    public const string Gtins = Gtin;
+
+    public const string Code = Codes;
+
+    public const string CodeText = CodesPrefix;
+
+    public const string CodeNGrams = CodesTrigram;
+
+    public const string Compact = NameCompact;
+
+    public const string Desc = AllWithDescriptions;
+
+    public const string General = All;
+
+    public const string Exact = SubExact;
+
+    public const string HtmlDescription = FullDescription;
+
+    public const string MetaKeywords = Keywords;
+
+    public const string NameMisspelled = AllParts;
+
+    public const string Specifications = Specs;
+
+    public const string Substring = SubTrigram;
+
+    public const string Suggest = Name;
+
+    public const string Trigram = SubTrigram;
+
+    public const string Shingle = SubShingle;
+
+    public const string CategoryName = Categories;
+
+    public const string ManufacturerName = Brand;
+
+    public const string ProductName = Name;
+
+    public const string ProductNamePrefix = AllParts;
+
+    public const string PartsSuffix = AllParts;
+
+    public const string LanguageSeparator = "_l";
+
+    // The names the document builder writes under.
+    public const string ProductTypeId = ProductType;
+
+    public const string AssociatedProducts = ChildIds;
+
+    public const string Stores = StoreIds;
+
+    public const string Customers = Acl;
+
+    public const string Visibility = VisibleIndividually;
+
+    public const string Has = Published;
+
+    public const string AvailableStartDateTime = AvailableFrom;
+
+    public const string AvailableEndDateTime = AvailableTo;
+
+    public const string MarkAsNewStartDateTime = NewFrom;
+
+    public const string MarkAsNewEndDateTime = NewTo;
+
+    public const string UpdatedOn = NewestOn;
+
+    public const string DisplayPrice = PriceSort;
+
+    public const string DiscountActive = OnSale;
+
+    public const string Instock = InStock;
+
+    public const string NonFeaturedCategories = CategoryIdsNotFeatured;
+
+    public const string CategoryPaths = CategoryPath;
+
+    public const string CategoriesArray = CategoryPositions;
+
+    public const string CategoryIdChild = NestedCategoryId;
+
+    public const string Manufacturers = ManufacturerIds;
+
+    public const string NonFeaturedManufacturers = ManufacturerIdsNotFeatured;
+
+    public const string ManufacturersArray = ManufacturerPositions;
+
+    public const string ManufacturerIdChild = NestedManufacturerId;
+
+    public const string ProductTags = TagIds;
+
+    public const string FilterableSpecificationAttributeOptions = SpecOptionIds;
+
+    public const string SpecificationAttributeOption = SpecOptionIdsAll;
+
+    public const string SpecificationAttributeGroup = SpecAttributeIds;
+
+    public const string ManufacturerNames = Brand;
+
+    public const string CategoryNames = Categories;
+
+    public const string TagNames = Tags;
+
+    public const string SpecificationNames = Specs;
+
+    public const string ChildNames = Variants;
+
+    public const string NameNGrams = NameCompact;
+
     public const string SortNormalizer = "zendatra_sort_norm";
 
     public const string CodeNormalizer = "zendatra_code_norm";
