@@ -150,7 +150,7 @@ public partial class ElasticSearchSettingsController : BaseAdminController
         {
             QueueRunResult result = null;
 
-            if (!await _locker.PerformActionWithLockAsync("QueueProcessor", TimeSpan.FromMinutes(5), async () =>
+            if (!await _locker.PerformActionWithLockAsync(ElasticDefaults.QueueLockKey, TimeSpan.FromMinutes(5), async () =>
             {
                 result = await _queueProcessor.ProcessAsync();
             }))
@@ -222,7 +222,7 @@ public partial class ElasticSearchSettingsController : BaseAdminController
     {
         try
         {
-            var started = await _jobRunner.TryStartAsync("StatsLockUntil", "StatsRefreshedAt",
+            var started = await _jobRunner.TryStartAsync(ElasticDefaults.StatsLockKey, "StatsRefreshedAt",
                 (serviceProvider, cancellationToken) => serviceProvider.GetRequiredService<IStatsService>().RefreshAsync(cancellationToken));
 
             if (started)
@@ -271,7 +271,7 @@ public partial class ElasticSearchSettingsController : BaseAdminController
                 return RedirectToConfigure();
             }
 
-            var started = await _jobRunner.TryStartAsync("ReconcileLockUntil",
+            var started = await _jobRunner.TryStartAsync(ElasticDefaults.ReconcileLockKey,
                 "ReconcileLastRunAt",
                 (serviceProvider, cancellationToken) => serviceProvider.GetRequiredService<IReconcileService>().RunNightlyAsync(cancellationToken));
 

@@ -91,7 +91,7 @@ public partial class ElasticSearchSettingsController : BaseAdminController
         {
             model.LastQueueRun = ToUserDate(await settings.GetDateAsync(ElasticDefaults.LastQueueRunStartKey));
             model.LastReconcile = ToUserDate(await settings.GetDateAsync(ElasticDefaults.LastReconcileStartKey));
-            model.LastStatsRun = ToUserDate(await settings.GetDateAsync(ElasticDefaults.LastStatsRunStartKey));
+            model.LastStatsRun = ToUserDate(await settings.GetDateAsync(ElasticDefaults.StateLastStatsRunUtc));
             model.Watermark = ToUserDate(await settings.GetDateAsync(ElasticDefaults.WatermarkKey));
             var rebuildReason = SystemWarningCreatedEventConsumer.GetRebuildRequiredReason(
                 await settings.GetAsync(ElasticDefaults.RebuildProductBucketHashesStatusKey));

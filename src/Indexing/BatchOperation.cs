@@ -107,7 +107,7 @@ internal static class BatchOperation
     private static bool IsIgnorableConflict(BatchEntry entry, BulkOperationError failure)
         => entry.Action != BatchAction.Update
             && failure.Status == 409
-            && string.Equals(failure.Type, DocumentMissingExceptionType, StringComparison.Ordinal);
+            && string.Equals(failure.Type, VersionConflictEngineExceptionType, StringComparison.Ordinal);
 
     private static TimeSpan BackoffFor(int attempt)
         => TimeSpan.FromSeconds(Math.Pow(3.0, attempt));

@@ -134,4 +134,33 @@ public class ZENDATRALogger
             _writeLock.Release();
         }
     }
+
+    private static readonly Dictionary<string, string> Texts = new()
+    {
+        ["Index.StatsService.Core.CacheClearError"] = "Stats: clearing the stats cache failed: ",
+        ["Index.StatsService.Core.LogSuffix"] = ": ",
+        ["Index.StatsService.Core.IsTaskActiveError"] = "Stats: the rebuild check failed: ",
+        ["Index.StatsService.Core.Applied"] = "Stats: {0} row(s) computed; {1} inserted, {2} updated, {3} deleted.",
+        ["Index.StatsService.Core.PushDeferred"] = "Stats: push of {0} product(s) deferred while a rebuild runs or the index is not serving",
+        ["Index.StatsService.Core.PushDeferredFull"] = " (full push).",
+        ["Index.StatsService.Core.PushDeferredDelta"] = ".",
+        ["Index.StatsService.Core.PushForgetError"] = "Stats: forgetting the doc-state of missing products failed: ",
+        ["Index.StatsService.Core.PushSummary"] = "Stats: pushed {0} product(s){1}; {2} missing in the index and queued, {3} failed, {4} kept pending.",
+        ["Index.StatsService.Core.PushSummaryFull"] = " (full push)",
+        ["Index.StatsService.Core.PushFailed"] = "Stats: {0} product(s) could not be updated in the index: {1}",
+        ["Index.StatsService.Core.Summary"] = "Stats: refreshed in {0} s; {1} unit(s) sold of {2} product(s), {3} rated product(s), rating mean {4}, per store {5}, ready {6}, {7} product(s) changed.",
+        ["Index.StatsService.Core.SkippedLocked"] = "Stats: refresh skipped, another refresh is running.",
+        ["Index.StatsService.Core.Cancelled"] = "Stats: refresh cancelled.",
+        ["Index.StatsService.Core.Error"] = "Stats: refresh failed: ",
+        ["Index.StatsService.Core.ReadyReadError"] = "Stats: reading the readiness flag failed",
+        ["Index.StatsService.Core.MeanReadError"] = "Stats: reading the rating mean failed",
+        ["Index.StatsService.Core.LoadError"] = "Stats: loading the stats rows failed"
+    };
+
+    /// <summary>
+    /// Returns the message text for the given key, with the placeholders its caller formats;
+    /// an unknown key is returned as it is.
+    /// </summary>
+    public string Text(string key)
+        => Texts.TryGetValue(key, out var text) ? text : key;
 }

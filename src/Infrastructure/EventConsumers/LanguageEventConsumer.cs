@@ -23,7 +23,7 @@ public class LanguageEventConsumer(
  IConsumer<EntityUpdatedEvent<Language>>,
  IConsumer<EntityDeletedEvent<Language>>
 {
- private const string LanguagesDirtyStateKey = "languages changed";
+ private const string LanguagesDirtyStateKey = IElasticStateStore.RebuildRequiredKey;
 
  private readonly IElasticStateStore _elasticStateStore = elasticStateStore;
  private readonly IStaticCacheManager _staticCacheManager = staticCacheManager;

@@ -334,7 +334,7 @@ public class ProcessIndexQueueTask : IScheduleTask
             while (true)
             {
                 QueueRunResult result = null;
-                var acquired = await _locker.PerformActionWithLockAsync("Elastic.ProcessIndexQueue", QueueLockTimeout, async () =>
+                var acquired = await _locker.PerformActionWithLockAsync(ElasticDefaults.QueueLockKey, QueueLockTimeout, async () =>
                 {
                     result = await _queueProcessor.ProcessAsync();
                 });

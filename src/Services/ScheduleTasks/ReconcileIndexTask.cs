@@ -54,7 +54,7 @@ public class ReconcileIndexTask : IScheduleTask
             if (!_settings.AutoRebuild)
                 return;
 
-            var reason = await _stateStore.GetAsync("RebuildReason");
+            var reason = await _stateStore.GetAsync(IElasticStateStore.RebuildRequiredKey);
             if (string.IsNullOrWhiteSpace(reason))
                 return;
 

@@ -63,7 +63,7 @@ public partial class RebuildService : IRebuildService
             var locker = scope.ServiceProvider.GetRequiredService<ILocker>();
             var rebuildService = scope.ServiceProvider.GetRequiredService<IRebuildService>();
 
-            await locker.RunWithHeartbeatAsync("search-elastic.rebuild.lock", RebuildLockExpiration, RebuildLockHeartbeatInterval,
+            await locker.RunWithHeartbeatAsync(ElasticDefaults.RebuildLockKey, RebuildLockExpiration, RebuildLockHeartbeatInterval,
                 ct => rebuildService.RebuildAsync(reason, startedSignal, ct));
 
             startedSignal.TrySetResult(false);

@@ -346,9 +346,9 @@ public partial class RebuildService : IRebuildService
     {
         try
         {
-            if (await _locker.IsTaskRunningAsync("Elastic.RebuildTask"))
+            if (await _locker.IsTaskRunningAsync(ElasticDefaults.RebuildLockKey))
             {
-                await _locker.CancelTaskAsync("Elastic.RebuildTask", bvv);
+                await _locker.CancelTaskAsync(ElasticDefaults.RebuildLockKey, bvv);
                 await ElasticLog("Запрошена отмена перестроения");
                 return;
             }

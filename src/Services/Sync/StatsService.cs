@@ -172,7 +172,7 @@ public class StatsService : IStatsService
 
     private async Task<bool> IsTaskActiveAsync()
     {
-        if (await _locker.IsTaskRunningAsync(nameof(RebuildTask)))
+        if (await _locker.IsTaskRunningAsync(ElasticDefaults.RebuildLockKey))
             return true;
 
         try
@@ -747,7 +747,7 @@ public class StatsService : IStatsService
         try
         {
             var acquired = await _locker.PerformActionWithLockAsync(
-                nameof(StatsService),
+                ElasticDefaults.StatsLockKey,
                 RefreshLockTimeout,
                 () => RunCoreAsync(cancellationToken));
 
