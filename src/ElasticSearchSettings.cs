@@ -1,4 +1,3 @@
-using MelveVo.Plugin.Search.Elastic.Domain.Enums;
 using Nop.Core.Configuration;
 namespace MelveVo.Plugin.Search.Elastic
 {

@@ -58,7 +58,7 @@ public class EngineConnection : IDisposable
     internal long LastUsedTicks => Interlocked.Read(ref lastUsedTicks);
 
     /// <summary>A connection without nodes that only reports why it could not be set up.</summary>
-    internal static EngineConnection CreateFailed(string key, string error)
+    internal static EngineConnection ForError(string key, string error)
     {
         return new EngineConnection(key, null, null, null,
             string.IsNullOrEmpty(error) ? "connection is not configured" : error);
@@ -453,7 +453,7 @@ public class EngineConnection : IDisposable
     }
 
     /// <summary>TLS validation callback; a successful check clears the last certificate error.</summary>
-    internal bool ValidateServerCertificate(object sender, X509Certificate certificate, X509Chain chain,
+    internal bool ValidateCertificate(object sender, X509Certificate certificate, X509Chain chain,
         SslPolicyErrors errors)
     {
         bool trusted = IsCertificateTrusted(certificate, chain, errors);
@@ -466,7 +466,7 @@ public class EngineConnection : IDisposable
     }
 
     /// <summary>Opens a TCP connection to the endpoint; a failed attempt sidelines the matching node.</summary>
-    internal async ValueTask<Stream> ConnectAsync(SocketsHttpConnectionContext context,
+    internal async ValueTask<Stream> ConnectToEntryNodeAsync(SocketsHttpConnectionContext context,
         CancellationToken cancellationToken)
     {
         var socket = new Socket(SocketType.Stream, ProtocolType.Tcp) { NoDelay = true };
