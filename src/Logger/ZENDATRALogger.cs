@@ -61,6 +61,7 @@ public class ZENDATRALogger
                 if (file.Exists && file.Length > MaxLogFileSizeBytes)
                     file.Delete();
 
+                file.Directory.Create();
                 await using var fs = new FileStream(file.FullName, FileMode.Append, FileAccess.Write, FileShare.Read);
                 await using var sw = new StreamWriter(fs);
 
