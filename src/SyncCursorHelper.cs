@@ -2,7 +2,7 @@ using System.Globalization;
 
 namespace MelveVo.Plugin.Search.Elastic;
 
-internal static class SyncCursorHelper
+internal static class FullReconcileState
 {
     private const int MaxOffset = 1000;
     private static readonly TimeSpan InitialBackoff = TimeSpan.FromMinutes(5);   // initial backoff
@@ -15,7 +15,7 @@ internal static class SyncCursorHelper
         + timestamp.ToString("O", CultureInfo.InvariantCulture);
 
 
-    public static (int offset, DateTime? timestamp) ParseCursor(string? cursor)
+    public static (int offset, DateTime? timestamp) Parse(string? cursor)
     {
         if (string.IsNullOrWhiteSpace(cursor))
             return (0, null);
@@ -48,7 +48,7 @@ internal static class SyncCursorHelper
 
 
 
-    public static TimeSpan GetBackoffDelay(int attempt)
+    public static TimeSpan ToInterval(int attempt)
     {
         if (attempt <= 0)
             return TimeSpan.Zero;

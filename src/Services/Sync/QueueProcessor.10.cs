@@ -5,26 +5,6 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Sync;
 
 public partial class QueueProcessor : IQueueProcessor
 {
-    private async Task<string?> CheckServingIndexAsync(string servingIndex)
-    {
-        if (await _scheduleTaskRunner.IsTaskRunningAsync("FullReindexTask"))
-            return "Admin.MelveVo.Search.Elastic.Sync.TaskRunning";
-
-        var liveAlias = await _aliasManager.GetIndexAsync();
-
-        if (!string.Equals(liveAlias, servingIndex, StringComparison.OrdinalIgnoreCase))
-        {
-            return "Admin.MelveVo.Search.Elastic.Sync.AliasMoved " +
-                   (string.IsNullOrEmpty(liveAlias)
-                       ? "Admin.MelveVo.Search.Elastic.Sync.AliasMissing"
-                       : liveAlias) +
-                   " Admin.MelveVo.Search.Elastic.Sync.Expected " +
-                   servingIndex;
-        }
-
-        return null;
-    }
-
     private async Task<string?> CheckPreconditionsAsync()
     {
         if (!_elasticSettings.Enabled)
@@ -42,7 +22,7 @@ public partial class QueueProcessor : IQueueProcessor
         return null;
     }
 
-    private async Task TouchClaimAsync(ClaimContext context)
+    private async Task TouchClaimAsync(SyncContext context)
     {
         var token = context.Token;
         var claimedOnUtc = DateTime.UtcNow;

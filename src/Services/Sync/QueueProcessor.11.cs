@@ -1,5 +1,5 @@
 using MelveVo.Plugin.Search.Elastic.Data;
-using MelveVo.Plugin.Search.Elastic.Domain.Enums;
+using EntityKind = MelveVo.Plugin.Search.Elastic.Domain.QueueItemKind;
 using Nop.Core.Domain.Catalog;
 using Nop.Data;
 
@@ -13,7 +13,7 @@ public partial class QueueProcessor : IQueueProcessor
     /// <summary>
     /// Fetches names by entity IDs and entity type.
     /// </summary>
-    async Task<Dictionary<int, string>> IQueueProcessor.FetchNamesByIdsAndKinds(IList<int> entityIds, EntityKind kind)
+    private async Task<Dictionary<int, string>> FetchNamesByIdsAndKinds(IList<int> entityIds, EntityKind kind)
     {
         var result = new Dictionary<int, string>();
 

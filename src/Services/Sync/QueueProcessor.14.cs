@@ -9,7 +9,7 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Sync;
 
 public partial class QueueProcessor : IQueueProcessor
 {
-    private async Task ProcessRowsAsync(IList<ElasticQueueItem> rows, QueueRunContext context, QueueRunResult result, CancellationToken cancellationToken)
+    private async Task ProcessRowsAsync(IList<ElasticQueueItem> rows, SyncContext context, QueueRunResult result, CancellationToken cancellationToken)
     {
         var rebuildRows = rows.Where(row => row.Kind == 100).ToList();
         if (rebuildRows.Any())
@@ -92,6 +92,6 @@ public partial class QueueProcessor : IQueueProcessor
             await LogWarningAsync("", string.Concat("", context.AbortReason), null);
 
         if (requeuedCount > 0)
-            await LogWarningAsync("", $"{requeuedCount}{5}", null);
+            await LogWarningAsync("", $"{requeuedCount}{MaxAttempts}", null);
     }
 }

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using MelveVo.Plugin.Search.Elastic.Domain;
-using MelveVo.Plugin.Search.Elastic.Services.Elastic;
 using LinqToDB;
 
 namespace MelveVo.Plugin.Search.Elastic.Services.Sync;
@@ -28,7 +27,7 @@ public partial class QueueProcessor : IQueueProcessor
             if (IsRebuildActive(rebuildState))
             {
                 await LogErrorAsync(
-                    $"Queue run detected {productCount} changes > threshold {effectiveLimit}; rebuild already in progress (finished={rebuildState.FinishedOnUtc.Value:o}). Skipping.");
+                    $"Queue run detected {productCount} changes > threshold {effectiveLimit}; rebuild already in progress (finished={rebuildState.FinishedOnUtc:o}). Skipping.");
                 return false;
             }
 
@@ -62,7 +61,7 @@ public partial class QueueProcessor : IQueueProcessor
     /// Checks total pending vs threshold BEFORE claiming items, so a mass change
     /// spanning multiple edits across runs isn't masked by batch limits.
     /// </summary>
-    private async Task<bool> TriggerRebuildBySettingsAsync(QueueRunResult result)
+    private async Task<bool> TryHandleBackgroundRebuildAsync(QueueRunResult result)
     {
         var limit = _settings.MassChangeRebuildThreshold;
 
@@ -72,7 +71,7 @@ public partial class QueueProcessor : IQueueProcessor
             return false;
         }
 
-        var pending = QueueStatus.Pending;
+        var pending = (int)QueueItemStatus.Pending;
         var pendingCount = await _queue.Table
             .CountAsync(x => x.Status == pending);
 
@@ -100,7 +99,7 @@ public partial class QueueProcessor : IQueueProcessor
         if (IsRebuildActive(rebuildState))
         {
             await LogErrorAsync(
-                $"{pendingCount} pending changes > threshold {effectiveLimit}; rebuild already running (finished={rebuildState.FinishedOnUtc.Value:o}). Skipping.");
+                $"{pendingCount} pending changes > threshold {effectiveLimit}; rebuild already running (finished={rebuildState.FinishedOnUtc:o}). Skipping.");
             return false;
         }
 
@@ -115,5 +114,33 @@ public partial class QueueProcessor : IQueueProcessor
         await LogErrorAsync(result.Message);
 
         return true;
+    }
+
+    /// <summary>Fifteen percent of the count, rounded up; zero for non-positive counts.</summary>
+    private static int FifteenPercentOf(int count)
+    {
+        if (count <= 0)
+        {
+            return 0;
+        }
+
+        return (int)Math.Ceiling(count * 0.15m);
+    }
+
+    /// <summary>True when the rebuild finished within the last 30 minutes.</summary>
+    private static bool FinishedRecently(RebuildState? state)
+    {
+        return state?.FinishedOnUtc is { } finishedOnUtc &&
+               finishedOnUtc > DateTime.UtcNow.AddMinutes(-30d);
+    }
+
+    private static string? Truncate(string? text, int maxLength)
+    {
+        if (string.IsNullOrEmpty(text) || text.Length <= maxLength)
+        {
+            return text;
+        }
+
+        return text[..maxLength];
     }
 }

@@ -4,7 +4,7 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Sync;
 
 public partial class QueueProcessor : IQueueProcessor
 {
-    public async Task ProcessProductAsync(int productId, string hash, DateTime nowUtc)
+    private async Task UpsertDocStateAsync(int productId, string hash, DateTime nowUtc)
     {
         var inLang = await EnsureLanguageAlignedAsync(productId, hash, nowUtc);
         if (inLang > 0)

@@ -5,9 +5,7 @@ using System.Text;
 using System.Text.Json;
 using MelveVo.Plugin.Search.Elastic.Data;
 using MelveVo.Plugin.Search.Elastic.Domain;
-using MelveVo.Plugin.Search.Elastic.Services.Documents;
 using MelveVo.Plugin.Search.Elastic.Services.Index;
-using MelveVo.Plugin.Search.Elastic.Services.Mapping;
 using Nop.Core.Caching;
 using Nop.Core.Domain.Configuration;
 using Nop.Services.Configuration;
@@ -52,7 +50,7 @@ public partial class QueueProcessor : IQueueProcessor
                     return result;
                 }
 
-                if (await awf.IsTaskRunningAsync(ElasticSynchronizeTask.TaskSystemName))
+                if (await awf.IsTaskRunningAsync(ElasticDefaults.RebuildLockKey))
                 {
                     result.Message = "Elastic synchronization task is running; queue processing skipped.";
                     return result;
@@ -72,7 +70,7 @@ public partial class QueueProcessor : IQueueProcessor
                 {
                     Attempt = Guid.NewGuid().ToString("N"),
                     Now = now,
-                    StaleBefore = now.AddSeconds(-1),
+                    StaleBefore = now.AddMinutes(-ElasticDefaults.QueueReclaimMinutes),
                     Timer = timer,
                     ServingIndex = servingIndex
                 };
@@ -87,7 +85,7 @@ public partial class QueueProcessor : IQueueProcessor
 
             try
             {
-                await awc.SetDateAsync(ElasticOperation.LastQueueRunAt, DateTime.UtcNow);
+                await awc.SetDateAsync(ElasticDefaults.StateLastQueueRunUtc, DateTime.UtcNow);
             }
             catch (Exception exception)
             {
@@ -108,7 +106,7 @@ public partial class QueueProcessor : IQueueProcessor
                 }
                 catch (Exception exception)
                 {
-                    await LogWarningAsync("QueueProcessor.ReleaseOnCancel", $"Could not release {5} canceled Elastic queue claims.", exception);
+                    await LogWarningAsync("QueueProcessor.ReleaseOnCancel", $"Could not release {rows?.Count} canceled Elastic queue claims.", exception);
                 }
             }
         }
@@ -174,6 +172,26 @@ public partial class QueueProcessor : IQueueProcessor
         public HashSet<int> ExactCategoryDocumentIds { get; } = new();
         public int ExactCategoryRequests { get; set; }
         public int ExactCategoryMismatches { get; set; }
+        public string ClaimToken => Attempt;
+        public string Token => Attempt;
+        public DateTime NowUtc => Now;
+        public DateTime CutoffUtc => Now;
+        public IList<int> CandidateIds { get; set; }
+        public IList<int> ClaimedQueueItemIds { get; set; } = new List<int>();
+        public IList<int> QueueIds => ClaimedQueueItemIds;
+        public Dictionary<int, HashSet<int>> ProductsByRow { get; set; } = new();
+        public Dictionary<int, ElasticFailure> RowFailures { get; } = new();
+        public Dictionary<int, ElasticFailure> Failures => RowFailures;
+        public HashSet<int> DeferredRowIds { get; } = new();
+        public string AbortReason { get; set; }
+        public int AlreadySyncedCount { get; set; }
+        public int DependentProcessedCount { get; set; }
+        public int DependentResolvedCount { get; set; }
+        public int DependentUnresolvedCount { get; set; }
+        public HashSet<int> DriftedIds { get; } = new();
+        public int DriftRecheckCount { get; set; }
+        public int PendingCount { get; set; }
+        public string PendingReason { get; set; }
     }
 
     private class ResultEntry
@@ -193,6 +211,9 @@ public partial class QueueProcessor : IQueueProcessor
 
         public string Message { get; }
         public bool StructuralRejection { get; }
+        public string Error => Message;
+        public bool IsPermanent => StructuralRejection;
+        public bool FromRunError { get; init; }
     }
 
     private class BulkOperation

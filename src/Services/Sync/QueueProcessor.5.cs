@@ -16,57 +16,16 @@ public partial class QueueProcessor : IQueueProcessor
     #region Methods
 
     /// <summary>
-    /// Sends a batch and records the outcome for its queue items
-    /// </summary>
-    /// <param name="context">Processing context</param>
-    /// <param name="batch">Identifiers of the queue items in the batch</param>
-    /// <param name="saved">Whether the batch state has to be saved</param>
-    /// <returns>True when the request returned no response</returns>
-    private async Task<bool> ProcessBatchAsync(ProcessingContext context, IList<int> batch, bool saved)
-    {
-        string response;
-        try
-        {
-            response = await ExecuteBulkRequestAsync(context.BulkPayload);
-        }
-        catch (Exception exception)
-        {
-            var error = string.Concat("Queue processing failed: ", exception.Message);
-
-            foreach (var id in batch)
-                context.ItemResults[id] = new QueueItemResult(error, true);
-
-            context.FirstError ??= error;
-
-            if (saved)
-                await SaveBatchStateAsync(batch);
-
-            return false;
-        }
-
-        if (response == null)
-            return true;
-
-        if (saved)
-            await SaveBatchStateAsync(batch);
-
-        context.LastResponse = response;
-        context.ProcessedQueueItemIds.UnionWith(batch);
-
-        return false;
-    }
-
-    /// <summary>
     /// Reclaim stale claims so crashed nodes do not block the queue forever
     /// </summary>
     /// <param name="context">Processing context</param>
     /// <returns>The data to process</returns>
-    private async Task<IList<ElasticQueueItem>> GetQueueItemsAsync(ProcessingContext context)
+    private async Task<IList<ElasticQueueItem>> ClaimAsync(SyncContext context)
     {
         var token = context.ClaimToken;
         var nowUtc = context.NowUtc;
         var reclaimBeforeUtc = nowUtc.AddMinutes(-5);
-        var pending = NodeIndexingQueueItemStatus.Pending;
+        var pending = (int)QueueItemStatus.Pending;
 
         //select a small candidate window first
         var candidatesQuery = _queueRepository.Table

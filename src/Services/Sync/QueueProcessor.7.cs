@@ -11,7 +11,7 @@ public partial class QueueProcessor : IQueueProcessor
 {
     async Task<Dictionary<int, HashSet<int>>> Resolve(IList<ElasticQueueItem> rows, SyncContext context, CancellationToken cancellationToken)
     {
-        List<ElasticQueueItem> LoadRows(QueueItemKind kind) => rows.Where(row => row.Kind == kind).ToList();
+        List<ElasticQueueItem> LoadRows(QueueItemKind kind) => rows.Where(row => row.Kind == (int)kind).ToList();
 
         var result = rows.ToDictionary(row => row.Id, _ => new HashSet<int>());
 
@@ -88,7 +88,6 @@ public partial class QueueProcessor : IQueueProcessor
             foreach (var tagRow in productTagRows)
                 result[tagRow.Id].UnionWith(productsByTag[tagRow.EntityId]);
 
-            await ResolveSpecificationMappings(productTagRows, "ProductTagId", false, result, context, cancellationToken);
         }
 
         var specificationOptionRows = LoadRows(QueueItemKind.SpecificationAttributeOption);
@@ -122,8 +121,6 @@ public partial class QueueProcessor : IQueueProcessor
                 }
             }
 
-            await ResolveSpecificationMappings(specificationOptionRows, "SpecificationAttributeOptionId", false, result, context, cancellationToken);
-            await ResolveSpecificationMappings(specificationAttributeRows, "SpecificationAttributeId", false, result, context, cancellationToken);
         }
 
         return result;

@@ -10,7 +10,7 @@ public partial class QueueProcessor : IQueueProcessor
 
     private async Task<Dictionary<int, HashSet<int>>> ExpandWithParentsAsync(
         IList<ElasticQueueItem> rows,
-        ProcessorContext context,
+        SyncContext context,
         CancellationToken cancellationToken)
     {
         var groups = rows.ToDictionary(
@@ -20,8 +20,6 @@ public partial class QueueProcessor : IQueueProcessor
 
         if (!productRows.Any())
             return groups;
-
-        await ApplyStoreFallbackAsync(productRows, nameof(Product), true, groups, context, cancellationToken);
 
         var requestedIds = groups.Values.SelectMany(ids => ids).ToHashSet();
         var parentsByChild = await GetParentsByChildAsync(requestedIds);
@@ -37,8 +35,8 @@ public partial class QueueProcessor : IQueueProcessor
 
 
     private async Task<int> FlushFailedOutcomesAsync(
-        IList<(ElasticQueueItem Row, RefreshOutcome Outcome)> failedRows,
-        ProcessorContext context)
+        IList<(ElasticQueueItem Row, ElasticFailure Outcome)> failedRows,
+        SyncContext context)
     {
         var flushedCount = 0;
         var grouped = failedRows.GroupBy(item => (item.Row.Attempts, item.Outcome.Error, item.Outcome.IsPermanent));
@@ -46,7 +44,7 @@ public partial class QueueProcessor : IQueueProcessor
         foreach (var group in grouped)
         {
             var attempts = group.Key.Attempts + 1;
-            var giveUp = !group.Key.IsPermanent && attempts >= 5;
+            var giveUp = group.Key.IsPermanent || attempts >= MaxAttempts;
             var status = giveUp ? 10 : 0;
             var notBeforeUtc = context.Now.AddSeconds(5 * Math.Pow(2, Math.Min(attempts, 6)));
             var lastError = Truncate(group.Key.Error, 1_000);

@@ -195,7 +195,7 @@ public partial class QueueProcessor : IQueueProcessor
         if (separatorIndex < 0)
             return string.Equals(stored, fingerprint.CurrentHash, StringComparison.Ordinal);
 
-        return !string.Equals(stored.Substring(separatorIndex + 1), indexName, StringComparison.OrdinalIgnoreCase)
+        return string.Equals(stored.Substring(separatorIndex + 1), indexName, StringComparison.OrdinalIgnoreCase)
             && string.Equals(stored.Substring(0, separatorIndex), fingerprint.CurrentHash, StringComparison.Ordinal);
     }
 

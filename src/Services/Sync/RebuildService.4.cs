@@ -64,7 +64,6 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Sync
                     if (string.Equals(fullPassRequestedNow, fullPassRequestedAtStart, StringComparison.Ordinal))
                     {
                         await settingService.RemoveAsync(FullPassRequestedSettingKey);
-                        await settingService.RemoveAsync("OpenSearchSettings.OpenSearchEnabled");
                         await DebugAsync("Rebuild: full-pass deferral cleared after OpenSearch was already closed: " + fullPassRequestedAtStart);
                     }
                     else if (!string.IsNullOrEmpty(fullPassRequestedNow))

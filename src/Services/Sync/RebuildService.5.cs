@@ -1,7 +1,3 @@
-using MelveVo.Plugin.Search.Elastic.Domain.ElasticIndex;
-using MelveVo.Plugin.Search.Elastic.Services.Sync.Interface;
-using MelveVo.Plugin.Search.Elastic.Host.Interface;
-using MelveVo.Plugin.Search.Elastic.Host.Interface.Dtos;
 using Nop.Core;
 using Nop.Data;
 using Nop.Services.Logging;
@@ -12,23 +8,6 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Sync;
 public partial class RebuildService : IRebuildService
 {
     #region Methods
-
-    public async Task EnsureRebuiltAsync(string indexName)
-    {
-        if (string.Equals((await _settings.GetAsync("CurrentRebuiltIndex"))?.Trim(), indexName, StringComparison.Ordinal))
-            return;
-
-        try
-        {
-            await _elasticIndexService.DeleteIndexAsync(indexName);
-        }
-        catch (Exception ex)
-        {
-            await LogErrorAsync($"索引 {indexName} 重建使用CreateIndexAsync失敗。錯誤:{ex.Message}");
-
-            return;
-        }
-    }
 
     public async Task<int> DrainPendingAsync(IList<(int eid, DateTime stamp)> coveredRows)
     {

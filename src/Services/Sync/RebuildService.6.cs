@@ -33,33 +33,15 @@ public partial class RebuildService : IRebuildService
     /// <inheritdoc />
     public async Task<(RebuildState state, DateTime? queuedAt)> GetStatusAsync()
     {
-        var raw = await settings.GetAsync(KeyRebuildState);
+        var raw = await _stateStore.GetAsync(RebuildStateKey);
         var st = ParseState(raw, out var queued);
         return (st, queued);
     }
 
     /// <inheritdoc />
-    public async Task<bool?> EngineSynchronizedAsync(string indexName)
-    {
-        try
-        {
-            var status = await engine.GetStatusAsync(CancellationToken.None);
-            if (status is null || !status.EngineReachable)
-                return null;
-
-            return string.Equals(status.ServingIndex, indexName, StringComparison.OrdinalIgnoreCase);
-        }
-        catch (Exception ex)
-        {
-            await LogAsync($"[ElasticSearch] EngineSynchronizedAsync failed: {ex.Message}");
-            return null;
-        }
-    }
-
-    /// <inheritdoc />
     public async Task<bool?> EngineJobRunningAsync()
     {
-        try { return await engineTasks.IsTaskRunningAsync(ElasticApiClient.TaskName); }
+        try { return await _locker.IsTaskRunningAsync(ElasticDefaults.RebuildLockKey); }
         catch (Exception ex)
         {
             await LogAsync($"[ElasticSearch] EngineJobRunningAsync failed: {ex.Message}");
@@ -86,8 +68,8 @@ public partial class RebuildService : IRebuildService
                     .Select(productId => new ElasticDocState
                     {
                         ProductId = productId,
-                        ContentHash = hashMap[productId],
-                        SyncedOnUtc = nowUtc
+                        DocHash = hashMap[productId],
+                        IndexedOnUtc = nowUtc
                     })
                     .ToList();
 

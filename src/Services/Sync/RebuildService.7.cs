@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using MelveVo.Plugin.Search.Elastic.Domain;
-using MelveVo.Plugin.Search.Elastic.Enums;
 using Microsoft.Extensions.DependencyInjection;
 using Nop.Core.Caching;
 
@@ -16,7 +15,7 @@ public partial class RebuildService : IRebuildService
         try
         {
             const int take = 200_000;
-            var pending = ElasticSyncStatus.Pending;
+            var pending = (int)QueueItemStatus.Pending;
 
             // Critical selection: only rows pending, take a cap to protect DB/memory
             var rows = await _queueRepository.Table

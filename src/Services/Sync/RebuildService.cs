@@ -178,7 +178,7 @@ public partial class RebuildService : IRebuildService
             state.StartedOnUtc = GetDateTime(element, "StartedOnUtc");
             state.FinishedOnUtc = GetDateTime(element, "FinishedOnUtc");
             state.Message = GetString(element, "Message");
-            rebuildRequiredOnUtc = GetDateTime(element, "RebuildRequiredOnUtc");
+            rebuildRequiredOnUtc = GetDateTime(element, "UpdatedOnUtc");
             return state;
         }
         catch (Exception)

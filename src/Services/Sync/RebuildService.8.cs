@@ -1,0 +1,153 @@
+using MelveVo.Plugin.Search.Elastic.Domain;
+using MelveVo.Plugin.Search.Elastic.Indexing;
+using MelveVo.Plugin.Search.Elastic.Services.Index;
+using Microsoft.Extensions.DependencyInjection;
+using Nop.Data;
+
+namespace MelveVo.Plugin.Search.Elastic.Services.Sync;
+
+/// <summary>
+/// The rebuild itself, and the names the pieces use for the core fields.
+/// </summary>
+public partial class RebuildService
+{
+    #region Names used by the pieces
+
+    private const string RebuildStateKey = ElasticDefaults.StateRebuild;
+    private const string RebuildRequiredSettingKey = IElasticStateStore.RebuildRequiredKey;
+    private const string FullPassRequestedSettingKey = ElasticDefaults.StateFullPassRequested;
+
+    private static SemaphoreSlim bvz => RunningLock;
+    private static TimeSpan bvx => LockIdleThreshold;
+    private static TimeSpan bvy => LockMinAge;
+    private static TimeSpan bvv => HeartbeatInterval;
+    private static TimeSpan RebuildLockExpiration => HeartbeatInterval;
+    private static TimeSpan RebuildLockHeartbeatInterval => RunningHeartbeatFreshness;
+
+    private IElasticStateStore RebuildStateStore => _stateStore;
+    private IElasticStateStore settingService => _stateStore;
+    private ElasticSearchSettings settings => _settings;
+    private Logger.ZENDATRALogger logWriter => _zendatraLogger;
+    private IIndexManager generationManager => _indexManager;
+    private IDocStateGuard index => _docStateGuard;
+    private ISyncKicker syncWorker => _syncKicker;
+    private IRepository<ElasticDocState> repository => _docStateRepository;
+    private IRepository<ElasticQueueItem> _queueRepository => _queueItemRepository;
+    private IRepository<ElasticQueueItem> _elasticQueueItemRepository => _queueItemRepository;
+
+    private Task ElasticLog(string message) => DebugAsync(message);
+    private Task LogAsync(string message) => DebugAsync(message);
+    private Task LogWarningAsync(string message) => DebugAsync(message);
+    private Task LogErrorAsync(string message) => _logger.ErrorAsync(message);
+    private Task WriteStateAsync(RebuildState state) => SetStateAsync(state);
+    private Task<(RebuildState state, DateTime? lastSeenOnUtc)> ReadStateAsync() => GetStatusAsync();
+    private Task<(RebuildState state, DateTime? lastSeenOnUtc)> ReadIdleSnapshotAsync() => GetStatusAsync();
+    private Task<bool?> IsRebuildTaskRunningAsync() => EngineJobRunningAsync();
+    private Task<bool?> LevelOneSignalsBusyAsync() => EngineJobRunningAsync();
+    private static bool IsRunning(RebuildState state, DateTime? lastSeenOnUtc) => IsFreshRunningState(state, lastSeenOnUtc);
+    private static RebuildState ParseState(string raw, out DateTime? lastSeenOnUtc) => DeserializeState(raw, out lastSeenOnUtc);
+    private Task<int> DrainSyncQueueAsync(IList<(int, DateTime)> coveredRows) => DrainPendingAsync(coveredRows);
+    private static Task WindDownAsync(IServiceScopeFactory serviceScopeFactory, Exception exception) => LogExceptionAsync(serviceScopeFactory, exception);
+
+    private static Task BeginRebuildTask(IServiceScopeFactory serviceScopeFactory, string reason, TaskCompletionSource<bool> startedSignal)
+        => RunExclusiveRebuildAsync(startedSignal, reason, serviceScopeFactory);
+
+    #endregion
+
+    #region Methods
+
+    /// <summary>
+    /// Marks a Running state whose task no longer runs as finished with the given status.
+    /// </summary>
+    private async Task<RebuildState> FinishStaleStateAsync(RebuildStatus status)
+    {
+        var (state, _) = await ReadStateAsync();
+        state.Status = status;
+        state.FinishedOnUtc = DateTime.UtcNow;
+        state.Message = "The rebuild stopped without finishing: " + status;
+        await WriteStateAsync(state);
+        return state;
+    }
+
+    /// <summary>
+    /// Builds a new index generation from every eligible product, serves it and resets doc-state to it;
+    /// on failure or cancellation the new index is deleted.
+    /// </summary>
+    public async Task RebuildAsync(string reason, TaskCompletionSource<bool> startedSignal, CancellationToken cancellationToken)
+    {
+        var state = new RebuildState { Status = RebuildStatus.Running, Reason = reason, StartedOnUtc = DateTime.UtcNow };
+        string indexName = null;
+        try
+        {
+            var rebuildRequiredAtStart = await _stateStore.GetAsync(RebuildRequiredSettingKey);
+            var fullPassRequestedAtStart = await _stateStore.GetAsync(FullPassRequestedSettingKey);
+            var snapshot = await GetQueueSnapshotAsync();
+
+            var created = await _indexManager.CreateIndexAsync(true, cancellationToken);
+            if (!created.Success)
+                throw new InvalidOperationException(created.Error);
+
+            indexName = state.IndexName = created.IndexName;
+            state.Total = await _documentBuilder.CountEligibleProductsAsync(cancellationToken);
+            state.Message = "Loading " + indexName;
+            await WriteStateAsync(state);
+            startedSignal.TrySetResult(true);
+
+            var meta = await _indexManager.GetIndexMetaAsync(indexName, cancellationToken);
+            var hashes = new Dictionary<int, string>();
+            var lastId = 0;
+            while (true)
+            {
+                var productIds = await _documentBuilder.GetEligibleProductIdsAsync(lastId, ElasticDefaults.BulkBatchSize, cancellationToken);
+                if (productIds.Count == 0)
+                    break;
+
+                lastId = productIds.Max();
+                var documents = (await _documentBuilder.BuildAsync(productIds, meta, cancellationToken)).Where(document => document.Eligible).ToList();
+                var bulk = await BatchOperation.SendBulkAsync(_engineClient, indexName, false,
+                    documents.Select(document => BatchOperation.BatchEntry.CreateIndex(document.ProductId, document.Json, 0)).ToList(), cancellationToken);
+                if (bulk.UnsupportedOperation)
+                    throw new InvalidOperationException(bulk.RequestError);
+
+                foreach (var document in documents.Where(document => bulk.Indexed.Contains(document.ProductId)))
+                    hashes[document.ProductId] = document.Hash;
+
+                state.Processed += bulk.Indexed.Count;
+                state.Failed += bulk.Failed.Count;
+                await WriteStateAsync(state);
+            }
+
+            if (!await _indexManager.FinishBulkLoadAsync(indexName, cancellationToken))
+                throw new InvalidOperationException("Could not finish the bulk load of " + indexName);
+
+            cancellationToken.ThrowIfCancellationRequested();
+            if (!await _indexManager.SwapAliasAsync(indexName, cancellationToken))
+                throw new InvalidOperationException("Could not point the alias at " + indexName);
+
+            await _docStateGuard.ResetAsync(indexName);
+            await ReconcileAsync(indexName, hashes.Keys.ToList(), hashes);
+
+            state.Status = RebuildStatus.Succeeded;
+            state.FinishedOnUtc = DateTime.UtcNow;
+            state.Message = $"Rebuild completed | index={indexName}";
+            await WriteStateAsync(state);
+
+            await FinalizeRebuildAsync(snapshot, rebuildRequiredAtStart, fullPassRequestedAtStart);
+        }
+        catch (Exception exception)
+        {
+            state.Status = cancellationToken.IsCancellationRequested ? RebuildStatus.Cancelled : RebuildStatus.Failed;
+            state.FinishedOnUtc = DateTime.UtcNow;
+            state.Message = state.Status == RebuildStatus.Cancelled ? "Rebuild cancelled by user." : "Rebuild failed: " + exception.Message;
+            await WriteStateAsync(state);
+
+            if (!string.IsNullOrEmpty(indexName))
+                await _indexManager.DeleteIndexAsync(indexName);
+
+            if (state.Status == RebuildStatus.Failed)
+                await LogExceptionAsync(_serviceScopeFactory, exception);
+        }
+    }
+
+    #endregion
+}
