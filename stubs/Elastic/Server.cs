@@ -11,6 +11,8 @@ public static class ElasticServer
     public static WebApplication Build(string[] args)
     {
         var builder = WebApplication.CreateSlimBuilder(args);
+        builder.Configuration.Sources.Clear();
+        builder.Configuration.AddEnvironmentVariables("ASPNETCORE_").AddCommandLine(args);
         if (string.IsNullOrEmpty(builder.Configuration["urls"]))
             builder.WebHost.UseUrls("http://127.0.0.1:9200");
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
