@@ -24,9 +24,8 @@ public class SchemaMigrationTests : IClassFixture<TestDatabase>
             await using var reader = await new NpgsqlCommand("select table_name from information_schema.tables where table_schema = 'public'", connection).ExecuteReaderAsync();
             while (await reader.ReadAsync())
                 tables.Add(reader.GetString(0));
-            Assert.Equal(
-                new[] { "ElasticDocState", "ElasticGoldenQuery", "ElasticProductStats", "ElasticQueueItem", "ElasticState", "ElasticSynonym", "ElasticZeroResult" },
-                tables.Order());
+            Assert.Subset(tables.ToHashSet(),
+                new HashSet<string> { "ElasticDocState", "ElasticGoldenQuery", "ElasticProductStats", "ElasticQueueItem", "ElasticState", "ElasticSynonym", "ElasticZeroResult" });
         }
 
         using var provider = _database.Services.BuildServiceProvider();

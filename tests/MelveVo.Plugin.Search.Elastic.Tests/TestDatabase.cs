@@ -1,42 +1,42 @@
-using System.Text.Json;
 using MelveVo.Plugin.Search.Elastic.Data;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using Nop.Data;
 using Nop.Data.Migrations;
-using Nop.Services.Events;
+using Nop.Web.Framework.Infrastructure.Extensions;
 using Npgsql;
 
 namespace MelveVo.Plugin.Search.Elastic.Tests;
 
 /// <summary>
-/// A database of its own for one test class (use it as a class fixture): created on the host's
-/// PostgreSQL server from stubs/Host/appsettings.json, with the plug-in's tables, and dropped afterwards.
+/// A database of its own for one test class (use it as a class fixture): created on the PostgreSQL
+/// server of stubs/Host/appsettings.json with the store's and the plug-in's tables, and dropped afterwards.
 /// </summary>
 public class TestDatabase : IDisposable
 {
     public TestDatabase()
     {
-        using var file = JsonDocument.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "appsettings.json")));
-        var builder = new NpgsqlConnectionStringBuilder(file.RootElement.GetProperty("ConnectionStrings").GetProperty("Nop").GetString())
+        var configuration = new ConfigurationBuilder().AddJsonFile(Path.Combine(AppContext.BaseDirectory, "appsettings.json")).Build();
+        ConnectionString = new NpgsqlConnectionStringBuilder(configuration.GetConnectionString("Nop"))
         {
             Database = "test_" + Guid.NewGuid().ToString("N")[..12],
             Pooling = false
-        };
-        ConnectionString = builder.ConnectionString;
-        MigrationManager.CreateDatabase(ConnectionString);
-        MigrationManager.ApplyUpMigrations(ConnectionString, typeof(SchemaMigration).Assembly, MigrationProcessType.Installation);
+        }.ConnectionString;
+        configuration["ConnectionStrings:Nop"] = ConnectionString;
+        Configuration = configuration;
 
-        var services = new ServiceCollection();
-        services.AddSingleton(new DataSettings { ConnectionString = ConnectionString });
-        services.AddScoped<IEventPublisher, EventPublisher>();
-        services.AddScoped(typeof(IRepository<>), typeof(EntityRepository<>));
-        Services = services;
+        MigrationManager.CreateDatabase(ConnectionString);
+        MigrationManager.ApplyUpMigrations(ConnectionString, typeof(HostSchemaMigration).Assembly, MigrationProcessType.Installation);
+        MigrationManager.ApplyUpMigrations(ConnectionString, typeof(SchemaMigration).Assembly, MigrationProcessType.Installation);
+        Services.AddNopServices(configuration, AppContext.BaseDirectory);
     }
 
     public string ConnectionString { get; }
 
-    /// <summary>The services a test needs; add to them, then build.</summary>
-    public ServiceCollection Services { get; }
+    /// <summary>The host's configuration, pointing at this database.</summary>
+    public IConfiguration Configuration { get; }
+
+    /// <summary>The store's services over this database; add to them, then build.</summary>
+    public ServiceCollection Services { get; } = new();
 
     public void Dispose()
     {

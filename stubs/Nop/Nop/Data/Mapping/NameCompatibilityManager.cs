@@ -30,7 +30,7 @@ public static class NameCompatibilityManager
         }
     }
 
-    internal static IEnumerable<Type> GetLoadableTypes(Assembly assembly)
+    public static IEnumerable<Type> GetLoadableTypes(Assembly assembly)
     {
         try
         {

@@ -1,0 +1,40 @@
+// Stand-in for nopCommerce: written from how the plug-in calls it.
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Nop.Core.Configuration;
+using Nop.Core.Infrastructure;
+using Nop.Data;
+using Nop.Data.Mapping;
+using Nop.Services.Configuration;
+using Nop.Services.Events;
+using Nop.Services.Logging;
+using Nop.Services.Security;
+
+namespace Nop.Web.Framework.Infrastructure.Extensions;
+
+public static class ServiceCollectionExtensions
+{
+    /// <summary>
+    /// Registers the store's services: data access over the "Nop" connection string, events, settings
+    /// (each loaded <see cref="ISettings"/> class too), logging, encryption and files under the content root.
+    /// </summary>
+    public static IServiceCollection AddNopServices(this IServiceCollection services, IConfiguration configuration, string contentRoot)
+    {
+        services.AddHttpContextAccessor();
+        services.AddSingleton(new DataSettings { ConnectionString = configuration.GetConnectionString("Nop") });
+        services.AddSingleton<INopFileProvider>(new NopFileProvider(contentRoot));
+        services.AddSingleton<IEncryptionService>(new EncryptionService(configuration["EncryptionKey"] ?? string.Empty));
+        services.AddScoped(typeof(IRepository<>), typeof(EntityRepository<>));
+        services.AddScoped<IEventPublisher, EventPublisher>();
+        services.AddScoped<ISettingService, SettingService>();
+        services.AddScoped<ILogger, DefaultLogger>();
+
+        var settingsTypes = AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic)
+            .SelectMany(NameCompatibilityManager.GetLoadableTypes)
+            .Where(t => typeof(ISettings).IsAssignableFrom(t) && t.IsClass && !t.IsAbstract);
+        foreach (var type in settingsTypes)
+            services.AddScoped(type, provider => provider.GetRequiredService<ISettingService>().LoadSetting(type));
+
+        return services;
+    }
+}
