@@ -86,14 +86,14 @@ internal sealed class Index
                 if (node is not JsonObject definition)
                     continue;
                 var path = prefix + name;
-                var field = new Field((string)definition["type"] ?? "object", definition);
+                var field = new Field(Cluster.Text(definition["type"]) ?? "object", definition);
                 Fields[path] = field;
                 if (field.Type == "nested")
                     NestedPaths.Add(path);
                 Walk(definition["properties"] as JsonObject, path + ".");
                 foreach (var (sub, subNode) in definition["fields"] as JsonObject ?? new JsonObject())
                     if (subNode is JsonObject subDefinition)
-                        Fields[path + "." + sub] = new Field((string)subDefinition["type"] ?? "object", subDefinition);
+                        Fields[path + "." + sub] = new Field(Cluster.Text(subDefinition["type"]) ?? "object", subDefinition);
             }
         }
     }
@@ -291,7 +291,23 @@ public sealed partial class Cluster
                 new JsonObject { ["index_uuid"] = "_na_", ["index"] = name });
     }
 
-    private static void ValidateProperties(JsonNode properties)
+    private static readonly HashSet<string> BuiltInAnalyzers = new()
+    {
+        "standard", "simple", "whitespace", "stop", "keyword", "pattern", "fingerprint", "arabic", "armenian", "basque",
+        "bengali", "brazilian", "bulgarian", "catalan", "cjk", "czech", "danish", "dutch", "english", "estonian", "finnish",
+        "french", "galician", "german", "greek", "hindi", "hungarian", "indonesian", "irish", "italian", "latvian",
+        "lithuanian", "norwegian", "persian", "portuguese", "romanian", "russian", "serbian", "sorani", "spanish",
+        "swedish", "turkish", "thai"
+    };
+
+    /// <summary>Whether an analyzer (or, with <paramref name="kind"/> "normalizer", a normalizer) is built in or defined in the index's analysis settings.</summary>
+    internal static bool IsDefined(Index index, string name, string kind = "analyzer") =>
+        (kind == "analyzer" ? BuiltInAnalyzers.Contains(name) : name == "lowercase")
+        || index?.Settings.Keys.Any(k => k.StartsWith($"index.analysis.{kind}.{name}.", StringComparison.Ordinal)) == true;
+
+    private static readonly string[] DynamicValues = { "true", "false", "strict", "runtime" };
+
+    private static void ValidateProperties(Index index, JsonNode properties)
     {
         if (properties == null)
             return;
@@ -303,10 +319,17 @@ public sealed partial class Cluster
                 throw new EsError(400, "mapper_parsing_exception", "field name cannot be an empty string");
             if (node is not JsonObject definition)
                 throw new EsError(400, "mapper_parsing_exception", $"Expected map for property [fields] on field [{name}] but got a class java.lang.String");
-            if ((string)definition["type"] is { } type && !MappingTypes.Contains(type))
+            if (Cluster.Text(definition["type"]) is { } type && !MappingTypes.Contains(type))
                 throw new EsError(400, "mapper_parsing_exception", $"No handler for type [{type}] declared on field [{name}]");
-            ValidateProperties(definition["properties"]);
-            ValidateProperties(definition["fields"]);
+            if (definition["dynamic"] is { } dynamic && !DynamicValues.Contains(Text(dynamic)))
+                throw new EsError(400, "mapper_parsing_exception", $"Could not convert [{name}.dynamic] to boolean");
+            foreach (var key in new[] { "analyzer", "search_analyzer", "search_quote_analyzer", "normalizer" })
+                if (Text(definition[key]) is { } analyzer && !IsDefined(index, analyzer, key == "normalizer" ? "normalizer" : "analyzer"))
+                    throw new EsError(400, "mapper_parsing_exception", key == "normalizer"
+                        ? $"normalizer [{analyzer}] not found for field [{name}]"
+                        : $"analyzer [{analyzer}] has not been configured in mappings");
+            ValidateProperties(index, definition["properties"]);
+            ValidateProperties(index, definition["fields"]);
         }
     }
 
@@ -329,7 +352,9 @@ public sealed partial class Cluster
         var mappings = body["mappings"] as JsonObject ?? new JsonObject();
         foreach (var (key, value) in mappings.Where(p => !RootMappingKeys.Contains(p.Key)))
             throw new EsError(400, "mapper_parsing_exception", $"Root mapping definition has unsupported parameters:  [{key} : {Text(value)}]");
-        ValidateProperties(mappings["properties"]);
+        if (mappings["dynamic"] is { } dynamic && !DynamicValues.Contains(Text(dynamic)))
+            throw new EsError(400, "mapper_parsing_exception", "Could not convert [dynamic] to boolean");
+        ValidateProperties(index, mappings["properties"]);
         index.Mappings = (JsonObject)mappings.DeepClone();
         index.IndexFields();
 
@@ -578,14 +603,13 @@ public sealed partial class Cluster
 
         var whole = false;
         var normalize = false;
-        if ((string)body["analyzer"] is { } analyzer)
+        if (Cluster.Text(body["analyzer"]) is { } analyzer)
         {
-            var builtIn = analyzer is "standard" or "simple" or "whitespace" or "stop" or "keyword" or "pattern" or "fingerprint";
-            if (!builtIn && index?.Settings.Keys.Any(k => k.StartsWith($"index.analysis.analyzer.{analyzer}.", StringComparison.Ordinal)) != true)
+            if (!IsDefined(index, analyzer))
                 throw EsError.BadRequest(index == null ? $"failed to find global analyzer [{analyzer}]" : $"failed to find analyzer [{analyzer}]");
             whole = analyzer == "keyword";
         }
-        else if ((string)body["field"] is { } fieldName && index != null && index.Fields.TryGetValue(fieldName, out var field) && !field.IsText)
+        else if (Cluster.Text(body["field"]) is { } fieldName && index != null && index.Fields.TryGetValue(fieldName, out var field) && !field.IsText)
         {
             whole = true;
             normalize = field.Definition["normalizer"] != null;
@@ -626,7 +650,7 @@ public sealed partial class Cluster
     private static Doc ParseDocument(Index index, string id, JsonObject source)
     {
         var doc = new Doc { Id = id, Source = source };
-        WalkObject(index, doc, doc, source, "", index.Mappings, (string)index.Mappings["dynamic"] ?? "true");
+        WalkObject(index, doc, doc, source, "", index.Mappings, Cluster.Text(index.Mappings["dynamic"]) ?? "true");
         return doc;
     }
 
@@ -647,7 +671,7 @@ public sealed partial class Cluster
                 ((JsonObject)(holder["properties"] ??= new JsonObject()))[key] = definition;
                 index.IndexFields();
             }
-            AddValue(index, doc, into, definition, prefix + key, value, (string)definition["dynamic"] ?? dynamic);
+            AddValue(index, doc, into, definition, prefix + key, value, Cluster.Text(definition["dynamic"]) ?? dynamic);
         }
     }
 
@@ -688,7 +712,7 @@ public sealed partial class Cluster
             return;
         }
 
-        var type = (string)definition["type"] ?? "object";
+        var type = Cluster.Text(definition["type"]) ?? "object";
         if (type is "object" or "nested")
         {
             if (value is not JsonObject child)
@@ -710,7 +734,7 @@ public sealed partial class Cluster
         Store(into, path, new Field(type, definition), value, doc.Id);
         foreach (var (sub, subNode) in definition["fields"] as JsonObject ?? new JsonObject())
             if (subNode is JsonObject subDefinition)
-                Store(into, path + "." + sub, new Field((string)subDefinition["type"] ?? "object", subDefinition), value, doc.Id);
+                Store(into, path + "." + sub, new Field(Cluster.Text(subDefinition["type"]) ?? "object", subDefinition), value, doc.Id);
 
         var copyTo = definition["copy_to"] switch { null => new List<string>(), JsonArray a => a.Select(Text).ToList(), var one => new List<string> { Text(one) } };
         foreach (var target in copyTo)
@@ -719,7 +743,7 @@ public sealed partial class Cluster
                 Store(into, target, targetField, value, doc.Id);
                 foreach (var (sub, subNode) in targetField.Definition["fields"] as JsonObject ?? new JsonObject())
                     if (subNode is JsonObject subDefinition)
-                        Store(into, target + "." + sub, new Field((string)subDefinition["type"] ?? "object", subDefinition), value, doc.Id);
+                        Store(into, target + "." + sub, new Field(Cluster.Text(subDefinition["type"]) ?? "object", subDefinition), value, doc.Id);
             }
     }
 

@@ -568,6 +568,9 @@ internal sealed class Searcher
     {
         var text = Cluster.Text(options["query"] ?? throw Parsing("No text specified for text query"));
         var boost = Boost(options) * fieldBoost;
+        if (Cluster.Text(options["analyzer"]) is { } analyzer && !Cluster.IsDefined(index, analyzer))
+            throw new EsError(400, "query_shard_exception", $"[match] analyzer [{analyzer}] not found",
+                new JsonObject { ["index_uuid"] = index.Uuid, ["index"] = index.Name });
         var f = FieldOf(field);
         if (f == null)
             return _ => null;

@@ -97,6 +97,14 @@ public sealed partial class Cluster
         {
             (status, reply) = (error.Status, error.Body);
         }
+        catch (Exception e) when (e is FormatException or InvalidOperationException or InvalidCastException or OverflowException or JsonException)
+        {
+            (status, reply) = (400, new EsError(400, "x_content_parse_exception", e.Message).Body);
+        }
+        catch (Exception e)
+        {
+            (status, reply) = (500, new EsError(500, "exception", e.Message).Body);
+        }
 
         context.Response.StatusCode = status;
         if (HttpMethods.IsHead(request.Method) || reply == null)
