@@ -139,7 +139,7 @@ public class SortOptionsModelPreparedConsumer : IConsumer<ModelPreparedEvent<Bas
     private ListingExecutor ResolveExecutor(HttpContext httpContext)
     {
         var resolved = _listingContext.Executor;
-        if (resolved != ListingExecutor.Unset)
+        if (resolved != ListingExecutor.None)
         {
             if (resolved == ListingExecutor.Inner && !_listingContext.IsSearch)
                 return ListingExecutor.SqlSort;

@@ -241,7 +241,7 @@ public partial class SqlSortExecutor : ISqlSortExecutor
         var localizedNames = _localizedPropertyRepository.Table
             .Where(lp => lp.LanguageId == languageId &&
                 lp.LocaleKeyGroup == localeKeyGroup &&
-                lp.LocaleKey == "LOCALE_KEY" &&
+                lp.LocaleKey == sortName &&
                 lp.LocaleValue != "");
 
         if (!useLocalizedNames)

@@ -429,10 +429,12 @@ public class ParityHarness
                            on product.Id equals productCategory.ProductId
                        join psa in _productSpecificationAttributeRepository.Table
                            on product.Id equals psa.ProductId
+                       join option in _specificationAttributeOptionRepository.Table
+                           on psa.SpecificationAttributeOptionId equals option.Id
                        where product.Published && !product.Deleted && product.VisibleIndividually &&
                              categoryIds.Contains(productCategory.CategoryId) &&
                              psa.AllowFiltering
-                       select new { OptionId = psa.SpecificationAttributeOptionId, AttributeId = psa.SpecificationAttributeId };
+                       select new { OptionId = psa.SpecificationAttributeOptionId, AttributeId = option.SpecificationAttributeId };
 
         filters.Prices = (await priceQuery.Distinct().ToListAsync()).OrderBy(price => price).ToList();
         filters.SpecificationOptions = (await psaQuery.Distinct().ToListAsync())
@@ -466,7 +468,7 @@ public class ParityHarness
             searchSku: true,
             searchProductTags: false,
             languageId: languageId,
-            filteredSpecs: sample.SpecificationOptions.Any() ? sample.SpecificationOptions.ToList() : null,
+            filteredSpecOptions: sample.SpecificationOptions.Any() ? sample.SpecificationOptions.ToList() : null,
             orderBy: ProductSortingEnum.CreatedOn,
             showHidden: false);
     }

@@ -266,7 +266,7 @@ public class SearchConsoleService
             body["text"] = text;
             var path = $"{Uri.EscapeDataString(_indexManager.GetAliasName())}/_analyze";
             var response = await _engineClient.SendAsync(EngineRequest.Post(path, body.ToJsonString(),
-                EngineRequestKind.Admin, "Analyze"));
+                EngineRequestKind.Admin, "application/json"));
             if (response == null || !response.IsSuccess)
             {
                 result.Error = ExtractEngineError(response) ?? await _localizationService.GetResourceAsync(ResUnknownError);
@@ -377,7 +377,7 @@ public class SearchConsoleService
     private static string ResolveAnalyzer(string field)
     {
         if (field.EndsWith(IndexFields.PartsSuffix, StringComparison.Ordinal))
-            return IndexFields.PartsAnalyzer;
+            return IndexFields.PartsAnalyzer(0);
         if (string.Equals(field, IndexFields.ProductName, StringComparison.Ordinal))
             return IndexFields.SearchAnalyzer(0);
         var separator = field.LastIndexOf(IndexFields.LanguageSeparator, StringComparison.Ordinal);

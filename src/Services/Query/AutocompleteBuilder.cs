@@ -197,12 +197,12 @@ public static class AutocompleteBuilder
         if (compact.Length >= 2)
         {
             should.Add(QueryDsl.ConstantScore(
-                QueryDsl.Terms("compact_search", new[] { compact }), SkuBoost));
+                QueryDsl.Terms(IndexFields.Codes, new[] { compact }), SkuBoost));
         }
 
         if (query.LooksLikeCode && compact.Length >= 3)
         {
-            should.Add(QueryDsl.ConstantScore(QueryDsl.Match("code_tokens", compact), EveryWordBoost));
+            should.Add(QueryDsl.ConstantScore(QueryDsl.Match(IndexFields.CodesPrefix, compact), EveryWordBoost));
         }
 
         if (should.Count == 0)
@@ -221,10 +221,10 @@ public static class AutocompleteBuilder
     {
         public LanguageFields(int languageId)
         {
-            Name = IndexFields.Lang("name", languageId);
-            SearchText = IndexFields.Lang("search_text", languageId);
-            NamePrefix = IndexFields.Sub(Name, "prefix");
-            SearchTextPrefix = IndexFields.Sub(SearchText, "prefix");
+            Name = IndexFields.Lang(IndexFields.Name, languageId);
+            SearchText = IndexFields.Lang(IndexFields.All, languageId);
+            NamePrefix = IndexFields.Sub(Name, IndexFields.SubAutocomplete);
+            SearchTextPrefix = IndexFields.Sub(SearchText, IndexFields.SubAutocomplete);
         }
 
         public string Name { get; }

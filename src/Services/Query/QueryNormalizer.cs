@@ -355,7 +355,7 @@ public static class QueryNormalizer
 		if (string.IsNullOrEmpty(text))
 			return string.Empty;
 
-		return string.Join("", text.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries));
+		return string.Join(" ", text.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries));
 	}
 
 	private static string truncate(string text, int maxLength)

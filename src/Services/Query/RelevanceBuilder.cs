@@ -177,7 +177,7 @@ public static class RelevanceBuilder
         if (options.SearchDescriptions)
             Boost(boostRequests, IndexFields.HtmlDescription, settings.FullDescriptionBoost, lang);
         if (boostRequests.Count > 0)
-            boosts.Add(new JsonObject{["text_match"]=new JsonObject{ ["query"] = query.Text,["type"]="best_fields", ["fields"]=boostRequests,["tie_breaker"]=TieBreaker}});
+            boosts.Add(new JsonObject{["multi_match"]=new JsonObject{ ["query"] = query.Text,["type"]="best_fields", ["fields"]=boostRequests,["tie_breaker"]=TieBreaker}});
 
         var exactName = IndexFields.Sub(IndexFields.Lang(IndexFields.Name, lang), IndexFields.Exact);
         boosts.Add(QueryDsl.MatchPhrase(exactName, query.Text, 1, ExactPhraseBoost, false));
@@ -307,7 +307,7 @@ public static class RelevanceBuilder
             {
                 ["field_value_factor"] = new JsonObject
                 {
-                    ["field"] = "pop", ["modifier"] = "log1p",
+                    ["field"] = IndexFields.Popularity, ["modifier"] = "log1p",
                     ["factor"] = (double)pop, ["missing"] = 0
                 }
             });
@@ -316,7 +316,7 @@ public static class RelevanceBuilder
         {
             functions.Add(new JsonObject
             {
-                ["filter"] = QueryDsl.Term("stock", true), ["weight"] = (double)stock
+                ["filter"] = QueryDsl.Term(IndexFields.InStock, true), ["weight"] = (double)stock
             });
         }
 

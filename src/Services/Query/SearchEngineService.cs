@@ -241,7 +241,7 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Query
                     storeId,
                     customerRoleIds,
                     visibleIndividuallyOnly: true,
-                    ignoreLimitations: false,
+                    ignoreStoreLimitations: false,
                     ignoreAcl: customerRoleIds == null);
 
                 JsonObject body = new JsonObject
@@ -390,7 +390,7 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Query
                 {
                     LanguageId = languageId,
                     SearchDescriptions = modeId == DescriptionSearchMode.Always
-                        || (modeId == DescriptionSearchMode.Searched && request.SearchDescriptions),
+                        || (modeId == DescriptionSearchMode.WhenRequested && request.SearchDescriptions),
                     ScoreShortDescription = modeId != DescriptionSearchMode.Never,
                     Settings = _elasticSearchSettings,
                     UnitTokens = unitTokens
@@ -559,7 +559,7 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Query
             JsonObject probe = RelevanceBuilder.BuildStrict(plan.Query, plan.Relevance, FilterBuilder.BuildBaseFilters(plan.Request, false));
             JsonObject body = new JsonObject
             {
-                ["query"] = QueryDsl.ConstantScore(probe),
+                ["query"] = QueryDsl.ConstantScore(probe, 1),
                 ["size"] = 0,
                 ["track_total_hits"] = 1,
                 ["_source"] = false
@@ -782,7 +782,7 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Query
             }
 
             EngineResponse engineResponse = await _engineClient.SendAsync(
-                EngineRequest.Post(path, bodyJson, kind, "search query"),
+                EngineRequest.Post(path, bodyJson, kind, "application/json"),
                 cancellationToken);
 
             if (engineResponse == null || !engineResponse.IsSuccess)

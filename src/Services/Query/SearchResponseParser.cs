@@ -70,7 +70,7 @@ public static class SearchResponseParser
     private static string? ParseSuggest(in JsonElement suggest)
     {
         if (suggest.ValueKind != JsonValueKind.Object ||
-            !suggest.TryGetProperty("hits", out var entries) ||
+            !suggest.TryGetProperty(RelevanceBuilder.SuggestionName, out var entries) ||
             entries.ValueKind != JsonValueKind.Array)
         {
             return null;
@@ -79,7 +79,7 @@ public static class SearchResponseParser
         foreach (var entry in entries.EnumerateArray())
         {
             if (entry.ValueKind != JsonValueKind.Object ||
-                !entry.TryGetProperty("highlight", out var options) ||
+                !entry.TryGetProperty("options", out var options) ||
                 options.ValueKind != JsonValueKind.Array)
             {
                 continue;

@@ -27,10 +27,9 @@ public static class SortBuilder
     /// <param name="order">Параметр order.</param>
     /// <param name="mode">Параметр mode.</param>
     /// <param name="missingLast">Товары без значения ставятся в конец.</param>
-    /// <param name="path">Параметр path.</param>
     /// <param name="nestedFilter">Параметр nestedFilter.</param>
     /// <returns>Результат.</returns>
-    private static JsonObject Sort(string field, string order, string? mode = null, bool missingLast = false, string? path = null, JsonObject? nestedFilter = null)
+    private static JsonObject Sort(string field, string order, string? mode = null, bool missingLast = false, JsonObject? nestedFilter = null)
     {
         var spec = new JsonObject { ["order"] = order };
         if (!string.IsNullOrEmpty(mode))
@@ -48,11 +47,6 @@ public static class SortBuilder
             spec["missing"] = "_last";
         }
 
-        if (!string.IsNullOrEmpty(path))
-        {
-            spec["path"] = path;
-        }
-
         return new JsonObject { [field] = spec };
     }
 
@@ -62,7 +56,7 @@ public static class SortBuilder
     /// <returns>Результат.</returns>
     private static JsonObject BuildInStockSort()
     {
-        return Sort("product_in_stock", DescOrder, "max");
+        return Sort(IndexFields.InStock, DescOrder, "max");
     }
 
     /// <summary>
@@ -104,16 +98,16 @@ public static class SortBuilder
         JsonNode idFilter = idTerm;
         if (excludeIsFeatured)
         {
-            idFilter = QueryDsl.Bool(new JsonArray { idTerm, QueryDsl.Term(IndexFields.Nested(path, "is_featured"), false) });
+            idFilter = QueryDsl.Bool(new JsonArray { idTerm, QueryDsl.Term(IndexFields.Nested(path, IndexFields.NestedFeatured), false) });
         }
 
         var nestedFilter = new JsonObject
         {
             ["path"] = path,
-            ["query"] = idFilter,
+            ["filter"] = idFilter,
         };
 
-        return Sort(IndexFields.Nested(path, "display_order"), AscOrder, null, true, "categories", nestedFilter);
+        return Sort(IndexFields.Nested(path, IndexFields.NestedPosition), AscOrder, "min", true, nestedFilter);
     }
 
     /// <summary>
@@ -124,14 +118,14 @@ public static class SortBuilder
     /// <returns>Результат.</returns>
     private static JsonObject BuildNestedValueSort(string field, int value)
     {
-        var path = "product_product_attributes_qty";
+        var path = IndexFields.Stats;
         var nestedFilter = new JsonObject
         {
             ["path"] = path,
-            ["query"] = QueryDsl.Term(IndexFields.Nested(path, "value"), value),
+            ["filter"] = QueryDsl.Term(IndexFields.Nested(path, IndexFields.NestedStoreId), value),
         };
 
-        return Sort(IndexFields.Nested(path, field), AscOrder, null, true, "specs", nestedFilter);
+        return Sort(IndexFields.Nested(path, field), DescOrder, "max", true, nestedFilter);
     }
 
     /// <summary>
@@ -181,10 +175,10 @@ public static class SortBuilder
         var sorts = new JsonArray();
         if (request.OutOfStockLast && !request.RawPriceSort && !IsRelevance(sortId, hasKeywords))
         {
-            sorts.Add(Sort("product_in_stock", DescOrder, "max"));
+            sorts.Add(Sort(IndexFields.InStock, DescOrder, "max"));
         }
 
-        var nameField = IndexFields.Lang("product_name_str", languageId);
+        var nameField = IndexFields.Lang(IndexFields.NameSort, languageId);
         var useStoreStats = request.UseStoreStats && request.StoreId > 0;
 
         switch (sortId)
@@ -200,11 +194,11 @@ public static class SortBuilder
                 var dir = sortId == 10 ? AscOrder : DescOrder;
                 if (request.RawPriceSort)
                 {
-                    sorts.Add(Sort("product_raw_price", dir, "min"));
+                    sorts.Add(Sort(IndexFields.Price, dir, "min"));
                 }
                 else
                 {
-                    sorts.Add(Sort("product_price_customer", dir, "min", true));
+                    sorts.Add(Sort(IndexFields.PriceSort, dir, "min", true));
                     sorts.Add(BuildInStockSort());
                 }
 
@@ -213,37 +207,37 @@ public static class SortBuilder
             }
 
             case 15:
-                sorts.Add(Sort("product_new_start", DescOrder, "max", true));
+                sorts.Add(Sort(IndexFields.NewestOn, DescOrder, "max", true));
                 sorts.Add(BuildParentIdSort(DescOrder));
                 break;
             case 100:
                 sorts.Add(
                     useStoreStats
-                        ? BuildNestedValueSort("in_stock", request.StoreId)
+                        ? BuildNestedValueSort(IndexFields.NestedBestSeller, request.StoreId)
                         : BuildInStockSort());
-                sorts.Add(Sort("product_order_count", DescOrder, "max"));
-                sorts.Add(Sort("product_new_start", DescOrder, "max", true));
+                sorts.Add(Sort(IndexFields.Popularity, DescOrder, "max"));
+                sorts.Add(Sort(IndexFields.NewestOn, DescOrder, "max", true));
                 sorts.Add(BuildParentIdSort(DescOrder));
                 break;
             case 101:
                 sorts.Add(
                     useStoreStats
-                        ? BuildNestedValueSort("display_order", request.StoreId)
-                        : Sort("product_spc_customer_property", DescOrder, "min", true));
-                sorts.Add(Sort("product_order_count", DescOrder, "max"));
+                        ? BuildNestedValueSort(IndexFields.NestedRatingBayes, request.StoreId)
+                        : Sort(IndexFields.RatingBayes, DescOrder, "max", true));
+                sorts.Add(Sort(IndexFields.Popularity, DescOrder, "max"));
                 sorts.Add(BuildInStockSort());
                 sorts.Add(BuildParentIdSort(AscOrder));
                 break;
             case 102:
-                sorts.Add(Sort("product_order_count", DescOrder, "max"));
-                sorts.Add(Sort("product_customer_property", DescOrder, "min"));
+                sorts.Add(Sort(IndexFields.RatingCount, DescOrder, "max"));
+                sorts.Add(Sort(IndexFields.RatingAvg, DescOrder, "max"));
                 sorts.Add(BuildInStockSort());
                 sorts.Add(BuildParentIdSort(AscOrder));
                 break;
             case 103:
             case 104:
             {
-                var numericField = IndexFields.Lang("product_numeric_str", languageId);
+                var numericField = IndexFields.Lang(IndexFields.BrandSort, languageId);
                 sorts.Add(Sort(numericField, sortId == 103 ? AscOrder : DescOrder, "min", true));
                 sorts.Add(Sort(nameField, AscOrder, "min"));
                 sorts.Add(BuildParentIdSort(AscOrder));
@@ -264,13 +258,13 @@ public static class SortBuilder
                     if (manufacturerIds.Count > 0 || categoryIds.Count > 0)
                     {
                         sorts.Add(manufacturerIds.Count > 0
-                            ? BuildNestedFilteredSort("product_product_manufacturers", "id", manufacturerIds, request.ExcludeFeaturedProducts)
-                            : BuildNestedFilteredSort("product_product_categories", "id", categoryIds, request.ExcludeFeaturedProducts));
+                            ? BuildNestedFilteredSort(IndexFields.ManufacturerPositions, IndexFields.NestedManufacturerId, manufacturerIds, request.ExcludeFeaturedProducts)
+                            : BuildNestedFilteredSort(IndexFields.CategoryPositions, IndexFields.NestedCategoryId, categoryIds, request.ExcludeFeaturedProducts));
                         sorts.Add(Sort(nameField, AscOrder, "min"));
                     }
                     else
                     {
-                        sorts.Add(Sort("product_stock_order", AscOrder, "max"));
+                        sorts.Add(Sort(IndexFields.DisplayOrder, AscOrder, "min"));
                     }
 
                     sorts.Add(BuildParentIdSort(AscOrder));

@@ -15,6 +15,7 @@ public class SynonymService : ISynonymService
     private const string ArrowToken = "=>";
     private const string SignalTag = "synonyms changed";
     private const int MaxCsvLines = 20000;
+    private const string DisabledPrefix = "DISABLED|";
 
     private readonly IElasticStateStore _elasticStateStore;
     private readonly IRepository<ElasticSynonym> _synonymRepository;
@@ -230,7 +231,7 @@ public class SynonymService : ISynonymService
     }
 
     /// <summary>
-    /// Imports synonym rules from CSV lines of the form [languageId|]rule, skipping
+    /// Imports synonym rules from CSV lines of the form [DISABLED|][languageId|]rule, skipping
     /// duplicates (same language + same normalized rule) and invalid rules.
     /// </summary>
     /// <param name="csv">The CSV text.</param>
@@ -260,6 +261,10 @@ public class SynonymService : ISynonymService
                 if (value.Length == 0 || value.StartsWith("#", StringComparison.Ordinal))
                     continue;
 
+                var enabled = !value.StartsWith(DisabledPrefix, StringComparison.Ordinal);
+                if (!enabled)
+                    value = value[DisabledPrefix.Length..].Trim();
+
                 var languageId = 0;
                 var separator = value.IndexOf('|');
                 if (separator > 0 && int.TryParse(value[..separator].Trim(), System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var parsed))
@@ -283,7 +288,7 @@ public class SynonymService : ISynonymService
                 {
                     LanguageId = languageId,
                     Rule = normalized,
-                    Enabled = true,
+                    Enabled = enabled,
                     DisplayOrder = nextOrderByLanguage[languageId]
                 });
             }
@@ -313,7 +318,7 @@ public class SynonymService : ISynonymService
         {
             if (!synonym.Enabled)
             {
-                builder.Append("DISABLED|");
+                builder.Append(DisabledPrefix);
             }
 
             if (synonym.LanguageId > 0)

@@ -7,7 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using MelveVo.Plugin.Search.Elastic.Domain;
 using MelveVo.Plugin.Search.Elastic.Logger;
-using LinqToDB.Linq;
+using LinqToDB.Internal.Linq;
 using Microsoft.Extensions.DependencyInjection;
 using Nop.Data;
 using Nop.Services.Logging;
@@ -489,7 +489,7 @@ public class ZeroResultLog : IZeroResultLog
                     }
                     catch (Exception exception)
                     {
-                        RequeueFrom(entries, i + 1);
+                        RequeueFrom(entries, i);
                         await LogExceptionAsync("Unable to flush zero search results", exception);
                         return;
                     }

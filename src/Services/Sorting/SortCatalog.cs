@@ -158,11 +158,11 @@ public class SortCatalog : ISortCatalog
         {
             (int)ProductSortingEnum.Position => isSearchStyleListing(pageType) ? "Relevance" : "Position",
             (int)ProductSortingEnum.CreatedOn => "Date added",
-            100 => "Sort 100",
-            101 => "Sort 101",
-            102 => "Random",
-            103 => "Relevance (hits)",
-            104 => "Products matched",
+            100 => "Best sellers",
+            101 => "Top rated",
+            102 => "Most rated",
+            103 => "Brand: A to Z",
+            104 => "Brand: Z to A",
             _ => sortId.ToString(CultureInfo.InvariantCulture)
         };
     }
