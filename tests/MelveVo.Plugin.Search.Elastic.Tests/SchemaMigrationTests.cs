@@ -21,7 +21,7 @@ public class SchemaMigrationTests : IClassFixture<TestDatabase>
         {
             await connection.OpenAsync();
             var tables = new List<string>();
-            await using var reader = await new NpgsqlCommand("select table_name from information_schema.tables where table_schema = 'public'", connection).ExecuteReaderAsync();
+            await using var reader = await new NpgsqlCommand("select table_name from information_schema.tables where table_schema = 'public' and table_name like 'Elastic%'", connection).ExecuteReaderAsync();
             while (await reader.ReadAsync())
                 tables.Add(reader.GetString(0));
             Assert.Subset(tables.ToHashSet(),

@@ -1,7 +1,6 @@
 // Stand-in for nopCommerce: written from how the plug-in calls it.
 using System.Linq.Expressions;
 using LinqToDB;
-using LinqToDB.Async;
 using LinqToDB.Data;
 using Nop.Core;
 using Nop.Core.Events;

@@ -1,9 +1,13 @@
 // Stand-in for nopCommerce: written from how the plug-in calls it.
 using FluentMigrator;
 using Nop.Core;
+using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Configuration;
+using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Localization;
 using Nop.Core.Domain.Logging;
+using Nop.Core.Domain.Security;
+using Nop.Core.Domain.Stores;
 using Nop.Data.Extensions;
 using Nop.Data.Mapping;
 
@@ -18,6 +22,23 @@ public class HostSchemaMigration : Migration
         CreateTableIfNotExists<Setting>();
         CreateTableIfNotExists<Log>();
         CreateTableIfNotExists<Language>();
+        CreateTableIfNotExists<LocaleStringResource>();
+        CreateTableIfNotExists<LocalizedProperty>();
+        CreateTableIfNotExists<Store>();
+        CreateTableIfNotExists<StoreMapping>();
+        CreateTableIfNotExists<Customer>();
+        CreateTableIfNotExists<CustomerRole>();
+        CreateTableIfNotExists<CustomerCustomerRoleMapping>();
+        CreateTableIfNotExists<AclRecord>();
+        CreateTableIfNotExists<Product>();
+        CreateTableIfNotExists<Category>();
+        CreateTableIfNotExists<ProductCategory>();
+        CreateTableIfNotExists<Manufacturer>();
+        CreateTableIfNotExists<ProductManufacturer>();
+        CreateTableIfNotExists<ProductTag>();
+        CreateTableIfNotExists<ProductProductTagMapping>();
+        CreateTableIfNotExists<SpecificationAttributeOption>();
+        CreateTableIfNotExists<ProductSpecificationAttribute>();
     }
 
     public override void Down()

@@ -1,7 +1,6 @@
 // Stand-in for nopCommerce: written from how the plug-in calls it.
 using System.ComponentModel;
 using System.Reflection;
-using LinqToDB.Async;
 using Nop.Core.Configuration;
 using Nop.Core.Domain.Configuration;
 using Nop.Data;

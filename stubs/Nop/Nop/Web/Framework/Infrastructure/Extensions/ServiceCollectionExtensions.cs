@@ -1,14 +1,19 @@
 // Stand-in for nopCommerce: written from how the plug-in calls it.
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Nop.Core;
 using Nop.Core.Configuration;
 using Nop.Core.Infrastructure;
 using Nop.Data;
 using Nop.Data.Mapping;
+using Nop.Services.Catalog;
 using Nop.Services.Configuration;
+using Nop.Services.Customers;
 using Nop.Services.Events;
+using Nop.Services.Localization;
 using Nop.Services.Logging;
 using Nop.Services.Security;
+using Nop.Services.Stores;
 
 namespace Nop.Web.Framework.Infrastructure.Extensions;
 
@@ -28,6 +33,17 @@ public static class ServiceCollectionExtensions
         services.AddScoped<IEventPublisher, EventPublisher>();
         services.AddScoped<ISettingService, SettingService>();
         services.AddScoped<ILogger, DefaultLogger>();
+        services.AddSingleton<AppSettings>();
+        services.AddScoped<IWorkContext, WorkContext>();
+        services.AddScoped<IStoreContext, StoreContext>();
+        services.AddScoped<IStoreService, StoreService>();
+        services.AddScoped<IStoreMappingService, StoreMappingService>();
+        services.AddScoped<ICustomerService, CustomerService>();
+        services.AddScoped<IAclService, AclService>();
+        services.AddScoped<ILanguageService, LanguageService>();
+        services.AddScoped<ILocalizationService, LocalizationService>();
+        services.AddScoped<ICategoryService, CategoryService>();
+        services.AddScoped<IProductService, ProductService>();
 
         var settingsTypes = AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic)
             .SelectMany(NameCompatibilityManager.GetLoadableTypes)

@@ -1,0 +1,9 @@
+// Stand-in for nopCommerce: written from how the plug-in calls it.
+using Nop.Core.Domain.Localization;
+
+namespace Nop.Core.Domain.Catalog;
+
+public class ProductTag : BaseEntity, ILocalizedEntity
+{
+    public string Name { get; set; }
+}
