@@ -3,7 +3,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using MelveVo.Plugin.Search.Elastic.Models;
 using MelveVo.Plugin.Search.Elastic.Services;
-using MelveVo.Plugin.Search.Elastic.Services.Queue;
 using MelveVo.Plugin.Search.Elastic.Services.Sorting;
 using Microsoft.AspNetCore.Mvc.Rendering;
 using Nop.Core.Domain.Localization;
@@ -104,28 +103,17 @@ public partial class ElasticSearchSettingsController : BaseAdminController
 
         model.ConsoleRoleIds ??= new List<int>();
 
-        NormalizeSettings(model, publishedLanguages);
-
         await RunStepAsync(model, EncryptedStrings.Get("", 58055), async delegate
         {
             await _settingService.ClearCacheAsync();
         });
 
-        await RunStepAsync(model, EncryptedStrings.Get("", 62099), async delegate
-        {
-            ElasticClientFactory.Invalidate();
-        });
-
-        await RunStepAsync(model, EncryptedStrings.Get("", 59535), async delegate
-        {
-            ZendatraQueueService.StopWorker();
-        });
-
-        await PrepareLocalizedModelsAsync(model, languageNames);
+        await PrepareQueryReportsAsync(model, storeNames, languageNames);
 
         await RunStepAsync(model, EncryptedStrings.Get("", 61384), async delegate
         {
-            await PrepareIndexInfoAsync(model);
+            using var timeoutSource = CreateRequestTimeout();
+            await PrepareIndexInfoAsync(model, timeoutSource, languageNames);
         });
     }
 }

@@ -13,7 +13,7 @@ public partial class ElasticSearchSettingsController : BaseAdminController
 {
     private async Task<bool> ValidateAndSaveAsync(ConfigurationModel model)
     {
-        var names = ModelState.Keys.Where(k => k.StartsWith($"{nameof(ConfigurationModel.AutocompleteSourceOrder)}[", StringComparison.Ordinal)).ToList();
+        var names = ModelState.Keys.Where(k => k.StartsWith("AutocompleteSourceOrder[", StringComparison.Ordinal)).ToList();
         foreach (var name in names)
             ModelState.Remove(name);
 
@@ -84,11 +84,11 @@ public partial class ElasticSearchSettingsController : BaseAdminController
         if (unknownUnitTokens.Any())
             await AddModelErrorAsync(nameof(model.UnitTokens), "Plugins.Search.Elastic.UnknownUnitTokens", string.Join(", ", unknownUnitTokens));
 
-        var cleanedSearchSortOptions = await ValidateSortRowsAsync(model, ListingPageType.Search, row => row.Search, row => row.SearchPosition, model.SearchDefaultSort, nameof(model.SearchSortOptions));
-        var cleanedCategorySortOptions = await ValidateSortRowsAsync(model, ListingPageType.Category, row => row.Category, row => row.CategoryPosition, model.CategoryDefaultSort, nameof(model.CategorySortOptions));
-        var cleanedManufacturerSortOptions = await ValidateSortRowsAsync(model, ListingPageType.Manufacturer, row => row.Manufacturer, row => row.ManufacturerPosition, model.ManufacturerDefaultSort, nameof(model.ManufacturerSortOptions));
-        var cleanedVendorSortOptions = await ValidateSortRowsAsync(model, ListingPageType.Vendor, row => row.Vendor, row => row.VendorPosition, model.VendorDefaultSort, nameof(model.VendorSortOptions));
-        var cleanedTagSortOptions = await ValidateSortRowsAsync(model, ListingPageType.Tag, row => row.Tag, row => row.TagPosition, model.TagDefaultSort, nameof(model.TagSortOptions));
+        var cleanedSearchSortOptions = await ValidateSortRowsAsync(model, ListingPageType.Search, row => row.Search, row => row.SearchPosition, model.SearchDefaultSort, nameof(ElasticSearchSettings.SearchSortOptions));
+        var cleanedCategorySortOptions = await ValidateSortRowsAsync(model, ListingPageType.Category, row => row.Category, row => row.CategoryPosition, model.CategoryDefaultSort, nameof(ElasticSearchSettings.CategorySortOptions));
+        var cleanedManufacturerSortOptions = await ValidateSortRowsAsync(model, ListingPageType.Manufacturer, row => row.Manufacturer, row => row.ManufacturerPosition, model.ManufacturerDefaultSort, nameof(ElasticSearchSettings.ManufacturerSortOptions));
+        var cleanedVendorSortOptions = await ValidateSortRowsAsync(model, ListingPageType.Vendor, row => row.Vendor, row => row.VendorPosition, model.VendorDefaultSort, nameof(ElasticSearchSettings.VendorSortOptions));
+        var cleanedTagSortOptions = await ValidateSortRowsAsync(model, ListingPageType.Tag, row => row.Tag, row => row.TagPosition, model.TagDefaultSort, nameof(ElasticSearchSettings.TagSortOptions));
 
         await ValidateEnumValueAsync(nameof(model.NewestDateSourceId), model.NewestDateSourceId, AllowedNewestDateSourceIds);
         await ValidateIntRangeAsync(nameof(model.BestSellersHalfLifeDays), model.BestSellersHalfLifeDays, 1, 3650);
@@ -187,25 +187,14 @@ public partial class ElasticSearchSettingsController : BaseAdminController
         await ClearSettingsCacheAsync();
 
         _client.ResetConnection();
-        _relevanceProfileProvider.Invalidate();
 
         if (changedRelevanceKeys.Any())
         {
             var reindexMessage = await GetFormattedResourceAsync("Plugins.Search.Elastic.ReindexRequired", string.Join(", ", changedRelevanceKeys));
             await ShowWarningNotificationAsync(reindexMessage);
-            await InsertActivityAsync($"{PluginDescriptor.SystemName}.RelevanceSettingsChanged", reindexMessage);
         }
 
-        try
-        {
-            await _indexCache.RefreshRegisterAsync();
-        }
-        catch (Exception exception)
-        {
-            await LogMessageAsync($"{PluginDescriptor.SystemName}: Could not refresh the prefix ownership register: " + exception.Message);
-        }
-
-        await LogMessageAsync($"{PluginDescriptor.SystemName}: Settings saved.");
+        await LogMessageAsync($"{ElasticDefaults.SystemName}: Settings saved.");
         return true;
     }
 }

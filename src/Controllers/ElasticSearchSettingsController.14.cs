@@ -26,7 +26,7 @@ namespace MelveVo.Plugin.Search.Elastic.Controllers
     {
         private async Task ShowWarningAsync(string name, object[] args)
         {
-            this.glx.WarningNotification(await this.c(name, args), true, 0);
+            this.glx.WarningNotification(await this.GetFormattedStringAsync(name, args), true);
         }
 
         private async Task ValidateAllowedValueAsync(

@@ -122,12 +122,12 @@ public partial class ElasticSearchSettingsController : BaseAdminController
             {
                 await WarningNotification("elasticsearch.rebuild.HealthCheckUnreachable");
             }
-            else if (activeIndexReady)
+            else if (health == ClusterHealthState.Yellow && activeIndexReady)
             {
                 await WarningNotification("elasticsearch.rollback.YellowHealth");
-                await LogErrorAsync("elasticsearch.rollback.ReindexNotice" + activeIndex + "elasticsearch.rollback.ReindexNoticeSuffix");
+                await LogErrorAsync(await LocalizeAsync("elasticsearch.rollback.ReindexNotice") + activeIndex + await LocalizeAsync("elasticsearch.rollback.ReindexNoticeSuffix"));
             }
-            else
+            else if (!activeIndexReady)
             {
                 await WarningNotification("elasticsearch.rebuild.HealthCheckFailed");
             }
@@ -231,7 +231,7 @@ public partial class ElasticSearchSettingsController : BaseAdminController
             }
             else
             {
-                await WarningNotification("elasticsearch.rebuild.AlreadyRunning");
+                await WarningNotification("elasticsearch.stats.AlreadyRunning");
             }
         }
         catch (Exception exception)

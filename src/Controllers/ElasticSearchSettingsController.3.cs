@@ -40,7 +40,7 @@ namespace MelveVo.Plugin.Search.Elastic.Controllers
                     model.NewSynonymLanguageId != 0 &&
                     !languages.Any(language => language.Id == model.NewSynonymLanguageId))
                 {
-                    var languageText = await this.GetResourceAsync("Common.UnknownColumn");
+                    var languageText = await GetFieldLabelAsync(nameof(model.NewSynonymLanguageId));
                     validationError = await this.GetResourceAsync("ZENDATRA_SearchElastic.Synonyms.Errors.LanguageInvalid", new object[] { languageText });
                 }
 
@@ -50,7 +50,7 @@ namespace MelveVo.Plugin.Search.Elastic.Controllers
                     return await Configure(model);
                 }
 
-                var existingSynonyms = await bg.GetAllAsync();
+                var existingSynonyms = await bg.GetAllAsync(false);
                 var synonyms = existingSynonyms ?? new List<ElasticSynonym>();
                 await bg.InsertAsync(new ElasticSynonym
                 {
@@ -80,7 +80,7 @@ namespace MelveVo.Plugin.Search.Elastic.Controllers
         {
             try
             {
-                var synonyms = await bg.GetAllAsync();
+                var synonyms = await bg.GetAllAsync(false);
                 var synonym = (synonyms ?? new List<ElasticSynonym>()).FirstOrDefault(item => item.Id == deletesynonym);
 
                 if (synonym == null)
@@ -111,7 +111,7 @@ namespace MelveVo.Plugin.Search.Elastic.Controllers
         {
             try
             {
-                var synonyms = await bg.GetAllAsync();
+                var synonyms = await bg.GetAllAsync(false);
                 var synonym = (synonyms ?? new List<ElasticSynonym>()).FirstOrDefault(item => item.Id == togglesynonym);
 
                 if (synonym == null)

@@ -1,4 +1,3 @@
-using MelveVo.Plugin.Search.Elastic.Consumers;
 using MelveVo.Plugin.Search.Elastic.Models;
 using Nop.Services.Plugins;
 using Nop.Web.Areas.Admin.Controllers;
@@ -67,7 +66,7 @@ public partial class ElasticSearchSettingsController : BaseAdminController
     /// </summary>
     /// <param name="model">Configuration model</param>
     /// <returns>A task that represents the asynchronous operation</returns>
-    private async Task PrepareConfigurationModelAsync(ConfigurationModel model)
+    private async Task PrepareStatusModelAsync(ConfigurationModel model)
     {
         Task AttributeNamesFuture()
         {

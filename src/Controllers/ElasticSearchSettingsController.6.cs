@@ -2,7 +2,6 @@ using MelveVo.Plugin.Search.Elastic.Domain;
 using MelveVo.Plugin.Search.Elastic.Models;
 using MelveVo.Plugin.Search.Elastic.Services.Engine;
 using MelveVo.Plugin.Search.Elastic.Services.Index;
-using MelveVo.Plugin.Search.Elastic.Services.Queue;
 using MelveVo.Plugin.Search.Elastic.Services.Sync;
 using Microsoft.AspNetCore.Mvc;
 using Nop.Core.Domain.Localization;

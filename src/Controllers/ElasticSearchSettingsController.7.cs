@@ -8,7 +8,7 @@ using Nop.Core;
 using Nop.Core.Domain.Localization;
 using Nop.Services.Localization;
 using Nop.Services.Security;
-using Nop.Services.Settings;
+using Nop.Web.Framework.Controllers;
 using Nop.Web.Areas.Admin.Controllers;
 using Nop.Web.Framework;
 using Nop.Web.Framework.Mvc.Filters;

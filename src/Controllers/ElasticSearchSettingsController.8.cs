@@ -1,5 +1,4 @@
 using MelveVo.Plugin.Search.Elastic.Domain;
-using MelveVo.Plugin.Search.Elastic.Factories;
 using MelveVo.Plugin.Search.Elastic.Models;
 using MelveVo.Plugin.Search.Elastic.Services;
 using MelveVo.Plugin.Search.Elastic.Services.Sorting;
@@ -73,7 +72,7 @@ namespace MelveVo.Plugin.Search.Elastic.Controllers
             NormalizeSortOptions(model);
             await PrepareSettingModelAsync(model);
 
-            return View("Settings", model);
+            return View(CONFIGURE_VIEW_PATH, model);
         }
 
         private async Task DisplayFormattedErrorMessageAsync(string name, params object[] args)

@@ -11,7 +11,7 @@ namespace MelveVo.Plugin.Search.Elastic.Controllers;
 
 public partial class ElasticSearchSettingsController : BaseAdminController
 {
-    public async Task PatchCatalogSettingsAsync(ConfigurationModel model)
+    private async Task PatchCatalogSettingsAsync(ConfigurationModel model)
     {
         await PrepareSettingsAsync();
         if (!model.ProductServiceIsDecorated)

@@ -189,7 +189,7 @@ public partial class ElasticSearchSettingsController : BaseAdminController
 
     private async Task LogErrorAsync(string message)
     {
-        fnslogger.Log(message: message, 0, "ElasticSearchSettingsController.LogErrorAsync");
+        await fnslogger.LogMessageAsync(message);
     }
 
     /// <summary>
@@ -202,23 +202,14 @@ public partial class ElasticSearchSettingsController : BaseAdminController
 
     private async Task<string> ZendatraTranslate(string name, params object[] args)
     {
-        return await _localizationService.GetResourceAsync("Search.ZENDATRA" + name, languageId: 0,returnDefaultValue: true);
+        return await _localizationService.GetResourceAsync("Search.ZENDATRA" + name);
 
     }
 
-    /// <summary>Shows an error notification for a failed action.</summary>
-    private async Task NotifyError(string action, Exception exception)
-    {
-        _notificationService.ErrorNotification(string.IsNullOrWhiteSpace(exception.Message)
-            ? string.Format(CultureInfo.InvariantCulture,
-                LocalText(action + ".FailedGeneric"))
-            : FormatFailed(action, exception.Message));
-    }
-
-    /// <summary>Redirects back to the settings page (Index).</summary>
+    /// <summary>Redirects back to the settings page (Configure).</summary>
     private IActionResult Saved()
     {
-        return RedirectToAction("Index");
+        return RedirectToAction("Configure");
     }
 
     /// <summary>
@@ -226,7 +217,7 @@ public partial class ElasticSearchSettingsController : BaseAdminController
     /// </summary>
     private IActionResult SavedToLicense()
     {
-        return RedirectToAction("Index", new { tabNameToSelect = TAB_LICENSE });
+        return RedirectToAction("Configure", new { tabNameToSelect = TAB_LICENSE });
     }
 
     /// <summary>Whether a trimmed value starts with the prefix followed by the version 2 marker and carries more text.</summary>
@@ -262,13 +253,13 @@ public partial class ElasticSearchSettingsController : BaseAdminController
             duration = TimeSpan.Zero;
 
         if (duration.TotalDays >= 1d)
-            return string.Format(CultureInfo.InvariantCulture, "", (int)duration.TotalDays, duration.Hours);
+            return string.Format(CultureInfo.InvariantCulture, "{0}d {1}h", (int)duration.TotalDays, duration.Hours);
         if (duration.TotalHours >= 1d)
-            return string.Format(CultureInfo.InvariantCulture, "", (int)duration.TotalHours, duration.Minutes);
+            return string.Format(CultureInfo.InvariantCulture, "{0}h {1}m", (int)duration.TotalHours, duration.Minutes);
         if (duration.TotalMinutes >= 1d)
-            return string.Format(CultureInfo.InvariantCulture, "", (int)duration.TotalMinutes, duration.Seconds);
+            return string.Format(CultureInfo.InvariantCulture, "{0}m {1}s", (int)duration.TotalMinutes, duration.Seconds);
 
-        return string.Format(CultureInfo.InvariantCulture, "", (int)duration.TotalSeconds);
+        return string.Format(CultureInfo.InvariantCulture, "{0}s", (int)duration.TotalSeconds);
     }
 
     private static string FormatNumber(int value)
@@ -279,8 +270,8 @@ public partial class ElasticSearchSettingsController : BaseAdminController
     /// <summary>Display name of an engine family.</summary>
     private static string EngineFamilyName(EngineDistribution distribution) => distribution switch
     {
-        EngineDistribution.Elasticsearch => "",
-        EngineDistribution.OpenSearch => "",
+        EngineDistribution.Elasticsearch => distribution.ToString(),
+        EngineDistribution.OpenSearch => distribution.ToString(),
         _ => ""
     };
 
@@ -290,11 +281,11 @@ public partial class ElasticSearchSettingsController : BaseAdminController
         if (info == null || !info.Reachable)
             return string.Empty;
 
-        string text = (EngineFamilyName(info.Distribution) + "" + (info.Version ?? string.Empty)).Trim();
+        string text = (EngineFamilyName(info.Distribution) + " " + (info.Version ?? string.Empty)).Trim();
         if (!string.IsNullOrEmpty(info.ClusterName))
-            text = text + "" + info.ClusterName + "";
+            text = text + " " + info.ClusterName;
         if (!string.IsNullOrEmpty(info.BuildFlavor) && !info.BuildFlavor.Equals("", StringComparison.OrdinalIgnoreCase))
-            text = text + "" + info.BuildFlavor;
+            text = text + " " + info.BuildFlavor;
 
         return text;
     }
@@ -356,7 +347,7 @@ public partial class ElasticSearchSettingsController : BaseAdminController
                 codes.Add(code);
         }
 
-        return string.Join("", codes);
+        return string.Join(",", codes);
     }
 
     /// <summary>Parses a list of positive ids, collecting the invalid entries.</summary>
@@ -379,7 +370,7 @@ public partial class ElasticSearchSettingsController : BaseAdminController
             }
         }
 
-        return string.Join("", ids.Select(FormatNumber));
+        return string.Join(",", ids.Select(FormatNumber));
     }
 
     #endregion
