@@ -1,4 +1,5 @@
 // Stand-in for nopCommerce: written from how the plug-in calls it.
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc.Abstractions;
 using Microsoft.AspNetCore.Mvc.ActionConstraints;
 using Microsoft.AspNetCore.Routing;
