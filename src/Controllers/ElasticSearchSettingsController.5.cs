@@ -88,12 +88,12 @@ public partial class ElasticSearchSettingsController : BaseAdminController
 
         async Task Watermarks()
         {
-            model.LastQueueRun = ToUserDate(await settings.GetDateAsync(ElasticDefaults.LastQueueRunStartKey));
-            model.LastReconcile = ToUserDate(await settings.GetDateAsync(ElasticDefaults.LastReconcileStartKey));
+            model.LastQueueRun = ToUserDate(await settings.GetDateAsync(ElasticDefaults.StateLastQueueRunUtc));
+            model.LastReconcile = ToUserDate(await settings.GetDateAsync(ElasticDefaults.StateLastReconcileUtc));
             model.LastStatsRun = ToUserDate(await settings.GetDateAsync(ElasticDefaults.StateLastStatsRunUtc));
-            model.Watermark = ToUserDate(await settings.GetDateAsync(ElasticDefaults.WatermarkKey));
+            model.Watermark = ToUserDate(await settings.GetDateAsync(ElasticDefaults.StateWatermarkUtc));
             var rebuildReason = SystemWarningCreatedEventConsumer.GetRebuildRequiredReason(
-                await settings.GetAsync(ElasticDefaults.RebuildProductBucketHashesStatusKey));
+                await settings.GetAsync(ElasticDefaults.StateRebuildRequired));
             model.RebuildRequired = rebuildReason is not null;
             model.RebuildRequiredReason = rebuildReason;
         }
@@ -102,9 +102,9 @@ public partial class ElasticSearchSettingsController : BaseAdminController
         {
             (string Type, string FallbackName)[] specs =
             [
-                (ElasticDefaults.InboxProcessorTaskType, ElasticDefaults.InboxProcessorTaskName),
-                (ElasticDefaults.ReconcilerTaskType, ElasticDefaults.ReconcilerTaskName),
-                (ElasticDefaults.StatsRefreshTaskType, ElasticDefaults.StatsRefreshTaskName)
+                (ElasticDefaults.ProcessQueueTaskType, ElasticDefaults.ProcessQueueTaskName),
+                (ElasticDefaults.ReconcileTaskType, ElasticDefaults.ReconcileTaskName),
+                (ElasticDefaults.RefreshStatsTaskType, ElasticDefaults.RefreshStatsTaskName)
             ];
             var utcNow = DateTime.UtcNow;
             foreach (var spec in specs)
