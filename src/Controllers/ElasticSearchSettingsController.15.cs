@@ -196,6 +196,10 @@ public partial class ElasticSearchSettingsController : BaseAdminController
         await PrepareEngineInfoAsync(model, timeoutSource);
     }
 
+    /// <summary>The label of a model field, from the resource its display name reads.</summary>
+    private Task<string> GetFieldLabelAsync(string field)
+        => _localizationService.GetResourceAsync(ElasticDefaults.AdminLocalePrefix + field);
+
     private static bool IsRollbackAvailable(string previousIndex, string aliasName) => !string.IsNullOrEmpty(previousIndex);
 
     private static string GetObjectWasDeletedMessage(int id) => FormatNumber(id);

@@ -5,4 +5,6 @@ public interface INopFileProvider
 {
     /// <summary>Maps a virtual path ("~/x") to a physical path under the application's root.</summary>
     string MapPath(string path);
+
+    string GetFileName(string path);
 }

@@ -15,4 +15,6 @@ public class NopFileProvider : INopFileProvider
         path = path.Replace("~/", "").TrimStart('/').Replace('/', Path.DirectorySeparatorChar);
         return Path.Combine(_root, path);
     }
+
+    public string GetFileName(string path) => Path.GetFileName(path);
 }
