@@ -1,4 +1,5 @@
 // Stand-in for nopCommerce: written from how the plug-in calls it.
+using System.Linq.Expressions;
 using Nop.Core.Configuration;
 
 namespace Nop.Services.Configuration;
@@ -15,6 +16,10 @@ public interface ISettingService
     ISettings LoadSetting(Type type, int storeId = 0);
 
     Task SaveSettingAsync<T>(T settings, int storeId = 0) where T : ISettings, new();
+
+    /// <summary>Saves one property of a settings class.</summary>
+    Task SaveSettingAsync<T, TPropType>(T settings, Expression<Func<T, TPropType>> keySelector, int storeId = 0, bool clearCache = true)
+        where T : ISettings, new();
 
     Task DeleteSettingAsync<T>() where T : ISettings, new();
 

@@ -1,5 +1,6 @@
 // Stand-in for nopCommerce: written from how the plug-in calls it.
 using System.ComponentModel;
+using System.Linq.Expressions;
 using System.Reflection;
 using Nop.Core.Configuration;
 using Nop.Core.Domain.Configuration;
@@ -96,6 +97,13 @@ public class SettingService : ISettingService
                 await _settingRepository.UpdateAsync(setting);
             }
         }
+    }
+
+    public Task SaveSettingAsync<T, TPropType>(T settings, Expression<Func<T, TPropType>> keySelector, int storeId = 0, bool clearCache = true)
+        where T : ISettings, new()
+    {
+        var property = (PropertyInfo)((MemberExpression)keySelector.Body).Member;
+        return SetSettingAsync(KeyOf(typeof(T), property), keySelector.Compile()(settings), storeId, clearCache);
     }
 
     public async Task DeleteSettingAsync<T>() where T : ISettings, new()
