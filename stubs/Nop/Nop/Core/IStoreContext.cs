@@ -7,4 +7,7 @@ namespace Nop.Core;
 public interface IStoreContext
 {
     Task<Store> GetCurrentStoreAsync();
+
+    /// <summary>The store whose settings the admin edits; 0 for all stores.</summary>
+    Task<int> GetActiveStoreScopeConfigurationAsync();
 }

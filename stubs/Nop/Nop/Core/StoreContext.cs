@@ -19,4 +19,7 @@ public class StoreContext : IStoreContext
     {
         return _store ??= await _storeRepository.Table.OrderBy(s => s.DisplayOrder).ThenBy(s => s.Id).FirstOrDefaultAsync() ?? new Store();
     }
+
+    /// <summary>The host has one admin scope: all stores.</summary>
+    public Task<int> GetActiveStoreScopeConfigurationAsync() => Task.FromResult(0);
 }

@@ -20,6 +20,11 @@ public class CustomerService : ICustomerService
         return await _customerRoleRepository.Table.OrderBy(r => r.Id).FirstOrDefaultAsync(r => r.SystemName == systemName);
     }
 
+    public async Task<IList<CustomerRole>> GetAllCustomerRolesAsync(bool showHidden = false)
+    {
+        return await _customerRoleRepository.Table.Where(r => showHidden || r.Active).OrderBy(r => r.Name).ToListAsync();
+    }
+
     public async Task<int[]> GetCustomerRoleIdsAsync(Customer customer, bool showHidden = false)
     {
         if (customer == null)

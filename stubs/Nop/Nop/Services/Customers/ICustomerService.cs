@@ -9,4 +9,6 @@ public interface ICustomerService
 
     /// <summary>The ids of the customer's (active, unless showHidden) roles.</summary>
     Task<int[]> GetCustomerRoleIdsAsync(Customer customer, bool showHidden = false);
+
+    Task<IList<CustomerRole>> GetAllCustomerRolesAsync(bool showHidden = false);
 }

@@ -19,4 +19,6 @@ public class CatalogSettings : ISettings
 
     /// <summary>System name of the plug-in that answers keyword searches; empty for the catalogue's own search.</summary>
     public string ActiveSearchProviderSystemName { get; set; }
+
+    public bool UseStandardSearchWhenSearchProviderThrowsException { get; set; } = true;
 }
