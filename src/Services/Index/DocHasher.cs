@@ -15,7 +15,7 @@ public static class DocHasher
     {
         "SearchText",
         "IndexVersionId",
-        "UpdatedOnUtc",
+        IndexFields.NewestOn,
     };
 
     public static bool IsExcluded(string fieldName)

@@ -1,11 +1,14 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Net;
 using System.Text;
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 using MelveVo.Plugin.Search.Elastic.Logger;
 using MelveVo.Plugin.Search.Elastic.Services.Engine;
 using MelveVo.Plugin.Search.Elastic.Services.Query;
@@ -25,7 +28,7 @@ public partial class IndexManager : IIndexManager
 {
     private const int AliasMaxLength = 40;
     private const int StoreScopedAliasReservedLength = 1;
-    private const string IndexGenerationPrefix = "MelveVo.Elastic.index.";
+    private const string IndexGenerationPrefix = "melvevo.elastic.index.";
     private const string GenerationTimestampFormat = "yyyyMMddHHmmss";
     private const int RetryBaseDelayMilliseconds = 2000;
     private const int BulkMaxRetryAttempts = 3;
@@ -163,7 +166,7 @@ public partial class IndexManager : IIndexManager
             return false;
 
         var expansion = indexName[aliasPrefix.Length..];
-        var separator = expansion.IndexOf('-');
+        var separator = expansion.IndexOf('.');
         if (separator <= 0 || !expansion[..separator].All(char.IsAsciiDigit))
             return false;
 
@@ -448,6 +451,284 @@ public partial class IndexManager : IIndexManager
         {
             // Not a JSON body; the raw HTTP error is the best evidence available.
         }
+
+        return null;
+    }
+
+    private const string PreviousIndexKey = "PreviousIndex";
+    private static readonly TimeSpan ServingCacheDuration = TimeSpan.FromSeconds(30);
+    private static readonly ConcurrentDictionary<string, ServingState> ServingCache = new(StringComparer.Ordinal);
+
+    private static readonly Regex dsb = new(@"number_of_shards\]? must be <= (\d+)",
+        RegexOptions.Compiled | RegexOptions.CultureInvariant);
+
+    private static readonly JsonSerializerOptions dse = new()
+    {
+        Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping
+    };
+
+    /// <summary>
+    /// What the alias serves: the index behind it, its metadata, and why it does not serve (null when it does).
+    /// </summary>
+    private sealed class ServingState
+    {
+        public DateTime ExpiresUtc { get; set; }
+        public string IndexName { get; set; }
+        public IndexMeta Meta { get; set; }
+        public string Reason { get; set; }
+        public string Detail { get; set; }
+    }
+
+    private static string NormalizeSiteUrl(string? rawUrl)
+        => (rawUrl ?? string.Empty).Trim().TrimEnd('/').ToLowerInvariant();
+
+    private string ServingCacheKey() => $"{_settings.ServerUrls}|{_settings.CloudId}|{GetAliasName()}";
+
+    private async Task<ServingState> GetServingStateAsync(bool refresh, CancellationToken cancellationToken = default)
+    {
+        var key = ServingCacheKey();
+        if (!refresh && ServingCache.TryGetValue(key, out var cached) && cached.ExpiresUtc > DateTime.UtcNow)
+            return cached;
+
+        var alias = GetAliasName();
+        var state = new ServingState { ExpiresUtc = DateTime.UtcNow + ServingCacheDuration };
+        var (indices, response) = await GetAliasIndicesAsync(alias, EngineRequestKind.Search, cancellationToken);
+        if (indices == null)
+        {
+            state.Reason = "engine-error";
+            state.Detail = $"Alias '{alias}' could not be read: {SerializeResponse(response)}";
+        }
+        else if (indices.Count == 0)
+        {
+            state.Reason = "alias-missing";
+            state.Detail = $"Alias '{alias}' does not exist; rebuild the index.";
+        }
+        else
+        {
+            state.IndexName = indices[0];
+            state.Meta = await GetIndexMetaAsync(state.IndexName, cancellationToken);
+            var siteUrl = await GetCurrentSiteUrlAsync();
+            if (state.Meta?.MappingVersion != ElasticDefaults.MappingVersion)
+            {
+                state.Reason = "mapping-version";
+                state.Detail = $"Index '{state.IndexName}' has mapping version {state.Meta?.MappingVersion ?? 0}, the plug-in needs {ElasticDefaults.MappingVersion}; rebuild the index.";
+            }
+            else if (!SameHost(state.Meta.SiteUrl, siteUrl))
+            {
+                state.Reason = "site-url";
+                state.Detail = $"Index '{state.IndexName}' was built for '{state.Meta.SiteUrl}', not for '{siteUrl}'; rebuild the index.";
+            }
+        }
+
+        ServingCache[key] = state;
+        return state;
+    }
+
+    public string GetAliasName()
+    {
+        if (_indexPrefix == null)
+            GetIndexPatternAsync().GetAwaiter().GetResult();
+
+        return _indexPrefix;
+    }
+
+    public async Task<bool> IsServingAsync() => (await GetServingStateAsync(false)).Reason == null;
+
+    public async Task<IndexMeta> GetServingMetaAsync() => (await GetServingStateAsync(false)).Meta;
+
+    public async Task<string> GetServingIndexNameAsync() => (await GetServingStateAsync(false)).IndexName;
+
+    public async Task<string> GetNotServingReasonAsync() => (await GetServingStateAsync(false)).Reason;
+
+    public void Invalidate() => ServingCache.TryRemove(ServingCacheKey(), out _);
+
+    public async Task<IndexStatus> GetStatusAsync(CancellationToken cancellationToken = default)
+    {
+        var status = new IndexStatus { AliasName = GetAliasName() };
+        var info = await _engine.GetInfoAsync(false, cancellationToken);
+        status.EngineReachable = info?.Reachable ?? false;
+        if (!status.EngineReachable)
+        {
+            status.Messages.Add(info?.Message ?? "The engine is not reachable.");
+            return status;
+        }
+
+        var state = await GetServingStateAsync(true, cancellationToken);
+        status.AliasExists = state.IndexName != null;
+        status.ServingIndex = state.IndexName;
+        status.PreviousIndex = (await _stateStore.GetAsync(PreviousIndexKey))?.Trim();
+        status.Meta = state.Meta;
+        status.MappingVersionMatches = state.Meta?.MappingVersion == ElasticDefaults.MappingVersion;
+        status.SiteMatches = state.Meta != null && SameHost(state.Meta.SiteUrl, await GetCurrentSiteUrlAsync());
+        if (status.AliasExists)
+            status.DocumentCount = await CountAsync(status.AliasName, cancellationToken);
+        if (state.Detail != null)
+            status.Messages.Add(state.Detail);
+
+        return status;
+    }
+
+    /// <summary>
+    /// Creates a new, empty generation index from the schema builder; the alias is not touched.
+    /// </summary>
+    public async Task<IndexCreateResult> CreateIndexAsync(bool forRebuild, CancellationToken cancellationToken = default)
+    {
+        var alias = GetAliasName();
+        var createdUtc = DateTime.UtcNow;
+        var indexName = GetActiveIndexExpression(alias, createdUtc);
+        while (await IndexExistsSafeAsync(indexName, cancellationToken) == true)
+        {
+            createdUtc = createdUtc.AddSeconds(1);
+            indexName = GetActiveIndexExpression(alias, createdUtc);
+        }
+
+        if (!IsValidConcreteIndexName(indexName))
+            return IndexCreateResult.Failed($"Invalid index name '{indexName}'.");
+
+        var languages = await GetLanguagesAsync();
+        var store = await GetCurrentStoreAsync();
+        var body = _indexSchemaBuilder.BuildCreateIndexBody(new IndexSchemaContext
+        {
+            Settings = _settings,
+            Languages = languages,
+            Synonyms = await _synonymService.GetAllAsync(true),
+            MaxResultWindow = _settings.MaxProviderResults,
+            ForRebuild = forRebuild,
+            Meta = new IndexMeta
+            {
+                SiteUrl = NormalizeSiteUrl(store?.Url),
+                DefaultLanguageId = ResolveLanguageId(store, languages),
+                CreatedOnUtc = createdUtc
+            }
+        });
+
+        var response = await _engine.SendAsync(EngineRequest.Put(indexName, body), cancellationToken);
+        if (TryGetPrimaryShardLimit(response, out var shardLimit) && AbsorbPrimaryShardLimit(body, shardLimit) is { } repairedBody)
+            response = await _engine.SendAsync(EngineRequest.Put(indexName, repairedBody), cancellationToken);
+
+        if (!response.IsSuccess)
+        {
+            await LogElasticsearchAsync(response, $"Creating index '{indexName}' failed.");
+            return IndexCreateResult.Failed(SerializeResponse(response));
+        }
+
+        return IndexCreateResult.Created(indexName);
+    }
+
+    /// <summary>
+    /// Ends a bulk load: restores refresh and replicas, then refreshes so the documents are searchable.
+    /// </summary>
+    public async Task<bool> FinishBulkLoadAsync(string indexName, CancellationToken cancellationToken = default)
+    {
+        var settings = new JsonObject
+        {
+            ["index"] = new JsonObject { ["refresh_interval"] = "1s", ["number_of_replicas"] = 1 }
+        };
+        var response = await _engine.SendAsync(EngineRequest.Put($"{indexName}/_settings", settings.ToJsonString()), cancellationToken);
+        if (response.IsSuccess)
+            response = await _engine.SendAsync(EngineRequest.Post($"{indexName}/_refresh", null, EngineRequestKind.Admin), cancellationToken);
+
+        if (!response.IsSuccess)
+            await LogElasticsearchAsync(response, $"Finishing the bulk load of index '{indexName}' failed.");
+
+        return response.IsSuccess;
+    }
+
+    /// <summary>
+    /// Points the alias at the given index in one request and remembers the index it served before.
+    /// </summary>
+    public async Task<bool> SwapAliasAsync(string newIndexName, CancellationToken cancellationToken = default)
+    {
+        var alias = GetAliasName();
+        var (current, response) = await GetAliasIndicesAsync(alias, EngineRequestKind.Admin, cancellationToken);
+        if (current != null)
+        {
+            var actions = new JsonArray();
+            foreach (var index in current.Where(index => index != newIndexName))
+                actions.Add(new JsonObject { ["remove"] = new JsonObject { ["index"] = index, ["alias"] = alias } });
+            actions.Add(new JsonObject { ["add"] = new JsonObject { ["index"] = newIndexName, ["alias"] = alias } });
+
+            var body = new JsonObject { ["actions"] = actions }.ToJsonString();
+            response = await _engine.SendAsync(EngineRequest.Post("_aliases", body, EngineRequestKind.Admin), cancellationToken);
+        }
+
+        if (current == null || !response.IsSuccess)
+        {
+            await LogFailureAsync($"Pointing alias '{alias}' at '{newIndexName}' failed.", response, null);
+            return false;
+        }
+
+        var previous = current.FirstOrDefault(index => index != newIndexName);
+        if (previous != null)
+            await _stateStore.SetAsync(PreviousIndexKey, previous);
+
+        await ClearCacheAsync();
+        return true;
+    }
+
+    public async Task<bool> RollbackAsync(CancellationToken cancellationToken = default)
+    {
+        var previous = (await _stateStore.GetAsync(PreviousIndexKey))?.Trim();
+        if (string.IsNullOrEmpty(previous) || await IndexExistsSafeAsync(previous, cancellationToken) != true)
+            return false;
+
+        return await SwapAliasAsync(previous, cancellationToken);
+    }
+
+    /// <summary>
+    /// Deletes the generations of this alias that neither serve nor are kept for rollback.
+    /// </summary>
+    public async Task DeleteOldGenerationsAsync(CancellationToken cancellationToken = default)
+    {
+        var alias = GetAliasName();
+        var pattern = await GetIndexPatternAsync(cancellationToken);
+        var response = await _engine.SendAsync(EngineRequest.Get($"_cat/indices/{pattern}?format=json&h=index"), cancellationToken);
+        var (serving, _) = await GetAliasIndicesAsync(alias, EngineRequestKind.Admin, cancellationToken);
+        if (!response.IsSuccess || serving == null)
+        {
+            await LogFailureAsync($"Listing the generations of '{alias}' failed.", response, null);
+            return;
+        }
+
+        var previous = (await _stateStore.GetAsync(PreviousIndexKey))?.Trim();
+        using var document = JsonDocument.Parse(response.Body);
+        foreach (var row in document.RootElement.EnumerateArray())
+        {
+            var name = row.TryGetProperty("index", out var index) ? index.GetString() : null;
+            if (TryParseActiveGenerationName(alias, name, out _) && !serving.Contains(name) && name != previous)
+                await DeleteIndexAsync(name, cancellationToken);
+        }
+    }
+
+    public async Task<long> CountAsync(string indexOrAlias, CancellationToken cancellationToken = default)
+    {
+        var response = await _engine.SendAsync(EngineRequest.Get($"{indexOrAlias}/_count"), cancellationToken);
+        if (!response.IsSuccess)
+            return 0;
+
+        using var document = JsonDocument.Parse(response.Body);
+        return document.RootElement.TryGetProperty("count", out var count) && count.TryGetInt64(out var value) ? value : 0;
+    }
+
+    /// <summary>
+    /// Reads the <c>_meta</c> of the index (or of the index behind the alias) from its mapping.
+    /// </summary>
+    public async Task<IndexMeta> GetIndexMetaAsync(string indexOrAlias, CancellationToken cancellationToken = default)
+    {
+        var response = await _engine.SendAsync(EngineRequest.Get($"{indexOrAlias}/_mapping"), cancellationToken);
+        if (!response.IsSuccess || string.IsNullOrWhiteSpace(response.Body))
+            return null;
+
+        using var document = JsonDocument.Parse(response.Body);
+        if (document.RootElement.ValueKind != JsonValueKind.Object)
+            return null;
+
+        foreach (var index in document.RootElement.EnumerateObject())
+            if (index.Value.ValueKind == JsonValueKind.Object &&
+                index.Value.TryGetProperty("mappings", out var mappings) &&
+                mappings.ValueKind == JsonValueKind.Object &&
+                mappings.TryGetProperty("_meta", out var meta))
+                return IndexSchemaBuilder.ParseMeta(meta);
 
         return null;
     }

@@ -1,8 +1,8 @@
 using System.Net;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using MelveVo.Plugin.Search.Elastic.Configuration;
 using MelveVo.Plugin.Search.Elastic.Services.Engine;
+using MelveVo.Plugin.Search.Elastic.Services.Sync;
 using Nop.Core;
 using Nop.Core.Domain.Stores;
 using Nop.Services.Configuration;
@@ -13,7 +13,7 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Index;
 
 public partial class IndexManager
 {
-    private async Task<bool> DeleteIndexAsync(string indexName, CancellationToken cancellationToken = default)
+    public async Task<bool> DeleteIndexAsync(string indexName, CancellationToken cancellationToken = default)
     {
         var deleteResponse = await SendRequestAsync(EngineRequest.Delete(indexName, EngineRequestKind.Admin), cancellationToken);
         if (!deleteResponse.IsSuccess && deleteResponse.StatusCode != (int)HttpStatusCode.NotFound)
@@ -27,27 +27,9 @@ public partial class IndexManager
             await _keyValueStore.RemoveAsync("IndexActiveName");
 
         if (_settings.showDebugInfo)
-            await _logger.LogMessageAsync($"Previous index '{indexName}' removed due to new index creation error.");
+            await _zendatraLogger.LogMessageAsync($"Index '{indexName}' deleted.");
 
         return true;
-    }
-
-    private async Task<string?> CreateIndexAsync(string indexName, CancellationToken cancellationToken = default)
-    {
-        var mapping = new JsonObject
-        {
-            ["name"] = indexName,
-            ["number_of_replicas"] = 0,
-            ["expand_wildcards"] = true
-        }.ToJsonString();
-
-        var response = await SendRequestAsync(
-            EngineRequest.Post("_create", mapping, EngineRequestKind.Admin, "application/json"),
-            cancellationToken);
-
-        return response.IsSuccess
-            ? ParseIndexName(response.Body) ?? "FALSE"
-            : $"ERR: Cannot create index. Error: {Summarize(response)}.";
     }
 
     /// <summary>
@@ -100,4 +82,23 @@ public partial class IndexManager
             .ThenBy(static store => store.Id)
             .FirstOrDefault();
     }
+
+    private string? _indexBaseName { get => _indexPrefix; set => _indexPrefix = value; }
+
+    private Store? _defaultStore { get => _alwaysOnPublicStore; set => _alwaysOnPublicStore = value; }
+
+    private IElasticStateStore _keyValueStore => _stateStore;
+
+    private Task<EngineResponse> SendRequestAsync(EngineRequest request, CancellationToken cancellationToken)
+        => _engine.SendAsync(request, cancellationToken);
+
+    private Task LogFailureAsync(string message, EngineResponse response, Exception? exception)
+        => LogElasticsearchAsync(response, message, exception);
+
+    private static string NormalizePrefix(string? raw) => NormalizeIndexSuffix(raw);
+
+    private string BuildIndexBaseName(Store? store) => ResolveIndexPrefix(store);
+
+    private static List<string> FilterAliasIndices(List<string> names, string alias)
+        => OrderGenerationNewestFirst(names.Where(IsValidConcreteIndexName), alias);
 }

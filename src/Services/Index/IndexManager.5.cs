@@ -1,5 +1,5 @@
 using MelveVo.Plugin.Search.Elastic.Domain;
-using MelveVo.Plugin.Search.Elastic.Models.Index;
+using MelveVo.Plugin.Search.Elastic.Logger;
 using MelveVo.Plugin.Search.Elastic.Services.Engine;
 using Nop.Core;
 using Nop.Core.Caching;
@@ -7,18 +7,14 @@ using Nop.Core.Domain.Localization;
 using Nop.Core.Domain.Security;
 using Nop.Core.Domain.Stores;
 using Nop.Services.Catalog;
-using Nop.Services.Directory;
 using Nop.Services.Localization;
 using Nop.Services.Security;
-using Nop.Services.Seo;
 using Nop.Services.Stores;
 using System.Text.Json;
 using Nop.Core.Infrastructure;
 using Nop.Core.Domain.Catalog;
-using Nop.Web.Extensions;
 using Nop.Core.Domain.Customers;
 using System.Linq.Expressions;
-using Nop.Services.Common;
 using Nop.Services.Logging;
 
 namespace MelveVo.Plugin.Search.Elastic.Services.Index
@@ -103,7 +99,7 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Index
 
             try
             {
-                await _staticCacheManager.RemoveByPrefixAsync(MelveVoElasticCacheDefaults.Prefix);
+                await _staticCacheManager.RemoveByPrefixAsync(ElasticDefaults.CachePrefix);
             }
             catch (Exception ex)
             {
@@ -167,6 +163,36 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Index
             catch
             {
             }
+        }
+
+        private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, DateTime> LastRunByKind = new(StringComparer.Ordinal);
+
+        private ZENDATRALogger _debugLogger => _zendatraLogger;
+
+        private Task<Store?> GetCurrentStoreAsync() => GetDefaultStoreAsync();
+
+        private Task<EngineResponse> SendAsync(EngineRequest request, CancellationToken cancellationToken)
+            => _engine.SendAsync(request, cancellationToken);
+
+        /// <summary>
+        /// Describes a response in one line: the status and the engine's error, or the start of the body.
+        /// </summary>
+        private static string SerializeResponse(EngineResponse? response)
+        {
+            if (response == null)
+                return "no response";
+
+            var detail = string.IsNullOrEmpty(response.Error) ? response.Body ?? string.Empty : response.Error;
+            return $"HTTP {response.StatusCode}: {(detail.Length > 500 ? detail[..500] : detail)}";
+        }
+
+        /// <summary>
+        /// True at most once per interval for the given kind.
+        /// </summary>
+        private static bool ShouldRunInterval(string kind, TimeSpan interval)
+        {
+            var last = LastRunByKind.GetOrAdd(kind, DateTime.MinValue);
+            return DateTime.UtcNow - last >= interval && LastRunByKind.TryUpdate(kind, DateTime.UtcNow, last);
         }
     }
 }

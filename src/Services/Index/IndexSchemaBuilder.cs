@@ -22,16 +22,32 @@ public class IndexSchemaBuilder : IIndexSchemaBuilder
 
     private static readonly string[] _booleanFields =
     [
-        "flag_01", "flag_02", "flag_03", "flag_04", "flag_05", "flag_06", "flag_07", "flag_08", "flag_09",
-        "flag_10", "flag_11", "flag_12", "flag_13", "flag_14", "flag_15", "flag_16", "flag_17", "flag_18"
+        IndexFields.Published, IndexFields.VisibleIndividually, IndexFields.MarkAsNew, IndexFields.OnSale,
+        IndexFields.InStock
     ];
 
-    private static readonly string[] _intFields = ["int_01", "int_02", "int_03", "int_04", "int_05"];
-    private static readonly string[] _longFields = ["long_01", "long_02", "long_03", "long_04", "long_05", "long_06"];
-    private static readonly string[] _keywordFields = ["keyword_01", "keyword_02", "keyword_03"];
-    private static readonly string[] _doubleFields = ["double_01", "double_02", "double_03"];
-    private static readonly string[] _localizedTextFields = ["text_01", "text_02", "text_03", "text_04", "text_05"];
-    private static readonly string[] _localizedShortFields = ["short_text_01", "short_text_02"];
+    private static readonly string[] _intFields =
+    [
+        IndexFields.ProductId, IndexFields.DisplayOrder, IndexFields.VendorId, IndexFields.ProductType,
+        IndexFields.ParentGroupedProductId, IndexFields.StoreIds, IndexFields.Acl, IndexFields.CategoryIds,
+        IndexFields.CategoryIdsNotFeatured, IndexFields.CategoryPath, IndexFields.ManufacturerIds,
+        IndexFields.ManufacturerIdsNotFeatured, IndexFields.TagIds, IndexFields.SpecOptionIds,
+        IndexFields.SpecOptionIdsAll, IndexFields.SpecAttributeIds, IndexFields.ChildIds, IndexFields.RatingCount
+    ];
+    private static readonly string[] _longFields =
+    [
+        IndexFields.AvailableFrom, IndexFields.AvailableTo, IndexFields.NewFrom, IndexFields.NewTo,
+        IndexFields.CreatedOn, IndexFields.NewestOn
+    ];
+    private static readonly string[] _keywordFields = [];
+    private static readonly string[] _doubleFields =
+    [
+        IndexFields.Price, IndexFields.PriceSort, IndexFields.OldPrice, IndexFields.Popularity,
+        IndexFields.RatingAvg, IndexFields.RatingBayes
+    ];
+    private static readonly string[] _localizedTextFields =
+        [IndexFields.Brand, IndexFields.Categories, IndexFields.Tags, IndexFields.Specs, IndexFields.Keywords];
+    private static readonly string[] _localizedShortFields = [IndexFields.ShortDescription, IndexFields.FullDescription];
     private const string UnitsNumberTokenizer = "zendatra_units";
 
     private const string SeparatorsTokenizer = "zendatra_separators";
@@ -90,12 +106,12 @@ public class IndexSchemaBuilder : IIndexSchemaBuilder
     {
         var result = new JsonObject
         {
-            ["type"] = "join",
-            ["relations"] = type
+            ["type"] = "text",
+            ["analyzer"] = type
         };
 
         if (!string.IsNullOrEmpty(parentType) && !string.Equals(parentType, type, StringComparison.Ordinal))
-            result["parent"] = parentType;
+            result["search_analyzer"] = parentType;
 
         return result;
     }
@@ -128,8 +144,8 @@ public class IndexSchemaBuilder : IIndexSchemaBuilder
 
         return new JsonObject
         {
-            ["type"] = "sparse_vector",
-            ["indexes"] = target
+            ["type"] = "nested",
+            ["properties"] = target
         };
     }
 
@@ -172,7 +188,6 @@ public class IndexSchemaBuilder : IIndexSchemaBuilder
         result["generate_number_parts"] = true;
         result["preserve_original"] = search;
         result["split_on_case_change"] = false;
-        result["preserve_original"] = true;
         result["adjust_offsets"] = true;
         result["ignore_keywords"] = true;
         result["protected_words"] = ToJsonArray([".", ","]);
@@ -548,7 +563,7 @@ public class IndexSchemaBuilder : IIndexSchemaBuilder
             documentProperties[field] = TypeObject("integer");
 
         foreach (var field in _longFields)
-            documentProperties[field] = TypeObject("long");
+            documentProperties[field] = TypeObject("date");
 
         foreach (var field in _keywordFields)
             documentProperties[field] = new JsonObject
@@ -560,28 +575,28 @@ public class IndexSchemaBuilder : IIndexSchemaBuilder
         foreach (var field in _doubleFields)
             documentProperties[field] = TypeObject("double");
 
-        documentProperties["nested_01"] = MapFields(
-            ("nested_key_a", "boolean"),
-            ("nested_shared_a", "boolean"),
-            ("nested_shared_b", "integer"));
+        documentProperties[IndexFields.CategoryPositions] = MapFields(
+            (IndexFields.NestedCategoryId, "integer"),
+            (IndexFields.NestedPosition, "integer"),
+            (IndexFields.NestedFeatured, "boolean"));
 
-        documentProperties["nested_02"] = MapFields(
-            ("nested_key_b", "boolean"),
-            ("nested_shared_a", "boolean"),
-            ("nested_shared_b", "integer"));
+        documentProperties[IndexFields.ManufacturerPositions] = MapFields(
+            (IndexFields.NestedManufacturerId, "integer"),
+            (IndexFields.NestedPosition, "integer"),
+            (IndexFields.NestedFeatured, "boolean"));
 
-        documentProperties["nested_03"] = MapFields(
-            ("nested_item_a", "boolean"),
-            ("nested_item_b", "double"),
-            ("nested_item_c", "boolean"),
-            ("nested_item_d", "boolean"),
-            ("nested_item_e", "double"),
-            ("nested_item_f", "double"));
+        documentProperties[IndexFields.Stats] = MapFields(
+            (IndexFields.NestedStoreId, "integer"),
+            (IndexFields.NestedBestSeller, "double"),
+            (IndexFields.NestedUnits, "integer"),
+            (IndexFields.NestedRatingCount, "integer"),
+            (IndexFields.NestedRatingAvg, "double"),
+            (IndexFields.NestedRatingBayes, "double"));
 
-        documentProperties["sort_keyword"] = KeywordObject("zendatra_keyword_sort");
-        documentProperties["raw_keyword"] = KeywordObject();
-        documentProperties["prefix_text"] = ParentTypeObject("zendatra_prefix", "zendatra_prefix_search");
-        documentProperties["ngram_text"] = ParentTypeObject("zendatra_ngram");
+        documentProperties[IndexFields.Codes] = KeywordObject("zendatra_keyword_sort");
+        documentProperties[IndexFields.Gtin] = KeywordObject();
+        documentProperties[IndexFields.CodesPrefix] = ParentTypeObject("zendatra_prefix", "zendatra_prefix_search");
+        documentProperties[IndexFields.CodesTrigram] = ParentTypeObject("zendatra_ngram");
 
         foreach (var language in languages)
             AddPerLanguageMappings(documentProperties, language.Id);
@@ -596,28 +611,28 @@ public class IndexSchemaBuilder : IIndexSchemaBuilder
 
     private static void AddPerLanguageMappings(JsonObject indexProperties, int languageId)
     {
-        var name = IndexFields.Lang(IndexFields.NameBase, languageId);
-        var descriptionShort = IndexFields.Lang(IndexFields.DescriptionShortBase, languageId);
-        var material = IndexFields.Lang(IndexFields.MaterialBase, languageId);
+        var name = IndexFields.Lang(IndexFields.All, languageId);
+        var descriptionShort = IndexFields.Lang(IndexFields.AllWithDescriptions, languageId);
+        var material = IndexFields.Lang(IndexFields.AllParts, languageId);
         var textAnalyzer = IndexFields.TextAnalyzer(languageId);
         var searchAnalyzer = IndexFields.SearchAnalyzer(languageId);
 
         var fullText = MapFields(ParentTypeObject(textAnalyzer, searchAnalyzer), name, descriptionShort, material);
         fullText["fields"] = new JsonObject
         {
-            ["search_included"] = ParentTypeObject("zendatra_folded"),
-            ["dynamic"] = ParentTypeObject("zendatra_word_prefix", "zendatra_word"),
-            ["search_negated"] = ParentTypeObject(ShingleFilter),
-            ["search_disjointness"] = ParentTypeObject("zendatra_word_ngram")
+            [IndexFields.SubExact] = ParentTypeObject("zendatra_folded"),
+            [IndexFields.SubAutocomplete] = ParentTypeObject("zendatra_word_prefix", "zendatra_word"),
+            [IndexFields.SubShingle] = ParentTypeObject(ShingleFilter),
+            [IndexFields.SubTrigram] = ParentTypeObject("zendatra_word_ngram")
         };
-        indexProperties[IndexFields.Lang("full_text", languageId)] = fullText;
+        indexProperties[IndexFields.Lang(IndexFields.Name, languageId)] = fullText;
 
         var titleText = MapFields(ParentTypeObject(textAnalyzer, searchAnalyzer), name, descriptionShort, material);
         titleText["fields"] = new JsonObject
         {
-            ["dynamic"] = ParentTypeObject("zendatra_word_prefix", "zendatra_word")
+            [IndexFields.SubAutocomplete] = ParentTypeObject("zendatra_word_prefix", "zendatra_word")
         };
-        indexProperties[IndexFields.Lang("title_text", languageId)] = titleText;
+        indexProperties[IndexFields.Lang(IndexFields.Variants, languageId)] = titleText;
 
         foreach (var field in _localizedTextFields)
             indexProperties[IndexFields.Lang(field, languageId)] =
@@ -631,11 +646,11 @@ public class IndexSchemaBuilder : IIndexSchemaBuilder
         indexProperties[descriptionShort] = ParentTypeObject(textAnalyzer, searchAnalyzer);
         indexProperties[material] = ParentTypeObject(IndexFields.PartsAnalyzer(languageId),
             IndexFields.PartsSearchAnalyzer(languageId));
-        indexProperties[IndexFields.Lang(IndexFields.catCategoriesFullPath, languageId)] =
+        indexProperties[IndexFields.Lang(IndexFields.NameSort, languageId)] =
             KeywordObject("zendatra_keyword_lowercase");
-        indexProperties[IndexFields.Lang(IndexFields.BaseIndexesOnly, languageId)] =
+        indexProperties[IndexFields.Lang(IndexFields.BrandSort, languageId)] =
             KeywordObject("zendatra_keyword_lowercase");
-        indexProperties[IndexFields.Lang(IndexFields.catSchemaValues, languageId)] = KeywordObject();
+        indexProperties[IndexFields.Lang(IndexFields.NameCompact, languageId)] = KeywordObject();
     }
 
     private static JsonObject BuildIndexMeta(IndexSchemaContext context, IList<Language> languages,
@@ -759,11 +774,11 @@ public class IndexSchemaBuilder : IIndexSchemaBuilder
 
         if (context.AllowIndexSettings)
         {
-            settings["index"] = 1;
+            settings["number_of_shards"] = 1;
 
             if (context.ForRebuild)
             {
-                settings["refresh_interval"] = 0;
+                settings["refresh_interval"] = "-1";
                 settings["number_of_replicas"] = "0";
             }
             else
@@ -773,7 +788,7 @@ public class IndexSchemaBuilder : IIndexSchemaBuilder
 
             settings["max_result_window"] = maxResultWindow;
             if (dynamicMappingLimit > RebuildRefreshLimit)
-                settings["mapping"] = dynamicMappingLimit + 500;
+                settings["mapping.total_fields.limit"] = dynamicMappingLimit + 500;
         }
 
         settings["analysis"] = analyzerJoinSettings;
@@ -796,7 +811,7 @@ public class IndexSchemaBuilder : IIndexSchemaBuilder
             if (properties["fields"] is JsonObject simpleProperties)
                 result += simpleProperties.Count;
 
-            if (properties["indexes"] is JsonObject nestedProperties)
+            if (properties["properties"] is JsonObject nestedProperties)
                 result += CountSchemaValues(nestedProperties);
         }
 

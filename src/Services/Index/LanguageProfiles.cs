@@ -212,7 +212,7 @@ public static class LanguageProfiles
                 break;
 
             case "nl":
-                profile.StemmerLanguages = new List<string> { "light_nl" };
+                profile.StemmerLanguages = new List<string> { "dutch" };
                 profile.Stopwords = "_dutch_";
                 break;
 
@@ -223,13 +223,13 @@ public static class LanguageProfiles
                 break;
 
             case "de":
-                profile.NormalizationFilters = new List<string> { "german_normalized" };
+                profile.NormalizationFilters = new List<string> { "german_normalization" };
                 profile.StemmerLanguages = new List<string> { "light_german" };
                 profile.Stopwords = "_german_";
                 break;
 
             case "hi":
-                profile.StemmerLanguages = new List<string> { "light_hindi" };
+                profile.StemmerLanguages = new List<string> { "hindi" };
                 profile.Stopwords = "_hindi_";
                 break;
 

@@ -3,7 +3,10 @@ using System.Diagnostics;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
+using MelveVo.Plugin.Search.Elastic.Services.Sync;
 using Nop.Core.Domain.Catalog;
+using Nop.Data;
 
 namespace MelveVo.Plugin.Search.Elastic.Services.Index;
 
@@ -89,7 +92,7 @@ public partial class ProductDocumentBuilder : IProductDocumentBuilder
         Product product,
         ProductParts parts,
         int languageId,
-        ProductBatchContext context)
+        ProductDocumentContext context)
     {
         var name = NormalizeText(context.ProductLocalizations.Get(product.Id, languageId, nameof(Product.Name), product.Name));
         if (name.Length > 0)
@@ -175,7 +178,7 @@ public partial class ProductDocumentBuilder : IProductDocumentBuilder
 
         var brand = manufacturerNames.FirstOrDefault(manufacturerName => manufacturerName.Length > 0);
         if (!string.IsNullOrEmpty(brand))
-            node[IndexFields.Lang(IndexFields.Brand, languageId)] = Truncate(brand, 200);
+            node[IndexFields.Lang(IndexFields.BrandSort, languageId)] = Truncate(brand, 200);
 
         WriteStringList(
             node,
@@ -183,7 +186,7 @@ public partial class ProductDocumentBuilder : IProductDocumentBuilder
             CodeNormalizer.CompactNGrams(name, 3, 64));
     }
 
-    private JsonObject BuildRootNode(Product product, ProductBatchContext context)
+    private JsonObject BuildRootNode(Product product, ProductDocumentContext context)
     {
         var isGrouped = product.ProductTypeId == (int)ProductType.GroupedProduct;
         var categoryMappings = context.CategoryMappings[product.Id].ToList();
@@ -249,7 +252,7 @@ public partial class ProductDocumentBuilder : IProductDocumentBuilder
             ? parts.Children.Any(child => InStock(child, context))
             : InStock(product, context);
 
-        WriteIntList(node, IndexFields.Categories, categoryMappings.Select(mapping => mapping.CategoryId));
+        WriteIntList(node, IndexFields.CategoryIds, categoryMappings.Select(mapping => mapping.CategoryId));
         WriteIntList(
             node,
             IndexFields.NonFeaturedCategories,
@@ -322,5 +325,128 @@ public partial class ProductDocumentBuilder : IProductDocumentBuilder
             root.WriteTo(writer);
 
         return Encoding.UTF8.GetString(buffer.WrittenSpan);
+    }
+
+    private ElasticSearchSettings _settings => _elasticSearchSettings;
+    private IRepository<Product> eic => _productRepository;
+    private IRepository<Category> ehz => _categoryRepository;
+    private IStatsService ag => _statsService;
+    private static Regex eht => HtmlTagsPattern;
+    private static Regex ehu => HtmlTagsPattern;
+    private static JsonWriterOptions JsonOptions => DetailedFacetJsonWriterOptions;
+    private static int[] AllStoreIds => SingleZeroArray;
+
+    private int o() => GetRatingMinReviews();
+    private static List<int> AllLanguageIds(IndexMeta meta) => GetLanguageIds(meta);
+    private IQueryable<Product> Products(List<int> chunk) => BuildProductBatchQuery(chunk);
+    private static Task<List<T>> LoadAsync<T>(IEnumerable<int> ids, Func<List<int>, IQueryable<T>> buildQuery, CancellationToken cancellationToken)
+        => GetInChunksAsync(ids, buildQuery, cancellationToken);
+    private static bool IsEligible(Product product) => IsVisible(product);
+    private static string NormalizeText(string value) => NormalizeWhitespace(value);
+    private static void WriteStringList(JsonObject node, string field, IEnumerable<string> values) => SetStrings(node, field, values);
+    private static void WriteIntList(JsonObject node, string field, IEnumerable<int> ids) => SetIds(node, field, ids);
+    private static void WriteObjectList(JsonObject node, string field, string idField, IEnumerable<(int Id, int DisplayOrder, bool Flag)> mappings)
+        => SetMappings(node, field, idField, mappings);
+    private static void WriteDate(JsonObject node, string field, DateTime? value) => SetDate(node, field, value);
+    private static JsonArray IntArray(IEnumerable<int> ids) => ToSortedArray(ids);
+    private static string Timestamp(DateTime value) => FormatDate(value);
+    private static bool InStock(Product product, ProductDocumentContext context) => IsInStock(product, context);
+    private DateTime GetUpdatedOnUtc(Product product) => GetNewestDate(product);
+    private static IEnumerable<string> SpecificationTexts(IEnumerable<ProductSpecificationAttribute> mappings, int languageId, ProductDocumentContext context)
+        => GetSpecificationValues(mappings, languageId, context);
+    private static string Sanitize(string value) => NormalizeWhitespace(value);
+    private static string SanitizeCustomValue(string value) => StripHtml(value);
+
+    private void AppendStoreLanguageSearchFields(JsonObject node, Product product, ProductDocumentContext context)
+        => AddStats(node, product, context);
+
+    private static void AppendChildProductFields(JsonObject node, Product product, IList<Product> children, ProductDocumentContext context)
+        => AddCodes(node, product, children, context);
+
+    /// <summary>
+    /// Loads, for a batch of eligible products, every related row their documents are written from.
+    /// </summary>
+    private async Task<ProductDocumentContext> BuildContextAsync(IList<Product> products, List<int> languageIds, CancellationToken cancellationToken)
+    {
+        var productIds = products.Select(product => product.Id).ToList();
+        var context = new ProductDocumentContext { LanguageIds = languageIds };
+
+        var children = await GetInChunksAsync(productIds, ids => _productRepository.Table
+            .Where(child => ids.Contains(child.ParentGroupedProductId) && child.Published && !child.Deleted), cancellationToken);
+        children = children.OrderBy(child => child.DisplayOrder).ThenBy(child => child.Id).ToList();
+        context.Children = children.ToLookup(child => child.ParentGroupedProductId);
+        context.AssociatedProductIds = children.ToLookup(child => child.ParentGroupedProductId, child => child.Id);
+        var productAndChildIds = productIds.Concat(children.Select(child => child.Id)).ToList();
+
+        var categories = await LoadCategoriesAsync(cancellationToken);
+        var categoryMappings = await GetInChunksAsync(productIds, ids => _productCategoryRepository.Table
+            .Where(mapping => ids.Contains(mapping.ProductId)), cancellationToken);
+        context.Categories = categories;
+        context.CategoryRowCount = categories.Count;
+        context.CategoryMappings = categoryMappings.OrderBy(mapping => mapping.DisplayOrder).ToLookup(mapping => mapping.ProductId);
+        context.CategoryPaths = productIds.ToDictionary(id => id,
+            id => ExpandWithParents(context.CategoryMappings[id].Select(mapping => mapping.CategoryId), categories).ToList());
+
+        var manufacturerMappings = await GetInChunksAsync(productIds, ids => _productManufacturerRepository.Table
+            .Where(mapping => ids.Contains(mapping.ProductId)), cancellationToken);
+        var manufacturers = await GetInChunksAsync(manufacturerMappings.Select(mapping => mapping.ManufacturerId), ids => _manufacturerRepository.Table
+            .Where(manufacturer => ids.Contains(manufacturer.Id) && manufacturer.Published && !manufacturer.Deleted), cancellationToken);
+        context.ManufacturerMappings = manufacturerMappings.OrderBy(mapping => mapping.DisplayOrder).ToLookup(mapping => mapping.ProductId);
+        context.ManufacturerNames = manufacturers.ToDictionary(manufacturer => manufacturer.Id, manufacturer => manufacturer.Name);
+
+        var tagMappings = await GetInChunksAsync(productIds, ids => _productTagMappingRepository.Table
+            .Where(mapping => ids.Contains(mapping.ProductId)), cancellationToken);
+        var tags = await GetInChunksAsync(tagMappings.Select(mapping => mapping.ProductTagId), ids => _productTagRepository.Table
+            .Where(tag => ids.Contains(tag.Id)), cancellationToken);
+        context.TagMappings = tagMappings.ToLookup(mapping => mapping.ProductId);
+        context.TagNames = tags.ToDictionary(tag => tag.Id, tag => tag.Name);
+
+        var specifications = await GetInChunksAsync(productIds, ids => _productSpecificationAttributeRepository.Table
+            .Where(mapping => ids.Contains(mapping.ProductId)), cancellationToken);
+        var options = await GetInChunksAsync(specifications.Select(mapping => mapping.SpecificationAttributeOptionId), ids => _specificationAttributeOptionRepository.Table
+            .Where(option => ids.Contains(option.Id)), cancellationToken);
+        var attributes = await GetInChunksAsync(options.Select(option => option.SpecificationAttributeId), ids => _specificationAttributeRepository.Table
+            .Where(attribute => ids.Contains(attribute.Id)), cancellationToken);
+        context.SpecificationMappings = specifications.OrderBy(mapping => mapping.DisplayOrder).ToLookup(mapping => mapping.ProductId);
+        context.OptionsById = options.ToDictionary(option => option.Id);
+        context.AttributesById = attributes.ToDictionary(attribute => attribute.Id);
+
+        var storeMappings = await GetInChunksAsync(productIds, ids => _storeMappingRepository.Table
+            .Where(mapping => mapping.EntityName == nameof(Product) && ids.Contains(mapping.EntityId)), cancellationToken);
+        var aclRecords = await GetInChunksAsync(productIds, ids => _aclRecordRepository.Table
+            .Where(record => record.EntityName == nameof(Product) && ids.Contains(record.EntityId)), cancellationToken);
+        context.StoreIds = storeMappings.ToLookup(mapping => mapping.EntityId, mapping => mapping.StoreId);
+        context.CustomerRoleIds = aclRecords.ToLookup(record => record.EntityId, record => record.CustomerRoleId);
+
+        var warehouseIds = products.Concat(children).Where(product => product.UseMultipleWarehouses).Select(product => product.Id);
+        var inventories = await GetInChunksAsync(warehouseIds, ids => _productWarehouseInventoryRepository.Table
+            .Where(inventory => ids.Contains(inventory.ProductId)), cancellationToken);
+        var combinations = await GetInChunksAsync(productAndChildIds, ids => _productAttributeCombinationRepository.Table
+            .Where(combination => ids.Contains(combination.ProductId)), cancellationToken);
+        context.WarehouseStockByProduct = inventories.GroupBy(inventory => inventory.ProductId)
+            .ToDictionary(group => group.Key, group => group.Sum(inventory => inventory.StockQuantity - inventory.ReservedQuantity));
+        context.CombinationsByProduct = combinations.ToLookup(combination => combination.ProductId);
+
+        context.StatsByProduct = await LoadStatsAsync(productIds);
+        context.RatingPriorMean = await GetFallbackRatingMeanAsync(context.StatsByProduct, products);
+
+        var nameKey = new List<string> { LOCALE_KEY_NAME };
+        context.ProductLocalizations = context.ChildLocalizations = await LoadLocalizedValuesAsync(nameof(Product),
+            [LOCALE_KEY_NAME, LOCALE_KEY_SHORT_DESCRIPTION, LOCALE_KEY_FULL_DESCRIPTION, LOCALE_KEY_META_KEYWORDS],
+            languageIds, productAndChildIds, cancellationToken);
+        context.CategoryLocalizations = await LoadLocalizedValuesAsync(nameof(Category), nameKey, languageIds,
+            context.CategoryPaths.Values.SelectMany(ids => ids), cancellationToken);
+        context.ManufacturerLocalizations = await LoadLocalizedValuesAsync(nameof(Manufacturer), nameKey, languageIds,
+            context.ManufacturerNames.Keys, cancellationToken);
+        context.TagLocalizations = await LoadLocalizedValuesAsync(nameof(ProductTag), nameKey, languageIds,
+            context.TagNames.Keys, cancellationToken);
+        context.OptionLocalizedValues = await LoadLocalizedValuesAsync(nameof(SpecificationAttributeOption), nameKey, languageIds,
+            context.OptionsById.Keys, cancellationToken);
+        context.AttributeLocalizedValues = await LoadLocalizedValuesAsync(nameof(SpecificationAttribute), nameKey, languageIds,
+            context.AttributesById.Keys, cancellationToken);
+        context.MappingLocalizedValues = await LoadLocalizedValuesAsync(nameof(ProductSpecificationAttribute), [LOCALE_KEY_CUSTOM_VALUE],
+            languageIds, specifications.Select(mapping => mapping.Id), cancellationToken);
+
+        return context;
     }
 }

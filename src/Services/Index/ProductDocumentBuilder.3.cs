@@ -56,16 +56,20 @@ public partial class ProductDocumentBuilder : IProductDocumentBuilder
                 : fallback;
         }
 
+        public string? GetLocalizedValue(int id, int languageId, string attributeName, string? fallback)
+            => Get(id, languageId, attributeName, fallback);
+
         private static string BuildKey(int id, int languageId, string attributeName)
         {
             return FormattableString.Invariant($"{id}:{languageId}:{attributeName}");
         }
     }
 
-    private sealed class CategoryInfo
+    private sealed class CategoryNode
     {
         public string Name { get; set; }
         public int ParentCategoryId { get; set; }
+        public int ParentId => ParentCategoryId;
         public bool Published { get; set; }
     }
 
@@ -101,7 +105,7 @@ public partial class ProductDocumentBuilder : IProductDocumentBuilder
         public BatchLocalCache ProductNameCache { get; set; }
         public BatchLocalCache ProductShortDescriptionCache { get; set; }
         public ILookup<int, ProductCategory> ProductCategoriesByProductId { get; set; }
-        public Dictionary<int, CategoryInfo> CategoriesById { get; set; }
+        public Dictionary<int, CategoryNode> CategoriesById { get; set; }
         public Dictionary<int, IList<int>> CategoryPathsById { get; set; }
         public BatchLocalCache CategoryNameCache { get; set; }
 
@@ -126,5 +130,60 @@ public partial class ProductDocumentBuilder : IProductDocumentBuilder
         public ILookup<int, int> VisitorsByProductId { get; set; }
         public ILookup<int, ElasticProductStats> StatsByProductId { get; set; }
         public decimal? ExchangeRate { get; set; }
+    }
+
+    /// <summary>
+    /// Specification options and attributes of a batch, with their localized values.
+    /// </summary>
+    private class SpecificationData
+    {
+        public IDictionary<int, SpecificationAttributeOption> OptionsById { get; set; } = new Dictionary<int, SpecificationAttributeOption>();
+        public IDictionary<int, SpecificationAttribute> AttributesById { get; set; } = new Dictionary<int, SpecificationAttribute>();
+        public BatchLocalCache OptionLocalizedValues { get; set; } = new();
+        public BatchLocalCache MappingLocalizedValues { get; set; } = new();
+        public BatchLocalCache AttributeLocalizedValues { get; set; } = new();
+    }
+
+    /// <summary>
+    /// Everything a batch of documents is built from, loaded once per batch.
+    /// </summary>
+    private sealed class ProductDocumentContext : SpecificationData
+    {
+        public List<int> LanguageIds { get; set; } = [];
+        public int CategoryRowCount { get; set; }
+        public BatchLocalCache ProductLocalizations { get; set; } = new();
+        public BatchLocalCache ChildLocalizations { get; set; } = new();
+        public BatchLocalCache CategoryLocalizations { get; set; } = new();
+        public BatchLocalCache ManufacturerLocalizations { get; set; } = new();
+        public BatchLocalCache TagLocalizations { get; set; } = new();
+        public IDictionary<int, CategoryNode> Categories { get; set; }
+        public IDictionary<int, List<int>> CategoryPaths { get; set; }
+        public IDictionary<int, string> ManufacturerNames { get; set; }
+        public IDictionary<int, string> TagNames { get; set; }
+        public ILookup<int, ProductCategory> CategoryMappings { get; set; }
+        public ILookup<int, ProductManufacturer> ManufacturerMappings { get; set; }
+        public ILookup<int, ProductProductTagMapping> TagMappings { get; set; }
+        public ILookup<int, ProductSpecificationAttribute> SpecificationMappings { get; set; }
+        public IDictionary<int, SpecificationAttributeOption> SpecificationOptions => OptionsById;
+        public ILookup<int, Product> Children { get; set; }
+        public ILookup<int, int> AssociatedProductIds { get; set; }
+        public ILookup<int, int> StoreIds { get; set; }
+        public ILookup<int, int> CustomerRoleIds { get; set; }
+        public IDictionary<int, int> WarehouseStockByProduct { get; set; }
+        public ILookup<int, ProductAttributeCombination> CombinationsByProduct { get; set; }
+        public ILookup<int, ElasticProductStats> StatsByProduct { get; set; }
+        public decimal? RatingPriorMean { get; set; }
+    }
+
+    /// <summary>
+    /// The related rows of one product that its document is written from.
+    /// </summary>
+    private sealed class ProductParts
+    {
+        public List<Product> Children { get; set; } = [];
+        public List<int> CategoryIds { get; set; } = [];
+        public List<int> ManufacturerIds { get; set; } = [];
+        public List<int> TagIds { get; set; } = [];
+        public List<ProductSpecificationAttribute> Specifications { get; set; } = [];
     }
 }

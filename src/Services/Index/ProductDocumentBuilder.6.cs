@@ -6,26 +6,22 @@ using MelveVo.Plugin.Search.Elastic.Domain;
 using LinqToDB;
 using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Localization;
-using Nop.Core.Domain.Media;
 using Nop.Data;
 using Nop.Services.Catalog;
-using Nop.Services.Html;
 using Nop.Services.Localization;
-using Nop.Services.Seo;
-using Nop.Services.Vendors;
 
 namespace MelveVo.Plugin.Search.Elastic.Services.Index;
 
 public partial class ProductDocumentBuilder : IProductDocumentBuilder
 {
-    public async Task<int> CountAsync(CancellationToken cancellationToken)
+    public async Task<int> CountEligibleProductsAsync(CancellationToken cancellationToken = default)
     {
         return await _productRepository.Table
             .Where(p => p.Published && !p.Deleted && p.VisibleIndividually)
             .CountAsync(cancellationToken);
     }
 
-    public async Task<IList<int>> GetProductIdsAsync(int afterId, int take, CancellationToken cancellationToken)
+    public async Task<IList<int>> GetEligibleProductIdsAsync(int afterId, int take, CancellationToken cancellationToken = default)
     {
         if (take <= 0)
             return new List<int>();

@@ -6,18 +6,18 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Index;
 
 public partial class ProductDocumentBuilder : IProductDocumentBuilder {
 
-    private async Task<Dictionary<int, tl>> LoadCategoriesAsync(CancellationToken cancellationToken = default) {
+    private async Task<Dictionary<int, CategoryNode>> LoadCategoriesAsync(CancellationToken cancellationToken = default) {
         var rows = await this.ehz.Table
             .Where(category => !category.Deleted)
-            .Select(category => new cm<int, string, int, bool>(category.Id, category.Name, category.ParentCategoryId, category.Published))
+            .Select(category => new { category.Id, category.Name, category.ParentCategoryId, category.Published })
             .ToListAsync(cancellationToken);
 
         return rows.ToDictionary(
             row => row.Id,
-            row => new tl {
-                a = row.Name,
-                b = row.ParentCategoryId,
-                c = row.Published
+            row => new CategoryNode {
+                Name = row.Name,
+                ParentCategoryId = row.ParentCategoryId,
+                Published = row.Published
             });
     }
 
@@ -72,24 +72,22 @@ public partial class ProductDocumentBuilder : IProductDocumentBuilder {
             .ToLookup(row => row.ProductId);
     }
 
-    private async Task<tk> LoadLocalizedValuesAsync(string localeKeyGroup, List<string> localeKeys, to data, IEnumerable<int> entityIds, CancellationToken cancellationToken = default) {
-        var values = new tk();
+    private async Task<BatchLocalCache> LoadLocalizedValuesAsync(string localeKeyGroup, List<string> localeKeys, List<int> languageIds, IEnumerable<int> entityIds, CancellationToken cancellationToken = default) {
+        var values = new BatchLocalCache();
 
-        if (!data.b) {
+        if (languageIds.Count == 0) {
             return values;
         }
-
-        var languageIds = data.a;
 
         var rows = await QueryInChunksAsync(entityIds, ids => from localized in _localizedPropertyRepository.Table
             where ids.Contains(localized.EntityId)
                 && localized.LocaleKeyGroup == localeKeyGroup
                 && localeKeys.Contains(localized.LocaleKey)
                 && languageIds.Contains(localized.LanguageId)
-            select new cl<int, int, int, string, string>(localized.Id, localized.EntityId, localized.LanguageId, localized.LocaleKey, localized.LocaleValue), cancellationToken);
+            select new { localized.Id, localized.EntityId, localized.LanguageId, localized.LocaleKey, localized.LocaleValue }, cancellationToken);
 
         foreach (var item in rows.OrderBy(localized => localized.Id)) {
-            values.a(item.EntityId, item.LanguageId, item.LocaleKey, item.LocaleValue);
+            values.Add(item.EntityId, item.LanguageId, item.LocaleKey, item.LocaleValue);
         }
 
         return values;

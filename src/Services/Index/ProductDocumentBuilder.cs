@@ -269,7 +269,7 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Index
         private static string FormatDate(DateTime value)
         {
             var utc = value.Kind == DateTimeKind.Local ? value.ToUniversalTime() : DateTime.SpecifyKind(value, DateTimeKind.Utc);
-            return utc.ToString("", CultureInfo.InvariantCulture);
+            return utc.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture);
         }
 
         private static void SetDate(JsonObject document, string field, DateTime? value)
@@ -317,8 +317,8 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Index
                 array.Add(new JsonObject
                 {
                     [idField] = mapping.Id,
-                    [""] = mapping.DisplayOrder,
-                    [""] = mapping.Flag
+                    [IndexFields.NestedPosition] = mapping.DisplayOrder,
+                    [IndexFields.NestedFeatured] = mapping.Flag
                 });
             }
             if (array.Count > 0)
@@ -329,34 +329,34 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Index
         {
             var stats = context.StatsByProduct[product.Id].ToList();
             var allStoresStat = stats.FirstOrDefault(stat => stat.StoreId == 0);
-            document[""] = allStoresStat?.BestSellerScore ?? decimal.Zero;
+            document[IndexFields.Popularity] = allStoresStat?.BestSellerScore ?? decimal.Zero;
 
             var storeStats = new JsonArray();
             foreach (var stat in stats)
             {
                 var storeStat = new JsonObject
                 {
-                    [""] = stat.StoreId,
-                    [""] = stat.BestSellerScore,
-                    [""] = stat.UnitsSold,
-                    [""] = stat.RatingCount,
-                    [""] = stat.RatingAvg
+                    [IndexFields.NestedStoreId] = stat.StoreId,
+                    [IndexFields.NestedBestSeller] = stat.BestSellerScore,
+                    [IndexFields.NestedUnits] = stat.UnitsSold,
+                    [IndexFields.NestedRatingCount] = stat.RatingCount,
+                    [IndexFields.NestedRatingAvg] = stat.RatingAvg
                 };
                 if (stat.RatingBayes.HasValue)
-                    storeStat[""] = stat.RatingBayes.Value;
+                    storeStat[IndexFields.NestedRatingBayes] = stat.RatingBayes.Value;
                 storeStats.Add(storeStat);
             }
             if (storeStats.Count > 0)
-                document[""] = storeStats;
+                document[IndexFields.Stats] = storeStats;
 
-            document[""] = product.ApprovedTotalReviews;
-            document[""] = product.ApprovedTotalReviews > 0
+            document[IndexFields.RatingCount] = product.ApprovedTotalReviews;
+            document[IndexFields.RatingAvg] = product.ApprovedTotalReviews > 0
                 ? Math.Round((decimal)product.ApprovedRatingSum / product.ApprovedTotalReviews, 4)
                 : decimal.Zero;
 
             var ratingBayes = allStoresStat?.RatingBayes ?? GetRatingBayes(product, context.RatingPriorMean);
             if (ratingBayes.HasValue)
-                document[""] = ratingBayes.Value;
+                document[IndexFields.RatingBayes] = ratingBayes.Value;
         }
 
         private static void AddCodes(JsonObject document, Nop.Core.Domain.Catalog.Product product, IList<Nop.Core.Domain.Catalog.Product> children, ProductDocumentContext context)
@@ -391,10 +391,10 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Index
                 .Take(DOCUMENT_ARRAY_LIMIT)
                 .ToList();
 
-            SetStrings(document, "", compactCodes);
-            SetStrings(document, "", gtinForms);
-            SetStrings(document, "", compactCodes);
-            SetStrings(document, "", compactCodes);
+            SetStrings(document, IndexFields.Codes, compactCodes);
+            SetStrings(document, IndexFields.Gtin, gtinForms);
+            SetStrings(document, IndexFields.CodesPrefix, compactCodes);
+            SetStrings(document, IndexFields.CodesTrigram, compactCodes);
         }
     }
 }

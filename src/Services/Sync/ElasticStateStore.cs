@@ -1,7 +1,7 @@
 using Nop.Data;
 using MelveVo.Plugin.Search.Elastic.Domain;
 using LinqToDB;
-using LinqToDB.Linq;
+using LinqToDB.Internal.Linq;
 using System.Linq;
 using System.Threading.Tasks;
 using System;

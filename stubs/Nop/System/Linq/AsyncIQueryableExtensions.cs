@@ -29,6 +29,11 @@ public static class AsyncIQueryableExtensions
         return LinqAsync.AnyAsync(source, predicate, cancellationToken);
     }
 
+    public static Task<int> CountAsync<TSource>(this IQueryable<TSource> source, CancellationToken cancellationToken = default)
+    {
+        return LinqAsync.CountAsync(source, cancellationToken);
+    }
+
     /// <summary>One page of the query, with the count of all its rows.</summary>
     public static async Task<IPagedList<T>> ToPagedListAsync<T>(this IQueryable<T> source, int pageIndex, int pageSize)
     {

@@ -39,6 +39,9 @@ public class HostSchemaMigration : Migration
         CreateTableIfNotExists<ProductProductTagMapping>();
         CreateTableIfNotExists<SpecificationAttributeOption>();
         CreateTableIfNotExists<ProductSpecificationAttribute>();
+        CreateTableIfNotExists<SpecificationAttribute>();
+        CreateTableIfNotExists<ProductAttributeCombination>();
+        CreateTableIfNotExists<ProductWarehouseInventory>();
     }
 
     public override void Down()

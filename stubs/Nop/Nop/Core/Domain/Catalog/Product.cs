@@ -19,6 +19,8 @@ public class Product : BaseEntity, ILocalizedEntity, IAclSupported, IStoreMappin
 
     public string FullDescription { get; set; }
 
+    public string MetaKeywords { get; set; }
+
     public int VendorId { get; set; }
 
     public string Sku { get; set; }
@@ -32,6 +34,38 @@ public class Product : BaseEntity, ILocalizedEntity, IAclSupported, IStoreMappin
     public decimal Price { get; set; }
 
     public decimal OldPrice { get; set; }
+
+    public bool CallForPrice { get; set; }
+
+    public bool CustomerEntersPrice { get; set; }
+
+    public int ManageInventoryMethodId { get; set; }
+
+    public ManageInventoryMethod ManageInventoryMethod
+    {
+        get => (ManageInventoryMethod)ManageInventoryMethodId;
+        set => ManageInventoryMethodId = (int)value;
+    }
+
+    public bool UseMultipleWarehouses { get; set; }
+
+    public int StockQuantity { get; set; }
+
+    public int BackorderModeId { get; set; }
+
+    public BackorderMode BackorderMode
+    {
+        get => (BackorderMode)BackorderModeId;
+        set => BackorderModeId = (int)value;
+    }
+
+    public bool AllowOutOfStockOrders { get; set; }
+
+    public bool MarkAsNew { get; set; }
+
+    public DateTime? MarkAsNewStartDateTimeUtc { get; set; }
+
+    public DateTime? MarkAsNewEndDateTimeUtc { get; set; }
 
     public int ApprovedRatingSum { get; set; }
 

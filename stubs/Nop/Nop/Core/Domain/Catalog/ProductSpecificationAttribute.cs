@@ -5,7 +5,11 @@ public class ProductSpecificationAttribute : BaseEntity
 {
     public int ProductId { get; set; }
 
+    public int AttributeTypeId { get; set; }
+
     public int SpecificationAttributeOptionId { get; set; }
+
+    public string CustomValue { get; set; }
 
     public bool AllowFiltering { get; set; }
 

@@ -8,4 +8,6 @@ public class Store : BaseEntity
     public string Url { get; set; }
 
     public int DisplayOrder { get; set; }
+
+    public int DefaultLanguageId { get; set; }
 }

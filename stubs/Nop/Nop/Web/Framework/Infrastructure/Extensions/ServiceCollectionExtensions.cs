@@ -2,6 +2,7 @@
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Nop.Core;
+using Nop.Core.Caching;
 using Nop.Core.Configuration;
 using Nop.Core.Infrastructure;
 using Nop.Data;
@@ -31,6 +32,7 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<IEncryptionService>(new EncryptionService(configuration["EncryptionKey"] ?? string.Empty));
         services.AddScoped(typeof(IRepository<>), typeof(EntityRepository<>));
         services.AddScoped<IEventPublisher, EventPublisher>();
+        services.AddSingleton<IStaticCacheManager, MemoryStaticCacheManager>();
         services.AddScoped<ISettingService, SettingService>();
         services.AddScoped<ILogger, DefaultLogger>();
         services.AddSingleton<AppSettings>();
