@@ -103,6 +103,6 @@ public class EngineClientTests : IClassFixture<ElasticStandInFixture>
 
         public Task WarningAsync(string message, Exception exception = null) => Task.CompletedTask;
 
-        public Task ErrorAsync(string message, Exception exception = null) => Task.CompletedTask;
+        public Task ErrorAsync(string message, Exception exception = null, Nop.Core.Domain.Customers.Customer customer = null) => Task.CompletedTask;
     }
 }

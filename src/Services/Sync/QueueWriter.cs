@@ -2,7 +2,7 @@ using System.Transactions;
 using MelveVo.Plugin.Search.Elastic.Domain;
 using MelveVo.Plugin.Search.Elastic.Logger;
 using LinqToDB;
-using LinqToDB.Linq;
+using LinqToDB.Internal.Linq;
 using Nop.Core.Caching;
 using Nop.Services.Logging;
 

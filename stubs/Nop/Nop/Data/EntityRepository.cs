@@ -69,6 +69,21 @@ public class EntityRepository<TEntity> : IRepository<TEntity> where TEntity : Ba
             await _eventPublisher.PublishAsync(new EntityUpdatedEvent<TEntity>(entity));
     }
 
+    public async Task UpdateAsync(IList<TEntity> entities, bool publishEvent = true)
+    {
+        await using (var db = new DataConnection(Options))
+        await using (var transaction = await db.BeginTransactionAsync())
+        {
+            foreach (var entity in entities)
+                await db.UpdateAsync(entity);
+            await transaction.CommitAsync();
+        }
+
+        if (publishEvent)
+            foreach (var entity in entities)
+                await _eventPublisher.PublishAsync(new EntityUpdatedEvent<TEntity>(entity));
+    }
+
     public async Task DeleteAsync(TEntity entity, bool publishEvent = true)
     {
         await using (var db = new DataConnection(Options))
@@ -76,6 +91,17 @@ public class EntityRepository<TEntity> : IRepository<TEntity> where TEntity : Ba
 
         if (publishEvent)
             await _eventPublisher.PublishAsync(new EntityDeletedEvent<TEntity>(entity));
+    }
+
+    public async Task DeleteAsync(IList<TEntity> entities, bool publishEvent = true)
+    {
+        var ids = entities.Select(e => e.Id).ToList();
+        await using (var db = new DataConnection(Options))
+            await db.GetTable<TEntity>().Where(e => ids.Contains(e.Id)).DeleteAsync();
+
+        if (publishEvent)
+            foreach (var entity in entities)
+                await _eventPublisher.PublishAsync(new EntityDeletedEvent<TEntity>(entity));
     }
 
     public async Task<int> DeleteAsync(Expression<Func<TEntity, bool>> predicate)

@@ -20,7 +20,11 @@ public interface IRepository<TEntity> where TEntity : BaseEntity
 
     Task UpdateAsync(TEntity entity, bool publishEvent = true);
 
+    Task UpdateAsync(IList<TEntity> entities, bool publishEvent = true);
+
     Task DeleteAsync(TEntity entity, bool publishEvent = true);
+
+    Task DeleteAsync(IList<TEntity> entities, bool publishEvent = true);
 
     Task<int> DeleteAsync(Expression<Func<TEntity, bool>> predicate);
 }

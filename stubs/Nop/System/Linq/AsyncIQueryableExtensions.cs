@@ -34,6 +34,17 @@ public static class AsyncIQueryableExtensions
         return LinqAsync.CountAsync(source, cancellationToken);
     }
 
+    public static Task<int> CountAsync<TSource>(this IQueryable<TSource> source, Expression<Func<TSource, bool>> predicate,
+        CancellationToken cancellationToken = default)
+    {
+        return LinqAsync.CountAsync(source, predicate, cancellationToken);
+    }
+
+    public static Task<TSource> MinAsync<TSource>(this IQueryable<TSource> source, CancellationToken cancellationToken = default)
+    {
+        return LinqAsync.MinAsync(source, cancellationToken);
+    }
+
     /// <summary>One page of the query, with the count of all its rows.</summary>
     public static async Task<IPagedList<T>> ToPagedListAsync<T>(this IQueryable<T> source, int pageIndex, int pageSize)
     {

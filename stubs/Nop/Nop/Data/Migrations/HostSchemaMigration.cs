@@ -6,6 +6,7 @@ using Nop.Core.Domain.Configuration;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Localization;
 using Nop.Core.Domain.Logging;
+using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Security;
 using Nop.Core.Domain.Stores;
 using Nop.Data.Extensions;
@@ -42,6 +43,9 @@ public class HostSchemaMigration : Migration
         CreateTableIfNotExists<SpecificationAttribute>();
         CreateTableIfNotExists<ProductAttributeCombination>();
         CreateTableIfNotExists<ProductWarehouseInventory>();
+        CreateTableIfNotExists<ProductReview>();
+        CreateTableIfNotExists<Order>();
+        CreateTableIfNotExists<OrderItem>();
     }
 
     public override void Down()

@@ -1,4 +1,5 @@
 // Stand-in for nopCommerce: written from how the plug-in calls it.
+using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Logging;
 using Nop.Data;
 
@@ -27,5 +28,5 @@ public class DefaultLogger : ILogger
 
     public Task WarningAsync(string message, Exception exception = null) => InsertLogAsync(LogLevel.Warning, message, exception);
 
-    public Task ErrorAsync(string message, Exception exception = null) => InsertLogAsync(LogLevel.Error, message, exception);
+    public Task ErrorAsync(string message, Exception exception = null, Customer customer = null) => InsertLogAsync(LogLevel.Error, message, exception);
 }

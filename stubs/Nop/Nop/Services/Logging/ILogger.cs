@@ -1,4 +1,6 @@
 // Stand-in for nopCommerce: written from how the plug-in calls it.
+using Nop.Core.Domain.Customers;
+
 namespace Nop.Services.Logging;
 
 /// <summary>The store's log.</summary>
@@ -8,5 +10,5 @@ public interface ILogger
 
     Task WarningAsync(string message, Exception exception = null);
 
-    Task ErrorAsync(string message, Exception exception = null);
+    Task ErrorAsync(string message, Exception exception = null, Customer customer = null);
 }

@@ -17,6 +17,8 @@ public class CatalogSettings : ISettings
 
     public bool AllowProductSorting { get; set; } = true;
 
+    public bool ShowProductReviewsPerStore { get; set; }
+
     /// <summary>System name of the plug-in that answers keyword searches; empty for the catalogue's own search.</summary>
     public string ActiveSearchProviderSystemName { get; set; }
 

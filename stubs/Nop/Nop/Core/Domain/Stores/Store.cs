@@ -10,4 +10,6 @@ public class Store : BaseEntity
     public int DisplayOrder { get; set; }
 
     public int DefaultLanguageId { get; set; }
+
+    public bool Deleted { get; set; }
 }

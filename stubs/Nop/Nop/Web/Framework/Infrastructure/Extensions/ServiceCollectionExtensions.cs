@@ -46,12 +46,31 @@ public static class ServiceCollectionExtensions
         services.AddScoped<ILocalizationService, LocalizationService>();
         services.AddScoped<ICategoryService, CategoryService>();
         services.AddScoped<IProductService, ProductService>();
+        services.AddSingleton<ILocker, MemoryLocker>();
+        services.AddSingleton<IStaticCacheManager, MemoryStaticCacheManager>();
+        services.AddTransient(typeof(Lazy<>), typeof(LazyInstance<>));
 
         var settingsTypes = AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic)
             .SelectMany(NameCompatibilityManager.GetLoadableTypes)
             .Where(t => typeof(ISettings).IsAssignableFrom(t) && t.IsClass && !t.IsAbstract);
         foreach (var type in settingsTypes)
             services.AddScoped(type, provider => provider.GetRequiredService<ISettingService>().LoadSetting(type));
+
+        return services;
+    }
+
+    /// <summary>
+    /// Registers every <see cref="IConsumer{T}"/> class of the loaded assemblies, once for each event it handles,
+    /// so that the event publisher hands it the events.
+    /// </summary>
+    public static IServiceCollection AddConsumers(this IServiceCollection services)
+    {
+        var consumerTypes = AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic)
+            .SelectMany(NameCompatibilityManager.GetLoadableTypes)
+            .Where(t => t.IsClass && !t.IsAbstract && !t.IsGenericTypeDefinition);
+        foreach (var type in consumerTypes)
+            foreach (var consumer in type.GetInterfaces().Where(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IConsumer<>)))
+                services.AddScoped(consumer, type);
 
         return services;
     }
