@@ -149,8 +149,6 @@ public static class IndexFields
 
     public const string Gtins = Gtin;
 
-    public const string Code = Codes;
-
     public const string CodeText = CodesPrefix;
 
     public const string CodeNGrams = CodesTrigram;
