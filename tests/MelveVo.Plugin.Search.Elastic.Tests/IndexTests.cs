@@ -6,13 +6,11 @@ using MelveVo.Plugin.Search.Elastic.Services.Engine;
 using MelveVo.Plugin.Search.Elastic.Services.Index;
 using MelveVo.Plugin.Search.Elastic.Services.Query;
 using MelveVo.Plugin.Search.Elastic.Services.Sync;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Localization;
 using Nop.Core.Domain.Stores;
 using Nop.Data;
-using Nop.Web.Framework.Infrastructure.Extensions;
 
 namespace MelveVo.Plugin.Search.Elastic.Tests;
 
@@ -26,19 +24,18 @@ public class IndexTests : IClassFixture<TestDatabase>, IClassFixture<ElasticStan
 
     public IndexTests(TestDatabase database, ElasticStandInFixture engine)
     {
-        var configuration = new ConfigurationBuilder()
-            .AddInMemoryCollection(new Dictionary<string, string> { ["ConnectionStrings:Nop"] = database.ConnectionString })
-            .Build();
-        var services = new ServiceCollection();
-        services.AddNopServices(configuration, AppContext.BaseDirectory);
+        var services = database.Services;
         services.AddSingleton(new ElasticSearchSettings { ServerUrls = engine.BaseUrl, RatingMinReviews = 1 });
         services.AddSingleton(new ZENDATRALogger());
         services.AddSingleton<EngineConnectionPool>();
         services.AddSingleton<CircuitBreaker>();
         services.AddScoped<IEngineClient, EngineClient>();
         services.AddScoped<IElasticStateStore, ElasticStateStore>();
+        services.AddScoped<IQueueWriter, QueueWriter>();
+        services.AddSingleton<ISyncKicker, SyncKicker>();
+        services.AddScoped<IDocStateGuard, DocStateGuard>();
+        services.AddScoped<IStatsService, StatsService>();
         services.AddScoped<ISynonymService, SynonymService>();
-        services.AddScoped<IStatsService, NoStats>();
         services.AddScoped<IIndexSchemaBuilder, IndexSchemaBuilder>();
         services.AddScoped<IIndexManager, IndexManager>();
         services.AddScoped<IProductDocumentBuilder, ProductDocumentBuilder>();
@@ -53,7 +50,7 @@ public class IndexTests : IClassFixture<TestDatabase>, IClassFixture<ElasticStan
         return entity;
     }
 
-    /// <summary>Two languages, the store, and a published product with its category path, manufacturer and codes.</summary>
+    /// <summary>Two languages, the store, and a published product with its category path, manufacturer, codes and sales.</summary>
     private async Task<(Product Published, Product Unpublished, Product Deleted)> SeedAsync()
     {
         if (!Get<IRepository<Language>>().Table.Any())
@@ -76,6 +73,7 @@ public class IndexTests : IClassFixture<TestDatabase>, IClassFixture<ElasticStan
         await InsertAsync(new LocalizedProperty { EntityId = published.Id, LanguageId = 2, LocaleKeyGroup = nameof(Product), LocaleKey = nameof(Product.Name), LocaleValue = "Roter Schuh" });
         await InsertAsync(new ProductCategory { ProductId = published.Id, CategoryId = category.Id, DisplayOrder = 7 });
         await InsertAsync(new ProductManufacturer { ProductId = published.Id, ManufacturerId = manufacturer.Id, DisplayOrder = 2, IsFeaturedProduct = true });
+        await InsertAsync(new Domain.ElasticProductStats { ProductId = published.Id, BestSellerScore = 1.5m, UnitsSold = 3, RatingCount = 1, RatingAvg = 4m, RatingBayes = 4.2m, UpdatedOnUtc = DateTime.UtcNow });
         var unpublished = await InsertAsync(new Product { Name = "Hidden shoe", VisibleIndividually = true });
         var deleted = await InsertAsync(new Product { Name = "Gone shoe", Published = true, Deleted = true, VisibleIndividually = true });
         return (published, unpublished, deleted);
@@ -176,6 +174,8 @@ public class IndexTests : IClassFixture<TestDatabase>, IClassFixture<ElasticStan
         Assert.Equal(40m, (decimal)document["price_sort"]);
         Assert.True((bool)document["on_sale"]);
         Assert.True((bool)document["in_stock"]);
+        Assert.Equal(1.5m, (decimal)document["pop"]);
+        Assert.Equal(4.2m, (decimal)document["stats"]![0]!["rb"]);
         Assert.Equal("2026-01-02T03:04:05Z", (string)document["created_on"]);
         Assert.Equal(Get<IRepository<Product>>().Table.Count(product => product.Published && !product.Deleted && product.VisibleIndividually),
             await builder.CountEligibleProductsAsync());
@@ -208,14 +208,5 @@ public class IndexTests : IClassFixture<TestDatabase>, IClassFixture<ElasticStan
                 foreach (var (subField, _) in nested)
                     Assert.True(property["properties"]?[subField] != null, $"{field}.{subField} is not mapped");
         }
-    }
-
-    /// <summary>No sales or ratings yet; stands in until the stats service is in the build.</summary>
-    private sealed class NoStats : IStatsService
-    {
-        public Task RefreshAsync(CancellationToken cancellationToken = default) => Task.CompletedTask;
-        public Task<bool> IsStatsReadyAsync() => Task.FromResult(false);
-        public Task<decimal> GetRatingMeanAsync() => Task.FromResult(0m);
-        public Task<IList<Domain.ElasticProductStats>> GetStatsAsync(IList<int> productIds) => Task.FromResult<IList<Domain.ElasticProductStats>>([]);
     }
 }
