@@ -1,5 +1,7 @@
 using MelveVo.Plugin.Search.Elastic.Logger;
 using MelveVo.Plugin.Search.Elastic.Services.Engine;
+using MelveVo.Plugin.Search.Elastic.Services.Index;
+using MelveVo.Plugin.Search.Elastic.Services.Query;
 using MelveVo.Plugin.Search.Elastic.Services.Sync;
 using Microsoft.Extensions.DependencyInjection;
 using Nop.Web.Framework.Infrastructure.Extensions;
@@ -18,6 +20,9 @@ public class SyncDatabase : TestDatabase
         Services.AddSingleton<EngineConnectionPool>();
         Services.AddSingleton<CircuitBreaker>();
         Services.AddScoped<IEngineClient, EngineClient>();
+        Services.AddScoped<IIndexSchemaBuilder, IndexSchemaBuilder>();
+        Services.AddScoped<IIndexManager, IndexManager>();
+        Services.AddScoped<ISynonymService, SynonymService>();
         Services.AddScoped<IElasticStateStore, ElasticStateStore>();
         Services.AddScoped<IQueueWriter, QueueWriter>();
         Services.AddSingleton<ISyncKicker, SyncKicker>();
