@@ -1,3 +1,4 @@
+using MelveVo.Plugin.Search.Elastic.Domain;
 using MelveVo.Plugin.Search.Elastic.Logger;
 using MelveVo.Plugin.Search.Elastic.Services.Query;
 using MelveVo.Plugin.Search.Elastic.Services.Sorting;
@@ -55,7 +56,7 @@ namespace MelveVo.Plugin.Search.Elastic
                 ScopeId = 10,
                 ServerUrls = "",
                 CloudId = "",
-                AuthTypeId = (int)ElasticAuthenticationType.None,
+                AuthTypeId = (int)EngineAuthType.None,
                 UserName = "",
                 Password = "",
                 ApiKey = "",
@@ -69,7 +70,7 @@ namespace MelveVo.Plugin.Search.Elastic
                 MaxProviderResults = 1000,
                 AutocompleteShowSku = true,
                 AutocompleteShowPrice = true,
-                DescriptionSearchModeId = (int)DescriptionSearchMode.Words,
+                DescriptionSearchModeId = (int)DescriptionSearchMode.WhenRequested,
                 SearchMetaKeywords = true,
                 NameBoost = 6m,
                 BrandBoost = 4m,
@@ -101,7 +102,7 @@ namespace MelveVo.Plugin.Search.Elastic
                 VendorDefaultSort = 100,
                 TagDefaultSort = 100,
                 OutOfStockLast = false,
-                NewestDateSourceId = (int)NewestDateSource.CreatedOnUtc,
+                NewestDateSourceId = (int)NewestDateSource.CreatedOn,
                 BestSellersHalfLifeDays = 30,
                 BestSellersWindowDays = 365,
                 BestSellersCountPending = false,
@@ -122,16 +123,16 @@ namespace MelveVo.Plugin.Search.Elastic
 
         public override string GetConfigurationPageUrl()
         {
-            return _webHelper.GetStoreLocation() + "Admin/ElasticSearch/Configure";
+            return _webHelper.GetStoreLocation() + "Admin/ElasticSearchSettings/Configure";
         }
 
         public override async Task InstallAsync()
         {
             await _settingService.SaveSettingAsync(CreateDefaultSettings());
 
-            await EnsureTaskAsync("Elastic master sync", "MelveVo.Plugin.Search.Elastic.Tasks.ElasticMasterSyncTask", 30);
-            await EnsureTaskAsync("Elastic stats flush", "MelveVo.Plugin.Search.Elastic.Tasks.ElasticStatsFlushTask", 3600);
-            await EnsureTaskAsync("Elastic stats rollup", "MelveVo.Plugin.Search.Elastic.Tasks.ElasticStatsRollupTask", 86400);
+            await EnsureTaskAsync(ElasticDefaults.ProcessQueueTaskName, ElasticDefaults.ProcessQueueTaskType, ElasticDefaults.ProcessQueueTaskSeconds);
+            await EnsureTaskAsync(ElasticDefaults.RefreshStatsTaskName, ElasticDefaults.RefreshStatsTaskType, ElasticDefaults.RefreshStatsTaskSeconds);
+            await EnsureTaskAsync(ElasticDefaults.ReconcileTaskName, ElasticDefaults.ReconcileTaskType, ElasticDefaults.ReconcileTaskSeconds);
 
             if (!_widgetSettings.ActiveWidgetSystemNames.Contains(PluginDescriptor.SystemName))
             {
@@ -148,9 +149,9 @@ namespace MelveVo.Plugin.Search.Elastic
         {
             await _settingService.DeleteSettingAsync<ElasticSearchSettings>();
 
-            await DeleteTaskAsync("MelveVo.Plugin.Search.Elastic.Tasks.ElasticMasterSyncTask");
-            await DeleteTaskAsync("MelveVo.Plugin.Search.Elastic.Tasks.ElasticStatsFlushTask");
-            await DeleteTaskAsync("MelveVo.Plugin.Search.Elastic.Tasks.ElasticStatsRollupTask");
+            await DeleteTaskAsync(ElasticDefaults.ProcessQueueTaskType);
+            await DeleteTaskAsync(ElasticDefaults.RefreshStatsTaskType);
+            await DeleteTaskAsync(ElasticDefaults.ReconcileTaskType);
 
             if (_widgetSettings.ActiveWidgetSystemNames.Contains(PluginDescriptor.SystemName))
             {

@@ -9,6 +9,14 @@ namespace MelveVo.Plugin.Search.Elastic
         public static string SystemName2All => "MelveVo.ElasticSearch*";
         public static string SystemName3 => "Melvevo.Search.Elastic";
         public static string Folder => "MelveVo_Plugin_Search_Elastic";
+        /// <summary>
+        /// The store's search page route, which the "did you mean" link points at.
+        /// </summary>
+        public static string FacetsRouteName => "ProductSearch";
+        /// <summary>
+        /// The key under which the search notice's errors are logged at most once a minute.
+        /// </summary>
+        public static string Component => "SearchNotice";
         public const int ReleaseVersion = 101;
         /// <summary>
         /// The date when the nopCommerce version was released.

@@ -80,12 +80,12 @@ public class SystemWarningCreatedEventConsumer : IConsumer<SystemWarningCreatedE
 
         if (normalized == "1" || normalized.Equals(IElasticStateStore.ValueTrue, StringComparison.OrdinalIgnoreCase))
         {
-            return null;
+            return string.Empty;
         }
 
         if (normalized == "0" || normalized.Equals(IElasticStateStore.ValueFalse, StringComparison.OrdinalIgnoreCase))
         {
-            return string.Empty;
+            return null;
         }
 
         return normalized;
@@ -231,9 +231,9 @@ public class SystemWarningCreatedEventConsumer : IConsumer<SystemWarningCreatedE
         var utcNow = DateTime.UtcNow;
         var tasks = new (string TaskType, string Name)[]
         {
-            (PluginScheduledTasksBootstrapper.SyncDeltaTaskType, PluginScheduledTasksBootstrapper.DefaultSyncDeltaName),
-            (PluginScheduledTasksBootstrapper.SyncFullTaskType, PluginScheduledTasksBootstrapper.DefaultSyncFullName),
-            (PluginScheduledTasksBootstrapper.ReconciliationLastResultTaskType, PluginScheduledTasksBootstrapper.DefaultReconciliationLastResultName)
+            (ElasticDefaults.ProcessQueueTaskType, ElasticDefaults.ProcessQueueTaskName),
+            (ElasticDefaults.RefreshStatsTaskType, ElasticDefaults.RefreshStatsTaskName),
+            (ElasticDefaults.ReconcileTaskType, ElasticDefaults.ReconcileTaskName)
         };
 
         foreach (var (taskType, name) in tasks)
@@ -267,7 +267,7 @@ public class SystemWarningCreatedEventConsumer : IConsumer<SystemWarningCreatedE
         var warningText = await _localizationService.GetResourceAsync("Plugins.Field.Search.Elastic." + resourceName);
         var linkText = await _localizationService.GetResourceAsync("Plugins.Field.Search.Elastic.Warning.Link");
         var detail = string.Format(CultureInfo.InvariantCulture, warningText, args);
-        var pluginUrl = _webHelper.GetStoreLocation() + "Admin/Search_ElasticPlugin/ConfigureCustomer";
+        var pluginUrl = _webHelper.GetStoreLocation() + "Admin/ElasticSearchSettings/Configure";
 
         eventMessage.SystemWarnings.Add(new SystemWarningModel
         {
