@@ -23,4 +23,10 @@ public interface ILocalizationService
 
     /// <summary>The enum value's resource ("Enums.{type}.{value}"), else its name.</summary>
     Task<string> GetLocalizedEnumAsync<TEnum>(TEnum enumValue, int? languageId = null) where TEnum : struct;
+
+    /// <summary>Adds or replaces the resources in the language, or in every language when none is given.</summary>
+    Task AddOrUpdateLocaleResourceAsync(IDictionary<string, string> resources, int? languageId = null);
+
+    /// <summary>Deletes the resources from the language, or from every language when none is given.</summary>
+    Task DeleteLocaleResourcesAsync(IList<string> resourceNames, int? languageId = null);
 }

@@ -12,12 +12,15 @@ public class LocalizationService : ILocalizationService
 {
     private readonly IRepository<LocaleStringResource> _resourceRepository;
     private readonly IRepository<LocalizedProperty> _localizedPropertyRepository;
+    private readonly IRepository<Language> _languageRepository;
     private readonly IWorkContext _workContext;
 
     public LocalizationService(IRepository<LocaleStringResource> resourceRepository,
         IRepository<LocalizedProperty> localizedPropertyRepository,
+        IRepository<Language> languageRepository,
         IWorkContext workContext)
     {
+        _languageRepository = languageRepository;
         _resourceRepository = resourceRepository;
         _localizedPropertyRepository = localizedPropertyRepository;
         _workContext = workContext;
@@ -69,5 +72,39 @@ public class LocalizationService : ILocalizationService
         var value = await GetResourceAsync(key, language, false, string.Empty, true);
 
         return string.IsNullOrEmpty(value) ? enumValue.ToString() : value;
+    }
+
+    public async Task AddOrUpdateLocaleResourceAsync(IDictionary<string, string> resources, int? languageId = null)
+    {
+        var languageIds = languageId.HasValue
+            ? new List<int> { languageId.Value }
+            : await _languageRepository.Table.Select(l => l.Id).ToListAsync();
+        var names = resources.Keys.Select(k => k.ToLowerInvariant()).ToList();
+
+        foreach (var id in languageIds)
+        {
+            var existing = (await _resourceRepository.Table.Where(r => r.LanguageId == id && names.Contains(r.ResourceName.ToLower())).ToListAsync())
+                .GroupBy(r => r.ResourceName.ToLowerInvariant()).ToDictionary(g => g.Key, g => g.First());
+            var added = new List<LocaleStringResource>();
+            foreach (var (name, value) in resources)
+            {
+                if (existing.TryGetValue(name.ToLowerInvariant(), out var resource))
+                {
+                    resource.ResourceValue = value;
+                    await _resourceRepository.UpdateAsync(resource);
+                }
+                else
+                    added.Add(new LocaleStringResource { LanguageId = id, ResourceName = name, ResourceValue = value });
+            }
+
+            if (added.Count > 0)
+                await _resourceRepository.InsertAsync(added);
+        }
+    }
+
+    public async Task DeleteLocaleResourcesAsync(IList<string> resourceNames, int? languageId = null)
+    {
+        var names = resourceNames.Select(k => k.ToLowerInvariant()).ToList();
+        await _resourceRepository.DeleteAsync(r => names.Contains(r.ResourceName.ToLower()) && (languageId == null || r.LanguageId == languageId));
     }
 }

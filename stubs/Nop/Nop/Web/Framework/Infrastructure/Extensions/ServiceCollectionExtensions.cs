@@ -38,6 +38,7 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<AppSettings>();
         services.AddScoped<IWorkContext, WorkContext>();
         services.AddScoped<IStoreContext, StoreContext>();
+        services.AddScoped<IWebHelper, WebHelper>();
         services.AddScoped<IStoreService, StoreService>();
         services.AddScoped<IStoreMappingService, StoreMappingService>();
         services.AddScoped<ICustomerService, CustomerService>();
