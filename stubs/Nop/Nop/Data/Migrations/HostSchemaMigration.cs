@@ -7,6 +7,7 @@ using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Localization;
 using Nop.Core.Domain.Logging;
 using Nop.Core.Domain.Orders;
+using Nop.Core.Domain.ScheduleTasks;
 using Nop.Core.Domain.Security;
 using Nop.Core.Domain.Stores;
 using Nop.Data.Extensions;
@@ -46,6 +47,7 @@ public class HostSchemaMigration : Migration
         CreateTableIfNotExists<ProductReview>();
         CreateTableIfNotExists<Order>();
         CreateTableIfNotExists<OrderItem>();
+        CreateTableIfNotExists<ScheduleTask>();
     }
 
     public override void Down()

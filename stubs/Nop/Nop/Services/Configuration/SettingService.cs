@@ -2,6 +2,7 @@
 using System.ComponentModel;
 using System.Linq.Expressions;
 using System.Reflection;
+using Nop.Core.ComponentModel;
 using Nop.Core.Configuration;
 using Nop.Core.Domain.Configuration;
 using Nop.Data;
@@ -12,6 +13,11 @@ namespace Nop.Services.Configuration;
 public class SettingService : ISettingService
 {
     private readonly IRepository<Setting> _settingRepository;
+
+    static SettingService()
+    {
+        TypeDescriptor.AddAttributes(typeof(List<string>), new TypeConverterAttribute(typeof(GenericListTypeConverter<string>)));
+    }
 
     public SettingService(IRepository<Setting> settingRepository)
     {

@@ -13,6 +13,7 @@ using Nop.Services.Customers;
 using Nop.Services.Events;
 using Nop.Services.Localization;
 using Nop.Services.Logging;
+using Nop.Services.ScheduleTasks;
 using Nop.Services.Security;
 using Nop.Services.Stores;
 
@@ -39,6 +40,7 @@ public static class ServiceCollectionExtensions
         services.AddScoped<IWorkContext, WorkContext>();
         services.AddScoped<IStoreContext, StoreContext>();
         services.AddScoped<IWebHelper, WebHelper>();
+        services.AddScoped<IScheduleTaskService, ScheduleTaskService>();
         services.AddScoped<IStoreService, StoreService>();
         services.AddScoped<IStoreMappingService, StoreMappingService>();
         services.AddScoped<ICustomerService, CustomerService>();
