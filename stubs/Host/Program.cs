@@ -1,5 +1,7 @@
 // Stand-in for the nopCommerce web application: it does the store's part for the plug-in and no more.
 using MelveVo.Plugin.Search.Elastic.Data;
+using MelveVo.Plugin.Search.Elastic.Logger;
+using MelveVo.Plugin.Search.Elastic.Services.Sync;
 using Nop.Core.Infrastructure;
 using Nop.Data.Migrations;
 using Nop.Web.Framework.Infrastructure.Extensions;
@@ -14,9 +16,23 @@ MigrationManager.ApplyUpMigrations(connectionString, typeof(SchemaMigration).Ass
 
 builder.Services.AddNopServices(builder.Configuration, builder.Environment.ContentRootPath);
 
+// The event consumers of the store and the plug-in, found by scanning for IConsumer<> as the store does.
+builder.Services.AddConsumers();
+
+// The plug-in's sync services that its catalogue consumers use, as its startup registers them.
+builder.Services.AddScoped(_ => new ZENDATRALogger(true));
+builder.Services.AddScoped<IElasticStateStore, ElasticStateStore>();
+builder.Services.AddScoped<IQueueWriter, QueueWriter>();
+builder.Services.AddSingleton<ISyncKicker, SyncKicker>();
+builder.Services.AddScoped<IDocStateGuard, DocStateGuard>();
+
 var app = builder.Build();
 EngineContext.Current.ServiceProvider = app.Services;
 
 app.MapGet("/", () => "Store host is running.");
+
+// The seed catalogue for an empty database, and the product endpoint that changes the catalogue.
+await app.Services.SeedCatalogAsync(Path.Combine(builder.Environment.ContentRootPath, "seed.json"));
+app.MapCatalogEndpoints();
 
 app.Run();
