@@ -10,7 +10,7 @@ using MelveVo.Plugin.Search.Elastic.Logger;
 using MelveVo.Plugin.Search.Elastic.Services.Engine;
 using MelveVo.Plugin.Search.Elastic.Services.Index;
 using LinqToDB;
-using LinqToDB.Linq;
+using LinqToDB.Internal.Linq;
 using Nop.Core;
 using Nop.Core.Caching;
 using Nop.Core.Domain.Catalog;
