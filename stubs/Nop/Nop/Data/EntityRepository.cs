@@ -3,6 +3,7 @@ using System.Linq.Expressions;
 using LinqToDB;
 using LinqToDB.Data;
 using Nop.Core;
+using Nop.Core.Caching;
 using Nop.Core.Events;
 using Nop.Services.Events;
 
@@ -25,7 +26,7 @@ public class EntityRepository<TEntity> : IRepository<TEntity> where TEntity : Ba
     /// <summary>Each query opens and closes its own connection.</summary>
     public IQueryable<TEntity> Table => new DataContext(Options).GetTable<TEntity>();
 
-    public async Task<TEntity> GetByIdAsync(int? id)
+    public async Task<TEntity> GetByIdAsync(int? id, Func<ICacheKeyService, CacheKey> getCacheKey = null, bool includeDeleted = true)
     {
         return id is null or 0 ? null : await Table.FirstOrDefaultAsync(e => e.Id == id);
     }

@@ -1,6 +1,7 @@
 // Stand-in for nopCommerce: written from how the plug-in calls it.
 using System.Linq.Expressions;
 using Nop.Core;
+using Nop.Core.Caching;
 
 namespace Nop.Data;
 
@@ -10,7 +11,8 @@ public interface IRepository<TEntity> where TEntity : BaseEntity
     /// <summary>A linq2db query over the table.</summary>
     IQueryable<TEntity> Table { get; }
 
-    Task<TEntity> GetByIdAsync(int? id);
+    /// <summary>The entity with the id; the cache key and the deleted flag are the store's and change nothing here.</summary>
+    Task<TEntity> GetByIdAsync(int? id, Func<ICacheKeyService, CacheKey> getCacheKey = null, bool includeDeleted = true);
 
     Task<IList<TEntity>> GetByIdsAsync(IList<int> ids);
 
