@@ -13,6 +13,7 @@ using Nop.Services.Customers;
 using Nop.Services.Events;
 using Nop.Services.Localization;
 using Nop.Services.Logging;
+using Nop.Services.Messages;
 using Nop.Services.ScheduleTasks;
 using Nop.Services.Security;
 using Nop.Services.Stores;
@@ -50,6 +51,7 @@ public static class ServiceCollectionExtensions
         services.AddScoped<ICategoryService, CategoryService>();
         services.AddScoped<IProductService, ProductService>();
         services.AddSingleton<ILocker, MemoryLocker>();
+        services.AddScoped<INotificationService, NotificationService>();
         services.AddSingleton<IStaticCacheManager, MemoryStaticCacheManager>();
         services.AddTransient(typeof(Lazy<>), typeof(LazyInstance<>));
 
