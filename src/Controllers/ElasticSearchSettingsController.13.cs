@@ -31,11 +31,11 @@ public partial class ElasticSearchSettingsController : BaseAdminController
         await ValidateEnumValueAsync(nameof(model.AuthTypeId), model.AuthTypeId, AllowedAuthTypeIds);
 
         var usernameClean = (model.UserName ?? string.Empty).Trim();
-        if (model.AuthTypeId == (int)ElasticAuthenticationType.Basic && usernameClean.Length == 0)
+        if (model.AuthTypeId == (int)EngineAuthType.Basic && usernameClean.Length == 0)
             await AddModelErrorAsync(nameof(model.UserName), "Plugins.Search.Elastic.UserNameRequiredForBasic");
 
         var hasApiKey = !model.ClearApiKey && (!string.IsNullOrWhiteSpace(model.ApiKey) || !string.IsNullOrEmpty(_settings.ApiKey));
-        if (model.AuthTypeId == (int)ElasticAuthenticationType.ApiKey && !hasApiKey)
+        if (model.AuthTypeId == (int)EngineAuthType.ApiKey && !hasApiKey)
             await AddModelErrorAsync(nameof(model.ApiKey), "Plugins.Search.Elastic.ApiKeyRequired");
 
         var cleanedFingerprint = NormalizeCertificateFingerprint(model.CertificateFingerprint);

@@ -14,6 +14,7 @@ using Nop.Services.Events;
 using Nop.Services.Localization;
 using Nop.Services.Logging;
 using Nop.Services.Messages;
+using Nop.Services.Plugins;
 using Nop.Services.ScheduleTasks;
 using Nop.Services.Security;
 using Nop.Services.Stores;
@@ -52,6 +53,7 @@ public static class ServiceCollectionExtensions
         services.AddScoped<IProductService, ProductService>();
         services.AddSingleton<ILocker, MemoryLocker>();
         services.AddScoped<INotificationService, NotificationService>();
+        services.AddScoped<IPluginService, PluginService>();
         services.AddSingleton<IStaticCacheManager, MemoryStaticCacheManager>();
         services.AddTransient(typeof(Lazy<>), typeof(LazyInstance<>));
 
