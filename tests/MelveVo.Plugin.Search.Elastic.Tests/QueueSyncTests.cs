@@ -108,7 +108,9 @@ public class RebuildServiceTests : IClassFixture<SyncTestHost>
         _host.Gate = null;
         Assert.Equal(RebuildStatus.Cancelled, state.Status);
         Assert.Equal("first", state.Reason);
-        Assert.NotEqual(state.IndexName, await _host.Get<IIndexManager>().GetServingIndexNameAsync());
+        // cancelled before or after its generation was created: no cancelled generation serves
+        var serving = await _host.Get<IIndexManager>().GetServingIndexNameAsync();
+        Assert.True(state.IndexName == null || state.IndexName != serving);
     }
 }
 
