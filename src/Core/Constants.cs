@@ -1,5 +1,4 @@
 using MelveVo.Plugin.Search.Elastic.Indexing;
-using MelveVo.Plugin.Search.Elastic.Services.Index;
 
 namespace MelveVo.Plugin.Search.Elastic.Core;
 
@@ -17,7 +16,4 @@ public static class Constants
     public const string StateKeyStatsFullPushPending = ElasticDefaults.StateStatsPushAll;
 
     public const string ReasonDocumentMissing = BatchOperation.DocumentMissingExceptionType;
-
-    /// <summary>The document field the stats push updates.</summary>
-    public const string TargetRating = IndexFields.Stats;
 }

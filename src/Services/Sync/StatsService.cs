@@ -511,19 +511,19 @@ public class StatsService : IStatsService
                 if (item.StoreId == 0)
                     lane0 = item;
 
-                var lane = new JsonObject { ["storeId"] = item.StoreId, ["bestSellerScore"] = item.BestSellerScore, ["unitsSold"] = item.UnitsSold, ["count"] = item.RatingCount, ["average"] = item.RatingAvg };
+                var lane = new JsonObject { [IndexFields.NestedStoreId] = item.StoreId, [IndexFields.NestedBestSeller] = item.BestSellerScore, [IndexFields.NestedUnits] = item.UnitsSold, [IndexFields.NestedRatingCount] = item.RatingCount, [IndexFields.NestedRatingAvg] = item.RatingAvg };
 
                 if (item.RatingBayes.HasValue)
-                    lane["bayes"] = item.RatingBayes.Value;
+                    lane[IndexFields.NestedRatingBayes] = item.RatingBayes.Value;
 
                 lanes.Add(lane);
             }
         }
 
-        // The store-0 lane also supplies the top-level defaults of the nested object.
-        var summary = new JsonObject { ["bestSellerScore"] = lane0?.BestSellerScore ?? 0m, ["lanes"] = lanes, ["bayes"] = lane0?.RatingBayes };
+        // The store-0 lane also supplies the document's top-level values beside the nested lanes, as the document builder writes them.
+        var summary = new JsonObject { [IndexFields.Popularity] = lane0?.BestSellerScore ?? 0m, [IndexFields.Stats] = lanes, [IndexFields.RatingBayes] = lane0?.RatingBayes };
 
-        return new JsonObject { [MelveVo.Plugin.Search.Elastic.Core.Constants.TargetRating] = summary }.ToJsonString();
+        return summary.ToJsonString();
     }
 
     /// <summary>
