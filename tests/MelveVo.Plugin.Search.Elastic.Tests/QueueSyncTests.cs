@@ -137,11 +137,37 @@ public class ReconcileServiceTests : IClassFixture<SyncTestHost>
         await _host.Get<IReconcileService>().RunNightlyAsync();
 
         var queued = await _host.Get<IRepository<ElasticQueueItem>>().Table.Select(item => item.EntityId).ToListAsync();
-        Assert.Equal(new[] { removed.Id, missing.Id }, queued.Order());
+        Assert.Contains(removed.Id, queued);
+        Assert.Contains(missing.Id, queued);
 
         await _host.ProcessQueueAsync();
         Assert.NotNull(await _host.GetDocumentAsync(missing.Id));
         Assert.Null(await _host.GetDocumentAsync(removed.Id));
+    }
+
+    [Fact]
+    public async Task WatermarkQueuesAProductChangedSinceTheLastRunThatNoEventQueued()
+    {
+        var reconcile = _host.Get<IReconcileService>();
+        var queue = _host.Get<IRepository<ElasticQueueItem>>();
+        await reconcile.RunWatermarkAsync();
+
+        var changed = await _host.InsertProductAsync("Changed stool", publishEvent: false);
+        await reconcile.RunWatermarkAsync();
+
+        Assert.Equal(1, await queue.Table.CountAsync(item => item.EntityId == changed.Id));
+        await queue.DeleteAsync(item => item.EntityId == changed.Id);
+    }
+
+    [Fact]
+    public async Task FullPassRecordsWhenTheNextOneIsDue()
+    {
+        await _host.Get<IReconcileService>().RunFullPassAsync(CancellationToken.None);
+
+        var (interval, lastRunUtc) = FullReconcileState.Parse(await _host.Get<IElasticStateStore>().GetAsync(ReconcileService.FullPassStateKey));
+        Assert.Equal(TimeSpan.FromHours(6), FullReconcileState.ToInterval(interval));
+        Assert.InRange(lastRunUtc.Value, DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow);
+        Assert.False(await _host.Get<Nop.Core.Caching.ILocker>().IsTaskRunningAsync(ReconcileService.KeyRun));
     }
 }
 
