@@ -643,6 +643,10 @@ public class IndexSchemaBuilder : IIndexSchemaBuilder
                 MapFields(ParentTypeObject(textAnalyzer, searchAnalyzer), descriptionShort);
 
         indexProperties[name] = ParentTypeObject(textAnalyzer, searchAnalyzer);
+        indexProperties[name]["fields"] = new JsonObject
+        {
+            [IndexFields.SubAutocomplete] = ParentTypeObject("zendatra_word_prefix", "zendatra_word")
+        };
         indexProperties[descriptionShort] = ParentTypeObject(textAnalyzer, searchAnalyzer);
         indexProperties[material] = ParentTypeObject(IndexFields.PartsAnalyzer(languageId),
             IndexFields.PartsSearchAnalyzer(languageId));
