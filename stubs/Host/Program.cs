@@ -1,10 +1,8 @@
 // Stand-in for the nopCommerce web application: it does the store's part for the plug-in and no more.
+using Host;
 using MelveVo.Plugin.Search.Elastic.Data;
-using MelveVo.Plugin.Search.Elastic.Logger;
-using MelveVo.Plugin.Search.Elastic.Services.Sync;
 using Nop.Core.Infrastructure;
 using Nop.Data.Migrations;
-using Nop.Web.Framework.Infrastructure.Extensions;
 
 var builder = WebApplication.CreateBuilder(args);
 var connectionString = builder.Configuration.GetConnectionString("Nop");
@@ -14,25 +12,19 @@ MigrationManager.CreateDatabase(connectionString);
 MigrationManager.ApplyUpMigrations(connectionString, typeof(HostSchemaMigration).Assembly, MigrationProcessType.Installation);
 MigrationManager.ApplyUpMigrations(connectionString, typeof(SchemaMigration).Assembly, MigrationProcessType.Installation);
 
-builder.Services.AddNopServices(builder.Configuration, builder.Environment.ContentRootPath);
-
-// The event consumers of the store and the plug-in, found by scanning for IConsumer<> as the store does.
-builder.Services.AddConsumers();
-
-// The plug-in's sync services that its catalogue consumers use, as its startup registers them.
-builder.Services.AddScoped(_ => new ZENDATRALogger(true));
-builder.Services.AddScoped<IElasticStateStore, ElasticStateStore>();
-builder.Services.AddScoped<IQueueWriter, QueueWriter>();
-builder.Services.AddSingleton<ISyncKicker, SyncKicker>();
-builder.Services.AddScoped<IDocStateGuard, DocStateGuard>();
+// The store's services, then the plug-in's startup, consumers, controllers, views and schedule tasks.
+// As in the store, code outside a request may resolve request-scoped services from the root.
+builder.Host.UseDefaultServiceProvider(options => options.ValidateScopes = false);
+builder.Services.AddStore(builder.Configuration, builder.Environment.ContentRootPath);
 
 var app = builder.Build();
 EngineContext.Current.ServiceProvider = app.Services;
 
-app.MapGet("/", () => "Store host is running.");
-
-// The seed catalogue for an empty database, and the product endpoint that changes the catalogue.
+// The seed catalogue for an empty database, then the plug-in's install at the first start.
 await app.Services.SeedCatalogAsync(Path.Combine(builder.Environment.ContentRootPath, "seed.json"));
+await StoreHost.InstallPluginsAsync(app.Services);
+
+app.MapStore();
 app.MapCatalogEndpoints();
 
 app.Run();

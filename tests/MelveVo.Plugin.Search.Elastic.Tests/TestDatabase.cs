@@ -1,3 +1,4 @@
+using Host;
 using MelveVo.Plugin.Search.Elastic.Data;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -27,7 +28,7 @@ public class TestDatabase : IDisposable
         MigrationManager.CreateDatabase(ConnectionString);
         MigrationManager.ApplyUpMigrations(ConnectionString, typeof(HostSchemaMigration).Assembly, MigrationProcessType.Installation);
         MigrationManager.ApplyUpMigrations(ConnectionString, typeof(SchemaMigration).Assembly, MigrationProcessType.Installation);
-        Services.AddNopServices(configuration, AppContext.BaseDirectory);
+        Services.AddStore(configuration, AppContext.BaseDirectory);
     }
 
     public string ConnectionString { get; }
@@ -35,7 +36,7 @@ public class TestDatabase : IDisposable
     /// <summary>The host's configuration, pointing at this database.</summary>
     public IConfiguration Configuration { get; }
 
-    /// <summary>The store's services over this database; add to them, then build.</summary>
+    /// <summary>The host's services over this database; add to them, then build.</summary>
     public ServiceCollection Services { get; } = new();
 
     public void Dispose()

@@ -1,0 +1,97 @@
+// Stand-in for the store's start: it joins the plug-in to the host as the store does (startup registrations,
+// event consumers, the plug-in as widget and search provider, its controllers and run-time compiled views,
+// install at first start, the task scheduler) and maps the admin area, the storefront and the licence server.
+using System.Text.Json;
+using MelveVo.Plugin.Search.Elastic;
+using MelveVo.Plugin.Search.Elastic.Infrastructure;
+using Microsoft.Extensions.DependencyInjection.Extensions;
+using Microsoft.Extensions.FileProviders;
+using Microsoft.Extensions.Primitives;
+using Nop.Core.Domain.Catalog;
+using Nop.Services.Catalog;
+using Nop.Services.Cms;
+using Nop.Services.Configuration;
+using Nop.Services.Plugins;
+using Nop.Web.Framework.Infrastructure.Extensions;
+
+namespace Host;
+
+public static class StoreHost
+{
+    private const string InstalledPluginsKey = "host.installedplugins";
+
+    /// <summary>The plug-in's descriptor, read from the plugin.json beside its assembly.</summary>
+    public static PluginDescriptor Descriptor { get; } = JsonSerializer.Deserialize<PluginDescriptor>(
+        File.ReadAllText(Path.Combine(PluginFolder, "plugin.json")));
+
+    private static string PluginFolder => Path.GetDirectoryName(typeof(ElasticSearchPlugin).Assembly.Location);
+
+    public static IServiceCollection AddStore(this IServiceCollection services, IConfiguration configuration, string contentRoot)
+    {
+        services.TryAddSingleton(configuration);
+        services.AddNopServices(configuration, contentRoot);
+        services.AddControllersWithViews()
+            .AddApplicationPart(typeof(ElasticSearchPlugin).Assembly)
+            .AddRazorRuntimeCompilation(options => options.FileProviders.Add(new PluginViewsFileProvider(PluginFolder)));
+        services.AddScoped<StoreWidgets>();
+        services.AddSingleton<ScheduleTaskRunner>();
+        services.AddHostedService(provider => provider.GetRequiredService<ScheduleTaskRunner>());
+
+        // The plug-in's startup runs after the store's registrations, as its decorator expects.
+        new NopStartup().ConfigureServices(services, configuration);
+
+        // The event consumers of the store and the plug-in, found by scanning for IConsumer<> as the store does.
+        services.AddConsumers();
+
+        services.AddScoped(provider =>
+        {
+            var plugin = ActivatorUtilities.CreateInstance<ElasticSearchPlugin>(provider);
+            plugin.PluginDescriptor = Descriptor;
+            return plugin;
+        });
+        services.AddScoped<IWidgetPlugin>(provider => provider.GetRequiredService<ElasticSearchPlugin>());
+        services.AddScoped<ISearchProvider>(provider =>
+            provider.GetRequiredService<CatalogSettings>().ActiveSearchProviderSystemName == Descriptor.SystemName
+                ? provider.GetRequiredService<ElasticSearchPlugin>()
+                : null);
+
+        return services;
+    }
+
+    /// <summary>Installs the plug-in the first time the store starts with it.</summary>
+    public static async Task InstallPluginsAsync(IServiceProvider services)
+    {
+        using var scope = services.CreateScope();
+        var settingService = scope.ServiceProvider.GetRequiredService<ISettingService>();
+        var installed = await settingService.GetSettingByKeyAsync(InstalledPluginsKey, string.Empty);
+        if (installed.Split(',').Contains(Descriptor.SystemName))
+            return;
+
+        await scope.ServiceProvider.GetRequiredService<ElasticSearchPlugin>().InstallAsync();
+        await settingService.SetSettingAsync(InstalledPluginsKey, string.Join(",", installed, Descriptor.SystemName).Trim(','));
+    }
+
+    public static void MapStore(this WebApplication app)
+    {
+        app.MapControllerRoute("areas", "{area:exists}/{controller}/{action=Index}/{id?}");
+        app.MapControllerRoute("default", "{controller=Catalog}/{action=Search}/{id?}");
+        app.MapLicenceServer();
+    }
+
+    /// <summary>Serves the plug-in's output folder under ~/Plugins/{system name}/, where its views are looked for.</summary>
+    private class PluginViewsFileProvider(string folder) : IFileProvider
+    {
+        private readonly PhysicalFileProvider _files = new(folder);
+        private readonly string _prefix = "/Plugins/" + Descriptor.SystemName;
+
+        private string Map(string path) => path.StartsWith(_prefix + "/", StringComparison.OrdinalIgnoreCase) ? path[_prefix.Length..] : null;
+
+        public IFileInfo GetFileInfo(string subpath) =>
+            Map(subpath) is { } path ? _files.GetFileInfo(path) : new NotFoundFileInfo(subpath);
+
+        public IDirectoryContents GetDirectoryContents(string subpath) =>
+            Map(subpath + "/") is { } path ? _files.GetDirectoryContents(path) : NotFoundDirectoryContents.Singleton;
+
+        public IChangeToken Watch(string filter) => NullChangeToken.Singleton;
+    }
+}
