@@ -18,7 +18,8 @@ namespace MelveVo.Plugin.Search.Elastic.Tests;
 /// <summary>
 /// The plug-in's sync, index and queue services as its startup registers them, over a database and an
 /// Elasticsearch stand-in of their own (use it as a class fixture), with the product document builder wrapped
-/// so that a test can make it throw or wait.
+/// so that a test can make it throw or wait. The kicker's background drain is left out, so that every queue run
+/// is the test's own.
 /// </summary>
 public sealed class SyncTestHost : SyncDatabase, IDisposable
 {
@@ -41,6 +42,7 @@ public sealed class SyncTestHost : SyncDatabase, IDisposable
         services.AddScoped<IRebuildService, RebuildService>();
         services.AddScoped<IReconcileService, ReconcileService>();
         services.AddScoped<IZeroResultLog, ZeroResultLog>();
+        services.AddSingleton<ISyncKicker, IdleKicker>();
         _scope = services.BuildServiceProvider().CreateScope();
 
         var languages = Get<IRepository<Language>>();
@@ -111,6 +113,13 @@ public sealed class SyncTestHost : SyncDatabase, IDisposable
         var product = new Product { Name = name, Published = published, VisibleIndividually = true, CreatedOnUtc = DateTime.UtcNow, UpdatedOnUtc = DateTime.UtcNow };
         await Get<IRepository<Product>>().InsertAsync(product, publishEvent);
         return product;
+    }
+
+    private sealed class IdleKicker : ISyncKicker
+    {
+        public void Kick()
+        {
+        }
     }
 
     private sealed class TestDocumentBuilder(IProductDocumentBuilder inner, SyncTestHost host) : IProductDocumentBuilder
