@@ -5,6 +5,7 @@ using Nop.Core.Infrastructure;
 
 namespace MelveVo.Plugin.Search.Elastic.Tests;
 
+[Collection("Debug log")]
 public class ZENDATRALoggerTests
 {
     [Fact]
