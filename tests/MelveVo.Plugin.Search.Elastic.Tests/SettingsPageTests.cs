@@ -76,8 +76,10 @@ public sealed class SettingsPageFixture : IDisposable
 }
 
 /// <summary>
-/// The configuration page's jobs through its controller as the host builds it.
+/// The configuration page's jobs through its controller as the host builds it. The page writes the debug log, so it
+/// does not run beside the debug log's own test.
 /// </summary>
+[Collection("Debug log")]
 public class SettingsPageTests(SettingsPageFixture fixture) : IClassFixture<SettingsPageFixture>
 {
     private readonly ServiceProvider _provider = fixture.Provider;
