@@ -8,6 +8,9 @@ using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.FileProviders;
 using Microsoft.Extensions.Primitives;
 using Nop.Core.Domain.Catalog;
+using Nop.Core.Domain.Localization;
+using Nop.Core.Domain.Stores;
+using Nop.Data;
 using Nop.Services.Catalog;
 using Nop.Services.Cms;
 using Nop.Services.Configuration;
@@ -58,10 +61,20 @@ public static class StoreHost
         return services;
     }
 
-    /// <summary>Installs the plug-in the first time the store starts with it.</summary>
+    /// <summary>
+    /// The store's own installation (one published English language and one store, when there are none), then the
+    /// plug-in's install the first time the store starts with it.
+    /// </summary>
     public static async Task InstallPluginsAsync(IServiceProvider services)
     {
         using var scope = services.CreateScope();
+        var languages = scope.ServiceProvider.GetRequiredService<IRepository<Language>>();
+        if (!languages.Table.Any())
+            await languages.InsertAsync(new Language { Name = "English", LanguageCulture = "en-US", UniqueSeoCode = "en", Published = true, DisplayOrder = 1 });
+        var stores = scope.ServiceProvider.GetRequiredService<IRepository<Store>>();
+        if (!stores.Table.Any())
+            await stores.InsertAsync(new Store { Name = "Store", Url = scope.ServiceProvider.GetRequiredService<IConfiguration>()["Urls"] + "/", DefaultLanguageId = languages.Table.First().Id });
+
         var settingService = scope.ServiceProvider.GetRequiredService<ISettingService>();
         var installed = await settingService.GetSettingByKeyAsync(InstalledPluginsKey, string.Empty);
         if (installed.Split(',').Contains(Descriptor.SystemName))
