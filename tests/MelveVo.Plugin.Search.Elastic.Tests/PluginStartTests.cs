@@ -50,9 +50,9 @@ public sealed class PluginStartTests : IClassFixture<TestDatabase>, IClassFixtur
             languages.InsertAsync(new Language { Name = "English", LanguageCulture = "en-US", Published = true }).GetAwaiter().GetResult();
     }
 
+    /// <summary>Stops the licence server; the services stay, as other test classes may still resolve through <see cref="EngineContext"/>.</summary>
     public void Dispose()
     {
-        _provider.Dispose();
         _licenceServer.StopAsync().GetAwaiter().GetResult();
     }
 
