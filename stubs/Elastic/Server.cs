@@ -193,7 +193,7 @@ public sealed partial class Cluster
             ["minimum_wire_compatibility_version"] = "7.17.0",
             ["minimum_index_compatibility_version"] = "7.0.0"
         },
-        ["tagline"] = "You Know, for Search"
+        ["tagline"] = "in-memory search engine stand-in"
     };
 
     internal static JsonObject ParseObject(string body)
