@@ -35,7 +35,7 @@ public class SystemWarningCreatedEventConsumer : IConsumer<SystemWarningCreatedE
     private readonly IWebHelper _webHelper;
 
     private const int LagGraceSeconds = 900; // 15 minutes floor
-    private const string PluginSystemName = "Search.Elastic";
+    private const string PluginSystemName = ElasticDefaults.SystemName;
     public static readonly TimeSpan QueueLagThreshold = TimeSpan.FromMinutes(5);
 
     public SystemWarningCreatedEventConsumer(TestDataPlugin testDataPlugin,
