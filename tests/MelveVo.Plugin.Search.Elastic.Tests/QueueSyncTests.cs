@@ -42,6 +42,30 @@ public class QueueProcessorTests : IClassFixture<SyncTestHost>
     }
 
     [Fact]
+    public async Task AMassChangeStartsARebuildThatTakesOverTheQueuedRows()
+    {
+        await _host.ServeEmptyIndexAsync();
+        _host.Settings.MassChangeRebuildThreshold = 1;
+        _host.Settings.AutoRebuild = true;
+        try
+        {
+            var first = await _host.InsertProductAsync("Mass chair");
+            var second = await _host.InsertProductAsync("Mass table");
+
+            Assert.True((await _host.ProcessQueueAsync()).RebuildStarted);
+            Assert.Equal(RebuildStatus.Succeeded, (await _host.WaitForRebuildAsync()).Status);
+            Assert.NotNull(await _host.GetDocumentAsync(first.Id));
+            Assert.NotNull(await _host.GetDocumentAsync(second.Id));
+            Assert.Equal(0, await _host.Get<IRepository<ElasticQueueItem>>().Table.CountAsync(item => item.EntityId == first.Id || item.EntityId == second.Id));
+        }
+        finally
+        {
+            _host.Settings.MassChangeRebuildThreshold = 0;
+            _host.Settings.AutoRebuild = false;
+        }
+    }
+
+    [Fact]
     public async Task ARowWhoseProductCannotBeBuiltIsBackedOffThenFailed()
     {
         await _host.ServeEmptyIndexAsync();
