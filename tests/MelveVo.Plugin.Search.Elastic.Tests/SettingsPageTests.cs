@@ -1,11 +1,13 @@
 using System.Text;
 using System.Text.Json;
+using Host;
 using MelveVo.Plugin.Search.Elastic.Controllers;
 using MelveVo.Plugin.Search.Elastic.Domain;
 using MelveVo.Plugin.Search.Elastic.Infrastructure;
 using MelveVo.Plugin.Search.Elastic.Logger;
 using MelveVo.Plugin.Search.Elastic.Models;
 using MelveVo.Plugin.Search.Elastic.Services.Query;
+using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Controllers;
@@ -31,11 +33,19 @@ public sealed class SettingsPageFixture : IDisposable
 {
     private readonly TestDatabase _database = new();
     private readonly ElasticStandInFixture _engine = new();
+    private readonly WebApplication _licenceServer = WebApplication.CreateBuilder().Build();
 
     public SettingsPageFixture()
     {
+        _licenceServer.Urls.Add("http://127.0.0.1:0");
+        _licenceServer.MapLicenceServer();
+        _licenceServer.StartAsync().GetAwaiter().GetResult();
         var configuration = new ConfigurationBuilder()
-            .AddInMemoryCollection(new Dictionary<string, string> { ["ConnectionStrings:Nop"] = _database.ConnectionString })
+            .AddInMemoryCollection(new Dictionary<string, string>
+            {
+                ["ConnectionStrings:Nop"] = _database.ConnectionString,
+                [TestDataPlugin.ServerUrlSetting] = _licenceServer.Urls.Single() + "/licence"
+            })
             .Build();
         var services = new ServiceCollection();
         services.AddSingleton<IConfiguration>(configuration);
@@ -70,6 +80,7 @@ public sealed class SettingsPageFixture : IDisposable
     public void Dispose()
     {
         Provider.Dispose();
+        _licenceServer.StopAsync().GetAwaiter().GetResult();
         _engine.Dispose();
         _database.Dispose();
     }
@@ -196,8 +207,8 @@ public class SettingsPageTests(SettingsPageFixture fixture) : IClassFixture<Sett
     {
         var (page, _) = Page();
         await page.ExtendTrial();
-        var notifications = Notifications(page);
-        Assert.NotEmpty(notifications);
-        Assert.All(notifications, notification => Assert.Equal(NotifyType.Error, notification.Type));
+        var notification = Assert.Single(Notifications(page));
+        Assert.Equal(NotifyType.Error, notification.Type);
+        Assert.Contains("refused", notification.Message);
     }
 }
