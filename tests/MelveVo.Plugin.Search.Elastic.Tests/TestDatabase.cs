@@ -6,6 +6,10 @@ using Nop.Data.Migrations;
 using Nop.Web.Framework.Infrastructure.Extensions;
 using Npgsql;
 
+// The host's services are reached through one shared engine context, and the debug log and the zero-result log
+// are shared too: test classes run one after the other.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace MelveVo.Plugin.Search.Elastic.Tests;
 
 /// <summary>
