@@ -1,15 +1,5 @@
 using MelveVo.Plugin.Search.Elastic.Domain;
-using MelveVo.Plugin.Search.Elastic.Infrastructure;
-using MelveVo.Plugin.Search.Elastic.Logger;
-using MelveVo.Plugin.Search.Elastic.Services.Catalog;
-using MelveVo.Plugin.Search.Elastic.Services.Diagnostics;
-using MelveVo.Plugin.Search.Elastic.Services.Engine;
 using MelveVo.Plugin.Search.Elastic.Services.Index;
-using MelveVo.Plugin.Search.Elastic.Services.Listing;
-using MelveVo.Plugin.Search.Elastic.Services.Query;
-using MelveVo.Plugin.Search.Elastic.Services.Sorting;
-using MelveVo.Plugin.Search.Elastic.Services.Sync;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Customers;
@@ -41,32 +31,9 @@ public sealed class SearchFixture : IAsyncLifetime
         Settings.SearchSortOptions = "0,5,6";
         Settings.CategorySortOptions = "0,5,100,103";
         Settings.ManufacturerSortOptions = "0,103,104,5";
-        // The plug-in's services as its startup registers them, the product service decorated last.
-        var services = _database.Services;
-        services.AddSingleton(Settings);
-        services.AddSingleton(_database.Configuration);
-        services.AddSingleton<EngineConnectionPool>();
-        services.AddSingleton<CircuitBreaker>();
-        services.AddScoped<IEngineClient, EngineClient>();
-        services.AddScoped<IIndexSchemaBuilder, IndexSchemaBuilder>();
-        services.AddScoped<IIndexManager, IndexManager>();
-        services.AddScoped<IElasticStateStore, ElasticStateStore>();
-        services.AddScoped<IQueueWriter, QueueWriter>();
-        services.AddSingleton<ISyncKicker, SyncKicker>();
-        services.AddScoped<IStatsService, StatsService>();
-        services.AddScoped<IDocStateGuard, DocStateGuard>();
-        services.AddScoped<ISearchEngineService, SearchEngineService>();
-        services.AddScoped<ISynonymService, SynonymService>();
-        services.AddScoped<IZeroResultLog, ZeroResultLog>();
-        services.AddScoped<ListingContext>();
-        services.AddScoped<ISortCatalog, SortCatalog>();
-        services.AddScoped<ISqlSortExecutor, SqlSortExecutor>();
-        services.AddScoped<SearchConsoleService>();
-        services.AddScoped<GoldenSetRunner>();
-        services.AddScoped<TestDataPlugin>();
-        services.AddScoped(_ => new ZENDATRALogger(true));
-        ProductServiceDecoration.Decorate(services);
-        Provider = services.BuildServiceProvider();
+        // The store's services with the plug-in's startup (TestDatabase), these settings in place of the stored ones.
+        _database.Services.AddSingleton(Settings);
+        Provider = _database.Services.BuildServiceProvider();
         EngineContext.Current.ServiceProvider ??= Provider;
 
         await InsertAsync(new Language { Name = "English", LanguageCulture = "en-US", Published = true });

@@ -11,8 +11,6 @@ public class SynonymServiceTests : IClassFixture<TestDatabase>
 
     public SynonymServiceTests(TestDatabase database)
     {
-        database.Services.AddScoped<IElasticStateStore, ElasticStateStore>();
-        database.Services.AddScoped<ISynonymService, SynonymService>();
         _provider = database.Services.BuildServiceProvider();
     }
 

@@ -1,5 +1,4 @@
 using MelveVo.Plugin.Search.Elastic.Domain;
-using MelveVo.Plugin.Search.Elastic.Logger;
 using MelveVo.Plugin.Search.Elastic.Services.Query;
 using Microsoft.Extensions.DependencyInjection;
 using Nop.Data;
@@ -13,8 +12,6 @@ public class ZeroResultLogTests : IClassFixture<TestDatabase>
     public ZeroResultLogTests(TestDatabase database)
     {
         database.Services.AddSingleton(new ElasticSearchSettings { LogZeroResults = true });
-        database.Services.AddSingleton(new ZENDATRALogger());
-        database.Services.AddScoped<IZeroResultLog, ZeroResultLog>();
         _provider = database.Services.BuildServiceProvider();
     }
 
