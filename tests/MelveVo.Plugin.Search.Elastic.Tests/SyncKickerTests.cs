@@ -1,4 +1,6 @@
 using MelveVo.Plugin.Search.Elastic.Domain;
+using MelveVo.Plugin.Search.Elastic.Services.Sync;
+using Microsoft.Extensions.DependencyInjection;
 using Nop.Data;
 
 namespace MelveVo.Plugin.Search.Elastic.Tests;
@@ -18,6 +20,8 @@ public class SyncKickerTests : IClassFixture<SyncTestHost>
         await _host.ServeEmptyIndexAsync();
 
         var product = await _host.InsertProductAsync("Kicked kettle");
+        using var kicker = new SyncKicker(_host.Get<IServiceScopeFactory>());
+        kicker.Kick();
 
         var queue = _host.Get<IRepository<ElasticQueueItem>>();
         for (var wait = 0; wait < 200 && (await _host.GetDocumentAsync(product.Id) == null || queue.Table.Any()); wait++)
