@@ -58,10 +58,15 @@ internal sealed class Index
 
     public int Shards => int.TryParse(Setting("number_of_shards"), out var n) ? n : 1;
 
-    /// <summary>Replicas wanted; on this one node they stay unassigned.</summary>
+    /// <summary>The cluster's data nodes: one copy of a shard each.</summary>
+    public const int DataNodes = 2;
+
+    /// <summary>Replicas wanted; those beyond the data nodes less one stay unassigned.</summary>
     public int Replicas => Setting("auto_expand_replicas") is { } auto && auto != "false"
         ? int.Parse(auto.Split('-')[0], CultureInfo.InvariantCulture)
         : int.TryParse(Setting("number_of_replicas"), out var n) ? n : 1;
+
+    public int AssignedReplicas => Math.Min(Replicas, DataNodes - 1);
 
     public int MaxResultWindow => int.TryParse(Setting("max_result_window"), out var n) ? n : 10000;
 
@@ -428,7 +433,7 @@ public sealed partial class Cluster
         var list = ResolveIndices(target);
         foreach (var index in list)
             index.Refresh();
-        return new JsonObject { ["_shards"] = Shards(list.Sum(i => i.Shards * (1 + i.Replicas)), list.Sum(i => i.Shards)) };
+        return new JsonObject { ["_shards"] = Shards(list.Sum(i => i.Shards * (1 + i.Replicas)), list.Sum(i => i.Shards * (1 + i.AssignedReplicas))) };
     }
 
     private static JsonObject Shards(int total, int successful) =>
@@ -438,7 +443,8 @@ public sealed partial class Cluster
     {
         var list = ResolveIndices(target);
         var primaries = list.Sum(i => i.Shards);
-        var unassigned = list.Sum(i => i.Shards * i.Replicas);
+        var active = list.Sum(i => i.Shards * (1 + i.AssignedReplicas));
+        var unassigned = list.Sum(i => i.Shards * (i.Replicas - i.AssignedReplicas));
         var status = unassigned > 0 ? "yellow" : "green";
         string[] ranks = { "red", "yellow", "green" };
         var timedOut = query.TryGetValue("wait_for_status", out var wanted) && Array.IndexOf(ranks, status) < Array.IndexOf(ranks, wanted);
@@ -447,10 +453,10 @@ public sealed partial class Cluster
             ["cluster_name"] = "stand-in",
             ["status"] = status,
             ["timed_out"] = timedOut,
-            ["number_of_nodes"] = 1,
-            ["number_of_data_nodes"] = 1,
+            ["number_of_nodes"] = Index.DataNodes,
+            ["number_of_data_nodes"] = Index.DataNodes,
             ["active_primary_shards"] = primaries,
-            ["active_shards"] = primaries,
+            ["active_shards"] = active,
             ["relocating_shards"] = 0,
             ["initializing_shards"] = 0,
             ["unassigned_shards"] = unassigned,
@@ -458,7 +464,7 @@ public sealed partial class Cluster
             ["number_of_pending_tasks"] = 0,
             ["number_of_in_flight_fetch"] = 0,
             ["task_max_waiting_in_queue_millis"] = 0,
-            ["active_shards_percent_as_number"] = primaries + unassigned == 0 ? 100.0 : 100.0 * primaries / (primaries + unassigned)
+            ["active_shards_percent_as_number"] = active + unassigned == 0 ? 100.0 : 100.0 * active / (active + unassigned)
         });
     }
 
@@ -473,7 +479,7 @@ public sealed partial class Cluster
             var size = Size(index.Docs.Values.Sum(d => (long)d.Source.ToJsonString().Length));
             return new Dictionary<string, string>
             {
-                ["health"] = index.Replicas > 0 ? "yellow" : "green",
+                ["health"] = index.Replicas > index.AssignedReplicas ? "yellow" : "green",
                 ["status"] = "open",
                 ["index"] = index.Name,
                 ["uuid"] = index.Uuid,
@@ -985,7 +991,7 @@ public sealed partial class Cluster
         ["_id"] = doc.Id,
         ["_version"] = doc.Version,
         ["result"] = result,
-        ["_shards"] = Shards(result == "noop" ? 0 : 1 + index.Replicas, result == "noop" ? 0 : 1),
+        ["_shards"] = Shards(result == "noop" ? 0 : 1 + index.Replicas, result == "noop" ? 0 : 1 + index.AssignedReplicas),
         ["_seq_no"] = doc.SeqNo,
         ["_primary_term"] = 1,
         ["status"] = status

@@ -7,6 +7,7 @@ using MelveVo.Plugin.Search.Elastic.Infrastructure;
 using MelveVo.Plugin.Search.Elastic.Logger;
 using MelveVo.Plugin.Search.Elastic.Models;
 using MelveVo.Plugin.Search.Elastic.Services.Query;
+using MelveVo.Plugin.Search.Elastic.Services.Sync;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
@@ -14,6 +15,7 @@ using Microsoft.AspNetCore.Mvc.Controllers;
 using Microsoft.AspNetCore.Routing;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Nop.Core.Caching;
 using Nop.Core.Domain.Localization;
 using Nop.Core.Domain.Stores;
 using Nop.Core.Infrastructure;
@@ -176,6 +178,24 @@ public class SettingsPageTests(SettingsPageFixture fixture) : IClassFixture<Sett
         var notification = Assert.Single(Notifications(page));
         Assert.Equal(NotifyType.Success, notification.Type);
         Assert.StartsWith(summary, notification.Message);
+    }
+
+    [Fact]
+    public async Task ReconcileNowStartsTheReconcileAfterARebuild()
+    {
+        var (page, services) = Page();
+        await page.Rebuild();
+        var rebuild = services.GetRequiredService<IRebuildService>();
+        for (var wait = 0; wait < 300 && (await rebuild.GetStateAsync()).Status == RebuildStatus.Running; wait++)
+            await Task.Delay(100);
+        Assert.Equal(RebuildStatus.Succeeded, (await rebuild.GetStateAsync()).Status);
+
+        (page, services) = Page();
+        await page.ReconcileNow();
+        var notification = Assert.Single(Notifications(page));
+        Assert.Equal(InstallLocaleResources.Resources["elasticsearch.reconcile.Started"], notification.Message);
+        for (var wait = 0; wait < 300 && await services.GetRequiredService<ILocker>().IsTaskRunningAsync(ElasticDefaults.ReconcileLockKey); wait++)
+            await Task.Delay(100);
     }
 
     [Fact]
