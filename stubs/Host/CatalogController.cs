@@ -19,19 +19,22 @@ public class CatalogController : Controller
     private readonly IEventPublisher _eventPublisher;
     private readonly IStoreContext _storeContext;
     private readonly IWorkContext _workContext;
+    private readonly CatalogSettings _catalogSettings;
 
-    public CatalogController(IProductService productService, IEventPublisher eventPublisher, IStoreContext storeContext, IWorkContext workContext)
+    public CatalogController(IProductService productService, IEventPublisher eventPublisher, IStoreContext storeContext, IWorkContext workContext, CatalogSettings catalogSettings)
     {
         _productService = productService;
         _eventPublisher = eventPublisher;
         _storeContext = storeContext;
         _workContext = workContext;
+        _catalogSettings = catalogSettings;
     }
 
     [HttpGet("search", Name = "ProductSearch")]
     public async Task<IActionResult> Search(string q, int? orderby)
     {
         var model = new SearchModel();
+        model.CatalogProductsModel.AllowProductSorting = _catalogSettings.AllowProductSorting;
         if (!string.IsNullOrWhiteSpace(q))
             model.CatalogProductsModel.Products = Overview(await FindAsync(orderby, PageSize, keywords: q));
         if (!string.IsNullOrWhiteSpace(q) && model.CatalogProductsModel.Products.Count == 0)
@@ -45,6 +48,7 @@ public class CatalogController : Controller
     public async Task<IActionResult> Category(int categoryId, int? orderby)
     {
         var model = new CategoryModel();
+        model.CatalogProductsModel.AllowProductSorting = _catalogSettings.AllowProductSorting;
         model.CatalogProductsModel.Products = Overview(await FindAsync(orderby, PageSize, categoryIds: new List<int> { categoryId }));
 
         await _eventPublisher.PublishAsync(new ModelPreparedEvent<BaseNopModel>(model));

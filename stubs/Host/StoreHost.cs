@@ -1,6 +1,6 @@
 // Stand-in for the store's start: it joins the plug-in to the host as the store does (startup registrations,
 // event consumers, the plug-in as widget and search provider, its controllers and run-time compiled views,
-// install at first start, the task scheduler) and maps the admin area, the storefront and the licence server.
+// install at first start or update, the task scheduler) and maps the admin area, the storefront and the licence server.
 using System.Text.Json;
 using MelveVo.Plugin.Search.Elastic;
 using MelveVo.Plugin.Search.Elastic.Infrastructure;
@@ -11,6 +11,7 @@ using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Localization;
 using Nop.Core.Domain.Stores;
 using Nop.Data;
+using Nop.Data.Migrations;
 using Nop.Services.Catalog;
 using Nop.Services.Cms;
 using Nop.Services.Configuration;
@@ -63,7 +64,7 @@ public static class StoreHost
 
     /// <summary>
     /// The store's own installation (one published English language and one store, when there are none), then the
-    /// plug-in's install the first time the store starts with it.
+    /// plug-in's install the first time the store starts with it, or its update when its plugin.json names another version.
     /// </summary>
     public static async Task InstallPluginsAsync(IServiceProvider services)
     {
@@ -76,13 +77,38 @@ public static class StoreHost
             await stores.InsertAsync(new Store { Name = "Store", Url = scope.ServiceProvider.GetRequiredService<IConfiguration>()["Urls"] + "/", DefaultLanguageId = languages.Table.First().Id });
 
         var settingService = scope.ServiceProvider.GetRequiredService<ISettingService>();
-        var installed = await settingService.GetSettingByKeyAsync(InstalledPluginsKey, string.Empty);
-        if (installed.Split(',').Contains(Descriptor.SystemName))
+        var plugins = await InstalledPluginsAsync(settingService);
+        var plugin = scope.ServiceProvider.GetRequiredService<ElasticSearchPlugin>();
+        if (!plugins.TryGetValue(Descriptor.SystemName, out var version))
+            await plugin.InstallAsync();
+        else if (version != Descriptor.Version)
+            await plugin.UpdateAsync(version, Descriptor.Version);
+        else
             return;
 
-        await scope.ServiceProvider.GetRequiredService<ElasticSearchPlugin>().InstallAsync();
-        await settingService.SetSettingAsync(InstalledPluginsKey, string.Join(",", installed, Descriptor.SystemName).Trim(','));
+        plugins[Descriptor.SystemName] = Descriptor.Version;
+        await SaveInstalledPluginsAsync(settingService, plugins);
     }
+
+    /// <summary>The plug-in's uninstall from the store's plug-in list: its own uninstall, its migrations down, and off the installed list.</summary>
+    public static async Task UninstallPluginAsync(IServiceProvider services)
+    {
+        var settingService = services.GetRequiredService<ISettingService>();
+        await services.GetRequiredService<ElasticSearchPlugin>().UninstallAsync();
+        MigrationManager.ApplyDownMigrations(services.GetRequiredService<DataSettings>().ConnectionString, typeof(ElasticSearchPlugin).Assembly);
+
+        var plugins = await InstalledPluginsAsync(settingService);
+        plugins.Remove(Descriptor.SystemName);
+        await SaveInstalledPluginsAsync(settingService, plugins);
+    }
+
+    /// <summary>The installed plug-ins by system name, with the version each was installed or last updated at.</summary>
+    private static async Task<Dictionary<string, string>> InstalledPluginsAsync(ISettingService settingService) =>
+        (await settingService.GetSettingByKeyAsync(InstalledPluginsKey, string.Empty)).Split(',', StringSplitOptions.RemoveEmptyEntries)
+            .Select(entry => entry.Split(':')).ToDictionary(entry => entry[0], entry => entry.ElementAtOrDefault(1));
+
+    private static Task SaveInstalledPluginsAsync(ISettingService settingService, Dictionary<string, string> plugins) =>
+        settingService.SetSettingAsync(InstalledPluginsKey, string.Join(",", plugins.Select(plugin => plugin.Key + ":" + plugin.Value)));
 
     public static void MapStore(this WebApplication app)
     {

@@ -1,4 +1,5 @@
 using System.Text;
+using Host;
 using MelveVo.Plugin.Search.Elastic.Domain;
 using MelveVo.Plugin.Search.Elastic.Logger;
 using MelveVo.Plugin.Search.Elastic.Services.Diagnostics;
@@ -7,12 +8,14 @@ using MelveVo.Plugin.Search.Elastic.Services.Sorting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Abstractions;
+using Microsoft.AspNetCore.Mvc.Controllers;
 using Microsoft.AspNetCore.Mvc.Filters;
 using Microsoft.AspNetCore.Routing;
 using Microsoft.Extensions.DependencyInjection;
 using Nop.Core;
 using Nop.Core.Domain.Catalog;
 using Nop.Services.Catalog;
+using Nop.Web.Models.Catalog;
 
 namespace MelveVo.Plugin.Search.Elastic.Tests;
 
@@ -88,6 +91,32 @@ public class ListingSearchTests : IClassFixture<SearchFixture>
         Assert.Equal(new[] { "Blue shoe", "Red shoe", "Green hat" }, products.Select(p => p.Name));
         Assert.Equal(ListingPageType.Category, listing.PageType);
         Assert.Equal(ListingExecutor.SqlSort, listing.Executor);
+    }
+
+    [Fact]
+    public async Task CategoryPageThroughTheHostsControllerOffersItsSortsWithTheRequestedOneSelected()
+    {
+        using var scope = _fixture.Provider.CreateScope();
+        var services = scope.ServiceProvider;
+        var httpContext = new DefaultHttpContext { RequestServices = services };
+        services.GetRequiredService<IHttpContextAccessor>().HttpContext = httpContext;
+        var routeData = new RouteData { Values = { ["controller"] = "Catalog", ["action"] = "Category", ["categoryId"] = "1", ["orderby"] = "100" } };
+        var actionContext = new ActionContext(httpContext, routeData, new ControllerActionDescriptor());
+        var controller = ActivatorUtilities.CreateInstance<CatalogController>(services);
+        controller.ControllerContext = new ControllerContext(actionContext);
+        IActionResult result = null;
+
+        await ActivatorUtilities.CreateInstance<ListingActionFilter>(services).OnActionExecutionAsync(
+            new ActionExecutingContext(actionContext, [], new Dictionary<string, object>(), controller),
+            async () =>
+            {
+                result = await controller.Category(1, 100);
+                return new ActionExecutedContext(actionContext, [], controller);
+            });
+
+        var model = Assert.IsType<CategoryModel>(Assert.IsType<ViewResult>(result).Model).CatalogProductsModel;
+        Assert.Equal(new[] { "0", "5", "100", "103" }, model.AvailableSortOptions.Select(option => option.Value));
+        Assert.Equal("Best sellers", Assert.Single(model.AvailableSortOptions, option => option.Selected).Text);
     }
 
     [Fact]

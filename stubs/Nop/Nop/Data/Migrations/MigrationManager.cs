@@ -25,13 +25,20 @@ public static class MigrationManager
     }
 
     /// <summary>Runs the assembly's migrations of the given process type, oldest first.</summary>
-    public static void ApplyUpMigrations(string connectionString, Assembly assembly, MigrationProcessType processType)
-    {
-        var migrations = assembly.GetTypes()
-            .Select(t => (Type: t, Attribute: t.GetCustomAttribute<NopMigrationAttribute>()))
-            .Where(m => m.Attribute != null && typeof(IMigration).IsAssignableFrom(m.Type) && m.Attribute.TargetMigrationProcess == processType)
-            .OrderBy(m => m.Attribute.Version);
+    public static void ApplyUpMigrations(string connectionString, Assembly assembly, MigrationProcessType processType) =>
+        Run(connectionString, Migrations(assembly).Where(m => m.Attribute.TargetMigrationProcess == processType).OrderBy(m => m.Attribute.Version),
+            (runner, migration) => runner.Up(migration));
 
+    /// <summary>Takes the assembly's migrations down, newest first, as a plug-in's uninstall does.</summary>
+    public static void ApplyDownMigrations(string connectionString, Assembly assembly) =>
+        Run(connectionString, Migrations(assembly).OrderByDescending(m => m.Attribute.Version), (runner, migration) => runner.Down(migration));
+
+    private static IEnumerable<(Type Type, NopMigrationAttribute Attribute)> Migrations(Assembly assembly) => assembly.GetTypes()
+        .Select(t => (Type: t, Attribute: t.GetCustomAttribute<NopMigrationAttribute>()))
+        .Where(m => m.Attribute != null && typeof(IMigration).IsAssignableFrom(m.Type));
+
+    private static void Run(string connectionString, IEnumerable<(Type Type, NopMigrationAttribute Attribute)> migrations, Action<IMigrationRunner, IMigration> apply)
+    {
         using var services = new ServiceCollection()
             .AddFluentMigratorCore()
             .ConfigureRunner(runner => runner.AddPostgres().WithGlobalConnectionString(connectionString))
@@ -39,6 +46,6 @@ public static class MigrationManager
         using var scope = services.CreateScope();
         var migrationRunner = scope.ServiceProvider.GetRequiredService<IMigrationRunner>();
         foreach (var migration in migrations)
-            migrationRunner.Up((IMigration)Activator.CreateInstance(migration.Type));
+            apply(migrationRunner, (IMigration)Activator.CreateInstance(migration.Type));
     }
 }
