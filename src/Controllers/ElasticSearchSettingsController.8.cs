@@ -9,6 +9,7 @@ using Nop.Services.Localization;
 using Nop.Services.Messages;
 using Nop.Services.Security;
 using Nop.Web.Areas.Admin.Controllers;
+using Nop.Web.Framework.Mvc.Filters;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using System;
@@ -20,6 +21,9 @@ namespace MelveVo.Plugin.Search.Elastic.Controllers
 {
     public partial class ElasticSearchSettingsController : BaseAdminController
     {
+        [HttpPost]
+        [ValidateAntiForgeryToken]
+        [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
         public virtual async Task<IActionResult> ClearZeroResults()
         {
             try

@@ -132,7 +132,7 @@ public sealed class PluginStartTests : IClassFixture<TestDatabase>, IClassFixtur
     [Fact]
     public async Task Licence_server_refuses_the_trial_renewal_and_the_licence_warning_is_added()
     {
-        await InstallAsync(settings => settings.SerialNumber = "ABCD-1234");
+        await InstallAsync(settings => { settings.SerialNumber = "ABCD-1234"; settings.Enabled = true; });
         var services = Scope();
         await services.GetRequiredService<IElasticStateStore>().SetDateAsync(TestDataPlugin.TrialStartKey, DateTime.UtcNow);
         var licence = services.GetRequiredService<TestDataPlugin>();
@@ -144,6 +144,15 @@ public sealed class PluginStartTests : IClassFixture<TestDatabase>, IClassFixtur
         var warnings = new SystemWarningCreatedEvent(new List<SystemWarningModel>());
         await services.GetRequiredService<IEventPublisher>().PublishAsync(warnings);
         Assert.Contains(warnings.SystemWarnings, warning => warning.Text.Contains("trial version until " + licence.GetTrialPeriodEnd()));
+
+        // The rebuild-required flag warns while it is set and not after a completed rebuild clears it.
+        foreach (var (flag, warned) in new[] { (IElasticStateStore.ValueTrue, true), (IElasticStateStore.ValueFalse, false) })
+        {
+            await services.GetRequiredService<IElasticStateStore>().SetAsync(IElasticStateStore.RebuildRequiredKey, flag);
+            warnings = new SystemWarningCreatedEvent(new List<SystemWarningModel>());
+            await services.GetRequiredService<IEventPublisher>().PublishAsync(warnings);
+            Assert.Equal(warned, warnings.SystemWarnings.Any(warning => warning.Text.Contains("the index must be rebuilt (reason: not specified)")));
+        }
     }
 
     [Fact]

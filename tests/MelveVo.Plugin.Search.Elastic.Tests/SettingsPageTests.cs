@@ -129,6 +129,11 @@ public class SettingsPageTests(SettingsPageFixture fixture) : IClassFixture<Sett
     public async Task SavingStoresValidSettingsAndRefusesABadServerUrlOrAMissingApiKey()
     {
         var shown = await ShownModelAsync();
+        var cloudId = "shop:" + Convert.ToBase64String(Encoding.UTF8.GetBytes("eu-west.example.io$abc$kb"));
+        Assert.EndsWith("==", cloudId);
+        Assert.IsType<RedirectToActionResult>(await Page().Controller.Save(shown with { CloudId = cloudId }));
+        Assert.Equal(cloudId, (await StoredSettingsAsync()).CloudId);
+
         var saved = Assert.IsType<RedirectToActionResult>(await Page().Controller.Save(shown with { ServerUrls = _engineUrl + "/", NameBoost = 7.5m }));
         Assert.Equal("Configure", saved.ActionName);
         var settings = await StoredSettingsAsync();

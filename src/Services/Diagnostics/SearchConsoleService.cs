@@ -389,7 +389,7 @@ public class SearchConsoleService
         var baseName = field[..separator];
         if (string.Equals(baseName, IndexFields.ProductNamePrefix, StringComparison.Ordinal))
             return IndexFields.PartsSearchAnalyzer(languageId);
-        if (!PrefixLanguageFieldBases.Contains(baseName, StringComparer.Ordinal))
+        if (!PrefixLanguageFieldBases.Any(fieldBase => fieldBase.EndsWith('*') ? baseName.StartsWith(fieldBase.TrimEnd('*'), StringComparison.Ordinal) : fieldBase == baseName))
             return null;
         return IndexFields.SearchAnalyzer(languageId);
     }

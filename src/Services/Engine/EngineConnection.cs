@@ -327,9 +327,8 @@ public class EngineConnection : IDisposable
     {
         reason = null;
 
-        // A name mismatch without chain errors cannot be cured by custom roots.
-        if ((errors & SslPolicyErrors.RemoteCertificateNameMismatch) != 0
-            && (errors & SslPolicyErrors.RemoteCertificateChainErrors) == 0)
+        // A name mismatch cannot be cured by custom roots.
+        if ((errors & SslPolicyErrors.RemoteCertificateNameMismatch) != 0)
         {
             reason = "subject alternative name does not match the endpoint host";
             return false;

@@ -72,13 +72,7 @@ public static class FacetAggregationBuilder
 
         if (clauses.Count > 0)
         {
-            aggregations[BaseCountAggregation] = BuildFilterAggregation(new JsonObject
-            {
-                ["cardinality"] = new JsonObject
-                {
-                    ["field"] = "category_ids"
-                }
-            });
+            aggregations[BaseCountAggregation] = BuildFilterAggregation(QueryDsl.MatchAll());
         }
 
         return aggregations;
@@ -119,7 +113,7 @@ public static class FacetAggregationBuilder
                         break;
 
                     case "vendors":
-                        result.Vendors = ReadFacetTerms(child.Value).Where(value => value.Id > 0).ToList();
+                        result.Vendors = ReadFacetTerms(child.Value).Where(value => value.Id >= 0).ToList();
                         break;
 
                     case "specs":
@@ -185,7 +179,7 @@ public static class FacetAggregationBuilder
         }
 
         // With the caller's per-group option sets, each group gets its own wrapper that drops only
-        // its own clause and counts only its own options; the shared wrapper carries every option.
+        // its own clause and counts only its own options; the shared wrapper counts every other option.
         if (specGroupOptions != null && specGroupOptions.Count == groups.Count && specGroupOptions.All(options => options is { Count: > 0 }))
         {
             var allOptionIds = new HashSet<int>();
@@ -224,7 +218,7 @@ public static class FacetAggregationBuilder
             terms["include"] = QueryDsl.IntArray(optionIds);
 
         if (extraOptionIds is { Count: > 0 })
-            terms["extra"] = QueryDsl.IntArray(extraOptionIds);
+            terms["exclude"] = QueryDsl.IntArray(extraOptionIds);
 
         return new JsonObject { ["terms"] = terms };
     }
@@ -240,7 +234,7 @@ public static class FacetAggregationBuilder
         {
             ["terms"] = new JsonObject
             {
-                ["field"] = "category_titles",
+                ["field"] = "category_ids",
                 ["include"] = QueryDsl.IntArray(candidateIds),
                 ["size"] = candidateIds.Count
             }
@@ -256,7 +250,7 @@ public static class FacetAggregationBuilder
             filters.Add(new JsonObject
             {
                 ["key"] = rating.ToString(CultureInfo.InvariantCulture),
-                ["value"] = rating
+                ["from"] = rating
             });
         }
 
@@ -279,7 +273,7 @@ public static class FacetAggregationBuilder
         };
 
         if (withUnassignedId)
-            terms["meta"] = QueryDsl.IntArray(new[] { 0 });
+            terms["missing"] = 0;
 
         return new JsonObject { ["terms"] = terms };
     }

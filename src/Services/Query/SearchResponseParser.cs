@@ -168,12 +168,12 @@ public static class SearchResponseParser
         if (response.TryGetProperty("aggregations", out var aggregations) &&
             aggregations.ValueKind == JsonValueKind.Object)
         {
-            if (aggregations.TryGetProperty("base_count", out var baseCount))
+            if (aggregations.TryGetProperty(FacetAggregationBuilder.BaseCountAggregation, out var baseCount))
             {
                 outParsed.BaseCount = FacetAggregationBuilder.ReadDocCount(baseCount);
             }
 
-            if (aggregations.TryGetProperty("base_price", out var basePrice))
+            if (aggregations.TryGetProperty(FacetAggregationBuilder.BasePriceAggregation, out var basePrice))
             {
                 FacetAggregationBuilder.ReadStats(basePrice, out var minPrice, out var maxPrice);
                 outParsed.BaseMinPrice = minPrice;

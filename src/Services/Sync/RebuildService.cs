@@ -285,8 +285,8 @@ public partial class RebuildService : IRebuildService
 
             var notStarted = await Task.WhenAny(
                 startedSignal.Task,
-                Task.Delay(bvx)) == startedSignal.Task;
-            if (notStarted)
+                Task.Delay(bvx)) != startedSignal.Task;
+            if (!notStarted)
                 notStarted = !await startedSignal.Task;
 
             if (notStarted)
