@@ -803,7 +803,8 @@ internal sealed class Searcher
             case "_score":
                 return (_, score) => score;
             case "_id":
-                return (doc, _) => doc.Id;
+                // As in Elasticsearch 8, where field data on _id is off unless a cluster setting turns it on.
+                throw EsError.BadRequest("Fielddata access on the _id field is disallowed, you can re-enable it by updating the dynamic cluster setting: indices.id_field_data.enabled");
             case "_doc":
                 return (doc, _) => (double)doc.SeqNo;
         }

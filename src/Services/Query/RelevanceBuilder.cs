@@ -105,6 +105,7 @@ public static class RelevanceBuilder
         {
             body["operator"] = "and";
             body["fuzzy_rewrite"] = "constant_score";
+            body["zero_terms_query"] = "all";
         }
         return new JsonObject { ["match"] = new JsonObject { [field] = body } };
     }

@@ -81,7 +81,7 @@ public static class SortBuilder
     /// <returns>Результат.</returns>
     private static JsonObject BuildParentIdSort(string order)
     {
-        return Sort("_id", order);
+        return Sort(IndexFields.ProductId, order);
     }
 
     /// <summary>
