@@ -22,7 +22,7 @@ public partial class ElasticSearchSettingsController : BaseAdminController
 
         var cleanedServerUrls = await NormalizeServerUrlsAsync(model.ServerUrls);
         var cleanedCloudId = (model.CloudId ?? string.Empty).Trim();
-        if (cleanedCloudId.Length > 0 && (cleanedCloudId.IndexOf(':') <= 0 || cleanedCloudId.EndsWith(":", StringComparison.Ordinal)))
+        if (cleanedCloudId.Length > 0 && cleanedCloudId.IndexOf(':') <= 0)
             await AddModelErrorAsync(nameof(model.CloudId), "Plugins.Search.Elastic.CloudIdInvalid");
 
         if (_settings.Enabled && cleanedServerUrls.Length == 0 && cleanedCloudId.Length == 0)
