@@ -236,7 +236,7 @@ public partial class IndexManager : IIndexManager
 
     private static bool IsBulkConflict(EngineResponse response)
     {
-        return response.StatusCode == (int)HttpStatusCode.BadRequest && (response.Body ?? string.Empty).Contains("version_conflict_engine_exception");
+        return response.StatusCode == (int)HttpStatusCode.Conflict && (response.Body ?? string.Empty).Contains("version_conflict_engine_exception");
     }
 
     private static bool IsTransientRequestFailure(EngineResponse response)

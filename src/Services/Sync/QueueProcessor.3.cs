@@ -121,8 +121,9 @@ public partial class QueueProcessor : IQueueProcessor
                     await UpdateFailuresAsync(rows.Select(row => (row, failure)).ToList(), context);
                     await ReleaseClaimAsync(context);
                 }
-                catch
+                catch (Exception cleanupException)
                 {
+                    await LogWarningAsync("QueueProcessor.ReleaseOnFailure", $"Could not record the failure of {rows.Count} Elastic queue rows or release their claims.", cleanupException);
                 }
             }
 
