@@ -40,7 +40,6 @@ public sealed class PluginStartTests : IClassFixture<TestDatabase>, IClassFixtur
         _licenceServer.StartAsync().GetAwaiter().GetResult();
 
         database.Configuration[TestDataPlugin.ServerUrlSetting] = _licenceServer.Urls.Single() + "/licence";
-        database.Services.AddStore(database.Configuration, AppContext.BaseDirectory);
         _provider = database.Services.BuildServiceProvider();
         _engineUrl = engine.BaseUrl;
 
