@@ -1,5 +1,6 @@
 // Stand-in for the store's task scheduler: every few seconds it runs each enabled schedule task whose
 // interval has passed, creating the task's class from its type name in a scope of its own.
+using Nop.Core.Domain.ScheduleTasks;
 using Nop.Core.Infrastructure;
 using Nop.Services.ScheduleTasks;
 
@@ -28,7 +29,7 @@ public class ScheduleTaskRunner : BackgroundService
                     if (task.LastStartUtc.HasValue && task.LastStartUtc.Value.AddSeconds(task.Seconds) > DateTime.UtcNow)
                         continue;
 
-                    await RunAsync(task.Id);
+                    await RunAsync(task);
                 }
             }
 
@@ -37,11 +38,10 @@ public class ScheduleTaskRunner : BackgroundService
     }
 
     /// <summary>Runs one task and records its start, end and success.</summary>
-    public async Task RunAsync(int taskId)
+    public async Task RunAsync(ScheduleTask task)
     {
         using var scope = _scopeFactory.CreateScope();
         var taskService = scope.ServiceProvider.GetRequiredService<IScheduleTaskService>();
-        var task = (await taskService.GetAllTasksAsync(true)).First(t => t.Id == taskId);
         task.LastStartUtc = DateTime.UtcNow;
         await taskService.UpdateTaskAsync(task);
         try
