@@ -3,7 +3,6 @@ using System.Text.Json;
 using Host;
 using MelveVo.Plugin.Search.Elastic.Controllers;
 using MelveVo.Plugin.Search.Elastic.Domain;
-using MelveVo.Plugin.Search.Elastic.Infrastructure;
 using MelveVo.Plugin.Search.Elastic.Logger;
 using MelveVo.Plugin.Search.Elastic.Models;
 using MelveVo.Plugin.Search.Elastic.Services.Query;
@@ -13,7 +12,6 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Controllers;
 using Microsoft.AspNetCore.Routing;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Nop.Core.Caching;
 using Nop.Core.Domain.Localization;
@@ -23,13 +21,12 @@ using Nop.Data;
 using Nop.Services.Configuration;
 using Nop.Services.Localization;
 using Nop.Services.Messages;
-using Nop.Web.Framework.Infrastructure.Extensions;
 
 namespace MelveVo.Plugin.Search.Elastic.Tests;
 
 /// <summary>
 /// A database of its own with a store, a language holding the plug-in's texts and the plug-in's default settings
-/// aimed at the Elasticsearch stand-in; the services are the store's and those the plug-in's startup registers.
+/// aimed at the Elasticsearch stand-in; the services are the host's, as the test database builds them.
 /// </summary>
 public sealed class SettingsPageFixture : IDisposable
 {
@@ -42,19 +39,8 @@ public sealed class SettingsPageFixture : IDisposable
         _licenceServer.Urls.Add("http://127.0.0.1:0");
         _licenceServer.MapLicenceServer();
         _licenceServer.StartAsync().GetAwaiter().GetResult();
-        var configuration = new ConfigurationBuilder()
-            .AddInMemoryCollection(new Dictionary<string, string>
-            {
-                ["ConnectionStrings:Nop"] = _database.ConnectionString,
-                [TestDataPlugin.ServerUrlSetting] = _licenceServer.Urls.Single() + "/licence"
-            })
-            .Build();
-        var services = new ServiceCollection();
-        services.AddSingleton<IConfiguration>(configuration);
-        services.AddNopServices(configuration, AppContext.BaseDirectory);
-        new NopStartup().ConfigureServices(services, configuration);
-        services.AddControllersWithViews();
-        Provider = services.BuildServiceProvider();
+        _database.Configuration[TestDataPlugin.ServerUrlSetting] = _licenceServer.Urls.Single() + "/licence";
+        Provider = _database.Services.BuildServiceProvider();
         EngineContext.Current.ServiceProvider ??= Provider;
         EngineUrl = _engine.BaseUrl.TrimEnd('/');
         SeedAsync().GetAwaiter().GetResult();
