@@ -34,41 +34,41 @@ public partial class ElasticSearchSettingsController : BaseAdminController
         Dictionary<int, string> sortNames = [];
         foreach (int sortId in ZendatraSortIds.All)
         {
-            sortNames[sortId] = await GetSortNameAsync(sortId, workingLanguage.Id);
+            sortNames[sortId] = await GetSortOptionNameAsync(sortId, workingLanguage.Id);
             model.AvailableSorts.Add(new SelectListItem
             {
-                Value = ToInvariantString(sortId), Text = sortNames[sortId]
+                Value = FormatNumber(sortId), Text = sortNames[sortId]
             });
         }
 
         foreach (SortOptionRowModel row in model.SortOptions)
         {
-            row.Label = (sortNames.TryGetValue(row.SortId, out string value) ? value : ToInvariantString(row.SortId));
+            row.Label = (sortNames.TryGetValue(row.SortId, out string value) ? value : FormatNumber(row.SortId));
         }
 
         model.AvailableStores = stores.Select((Store store) => new SelectListItem
         {
-            Value = ToInvariantString(store.Id), Text = store.Name
+            Value = FormatNumber(store.Id), Text = store.Name
         }).ToList();
         model.AvailableLanguages = publishedLanguages.Select((Language language) => new SelectListItem
         {
-            Value = ToInvariantString(language.Id), Text = language.Name
+            Value = FormatNumber(language.Id), Text = language.Name
         }).ToList();
 
         model.AvailableSynonymLanguages = [new SelectListItem
         {
-            Value = EncryptedStrings.Get("", 61144), Text = await GetResourceAsync(EncryptedStrings.Get("", 61952))
+            Value = EncryptedStrings.Get("", 61144), Text = await GetFormattedStringAsync(EncryptedStrings.Get("", 61952))
         }];
 
         foreach (Language language in publishedLanguages)
         {
             model.AvailableSynonymLanguages.Add(new SelectListItem
             {
-                Value = ToInvariantString(language.Id), Text = language.Name
+                Value = FormatNumber(language.Id), Text = language.Name
             });
         }
 
-        await RunStepAsync(model, EncryptedStrings.Get("", 61664), async delegate
+        await SafeExecuteAsync(model, EncryptedStrings.Get("", 61664), async delegate
         {
             await PrepareConnectionInfoAsync(model);
         });
@@ -103,14 +103,14 @@ public partial class ElasticSearchSettingsController : BaseAdminController
 
         model.ConsoleRoleIds ??= new List<int>();
 
-        await RunStepAsync(model, EncryptedStrings.Get("", 58055), async delegate
+        await SafeExecuteAsync(model, EncryptedStrings.Get("", 58055), async delegate
         {
             await _settingService.ClearCacheAsync();
         });
 
         await PrepareQueryReportsAsync(model, storeNames, languageNames);
 
-        await RunStepAsync(model, EncryptedStrings.Get("", 61384), async delegate
+        await SafeExecuteAsync(model, EncryptedStrings.Get("", 61384), async delegate
         {
             using var timeoutSource = CreateRequestTimeout();
             await PrepareIndexInfoAsync(model, timeoutSource, languageNames);

@@ -20,18 +20,18 @@ namespace MelveVo.Plugin.Search.Elastic.Controllers;
 
 public partial class ElasticSearchSettingsController : BaseAdminController
 {
-    private async Task ConfigureAsync(ConfigurationModel model, IDictionary<int, string> languageNames)
+    private async Task PrepareProviderInfoAsync(ConfigurationModel model, IDictionary<int, string> languageNames)
     {
-        model.EngineConfigured = _elasticClient.IsConfigured;
-        model.CircuitOpen = _elasticClient.IsCircuitOpen;
+        model.EngineConfigured = _engineClient.IsConfigured;
+        model.CircuitOpen = _engineClient.IsCircuitOpen;
         model.PluginMappingVersion = 2;
 
         model.ProductServiceIsDecorated = _productService is ElasticProductServiceDecorator;
         model.ProductServiceTypeName = _productService.GetType().FullName;
         model.InnerProductServiceTypeName = ProductServiceDecoration.InnerImplementationType?.FullName ?? string.Empty;
-        model.ActiveSearchProviderSystemName = _searchSettings.ActiveSearchProviderSystemName ?? string.Empty;
+        model.ActiveSearchProviderSystemName = _catalogSettings.ActiveSearchProviderSystemName ?? string.Empty;
         model.IsActiveSearchProvider = string.Equals(model.ActiveSearchProviderSystemName, ElasticDefaults.SystemName, StringComparison.InvariantCultureIgnoreCase);
-        model.UseStandardSearchWhenProviderThrows = _searchSettings.UseStandardSearchWhenSearchProviderThrowsException;
+        model.UseStandardSearchWhenProviderThrows = _catalogSettings.UseStandardSearchWhenSearchProviderThrowsException;
     }
 
     private async Task InvalidateConfigurationCachesAsync()
@@ -41,6 +41,6 @@ public partial class ElasticSearchSettingsController : BaseAdminController
 
     private async Task NotifySuccessAsync(string name, params object[] args)
     {
-        _notificationService.SuccessNotification(await GetDisplayNameAsync(name, args), true);
+        _notificationService.SuccessNotification(await GetFormattedStringAsync(name, args), true);
     }
 }

@@ -20,91 +20,91 @@ namespace MelveVo.Plugin.Search.Elastic.Controllers
         {
               try
               {
-                    if (av.Enabled)
+                    if (_settings.Enabled)
                     {
                         var dt = DateTime.UtcNow;
 
-                        av.Enabled = false;
+                        _settings.Enabled = false;
 
-                        await glv.SaveSettingAsync(av, x => x.Enabled);
+                        await _settingService.SaveSettingAsync(_settings, x => x.Enabled);
 
-                        await z();
+                        await InvalidateConfigurationCachesAsync();
 
-                        await d(c.f);
+                        await NotifySuccessAsync(c.f);
 
                         try
                         {
-                              await bc.SetDateAsync(c.bd, dt);
+                              await _stateStore.SetDateAsync(c.bd, dt);
                         }
                         catch (Exception e)
                         {
-                              await a(c.be + e.Message);
+                              await LogMessageAsync(c.be + e.Message);
                         }
 
-                        return h();
+                        return RedirectToConfigure();
                     }
 
-                    if (!aw.IsConfigured)
+                    if (!_engineClient.IsConfigured)
                     {
-                        await f(c.bg);
+                        await DisplayFormattedErrorMessageAsync(c.bg);
 
-                        return h();
+                        return RedirectToConfigure();
                     }
 
-                    av.Enabled = true;
+                    _settings.Enabled = true;
 
-                    await glv.SaveSettingAsync(av, x => x.Enabled);
+                    await _settingService.SaveSettingAsync(_settings, x => x.Enabled);
 
-                    await z();
+                    await InvalidateConfigurationCachesAsync();
 
-                    ax.Invalidate();
+                    _indexManager.Invalidate();
 
-                    await d(c.bh);
+                    await NotifySuccessAsync(c.bh);
 
-                    var t = await k(c.bi);
+                    var t = await GetClusterHealthAsync(c.bi);
 
-                    if (t == zt.b)
+                    if (t == ClusterHealthState.Green)
                     {
-                          if (await ay.StartAsync(c.bj))
+                          if (await _rebuildService.StartAsync(c.bj))
                           {
-                              await e(c.bk);
+                              await ShowWarningAsync(c.bk);
                           }
                           else
                           {
-                              await j(c.bl);
+                              await EnsureServingIndexReadyAsync(c.bl);
 
-                              await e(c.bm);
+                              await ShowWarningAsync(c.bm);
                           }
                     }
-                    else if (t == zt.c)
+                    else if (t == ClusterHealthState.Unreachable)
                     {
-                          await j(c.bl);
+                          await EnsureServingIndexReadyAsync(c.bl);
 
-                          await e(c.bn);
+                          await ShowWarningAsync(c.bn);
                     }
                     else
                     {
-                          if (await j(c.bl))
+                          if (await EnsureServingIndexReadyAsync(c.bl))
                           {
-                              await e(c.bp);
+                              await ShowWarningAsync(c.bp);
 
-                              await a(c.bq);
+                              await LogMessageAsync(c.bq);
                           }
                           else
                           {
-                              await e(c.br);
+                              await ShowWarningAsync(c.br);
                           }
                     }
               }
               catch (Exception e)
               {
-                    await g(c.bi, e);
+                    await LogExceptionAsync(c.bi, e);
               }
 
-              return h();
+              return RedirectToConfigure();
         }
 
-        private async Task SafeExecuteAsync(Func<Task> action, ConfigurationModel model, string area)
+        private async Task SafeExecuteAsync(ConfigurationModel model, string area, Func<Task> action)
         {
             try
             {
@@ -114,7 +114,7 @@ namespace MelveVo.Plugin.Search.Elastic.Controllers
             {
                 model.LoadErrors.Add(area + c.bu + e.Message);
 
-                await a(c.bv + area + c.bw + e);
+                await LogMessageAsync(c.bv + area + c.bw + e);
             }
         }
     }

@@ -28,7 +28,7 @@ public partial class ElasticSearchSettingsController : BaseAdminController
         if (_settings.Enabled && cleanedServerUrls.Length == 0 && cleanedCloudId.Length == 0)
             await AddModelErrorAsync(nameof(model.ServerUrls), "Plugins.Search.Elastic.ServersRequired");
 
-        await ValidateEnumValueAsync(nameof(model.AuthTypeId), model.AuthTypeId, AllowedAuthTypeIds);
+        await ValidateAllowedValueAsync(nameof(model.AuthTypeId), model.AuthTypeId, AuthTypeIds);
 
         var usernameClean = (model.UserName ?? string.Empty).Trim();
         if (model.AuthTypeId == (int)EngineAuthType.Basic && usernameClean.Length == 0)
@@ -38,7 +38,7 @@ public partial class ElasticSearchSettingsController : BaseAdminController
         if (model.AuthTypeId == (int)EngineAuthType.ApiKey && !hasApiKey)
             await AddModelErrorAsync(nameof(model.ApiKey), "Plugins.Search.Elastic.ApiKeyRequired");
 
-        var cleanedFingerprint = NormalizeCertificateFingerprint(model.CertificateFingerprint);
+        var cleanedFingerprint = NormalizeFingerprint(model.CertificateFingerprint);
         if (cleanedFingerprint is null)
             await AddModelErrorAsync(nameof(model.CertificateFingerprint), "Plugins.Search.Elastic.FingerprintInvalid");
 
@@ -47,57 +47,57 @@ public partial class ElasticSearchSettingsController : BaseAdminController
             await AddModelErrorAsync(nameof(model.CaCertificatePem), "Plugins.Search.Elastic.CaPemInvalid");
 
         var cleanedPrefix = (model.IndexPrefix ?? string.Empty).Trim().ToLowerInvariant();
-        if (cleanedPrefix.Length > 0 && !IndexPrefixPattern.IsMatch(cleanedPrefix))
+        if (cleanedPrefix.Length > 0 && !IdentifierRegex.IsMatch(cleanedPrefix))
             await AddModelErrorAsync(nameof(model.IndexPrefix), "Plugins.Search.Elastic.IndexPrefixInvalid");
 
-        await ValidateIntRangeAsync(nameof(model.SearchTimeoutMs), model.SearchTimeoutMs, 100, 30000);
-        await ValidateIntRangeAsync(nameof(model.AutocompleteTimeoutMs), model.AutocompleteTimeoutMs, 100, 30000);
-        await ValidateIntRangeAsync(nameof(model.BulkTimeoutMs), model.BulkTimeoutMs, 1000, 600000);
+        await ValidateRangeAsync(nameof(model.SearchTimeoutMs), model.SearchTimeoutMs, 100, 30000);
+        await ValidateRangeAsync(nameof(model.AutocompleteTimeoutMs), model.AutocompleteTimeoutMs, 100, 30000);
+        await ValidateRangeAsync(nameof(model.BulkTimeoutMs), model.BulkTimeoutMs, 1000, 600000);
 
         if (model.ScopeId == (int)ElasticScopeMode.CurrentStore)
         {
             model.ScopeId = (int)ElasticScopeMode.CurrentStoreLanguage;
-            var replacement = ToInvariantString(model.ScopeId);
+            var replacement = FormatNumber(model.ScopeId);
             ModelState.SetModelValue(nameof(model.ScopeId), replacement, replacement);
         }
 
-        await ValidateEnumValueAsync(nameof(model.ScopeId), model.ScopeId, AllowedScopeIds);
-        await ValidateIntRangeAsync(nameof(model.MaxPageSize), model.MaxPageSize, 1, 5000);
-        await ValidateIntRangeAsync(nameof(model.MaxProviderResults), model.MaxProviderResults, 1, 10000);
-        await ValidateEnumValueAsync(nameof(model.DescriptionSearchModeId), model.DescriptionSearchModeId, AllowedDescriptionSearchModeIds);
+        await ValidateAllowedValueAsync(nameof(model.ScopeId), model.ScopeId, ScopeIds);
+        await ValidateRangeAsync(nameof(model.MaxPageSize), model.MaxPageSize, 1, 5000);
+        await ValidateRangeAsync(nameof(model.MaxProviderResults), model.MaxProviderResults, 1, 10000);
+        await ValidateAllowedValueAsync(nameof(model.DescriptionSearchModeId), model.DescriptionSearchModeId, DescriptionSearchModeIds);
 
-        await ValidateDecimalRangeAsync(nameof(model.NameBoost), model.NameBoost, 0, 100);
-        await ValidateDecimalRangeAsync(nameof(model.BrandBoost), model.BrandBoost, 0, 100);
-        await ValidateDecimalRangeAsync(nameof(model.CategoryBoost), model.CategoryBoost, 0, 100);
-        await ValidateDecimalRangeAsync(nameof(model.TagBoost), model.TagBoost, 0, 100);
-        await ValidateDecimalRangeAsync(nameof(model.SpecBoost), model.SpecBoost, 0, 100);
-        await ValidateDecimalRangeAsync(nameof(model.KeywordBoost), model.KeywordBoost, 0, 100);
-        await ValidateDecimalRangeAsync(nameof(model.VariantBoost), model.VariantBoost, 0, 100);
-        await ValidateDecimalRangeAsync(nameof(model.ShortDescriptionBoost), model.ShortDescriptionBoost, 0, 100);
-        await ValidateDecimalRangeAsync(nameof(model.FullDescriptionBoost), model.FullDescriptionBoost, 0, 100);
-        await ValidateDecimalRangeAsync(nameof(model.PopularityWeight), model.PopularityWeight, 0, 10);
-        await ValidateDecimalRangeAsync(nameof(model.InStockBoost), model.InStockBoost, 0, 10);
-        await ValidateDecimalRangeAsync(nameof(model.MaxBusinessBoost), model.MaxBusinessBoost, 1, 10);
+        await ValidateRangeAsync(nameof(model.NameBoost), model.NameBoost, 0, 100);
+        await ValidateRangeAsync(nameof(model.BrandBoost), model.BrandBoost, 0, 100);
+        await ValidateRangeAsync(nameof(model.CategoryBoost), model.CategoryBoost, 0, 100);
+        await ValidateRangeAsync(nameof(model.TagBoost), model.TagBoost, 0, 100);
+        await ValidateRangeAsync(nameof(model.SpecBoost), model.SpecBoost, 0, 100);
+        await ValidateRangeAsync(nameof(model.KeywordBoost), model.KeywordBoost, 0, 100);
+        await ValidateRangeAsync(nameof(model.VariantBoost), model.VariantBoost, 0, 100);
+        await ValidateRangeAsync(nameof(model.ShortDescriptionBoost), model.ShortDescriptionBoost, 0, 100);
+        await ValidateRangeAsync(nameof(model.FullDescriptionBoost), model.FullDescriptionBoost, 0, 100);
+        await ValidateRangeAsync(nameof(model.PopularityWeight), model.PopularityWeight, 0, 10);
+        await ValidateRangeAsync(nameof(model.InStockBoost), model.InStockBoost, 0, 10);
+        await ValidateRangeAsync(nameof(model.MaxBusinessBoost), model.MaxBusinessBoost, 1, 10);
 
         var unknownUnitTokens = new List<string>();
         var cleanedUnitTokens = NormalizeUnitTokens(model.UnitTokens, unknownUnitTokens);
         if (unknownUnitTokens.Any())
             await AddModelErrorAsync(nameof(model.UnitTokens), "Plugins.Search.Elastic.UnknownUnitTokens", string.Join(", ", unknownUnitTokens));
 
-        var cleanedSearchSortOptions = await ValidateSortRowsAsync(model, ListingPageType.Search, row => row.Search, row => row.SearchPosition, model.SearchDefaultSort, nameof(ElasticSearchSettings.SearchSortOptions));
-        var cleanedCategorySortOptions = await ValidateSortRowsAsync(model, ListingPageType.Category, row => row.Category, row => row.CategoryPosition, model.CategoryDefaultSort, nameof(ElasticSearchSettings.CategorySortOptions));
-        var cleanedManufacturerSortOptions = await ValidateSortRowsAsync(model, ListingPageType.Manufacturer, row => row.Manufacturer, row => row.ManufacturerPosition, model.ManufacturerDefaultSort, nameof(ElasticSearchSettings.ManufacturerSortOptions));
-        var cleanedVendorSortOptions = await ValidateSortRowsAsync(model, ListingPageType.Vendor, row => row.Vendor, row => row.VendorPosition, model.VendorDefaultSort, nameof(ElasticSearchSettings.VendorSortOptions));
-        var cleanedTagSortOptions = await ValidateSortRowsAsync(model, ListingPageType.Tag, row => row.Tag, row => row.TagPosition, model.TagDefaultSort, nameof(ElasticSearchSettings.TagSortOptions));
+        var cleanedSearchSortOptions = await GetSortOrderValueAsync(model, ListingPageType.Search, row => row.Search, row => row.SearchPosition, model.SearchDefaultSort, nameof(ElasticSearchSettings.SearchSortOptions));
+        var cleanedCategorySortOptions = await GetSortOrderValueAsync(model, ListingPageType.Category, row => row.Category, row => row.CategoryPosition, model.CategoryDefaultSort, nameof(ElasticSearchSettings.CategorySortOptions));
+        var cleanedManufacturerSortOptions = await GetSortOrderValueAsync(model, ListingPageType.Manufacturer, row => row.Manufacturer, row => row.ManufacturerPosition, model.ManufacturerDefaultSort, nameof(ElasticSearchSettings.ManufacturerSortOptions));
+        var cleanedVendorSortOptions = await GetSortOrderValueAsync(model, ListingPageType.Vendor, row => row.Vendor, row => row.VendorPosition, model.VendorDefaultSort, nameof(ElasticSearchSettings.VendorSortOptions));
+        var cleanedTagSortOptions = await GetSortOrderValueAsync(model, ListingPageType.Tag, row => row.Tag, row => row.TagPosition, model.TagDefaultSort, nameof(ElasticSearchSettings.TagSortOptions));
 
-        await ValidateEnumValueAsync(nameof(model.NewestDateSourceId), model.NewestDateSourceId, AllowedNewestDateSourceIds);
-        await ValidateIntRangeAsync(nameof(model.BestSellersHalfLifeDays), model.BestSellersHalfLifeDays, 1, 3650);
-        await ValidateIntRangeAsync(nameof(model.BestSellersWindowDays), model.BestSellersWindowDays, 1, 3650);
-        await ValidateIntRangeAsync(nameof(model.StatsReadyMinUnits), model.StatsReadyMinUnits, 0, 1_000_000);
-        await ValidateIntRangeAsync(nameof(model.StatsReadyMinProducts), model.StatsReadyMinProducts, 0, 100_000);
-        await ValidateDecimalRangeAsync(nameof(model.RatingPrior), model.RatingPrior, 0, 1000);
-        await ValidateIntRangeAsync(nameof(model.RatingMinReviews), model.RatingMinReviews, 0, 1000);
-        await ValidateIntRangeAsync(nameof(model.MassChangeRebuildThreshold), model.MassChangeRebuildThreshold, 100, 10_000_000);
+        await ValidateAllowedValueAsync(nameof(model.NewestDateSourceId), model.NewestDateSourceId, NewestDateSourceIds);
+        await ValidateRangeAsync(nameof(model.BestSellersHalfLifeDays), model.BestSellersHalfLifeDays, 1, 3650);
+        await ValidateRangeAsync(nameof(model.BestSellersWindowDays), model.BestSellersWindowDays, 1, 3650);
+        await ValidateRangeAsync(nameof(model.StatsReadyMinUnits), model.StatsReadyMinUnits, 0, 1_000_000);
+        await ValidateRangeAsync(nameof(model.StatsReadyMinProducts), model.StatsReadyMinProducts, 0, 100_000);
+        await ValidateRangeAsync(nameof(model.RatingPrior), model.RatingPrior, 0, 1000);
+        await ValidateRangeAsync(nameof(model.RatingMinReviews), model.RatingMinReviews, 0, 1000);
+        await ValidateRangeAsync(nameof(model.MassChangeRebuildThreshold), model.MassChangeRebuildThreshold, 100, 10_000_000);
 
         if (!ModelState.IsValid)
             return false;
@@ -184,14 +184,14 @@ public partial class ElasticSearchSettingsController : BaseAdminController
         settings.showDebugInfo = model.showDebugInfo;
         settings.SerialNumber = string.IsNullOrEmpty(model.SerialNumber) ? string.Empty : model.SerialNumber.Trim();
         await _settingService.SaveSettingAsync(settings);
-        await ClearSettingsCacheAsync();
+        await InvalidateConfigurationCachesAsync();
 
-        _client.ResetConnection();
+        _engineClient.ResetConnection();
 
         if (changedRelevanceKeys.Any())
         {
-            var reindexMessage = await GetFormattedResourceAsync("Plugins.Search.Elastic.ReindexRequired", string.Join(", ", changedRelevanceKeys));
-            await ShowWarningNotificationAsync(reindexMessage);
+            var reindexMessage = await GetFormattedStringAsync("Plugins.Search.Elastic.ReindexRequired", string.Join(", ", changedRelevanceKeys));
+            await DisplayWarningAsync(reindexMessage);
         }
 
         await LogMessageAsync($"{ElasticDefaults.SystemName}: Settings saved.");

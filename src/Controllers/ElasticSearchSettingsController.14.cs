@@ -19,48 +19,48 @@ namespace MelveVo.Plugin.Search.Elastic.Controllers
 {
     public partial class ElasticSearchSettingsController : BaseAdminController
     {
-        private async Task ShowWarningAsync(string name, object[] args)
+        private async Task ShowWarningAsync(string name, params object[] args)
         {
-            this.glx.WarningNotification(await this.GetFormattedStringAsync(name, args), true);
+            this._notificationService.WarningNotification(await this.GetFormattedStringAsync(name, args), true);
         }
 
         private async Task ValidateAllowedValueAsync(
-          int[] allowed,
+          string field,
           int value,
-          string field)
+          int[] allowed)
         {
-            if (!((IEnumerable<int>)allowed).Contains<int>(value))
-                await this.ab(field, "Admin.Validation.ValueNotAllowed", new object[]
+            if (!allowed.Contains(value))
+                await this.AddModelErrorAsync(field, "Admin.Validation.ValueNotAllowed", new object[]
                 {
-                    await this.b(field)
+                    await this.GetFieldLabelAsync(field)
                 });
         }
 
         private async Task ValidateRangeAsync(
+          string field,
           int value,
           int min,
-          int max,
-          string field)
+          int max)
         {
             if (value < min || value > max)
-                await this.ab(field, "Admin.Validation.IntegerOutOfRange", new object[]
+                await this.AddModelErrorAsync(field, "Admin.Validation.IntegerOutOfRange", new object[]
                 {
-                    await this.b(field),
-                    ElasticSearchSettingsController.p(min),
-                    ElasticSearchSettingsController.p(max)
+                    await this.GetFieldLabelAsync(field),
+                    ElasticSearchSettingsController.FormatNumber(min),
+                    ElasticSearchSettingsController.FormatNumber(max)
                 });
         }
 
         private async Task ValidateRangeAsync(
+          string field,
           Decimal value,
           Decimal min,
-          Decimal max,
-          string field)
+          Decimal max)
         {
             if (value < min || value > max)
-                await this.ab(field, "Admin.Validation.DecimalOutOfRange", new object[]
+                await this.AddModelErrorAsync(field, "Admin.Validation.DecimalOutOfRange", new object[]
                 {
-                    await this.b(field),
+                    await this.GetFieldLabelAsync(field),
                     min.ToString(CultureInfo.InvariantCulture),
                     max.ToString(CultureInfo.InvariantCulture)
                 });

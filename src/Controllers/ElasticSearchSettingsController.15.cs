@@ -35,7 +35,7 @@ public partial class ElasticSearchSettingsController : BaseAdminController
     ];
 
     /// <summary>A normalized certificate fingerprint: the hex SHA-256 the engine connection computes.</summary>
-    private static readonly Regex glp = new(@"^[0-9a-f]{64}$", RegexOptions.CultureInvariant);
+    private static readonly Regex FingerprintRegex = new(@"^[0-9a-f]{64}$", RegexOptions.CultureInvariant);
 
     private StoreScope _storeScope;
 
@@ -46,7 +46,7 @@ public partial class ElasticSearchSettingsController : BaseAdminController
     [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
     public async Task<IActionResult> Configure()
     {
-        return await Configure(new ConfigurationModel());
+        return await ShowSettingPageAsync(new ConfigurationModel());
     }
 
     [HttpPost]
@@ -56,18 +56,15 @@ public partial class ElasticSearchSettingsController : BaseAdminController
     public async Task<IActionResult> Save(ConfigurationModel model)
     {
         if (!await ValidateAndSaveAsync(model))
-            return await Configure(model);
+            return await ShowSettingPageAsync(model);
 
         await NotifySuccessAsync(ElasticDefaults.AdminLocalePrefix + "Saved");
-        return Saved();
+        return RedirectToConfigure();
     }
 
     #endregion
 
     #region Page model
-
-    /// <summary>Shows the page for the model, with the stored settings and the current status.</summary>
-    private Task<IActionResult> Configure(ConfigurationModel model) => ShowSettingPageAsync(model);
 
     /// <summary>One row per known sort, ticked and ordered as the stored lists say.</summary>
     private void NormalizeSortOptions(ConfigurationModel model)
@@ -167,21 +164,21 @@ public partial class ElasticSearchSettingsController : BaseAdminController
         model.showDebugInfo = settings.showDebugInfo;
         model.SerialNumber = settings.SerialNumber;
 
-        await PrepareSettingsAsync();
+        await LoadStoreScopeAsync();
         model.ActiveStoreScopeConfiguration = _storeScope.ScopeId;
 
         var languageNames = (await _languageService.GetAllLanguagesAsync(true)).ToDictionary(language => language.Id, language => language.Name);
-        await ConfigureAsync(model, languageNames);
+        await PrepareProviderInfoAsync(model, languageNames);
         await PrepareConfigurationModelAsync(model);
-        await RunStepAsync(model, nameof(LoadModelAsync), () => LoadModelAsync(model));
-        await RunStepAsync(model, nameof(PrepareStatusModelAsync), () => PrepareStatusModelAsync(model));
-        await RunStepAsync(model, nameof(PrepareModelAsync), () => PrepareModelAsync(model));
-        await RunStepAsync(model, nameof(PreparePendingInfoAsync), () => PreparePendingInfoAsync(model));
-        await PatchCatalogSettingsAsync(model);
+        await SafeExecuteAsync(model, nameof(LoadModelAsync), () => LoadModelAsync(model));
+        await SafeExecuteAsync(model, nameof(PrepareStatusModelAsync), () => PrepareStatusModelAsync(model));
+        await SafeExecuteAsync(model, nameof(PrepareModelAsync), () => PrepareModelAsync(model));
+        await SafeExecuteAsync(model, nameof(PreparePendingInfoAsync), () => PreparePendingInfoAsync(model));
+        await LogConfigurationWarningsAsync(model);
     }
 
     /// <summary>Reads the admin's active store scope, which the setting reads of the diagnostics use.</summary>
-    private async Task PrepareSettingsAsync()
+    private async Task LoadStoreScopeAsync()
     {
         var storeContext = HttpContext.RequestServices.GetRequiredService<IStoreContext>();
         _storeScope = new StoreScope(await storeContext.GetActiveStoreScopeConfigurationAsync());
@@ -201,8 +198,6 @@ public partial class ElasticSearchSettingsController : BaseAdminController
         => _localizationService.GetResourceAsync(ElasticDefaults.AdminLocalePrefix + field);
 
     private static bool IsRollbackAvailable(string previousIndex, string aliasName) => !string.IsNullOrEmpty(previousIndex);
-
-    private static string GetObjectWasDeletedMessage(int id) => FormatNumber(id);
 
     /// <summary>Brand sorts are not offered on a manufacturer's own page.</summary>
     private static bool PageScopeContainsSortId(int sortId, ListingPageType pageType)
@@ -235,7 +230,7 @@ public partial class ElasticSearchSettingsController : BaseAdminController
         }
         catch (Exception exception)
         {
-            await FailureNotification(failureName, exception);
+            await LogExceptionAsync(failureName, exception);
             return ClusterHealthState.Unreachable;
         }
     }
@@ -249,7 +244,7 @@ public partial class ElasticSearchSettingsController : BaseAdminController
         }
         catch (Exception exception)
         {
-            await FailureNotification(failureName, exception);
+            await LogExceptionAsync(failureName, exception);
             return false;
         }
     }

@@ -31,23 +31,23 @@ public partial class ElasticSearchSettingsController : BaseAdminController
         {
             if (!_engineClient.IsConfigured)
             {
-                await ErrorNotification("elasticsearch.ErrorSettings");
+                await DisplayFormattedErrorMessageAsync("elasticsearch.ErrorSettings");
                 return RedirectToConfigure();
             }
 
             var started = await _rebuildService.StartAsync("Manual");
             if (started)
             {
-                await SuccessNotification("elasticsearch.rebuild.Started");
+                await NotifySuccessAsync("elasticsearch.rebuild.Started");
             }
             else
             {
-                await WarningNotification("elasticsearch.rebuild.AlreadyRunning");
+                await ShowWarningAsync("elasticsearch.rebuild.AlreadyRunning");
             }
         }
         catch (Exception exception)
         {
-            await FailureNotification("elasticsearch.rebuild.StartFailed", exception);
+            await LogExceptionAsync("elasticsearch.rebuild.StartFailed", exception);
         }
 
         return RedirectToConfigure();
@@ -62,11 +62,11 @@ public partial class ElasticSearchSettingsController : BaseAdminController
         try
         {
             await _rebuildService.CancelAsync();
-            await SuccessNotification("elasticsearch.rebuild.CancelRequested");
+            await NotifySuccessAsync("elasticsearch.rebuild.CancelRequested");
         }
         catch (Exception exception)
         {
-            await FailureNotification("elasticsearch.Error", exception);
+            await LogExceptionAsync("elasticsearch.Error", exception);
         }
 
         return RedirectToConfigure();
@@ -82,23 +82,23 @@ public partial class ElasticSearchSettingsController : BaseAdminController
         {
             if (await _rebuildService.IsRunningAsync())
             {
-                await WarningNotification("elasticsearch.rebuild.AlreadyRunning");
+                await ShowWarningAsync("elasticsearch.rebuild.AlreadyRunning");
                 return RedirectToConfigure();
             }
 
             var target = (await _stateStore.GetAsync("PreviousIndex"))?.Trim();
 
-            using var timeoutSource = CreateOperationTimeout();
+            using var timeoutSource = CreateRequestTimeout();
             var swapped = await _indexManager.RollbackAsync(timeoutSource.Token);
 
             _indexManager.Invalidate();
             if (!swapped)
             {
-                await ErrorNotification("elasticsearch.rollback.Failed");
+                await DisplayFormattedErrorMessageAsync("elasticsearch.rollback.Failed");
                 return RedirectToConfigure();
             }
 
-            await SuccessNotification("elasticsearch.rollback.Succeeded");
+            await NotifySuccessAsync("elasticsearch.rollback.Succeeded");
 
             var health = await GetClusterHealthAsync("elasticsearch.rebuild.RollbackHealthCheckFailed");
 
@@ -116,25 +116,25 @@ public partial class ElasticSearchSettingsController : BaseAdminController
 
             if (health == ClusterHealthState.Red)
             {
-                await WarningNotification("elasticsearch.rollback.RedHealth");
+                await ShowWarningAsync("elasticsearch.rollback.RedHealth");
             }
             else if (health == ClusterHealthState.Unreachable)
             {
-                await WarningNotification("elasticsearch.rebuild.HealthCheckUnreachable");
+                await ShowWarningAsync("elasticsearch.rebuild.HealthCheckUnreachable");
             }
             else if (health == ClusterHealthState.Yellow && activeIndexReady)
             {
-                await WarningNotification("elasticsearch.rollback.YellowHealth");
-                await LogErrorAsync(await LocalizeAsync("elasticsearch.rollback.ReindexNotice") + activeIndex + await LocalizeAsync("elasticsearch.rollback.ReindexNoticeSuffix"));
+                await ShowWarningAsync("elasticsearch.rollback.YellowHealth");
+                await LogMessageAsync(await GetFormattedStringAsync("elasticsearch.rollback.ReindexNotice") + activeIndex + await GetFormattedStringAsync("elasticsearch.rollback.ReindexNoticeSuffix"));
             }
             else if (!activeIndexReady)
             {
-                await WarningNotification("elasticsearch.rebuild.HealthCheckFailed");
+                await ShowWarningAsync("elasticsearch.rebuild.HealthCheckFailed");
             }
         }
         catch (Exception exception)
         {
-            await FailureNotification("elasticsearch.rebuild.RollbackHealthCheckFailed", exception);
+            await LogExceptionAsync("elasticsearch.rebuild.RollbackHealthCheckFailed", exception);
         }
 
         return RedirectToConfigure();
@@ -155,7 +155,7 @@ public partial class ElasticSearchSettingsController : BaseAdminController
                 result = await _queueProcessor.ProcessAsync();
             }))
             {
-                await WarningNotification("elasticsearch.queue.AlreadyProcessing");
+                await ShowWarningAsync("elasticsearch.queue.AlreadyProcessing");
                 return RedirectToConfigure();
             }
 
@@ -164,9 +164,9 @@ public partial class ElasticSearchSettingsController : BaseAdminController
                 return RedirectToConfigure();
             }
 
-            var details = await LocalizeFormatAsync("elasticsearch.queue.Summary",
-                ToInvariantString(result.Claimed), ToInvariantString(result.Indexed), ToInvariantString(result.Deleted),
-                ToInvariantString(result.Skipped), ToInvariantString(result.Failed));
+            var details = await GetFormattedStringAsync("elasticsearch.queue.Summary",
+                FormatNumber(result.Claimed), FormatNumber(result.Indexed), FormatNumber(result.Deleted),
+                FormatNumber(result.Skipped), FormatNumber(result.Failed));
 
             if (!string.IsNullOrEmpty(result.Message))
             {
@@ -175,7 +175,7 @@ public partial class ElasticSearchSettingsController : BaseAdminController
 
             if (result.RebuildStarted)
             {
-                details += " " + await LocalizeAsync("elasticsearch.queue.RebuildRecommended");
+                details += " " + await GetFormattedStringAsync("elasticsearch.queue.RebuildRecommended");
             }
 
             if (result.Failed > 0)
@@ -189,7 +189,7 @@ public partial class ElasticSearchSettingsController : BaseAdminController
         }
         catch (Exception exception)
         {
-            await FailureNotification("elasticsearch.queue.ProcessFailed", exception);
+            await LogExceptionAsync("elasticsearch.queue.ProcessFailed", exception);
         }
 
         return RedirectToConfigure();
@@ -204,11 +204,11 @@ public partial class ElasticSearchSettingsController : BaseAdminController
         try
         {
             await _queueWriter.RetryFailedAsync();
-            await SuccessNotification("elasticsearch.queue.RetryQueued");
+            await NotifySuccessAsync("elasticsearch.queue.RetryQueued");
         }
         catch (Exception exception)
         {
-            await FailureNotification("elasticsearch.Error", exception);
+            await LogExceptionAsync("elasticsearch.Error", exception);
         }
 
         return RedirectToConfigure();
@@ -222,21 +222,21 @@ public partial class ElasticSearchSettingsController : BaseAdminController
     {
         try
         {
-            var started = await _jobRunner.TryStartAsync(ElasticDefaults.StatsLockKey, "StatsRefreshedAt",
+            var started = await _backgroundJobRunner.TryStartAsync(ElasticDefaults.StatsLockKey, "StatsRefreshedAt",
                 (serviceProvider, cancellationToken) => serviceProvider.GetRequiredService<IStatsService>().RefreshAsync(cancellationToken));
 
             if (started)
             {
-                await SuccessNotification("elasticsearch.stats.RefreshRequested");
+                await NotifySuccessAsync("elasticsearch.stats.RefreshRequested");
             }
             else
             {
-                await WarningNotification("elasticsearch.stats.AlreadyRunning");
+                await ShowWarningAsync("elasticsearch.stats.AlreadyRunning");
             }
         }
         catch (Exception exception)
         {
-            await FailureNotification("elasticsearch.stats.RefreshFailed", exception);
+            await LogExceptionAsync("elasticsearch.stats.RefreshFailed", exception);
         }
 
         return RedirectToConfigure();
@@ -252,41 +252,41 @@ public partial class ElasticSearchSettingsController : BaseAdminController
         {
             if (!_engineClient.IsConfigured)
             {
-                await ErrorNotification("elasticsearch.ErrorSettings");
+                await DisplayFormattedErrorMessageAsync("elasticsearch.ErrorSettings");
                 return RedirectToConfigure();
             }
 
             if (await _rebuildService.IsRunningAsync())
             {
-                await WarningNotification("elasticsearch.rebuild.AlreadyRunning");
+                await ShowWarningAsync("elasticsearch.rebuild.AlreadyRunning");
                 return RedirectToConfigure();
             }
 
             var health = await GetClusterHealthAsync("elasticsearch.reconcile.Failed");
             if (health != ClusterHealthState.Green)
             {
-                await WarningNotification(health == ClusterHealthState.Unreachable
+                await ShowWarningAsync(health == ClusterHealthState.Unreachable
                     ? "elasticsearch.rebuild.HealthCheckUnreachable"
                     : "elasticsearch.reconcile.HealthNotGreen");
                 return RedirectToConfigure();
             }
 
-            var started = await _jobRunner.TryStartAsync(ElasticDefaults.ReconcileLockKey,
+            var started = await _backgroundJobRunner.TryStartAsync(ElasticDefaults.ReconcileLockKey,
                 "ReconcileLastRunAt",
                 (serviceProvider, cancellationToken) => serviceProvider.GetRequiredService<IReconcileService>().RunNightlyAsync(cancellationToken));
 
             if (started)
             {
-                await SuccessNotification("elasticsearch.reconcile.Started");
+                await NotifySuccessAsync("elasticsearch.reconcile.Started");
             }
             else
             {
-                await WarningNotification("elasticsearch.reconcile.AlreadyRunning");
+                await ShowWarningAsync("elasticsearch.reconcile.AlreadyRunning");
             }
         }
         catch (Exception exception)
         {
-            await FailureNotification("elasticsearch.reconcile.Failed", exception);
+            await LogExceptionAsync("elasticsearch.reconcile.Failed", exception);
         }
 
         return RedirectToConfigure();
@@ -313,7 +313,7 @@ public partial class ElasticSearchSettingsController : BaseAdminController
             };
 
             json["status"] = statusKey;
-            json["statusLabel"] = await LocalizeAsync("elasticsearch.dashboard.Rebuild." + ToInvariantString((int)state.Status));
+            json["statusLabel"] = await GetFormattedStringAsync("elasticsearch.dashboard.Rebuild." + FormatNumber((int)state.Status));
             json["Running"] = state.Status == RebuildStatus.Running;
             json["processed"] = state.Processed;
             json["total"] = state.Total;
@@ -324,7 +324,7 @@ public partial class ElasticSearchSettingsController : BaseAdminController
         }
         catch (Exception exception)
         {
-            await LogErrorAsync("Elastic rebuild status read failed: " + exception?.ToString());
+            await LogMessageAsync("Elastic rebuild status read failed: " + exception?.ToString());
             json["status"] = "Unreachable";
             json["Running"] = false;
             json["message"] = exception.Message;

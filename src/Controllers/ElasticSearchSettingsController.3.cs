@@ -29,30 +29,30 @@ namespace MelveVo.Plugin.Search.Elastic.Controllers
                 string validationError;
 
                 if (synonymRule.Length == 0)
-                    validationError = await this.GetResourceAsync("ZENDATRA_SearchElastic.Synonyms.RuleRequired");
+                    validationError = await this.GetFormattedStringAsync("ZENDATRA_SearchElastic.Synonyms.RuleRequired");
                 else if (synonymRule.Length > 2000)
-                    validationError = await this.GetResourceAsync("ZENDATRA_SearchElastic.Synonyms.Errors.RuleTooLong", new object[] { FormatNumber(2000) });
+                    validationError = await this.GetFormattedStringAsync("ZENDATRA_SearchElastic.Synonyms.Errors.RuleTooLong", new object[] { FormatNumber(2000) });
                 else
-                    validationError = bg.Validate(synonymRule);
+                    validationError = _synonymService.Validate(synonymRule);
 
-                var languages = await gma.GetAllLanguagesAsync(true);
+                var languages = await _languageService.GetAllLanguagesAsync(true);
                 if (string.IsNullOrEmpty(validationError) &&
                     model.NewSynonymLanguageId != 0 &&
                     !languages.Any(language => language.Id == model.NewSynonymLanguageId))
                 {
                     var languageText = await GetFieldLabelAsync(nameof(model.NewSynonymLanguageId));
-                    validationError = await this.GetResourceAsync("ZENDATRA_SearchElastic.Synonyms.Errors.LanguageInvalid", new object[] { languageText });
+                    validationError = await this.GetFormattedStringAsync("ZENDATRA_SearchElastic.Synonyms.Errors.LanguageInvalid", new object[] { languageText });
                 }
 
                 if (!string.IsNullOrEmpty(validationError))
                 {
                     ModelState.AddModelError(string.Empty, validationError);
-                    return await Configure(model);
+                    return await ShowSettingPageAsync(model);
                 }
 
-                var existingSynonyms = await bg.GetAllAsync(false);
+                var existingSynonyms = await _synonymService.GetAllAsync(false);
                 var synonyms = existingSynonyms ?? new List<ElasticSynonym>();
-                await bg.InsertAsync(new ElasticSynonym
+                await _synonymService.InsertAsync(new ElasticSynonym
                 {
                     LanguageId = model.NewSynonymLanguageId,
                     Rule = synonymRule,
@@ -60,16 +60,16 @@ namespace MelveVo.Plugin.Search.Elastic.Controllers
                     DisplayOrder = synonyms.Any() ? synonyms.Max(synonym => synonym.DisplayOrder) + 1 : 1
                 });
 
-                var message = await this.GetResourceAsync("ZENDATRA_SearchElastic.Synonyms.Added");
-                await AddNotificationAsync(message);
-                await this.SuccessNotificationAsync("ZENDATRA_SearchElastic.Synonyms.Added", new object[0]);
+                var message = await this.GetFormattedStringAsync("ZENDATRA_SearchElastic.Synonyms.Added");
+                await LogMessageAsync(message);
+                await this.NotifySuccessAsync("ZENDATRA_SearchElastic.Synonyms.Added", new object[0]);
             }
             catch (Exception exception)
             {
                 await LogExceptionAsync("ZENDATRA_SearchElastic.Errors.AddSynonym", exception);
             }
 
-            return RedirectToConfiguration();
+            return RedirectToConfigure();
         }
 
         [HttpPost]
@@ -80,27 +80,27 @@ namespace MelveVo.Plugin.Search.Elastic.Controllers
         {
             try
             {
-                var synonyms = await bg.GetAllAsync(false);
+                var synonyms = await _synonymService.GetAllAsync(false);
                 var synonym = (synonyms ?? new List<ElasticSynonym>()).FirstOrDefault(item => item.Id == deletesynonym);
 
                 if (synonym == null)
                 {
-                    await ErrorNotificationAsync("ZENDATRA_SearchElastic.Synonyms.NotFound", new object[0]);
-                    return RedirectToConfiguration();
+                    await DisplayFormattedErrorMessageAsync("ZENDATRA_SearchElastic.Synonyms.NotFound", new object[0]);
+                    return RedirectToConfigure();
                 }
 
-                await bg.DeleteAsync(synonym);
+                await _synonymService.DeleteAsync(synonym);
 
-                var message = await this.GetResourceAsync("ZENDATRA_SearchElastic.Synonyms.Deleted");
-                await AddNotificationAsync(message);
-                await this.SuccessNotificationAsync("ZENDATRA_SearchElastic.Synonyms.Deleted", new object[0]);
+                var message = await this.GetFormattedStringAsync("ZENDATRA_SearchElastic.Synonyms.Deleted");
+                await LogMessageAsync(message);
+                await this.NotifySuccessAsync("ZENDATRA_SearchElastic.Synonyms.Deleted", new object[0]);
             }
             catch (Exception exception)
             {
                 await LogExceptionAsync("ZENDATRA_SearchElastic.Errors.DeleteSynonym", exception);
             }
 
-            return RedirectToConfiguration();
+            return RedirectToConfigure();
         }
 
         [HttpPost]
@@ -111,28 +111,28 @@ namespace MelveVo.Plugin.Search.Elastic.Controllers
         {
             try
             {
-                var synonyms = await bg.GetAllAsync(false);
+                var synonyms = await _synonymService.GetAllAsync(false);
                 var synonym = (synonyms ?? new List<ElasticSynonym>()).FirstOrDefault(item => item.Id == togglesynonym);
 
                 if (synonym == null)
                 {
-                    await ErrorNotificationAsync("ZENDATRA_SearchElastic.Synonyms.NotFound", new object[0]);
-                    return RedirectToConfiguration();
+                    await DisplayFormattedErrorMessageAsync("ZENDATRA_SearchElastic.Synonyms.NotFound", new object[0]);
+                    return RedirectToConfigure();
                 }
 
                 synonym.Enabled = !synonym.Enabled;
-                await bg.UpdateAsync(synonym);
+                await _synonymService.UpdateAsync(synonym);
 
-                var message = await this.GetResourceAsync("ZENDATRA_SearchElastic.Synonyms.Updated");
-                await AddNotificationAsync(message);
-                await this.SuccessNotificationAsync("ZENDATRA_SearchElastic.Synonyms.Updated", new object[0]);
+                var message = await this.GetFormattedStringAsync("ZENDATRA_SearchElastic.Synonyms.Updated");
+                await LogMessageAsync(message);
+                await this.NotifySuccessAsync("ZENDATRA_SearchElastic.Synonyms.Updated", new object[0]);
             }
             catch (Exception exception)
             {
                 await LogExceptionAsync("ZENDATRA_SearchElastic.Errors.UpdateSynonym", exception);
             }
 
-            return RedirectToConfiguration();
+            return RedirectToConfigure();
         }
 
         [HttpPost]
@@ -145,25 +145,25 @@ namespace MelveVo.Plugin.Search.Elastic.Controllers
             {
                 if (string.IsNullOrWhiteSpace(model.SynonymsImportText))
                 {
-                    await ErrorNotificationAsync("ZENDATRA_SearchElastic.Synonyms.ImportEmpty", new object[0]);
-                    return RedirectToConfiguration();
+                    await DisplayFormattedErrorMessageAsync("ZENDATRA_SearchElastic.Synonyms.ImportEmpty", new object[0]);
+                    return RedirectToConfigure();
                 }
 
-                var importedCount = await bg.ImportCsvAsync(model.SynonymsImportText);
+                var importedCount = await _synonymService.ImportCsvAsync(model.SynonymsImportText);
                 if (importedCount > 0)
                 {
-                    var message = await this.GetResourceAsync("ZENDATRA_SearchElastic.Synonyms.ImportSuccess");
-                    await AddNotificationAsync(message);
+                    var message = await this.GetFormattedStringAsync("ZENDATRA_SearchElastic.Synonyms.ImportSuccess");
+                    await LogMessageAsync(message);
                 }
 
-                await this.SuccessNotificationAsync("ZENDATRA_SearchElastic.Synonyms.Imported", new object[] { FormatNumber(importedCount) });
+                await this.NotifySuccessAsync("ZENDATRA_SearchElastic.Synonyms.Imported", new object[] { FormatNumber(importedCount) });
             }
             catch (Exception exception)
             {
                 await LogExceptionAsync("ZENDATRA_SearchElastic.Errors.ImportSynonyms", exception);
             }
 
-            return RedirectToConfiguration();
+            return RedirectToConfigure();
         }
 
         [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
@@ -171,14 +171,14 @@ namespace MelveVo.Plugin.Search.Elastic.Controllers
         {
             try
             {
-                var csvContent = await bg.ExportCsvAsync();
+                var csvContent = await _synonymService.ExportCsvAsync();
                 var bytes = new UTF8Encoding(false).GetBytes(csvContent ?? string.Empty);
                 return base.File(bytes, "text/csv", "elastic-synonyms.csv");
             }
             catch (Exception exception)
             {
                 await LogExceptionAsync("ZENDATRA_SearchElastic.Errors.ExportSynonyms", exception);
-                return RedirectToConfiguration();
+                return RedirectToConfigure();
             }
         }
 
@@ -197,7 +197,7 @@ namespace MelveVo.Plugin.Search.Elastic.Controllers
                 var request = new ConsoleRequest
                 {
                     Query = query,
-                    PageType = glu.Contains(model.ConsolePageTypeId) ? (ListingPageType)model.ConsolePageTypeId : ListingPageType.Search,
+                    PageType = PageTypeIds.Contains(model.ConsolePageTypeId) ? (ListingPageType)model.ConsolePageTypeId : ListingPageType.Search,
                     EntityId = Math.Max(0, model.ConsoleEntityId),
                     SortId = ZendatraSortIds.IsKnown(model.ConsoleSortId) ? model.ConsoleSortId : 0,
                     StoreId = model.ConsoleStoreId,
@@ -206,12 +206,12 @@ namespace MelveVo.Plugin.Search.Elastic.Controllers
                     PageSize = 20
                 };
 
-                var consoleResult = await bk.RunAsync(request);
+                var consoleResult = await _searchConsoleService.RunAsync(request);
                 if (consoleResult == null)
                     consoleResult = new ConsoleResult
                     {
                         Success = false,
-                        Error = await this.GetResourceAsync("Common.UnknownColumn")
+                        Error = await this.GetFormattedStringAsync("Common.UnknownColumn")
                     };
 
                 consoleResult.Hits = (consoleResult.Hits ?? new List<ConsoleHit>()).Where(hit => hit != null).ToList();
@@ -219,7 +219,7 @@ namespace MelveVo.Plugin.Search.Elastic.Controllers
             }
             catch (Exception exception)
             {
-                await this.LogErrorAsync("ZENDATRA_SearchElastic.Errors.RunConsole" + exception?.ToString());
+                await this.LogMessageAsync("ZENDATRA_SearchElastic.Errors.RunConsole" + exception?.ToString());
                 model.ConsoleResult = new ConsoleResult
                 {
                     Success = false,
@@ -227,7 +227,7 @@ namespace MelveVo.Plugin.Search.Elastic.Controllers
                 };
             }
 
-            return await Configure(model);
+            return await ShowSettingPageAsync(model);
         }
 
         [HttpPost]
@@ -247,9 +247,9 @@ namespace MelveVo.Plugin.Search.Elastic.Controllers
                     model.AnalyzeResult = new AnalyzeResult
                     {
                         Success = false,
-                        Error = await this.GetResourceAsync("ZENDATRA_SearchElastic.Analyze.TextRequired")
+                        Error = await this.GetFormattedStringAsync("ZENDATRA_SearchElastic.Analyze.TextRequired")
                     };
-                    return await Configure(model);
+                    return await ShowSettingPageAsync(model);
                 }
 
                 if (field.Length == 0 && analyzer.Length == 0)
@@ -257,20 +257,20 @@ namespace MelveVo.Plugin.Search.Elastic.Controllers
                     model.AnalyzeResult = new AnalyzeResult
                     {
                         Success = false,
-                        Error = await this.GetResourceAsync("ZENDATRA_SearchElastic.Analyze.FieldOrAnalyzerRequired")
+                        Error = await this.GetFormattedStringAsync("ZENDATRA_SearchElastic.Analyze.FieldOrAnalyzerRequired")
                     };
-                    return await Configure(model);
+                    return await ShowSettingPageAsync(model);
                 }
 
                 if (text.Length > 1000)
                     text = text.Substring(0, 1000);
 
-                var analyzeResult = await bk.AnalyzeAsync(text, field.Length > 0 ? field : null, analyzer.Length > 0 ? analyzer : null);
+                var analyzeResult = await _searchConsoleService.AnalyzeAsync(text, field.Length > 0 ? field : null, analyzer.Length > 0 ? analyzer : null);
                 if (analyzeResult == null)
                     analyzeResult = new AnalyzeResult
                     {
                         Success = false,
-                        Error = await this.GetResourceAsync("Common.UnknownColumn")
+                        Error = await this.GetFormattedStringAsync("Common.UnknownColumn")
                     };
 
                 if (analyzeResult.Tokens == null)
@@ -280,7 +280,7 @@ namespace MelveVo.Plugin.Search.Elastic.Controllers
             }
             catch (Exception exception)
             {
-                await this.LogErrorAsync("ZENDATRA_SearchElastic.Errors.RunAnalyzer" + exception?.ToString());
+                await this.LogMessageAsync("ZENDATRA_SearchElastic.Errors.RunAnalyzer" + exception?.ToString());
                 model.AnalyzeResult = new AnalyzeResult
                 {
                     Success = false,
@@ -288,7 +288,7 @@ namespace MelveVo.Plugin.Search.Elastic.Controllers
                 };
             }
 
-            return await Configure(model);
+            return await ShowSettingPageAsync(model);
         }
 
         [HttpPost]
@@ -299,23 +299,23 @@ namespace MelveVo.Plugin.Search.Elastic.Controllers
         {
             try
             {
-                var goldenQuery = await bj.GetByIdAsync(deletegolden, null, true);
+                var goldenQuery = await _goldenQueryRepository.GetByIdAsync(deletegolden, null, true);
 
                 if (goldenQuery == null)
                 {
-                    await ErrorNotificationAsync("ZENDATRA_SearchElastic.GoldenSet.NotFound", new object[0]);
-                    return RedirectToConfiguration();
+                    await DisplayFormattedErrorMessageAsync("ZENDATRA_SearchElastic.GoldenSet.NotFound", new object[0]);
+                    return RedirectToConfigure();
                 }
 
-                await bj.DeleteAsync(goldenQuery);
-                await this.SuccessNotificationAsync("ZENDATRA_SearchElastic.GoldenSet.Deleted", new object[0]);
+                await _goldenQueryRepository.DeleteAsync(goldenQuery);
+                await this.NotifySuccessAsync("ZENDATRA_SearchElastic.GoldenSet.Deleted", new object[0]);
             }
             catch (Exception exception)
             {
                 await LogExceptionAsync("ZENDATRA_SearchElastic.Errors.DeleteGoldenQuery", exception);
             }
 
-            return RedirectToConfiguration();
+            return RedirectToConfigure();
         }
 
         [HttpPost]
@@ -326,11 +326,11 @@ namespace MelveVo.Plugin.Search.Elastic.Controllers
         {
             try
             {
-                var report = await bl.RunAsync();
+                var report = await _goldenSetRunner.RunAsync();
                 if (report == null)
                     report = new GoldenSetReport
                     {
-                        Error = await this.GetResourceAsync("Common.UnknownColumn")
+                        Error = await this.GetFormattedStringAsync("Common.UnknownColumn")
                     };
 
                 report.Results = (report.Results ?? new List<GoldenQueryResult>()).Where(result => result != null).ToList();
@@ -344,14 +344,14 @@ namespace MelveVo.Plugin.Search.Elastic.Controllers
             }
             catch (Exception exception)
             {
-                await this.LogErrorAsync("ZENDATRA_SearchElastic.Errors.RunGoldenSet" + exception?.ToString());
+                await this.LogMessageAsync("ZENDATRA_SearchElastic.Errors.RunGoldenSet" + exception?.ToString());
                 model.GoldenReport = new GoldenSetReport
                 {
                     Error = exception.Message
                 };
             }
 
-            return await Configure(model);
+            return await ShowSettingPageAsync(model);
         }
     }
 }

@@ -27,10 +27,10 @@ namespace MelveVo.Plugin.Search.Elastic.Controllers
         {
             try
             {
-                var parityReport = await bm.RunAsync(100)
+                var parityReport = await _parityHarness.RunAsync(100)
                     ?? new MelveVo.Plugin.Search.Elastic.Services.Diagnostics.ParityReport
                     {
-                        Error = await GetLocalizedAsync("Plugins.ZENDATRA.Elastic.Parity.NoReport"),
+                        Error = await GetFormattedStringAsync("Plugins.ZENDATRA.Elastic.Parity.NoReport"),
                     };
 
                 parityReport.MismatchDetails = [.. (parityReport.MismatchDetails ?? [])
@@ -46,7 +46,7 @@ namespace MelveVo.Plugin.Search.Elastic.Controllers
             }
             catch (Exception ex)
             {
-                await _LogErrorAsync("ZENDATRAElastic Parity Error: " + ex);
+                await LogMessageAsync("ZENDATRAElastic Parity Error: " + ex);
 
                 model.ParityReport = new MelveVo.Plugin.Search.Elastic.Services.Diagnostics.ParityReport
                 {
@@ -54,7 +54,7 @@ namespace MelveVo.Plugin.Search.Elastic.Controllers
                 };
             }
 
-            return await Configure(model);
+            return await ShowSettingPageAsync(model);
         }
 
         [HttpPost]
@@ -65,12 +65,12 @@ namespace MelveVo.Plugin.Search.Elastic.Controllers
         {
             try
             {
-                bo.ClearLogFile();
-                await _NotifyAdminAsync("Log file cleared");
+                fnslogger.ClearLogFile();
+                await DisplaySuccessAsync("Log file cleared");
             }
             catch (Exception ex)
             {
-                await _HandlesErrorAsync("Log file clear faild!", ex);
+                await LogErrorAndNotifyAsync("Log file clear faild!", ex);
             }
             return RedirectToConfigure();
         }
@@ -78,9 +78,9 @@ namespace MelveVo.Plugin.Search.Elastic.Controllers
         [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
         public async Task<IActionResult> GetLogFile()
         {
-            var data = await bo.ReadAllBytesAsync();
+            var data = await fnslogger.ReadAllBytesAsync();
             if (data != null)
-                return File(data, "application/octet-stream", bp.GetFileName(bo.GetLogFilePath()));
+                return File(data, "application/octet-stream", _fileProvider.GetFileName(fnslogger.GetLogFilePath()));
 
             return RedirectToConfigure();
         }
@@ -93,22 +93,22 @@ namespace MelveVo.Plugin.Search.Elastic.Controllers
         {
             try
             {
-                var result = await bn.RenewTrialPeriodAsync();
+                var result = await _testDataPlugin.RenewTrialPeriodAsync();
                 if (!result)
                 {
-                    await _LogErrorAsync(bn.GetDebug());
-                    if (bn.HasErrors())
-                        foreach (var error in bn.GetErrors())
-                            glx.ErrorNotification(error);
+                    await LogMessageAsync(_testDataPlugin.GetDebug());
+                    if (_testDataPlugin.HasErrors())
+                        foreach (var error in _testDataPlugin.GetErrors())
+                            _notificationService.ErrorNotification(error);
                 }
                 else
                 {
-                    glx.SuccessNotification("ZENDATRAElastic - Trial extended successfully!");
+                    _notificationService.SuccessNotification("ZENDATRAElastic - Trial extended successfully!");
                 }
             }
             catch (Exception ex)
             {
-                await _HandlesErrorAsync("ZENDATRAElastic Trial renew faild!", ex);
+                await LogErrorAndNotifyAsync("ZENDATRAElastic Trial renew faild!", ex);
             }
 
             return RedirectToConfigure();
@@ -116,10 +116,10 @@ namespace MelveVo.Plugin.Search.Elastic.Controllers
 
         private async Task LoadModelAsync(ConfigurationModel model)
         {
-            var roles = await customerService.GetAllCustomerRolesAsync(false);
+            var roles = await _customerService.GetAllCustomerRolesAsync(false);
             model.AvailableCustomerRoles = roles.Select(role => new SelectListItem
             {
-                Value = Str(role.Id),
+                Value = FormatNumber(role.Id),
                 Text = role.Name
             }).ToList();
 
@@ -129,14 +129,14 @@ namespace MelveVo.Plugin.Search.Elastic.Controllers
             static int storeId(Nop.Core.Domain.Stores.Store store) => store.Id;
             static string storeName(Nop.Core.Domain.Stores.Store store) => store.Name;
 
-            var stores = await storeService.GetAllStoresAsync();
-            var workingLanguage = await workContext.GetWorkingLanguageAsync();
+            var stores = await _storeService.GetAllStoresAsync();
+            var workingLanguage = await _workContext.GetWorkingLanguageAsync();
             model.AvailableStores =
             [
-                .. stores.Select(store => new SelectListItem { Value = Str(storeId(store)), Text = storeName(store) }),
+                .. stores.Select(store => new SelectListItem { Value = FormatNumber(storeId(store)), Text = storeName(store) }),
             ];
 
-            var languages = (await languageService.GetAllLanguagesAsync())
+            var languages = (await _languageService.GetAllLanguagesAsync())
                 .Where(enabled)
                 .OrderBy(languageId)
                 .ToList();
@@ -144,12 +144,12 @@ namespace MelveVo.Plugin.Search.Elastic.Controllers
 
             model.AvailableLanguages = [.. languages.Select(language => new SelectListItem
             {
-                Value = Str(languageId(language)),
+                Value = FormatNumber(languageId(language)),
                 Text = languageName(language),
                 Selected = languageId(language) == languageId(workingLanguage),
             })];
 
-            var synonyms = await synonymService.GetAllAsync(false) ?? [];
+            var synonyms = await _synonymService.GetAllAsync(false) ?? [];
             model.Synonyms = [.. synonyms
                 .OrderBy(synonym => synonym.LanguageId)
                 .ThenBy(synonym => synonym.DisplayOrder)
@@ -158,15 +158,15 @@ namespace MelveVo.Plugin.Search.Elastic.Controllers
                 {
                     Id = synonym.Id,
                     LanguageId = synonym.LanguageId,
-                    LanguageName = synonym.LanguageId == 0 ? string.Empty : languageNames.TryGetValue(synonym.LanguageId, out var name) ? name : Str(synonym.LanguageId),
+                    LanguageName = synonym.LanguageId == 0 ? string.Empty : languageNames.TryGetValue(synonym.LanguageId, out var name) ? name : FormatNumber(synonym.LanguageId),
                     Rule = synonym.Rule,
                     Enabled = synonym.Enabled,
                     DisplayOrder = synonym.DisplayOrder,
                 })];
 
-            model.LicenseStatus = await bn.GetLicenseStatusAsync();
-            model.StoreUrl = await bn.GetStoreUrlAsync();
-            model.TrialPeriodEnd = bn.GetTrialPeriodEnd();
+            model.LicenseStatus = await _testDataPlugin.GetLicenseStatusAsync();
+            model.StoreUrl = await _testDataPlugin.GetStoreUrlAsync();
+            model.TrialPeriodEnd = _testDataPlugin.GetTrialPeriodEnd();
         }
     }
 }

@@ -22,7 +22,7 @@ public partial class ElasticSearchSettingsController : BaseAdminController
     {
         async Task GoldenQueries()
         {
-            var goldenQueries = await (from goldenQuery in goldenQueryRepository.Table
+            var goldenQueries = await (from goldenQuery in _goldenQueryRepository.Table
                                        orderby goldenQuery.DisplayOrder, goldenQuery.Id
                                        select goldenQuery).ToListAsync();
 
@@ -31,9 +31,9 @@ public partial class ElasticSearchSettingsController : BaseAdminController
                 Id = query.Id,
                 Query = query.Query,
                 StoreId = query.StoreId,
-                StoreName = storeNames.TryGetValue(query.StoreId, out var storeName) ? storeName : GetObjectWasDeletedMessage(query.StoreId),
+                StoreName = storeNames.TryGetValue(query.StoreId, out var storeName) ? storeName : FormatNumber(query.StoreId),
                 LanguageId = query.LanguageId,
-                LanguageName = languageNames.TryGetValue(query.LanguageId, out var languageName) ? languageName : GetObjectWasDeletedMessage(query.LanguageId),
+                LanguageName = languageNames.TryGetValue(query.LanguageId, out var languageName) ? languageName : FormatNumber(query.LanguageId),
                 ExpectedProductIds = query.ExpectedProductIds,
                 Notes = query.Notes,
                 DisplayOrder = query.DisplayOrder
@@ -42,17 +42,17 @@ public partial class ElasticSearchSettingsController : BaseAdminController
 
         async Task ZeroResults()
         {
-            var zeroResults = await (from zeroResult in zeroResultRepository.Table
+            var zeroResults = await (from zeroResult in _zeroResultRepository.Table
                                      orderby zeroResult.Count descending, zeroResult.LastSearchedOnUtc descending
                                      select zeroResult).Take(50).ToListAsync();
 
             model.ZeroResults = [.. zeroResults.Select(zeroResult => new ZeroResultRowModel
             {
                 Query = zeroResult.Query,
-                StoreName = storeNames.TryGetValue(zeroResult.StoreId, out var storeName) ? storeName : GetObjectWasDeletedMessage(zeroResult.StoreId),
-                LanguageName = languageNames.TryGetValue(zeroResult.LanguageId, out var languageName) ? languageName : GetObjectWasDeletedMessage(zeroResult.LanguageId),
+                StoreName = storeNames.TryGetValue(zeroResult.StoreId, out var storeName) ? storeName : FormatNumber(zeroResult.StoreId),
+                LanguageName = languageNames.TryGetValue(zeroResult.LanguageId, out var languageName) ? languageName : FormatNumber(zeroResult.LanguageId),
                 Count = zeroResult.Count,
-                LastSearchedOn = ToUserDate(zeroResult.LastSearchedOnUtc)
+                LastSearchedOn = FormatDate(zeroResult.LastSearchedOnUtc)
             })];
         }
 
@@ -70,30 +70,30 @@ public partial class ElasticSearchSettingsController : BaseAdminController
     {
         Task AttributeNamesFuture()
         {
-            model.AliasName = aliasNameProvider.GetAliasName();
+            model.AliasName = _indexManager.GetAliasName();
             return Task.CompletedTask;
         }
 
         async Task CountQuery()
         {
-            model.EligibleProductCount = await productRepository.Table
+            model.EligibleProductCount = await _productRepository.Table
                 .CountAsync(x => x.Published && !x.Deleted && x.VisibleIndividually);
         }
 
         async Task Telemetry()
         {
-            model.StatsReady = await graph.IsStatsReadyAsync();
-            model.RatingMean = (await graph.GetRatingMeanAsync()).ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
+            model.StatsReady = await _statsService.IsStatsReadyAsync();
+            model.RatingMean = (await _statsService.GetRatingMeanAsync()).ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
         }
 
         async Task Watermarks()
         {
-            model.LastQueueRun = ToUserDate(await settings.GetDateAsync(ElasticDefaults.StateLastQueueRunUtc));
-            model.LastReconcile = ToUserDate(await settings.GetDateAsync(ElasticDefaults.StateLastReconcileUtc));
-            model.LastStatsRun = ToUserDate(await settings.GetDateAsync(ElasticDefaults.StateLastStatsRunUtc));
-            model.Watermark = ToUserDate(await settings.GetDateAsync(ElasticDefaults.StateWatermarkUtc));
+            model.LastQueueRun = FormatDate(await _stateStore.GetDateAsync(ElasticDefaults.StateLastQueueRunUtc));
+            model.LastReconcile = FormatDate(await _stateStore.GetDateAsync(ElasticDefaults.StateLastReconcileUtc));
+            model.LastStatsRun = FormatDate(await _stateStore.GetDateAsync(ElasticDefaults.StateLastStatsRunUtc));
+            model.Watermark = FormatDate(await _stateStore.GetDateAsync(ElasticDefaults.StateWatermarkUtc));
             var rebuildReason = SystemWarningCreatedEventConsumer.GetRebuildRequiredReason(
-                await settings.GetAsync(ElasticDefaults.StateRebuildRequired));
+                await _stateStore.GetAsync(ElasticDefaults.StateRebuildRequired));
             model.RebuildRequired = rebuildReason is not null;
             model.RebuildRequiredReason = rebuildReason;
         }
@@ -109,15 +109,15 @@ public partial class ElasticSearchSettingsController : BaseAdminController
             var utcNow = DateTime.UtcNow;
             foreach (var spec in specs)
             {
-                var task = await scheduleTaskService.GetTaskByTypeAsync(spec.Type);
+                var task = await _scheduleTaskService.GetTaskByTypeAsync(spec.Type);
                 model.ScheduleTasks.Add(new ScheduleTaskStatusModel
                 {
                     Name = task?.Name ?? spec.FallbackName,
                     Found = task is not null,
                     Enabled = task?.Enabled ?? false,
                     Seconds = task?.Seconds ?? 0,
-                    LastStart = ToUserDate(task?.LastStartUtc),
-                    LastSuccess = ToUserDate(task?.LastSuccessUtc),
+                    LastStart = FormatDate(task?.LastStartUtc),
+                    LastSuccess = FormatDate(task?.LastSuccessUtc),
                     IsLagging = SystemWarningCreatedEventConsumer.IsTaskLagging(task, utcNow)
                 });
             }
@@ -125,9 +125,9 @@ public partial class ElasticSearchSettingsController : BaseAdminController
 
         async Task OfficialPlugin()
         {
-            model.OfficialPluginInstalled = await pluginManager.GetPluginDescriptorBySystemNameAsync<IPlugin>(OfficialDefaults.ElasticPluginSystemName) is not null;
+            model.OfficialPluginInstalled = await _pluginService.GetPluginDescriptorBySystemNameAsync<IPlugin>(OfficialDefaults.ElasticPluginSystemName) is not null;
             model.OfficialPluginActive = string.Equals(model.ActiveSearchProviderSystemName, OfficialDefaults.ElasticPluginSystemName, StringComparison.InvariantCultureIgnoreCase);
-            var officialSettings = await officialSearchSettingService.GetSettingByKeyAsync<string>(OfficialDefaults.ElasticSettingsKey);
+            var officialSettings = await _settingService.GetSettingByKeyAsync<string>(OfficialDefaults.ElasticSettingsKey);
             model.OfficialSettingsFound = !string.IsNullOrWhiteSpace(officialSettings);
         }
 

@@ -27,8 +27,8 @@ public partial class ElasticSearchSettingsController : BaseAdminController
     private async Task PrepareModelAsync(ConfigurationModel model)
     {
         RebuildState state = await _rebuildService.GetStateAsync() ?? new RebuildState { Status = RebuildStatus.Idle };
-        string rebuildReason = "RebuildReason_" + ToInvariantString((int)state.Status);
-        model.RebuildStatusText = await LocalizeAsync(rebuildReason);
+        string rebuildReason = "RebuildReason_" + FormatNumber((int)state.Status);
+        model.RebuildStatusText = await GetFormattedStringAsync(rebuildReason);
 
         model.RebuildRunning = state.Status == RebuildStatus.Running;
         model.RebuildProcessed = state.Processed;
@@ -38,47 +38,47 @@ public partial class ElasticSearchSettingsController : BaseAdminController
         model.RebuildMessage = state.Message;
         model.RebuildReason = state.Reason;
         model.RebuildIndexName = state.IndexName;
-        model.RebuildStartedOn = ToLocal(state.StartedOnUtc);
-        model.RebuildFinishedOn = ToLocal(state.FinishedOnUtc);
+        model.RebuildStartedOn = FormatDate(state.StartedOnUtc);
+        model.RebuildFinishedOn = FormatDate(state.FinishedOnUtc);
     }
 
     private async Task PreparePendingInfoAsync(ConfigurationModel model)
     {
-        model.QueuePending = await _queue.CountPendingAsync();
-        model.QueueFailed = await _queue.CountFailedAsync();
-        TimeSpan? age = await _queue.GetOldestPendingAgeAsync();
-        model.QueueOldestAge = age.HasValue ? FormatAge(age.Value) : string.Empty;
+        model.QueuePending = await _queueWriter.CountPendingAsync();
+        model.QueueFailed = await _queueWriter.CountFailedAsync();
+        TimeSpan? age = await _queueWriter.GetOldestPendingAgeAsync();
+        model.QueueOldestAge = age.HasValue ? FormatDuration(age.Value) : string.Empty;
         model.QueueLagging = age.HasValue && age.Value > SystemWarningCreatedEventConsumer.QueueLagThreshold;
 
         if (model.QueueFailed <= 0)
             return;
 
-        IList<ElasticQueueItem> failed = await _queue.GetFailedAsync(20) ?? new List<ElasticQueueItem>();
+        IList<ElasticQueueItem> failed = await _queueWriter.GetFailedAsync(20) ?? new List<ElasticQueueItem>();
         foreach (ElasticQueueItem item in failed)
         {
             model.FailedItems.Add(new FailedQueueItemModel
             {
-                Kind = await LocalizeAsync("Kind_" + ToInvariantString(item.Kind)),
+                Kind = await GetFormattedStringAsync("Kind_" + FormatNumber(item.Kind)),
                 EntityId = item.EntityId,
                 Attempts = item.Attempts,
                 LastError = item.LastError,
-                EnqueuedOn = ToLocal(item.EnqueuedOnUtc)
+                EnqueuedOn = FormatDate(item.EnqueuedOnUtc)
             });
         }
     }
 
     private async Task PrepareEngineInfoAsync(ConfigurationModel model, CancellationTokenSource timeoutSource)
     {
-        EngineInfo engine = await _engineService.GetInfoAsync(false, timeoutSource.Token);
+        EngineInfo engine = await _engineClient.GetInfoAsync(false, timeoutSource.Token);
         model.EngineReachable = engine?.Reachable ?? false;
         model.EngineSupported = engine?.IsSupported ?? false;
-        model.EngineDescription = GetEngineText(engine);
+        model.EngineDescription = DescribeEngine(engine);
         model.EngineMessage = engine?.Message;
     }
 
     private async Task PrepareIndexInfoAsync(ConfigurationModel model, CancellationTokenSource timeoutSource, IDictionary<int, string> languageNames)
     {
-        IndexStatus result = await _index.GetStatusAsync(timeoutSource.Token);
+        IndexStatus result = await _indexManager.GetStatusAsync(timeoutSource.Token);
         if (result == null)
             return;
 
@@ -105,14 +105,14 @@ public partial class ElasticSearchSettingsController : BaseAdminController
             model.IndexMappingVersion = result.Meta.MappingVersion;
             model.IndexPluginVersion = result.Meta.PluginVersion;
             model.IndexSiteUrl = result.Meta.SiteUrl;
-            model.IndexCreatedOn = ToLocal(result.Meta.CreatedOnUtc);
+            model.IndexCreatedOn = FormatDate(result.Meta.CreatedOnUtc);
             model.IndexLanguages = string.Join(
                 ", ",
                 (result.Meta.LanguageIds ?? new List<int>()).Select(id =>
-                    languageNames.TryGetValue(id, out string name) ? name : ToInvariantString(id)));
+                    languageNames.TryGetValue(id, out string name) ? name : FormatNumber(id)));
         }
     }
 
-    private async Task AddModelErrorUnlessCancelledAsync(string field, string name, params object[] args)
-        => ModelState.AddModelError(field, await this.SafeHelpAsync(name, args));
+    private async Task AddModelErrorAsync(string field, string name, params object[] args)
+        => ModelState.AddModelError(field, await this.GetFormattedStringAsync(name, args));
 }

@@ -30,19 +30,19 @@ public partial class ElasticSearchSettingsController : BaseAdminController
         var query = (model.NewGoldenQuery ?? string.Empty).Trim();
 
         if (string.IsNullOrWhiteSpace(query))
-            await AddModelErrorAsync(ElasticSearchLocaleResources.Prefix + "GoldenQueries.Query", ElasticSearchLocaleResources.Prefix + "GoldenQueries.Query.Required");
+            await AddModelErrorAsync(ElasticDefaults.AdminLocalePrefix + "GoldenQueries.Query", ElasticDefaults.AdminLocalePrefix + "GoldenQueries.Query.Required");
         else if (query.Length > 400)
-            await AddModelErrorAsync(ElasticSearchLocaleResources.Prefix + "GoldenQueries.Query", ElasticSearchLocaleResources.Prefix + "GoldenQueries.Query.TooLong", ToInvariantString(400));
+            await AddModelErrorAsync(ElasticDefaults.AdminLocalePrefix + "GoldenQueries.Query", ElasticDefaults.AdminLocalePrefix + "GoldenQueries.Query.TooLong", FormatNumber(400));
 
         var expectedProductStrings = new List<string>();
-        var expectedProductIds = ParseProductIds(model.NewGoldenExpectedIds, expectedProductStrings);
+        var expectedProductIds = NormalizeIdList(model.NewGoldenExpectedIds, expectedProductStrings);
 
         if (expectedProductStrings.Any())
-            await AddModelErrorAsync(ElasticSearchLocaleResources.Prefix + "GoldenQueries.Expected", ElasticSearchLocaleResources.Prefix + "GoldenQueries.Expected.Invalid", string.Join(", ", expectedProductStrings));
+            await AddModelErrorAsync(ElasticDefaults.AdminLocalePrefix + "GoldenQueries.Expected", ElasticDefaults.AdminLocalePrefix + "GoldenQueries.Expected.Invalid", string.Join(", ", expectedProductStrings));
         else if (string.IsNullOrEmpty(expectedProductIds))
-            await AddModelErrorAsync(ElasticSearchLocaleResources.Prefix + "GoldenQueries.Expected", ElasticSearchLocaleResources.Prefix + "GoldenQueries.Expected.Required");
+            await AddModelErrorAsync(ElasticDefaults.AdminLocalePrefix + "GoldenQueries.Expected", ElasticDefaults.AdminLocalePrefix + "GoldenQueries.Expected.Required");
         else if (expectedProductIds.Length > 2000)
-            await AddModelErrorAsync(ElasticSearchLocaleResources.Prefix + "GoldenQueries.Expected", ElasticSearchLocaleResources.Prefix + "GoldenQueries.Expected.TooLong");
+            await AddModelErrorAsync(ElasticDefaults.AdminLocalePrefix + "GoldenQueries.Expected", ElasticDefaults.AdminLocalePrefix + "GoldenQueries.Expected.TooLong");
 
         var notes = (model.NewGoldenNotes ?? string.Empty).Trim();
         if (notes.Length > 1000)
@@ -51,28 +51,28 @@ public partial class ElasticSearchSettingsController : BaseAdminController
         var stores = await _storeService.GetAllStoresAsync();
         if (stores.All(s => s.Id != model.NewGoldenStoreId))
         {
-            var storeLabel = await GetResourceAsync(ElasticSearchLocaleResources.Prefix + "GoldenQueries.Store");
-            await AddModelErrorAsync(ElasticSearchLocaleResources.Prefix + "GoldenQueries.Store", ElasticSearchLocaleResources.Prefix + "GoldenQueries.Invalid", storeLabel);
+            var storeLabel = await GetFormattedStringAsync(ElasticDefaults.AdminLocalePrefix + "GoldenQueries.Store");
+            await AddModelErrorAsync(ElasticDefaults.AdminLocalePrefix + "GoldenQueries.Store", ElasticDefaults.AdminLocalePrefix + "GoldenQueries.Invalid", storeLabel);
         }
 
         var languages = await _languageService.GetAllLanguagesAsync(true);
         if (languages.All(l => l.Id != model.NewGoldenLanguageId))
         {
-            var languageLabel = await GetResourceAsync(ElasticSearchLocaleResources.Prefix + "GoldenQueries.Language");
-            await AddModelErrorAsync(ElasticSearchLocaleResources.Prefix + "GoldenQueries.Language", ElasticSearchLocaleResources.Prefix + "GoldenQueries.Invalid", languageLabel);
+            var languageLabel = await GetFormattedStringAsync(ElasticDefaults.AdminLocalePrefix + "GoldenQueries.Language");
+            await AddModelErrorAsync(ElasticDefaults.AdminLocalePrefix + "GoldenQueries.Language", ElasticDefaults.AdminLocalePrefix + "GoldenQueries.Invalid", languageLabel);
         }
 
         if (ModelState.ErrorCount > initialErrors)
-            return await Configure(model);
+            return await ShowSettingPageAsync(model);
 
         try
         {
-            var nextDisplayOrder = await _elasticGoldenQueryRepository.Table
+            var nextDisplayOrder = await _goldenQueryRepository.Table
                 .OrderByDescending(q => q.DisplayOrder)
                 .Select(q => q.DisplayOrder)
                 .FirstOrDefaultAsync();
 
-            await _elasticGoldenQueryRepository.InsertAsync(new ElasticGoldenQuery
+            await _goldenQueryRepository.InsertAsync(new ElasticGoldenQuery
             {
                 Query = query,
                 StoreId = model.NewGoldenStoreId,
@@ -82,28 +82,28 @@ public partial class ElasticSearchSettingsController : BaseAdminController
                 DisplayOrder = nextDisplayOrder + 1
             });
 
-            await NotifySuccessAsync(ElasticSearchLocaleResources.Prefix + "GoldenQueries.Saved");
+            await NotifySuccessAsync(ElasticDefaults.AdminLocalePrefix + "GoldenQueries.Saved");
         }
         catch (Exception ex)
         {
-            await LogErrorAsync(ElasticSearchLocaleResources.Prefix + "GoldenQueries.SaveError", ex);
+            await LogErrorAsync(ElasticDefaults.AdminLocalePrefix + "GoldenQueries.SaveError", ex);
         }
 
         return RedirectToConfigure();
     }
 
-    private async Task<IList<SelectListItem>> BuildBoostItemsAsync(IEnumerable<int> values, string localePrefix)
+    private async Task<IList<SelectListItem>> GetSelectListAsync(string localePrefix, IEnumerable<int> values)
     {
         var result = new List<SelectListItem>();
 
         foreach (var value in values)
         {
-            var str = ToInvariantString(value);
+            var str = FormatNumber(value);
 
             result.Add(new SelectListItem
             {
                 Value = str,
-                Text = await GetResourceAsync(localePrefix + str)
+                Text = await GetFormattedStringAsync(localePrefix + str)
             });
         }
 

@@ -28,20 +28,20 @@ namespace MelveVo.Plugin.Search.Elastic.Controllers
         {
             try
             {
-                var deletedCount = await _zeroResultsRepository.DeleteAsync(g => g.Id > 0);
-                await DisplayFormattedSuccessMessageAsync("Zendatra.Elastic.ZeroResults.Deleted", ToInvariant(deletedCount));
+                var deletedCount = await _zeroResultRepository.DeleteAsync(g => g.Id > 0);
+                await NotifySuccessAsync("Zendatra.Elastic.ZeroResults.Deleted", FormatNumber(deletedCount));
             }
             catch (Exception ex)
             {
-                await LogAndDisplayErrorAsync("Zendatra.Elastic.ZeroResults.DeleteError", ex);
+                await LogExceptionAsync("Zendatra.Elastic.ZeroResults.DeleteError", ex);
             }
 
-            return RedirectToSettings();
+            return RedirectToConfigure();
         }
 
         private async Task<string> GetSortOrderValueAsync(ConfigurationModel model, ListingPageType pageType,
             Func<SortOptionRowModel, bool> isSelected, Func<SortOptionRowModel, int?> getPosition,
-            string defaultField, int defaultSortId)
+            int defaultSortId, string defaultField)
         {
             var displayOrder = ZendatraSortIds.All.ToList();
 
@@ -50,12 +50,12 @@ namespace MelveVo.Plugin.Search.Elastic.Controllers
                 .Where(row => PageScopeContainsSortId(row, pageType))
                 .OrderBy(row => getPosition(row) ?? int.MaxValue)
                 .ThenBy(row => displayOrder.IndexOf(row.SortId))
-                .Select(row => ToInvariant(row.SortId))
+                .Select(row => FormatNumber(row.SortId))
                 .ToList();
 
             var orderValue = ZendatraSortIds.ParseList(string.Join(",", sortIds));
 
-            var pageTypeName = await GetResourceAsync("Zendatra.Elastic.ListingPageType." + ToInvariant((int)pageType));
+            var pageTypeName = await GetFormattedStringAsync("Zendatra.Elastic.ListingPageType." + FormatNumber((int)pageType));
 
             if (!orderValue.Any())
             {
@@ -68,7 +68,7 @@ namespace MelveVo.Plugin.Search.Elastic.Controllers
                 return null;
             }
 
-            return string.Join(",", orderValue.Select(ToInvariant));
+            return string.Join(",", orderValue.Select(FormatNumber));
         }
 
         private async Task<IActionResult> ShowSettingPageAsync(ConfigurationModel model)
@@ -93,10 +93,10 @@ namespace MelveVo.Plugin.Search.Elastic.Controllers
 
         private async Task<ServingState> GetServingStateAsync(string action)
         {
-            if (await _servingStatusService.IsServingAsync())
+            if (await _indexManager.IsServingAsync())
                 return ServingState.Serving;
 
-            var reason = await _servingStatusService.GetNotServingReasonAsync();
+            var reason = await _indexManager.GetNotServingReasonAsync();
             if (reason == null)
                 return ServingState.Serving;
 
@@ -120,7 +120,7 @@ namespace MelveVo.Plugin.Search.Elastic.Controllers
                 return await _localizationService.GetLocalizedEnumAsync((ProductSortingEnum)sortId, languageId);
             }
 
-            var sortKey = ToInvariant(sortId);
+            var sortKey = FormatNumber(sortId);
             if (sortId != (int)ProductSortingEnum.Position)
             {
                 var name = await _localizationService.GetResourceAsync("Zendatra.Sort.Options." + sortKey, languageId,
@@ -129,7 +129,7 @@ namespace MelveVo.Plugin.Search.Elastic.Controllers
                     return name;
             }
 
-            return await GetResourceAsync("Zendatra.Elastic.SortOptions." + sortKey);
+            return await GetFormattedStringAsync("Zendatra.Elastic.SortOptions." + sortKey);
         }
     }
 }

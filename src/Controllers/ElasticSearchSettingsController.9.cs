@@ -11,15 +11,15 @@ namespace MelveVo.Plugin.Search.Elastic.Controllers;
 
 public partial class ElasticSearchSettingsController : BaseAdminController
 {
-    private async Task PatchCatalogSettingsAsync(ConfigurationModel model)
+    private async Task LogConfigurationWarningsAsync(ConfigurationModel model)
     {
-        await PrepareSettingsAsync();
+        await LoadStoreScopeAsync();
         if (!model.ProductServiceIsDecorated)
             await LogFormatAsync(EncodedStrings.Decode("¶¡¢£¤¥¸¹º»¼½´¿ÀÁÂÃĀĂĀĀĀ¼ÇÈÉĀÊËÌÍÎÏÐÑÒĀÓÔĀÓÕÖ¼×¿ØÙÚÛÜÝÞ»ßààáâãäãæïâçèééêâëìí¼íÿðñòóô¼ôõòöú³¿øúùûüýþÿüÿüÿ", 62509), model.ProductServiceTypeName);
         if (model.OfficialPluginInstalled || model.OfficialPluginActive)
-            await LogAsync(EncodedStrings.Decode("à¤áâãäåæ´çèé´ëìíîï¹ñòâóô±õö=÷õø¿ðùïòôôú±ûñòìøô", 60458));
+            await LogMessageAsync(EncodedStrings.Decode("à¤áâãäåæ´çèé´ëìíîï¹ñòâóô±õö=÷õø¿ðùïòôôú±ûñòìøô", 60458));
         if (!model.UseStandardSearchWhenProviderThrows)
-            await LogAsync(EncodedStrings.Decode("ÝÞßàá¶ýàâ´âãýäâåæçè±ÃæééÿÝ±çåïàì¡àíîéóÍÆ±ôèç¼ïâïð­ñ´ðãþòôÿÿõÿõÿ", 62960));
+            await LogMessageAsync(EncodedStrings.Decode("ÝÞßàá¶ýàâ´âãýäâåæçè±ÃæééÿÝ±çåïàì¡àíîéóÍÆ±ôèç¼ïâïð­ñ´ðãþòôÿÿõÿõÿ", 62960));
         try
         {
             var descriptor = await _pluginService.GetPluginDescriptorBySystemNameAsync<IPlugin>(EncodedStrings.Decode("", 63332), LoadPluginsMode.InstalledOnly, null, 0, null);
@@ -27,17 +27,17 @@ public partial class ElasticSearchSettingsController : BaseAdminController
                 return;
 
             if (await GetSettingValueAsync(EncodedStrings.Decode("", 62740), false))
-                await LogAsync(EncodedStrings.Decode("", 62222));
+                await LogMessageAsync(EncodedStrings.Decode("", 62222));
 
             if (_storeScope.ScopeId != 0
                 && (await GetSettingValueAsync(EncodedStrings.Decode("", 61347), false)
                     || await GetSettingValueAsync(EncodedStrings.Decode("", 62291), false)
                     || await GetSettingValueAsync(EncodedStrings.Decode("", 58742), false)))
-                await LogAsync(EncodedStrings.Decode("", 60364));
+                await LogMessageAsync(EncodedStrings.Decode("", 60364));
         }
         catch (Exception ex)
         {
-            await LogErrorAsync("Err: " + ex.Message);
+            await LogMessageAsync("Err: " + ex.Message);
         }
     }
 }

@@ -21,6 +21,7 @@ using MelveVo.Plugin.Search.Elastic.Services.Diagnostics;
 using MelveVo.Plugin.Search.Elastic.Services.Engine;
 using MelveVo.Plugin.Search.Elastic.Services.Index;
 using MelveVo.Plugin.Search.Elastic.Services.Query;
+using MelveVo.Plugin.Search.Elastic.Services.Sorting;
 using MelveVo.Plugin.Search.Elastic.Services.Sync;
 
 using MelveVo.Plugin.Search.Elastic.Logger;
@@ -144,7 +145,7 @@ public partial class ElasticSearchSettingsController : BaseAdminController
         SearchConsoleService searchConsoleService,
         GoldenSetRunner goldenSetRunner,
         ParityHarness parityHarness,
-        TestDataPlugin vsn,
+        TestDataPlugin testDataPlugin,
         ZENDATRALogger zendatraLogger,
         INopFileProvider fileProvider)
     {
@@ -179,7 +180,7 @@ public partial class ElasticSearchSettingsController : BaseAdminController
         _searchConsoleService = searchConsoleService;
         _goldenSetRunner = goldenSetRunner;
         _parityHarness = parityHarness;
-        this._testDataPlugin = vsn;
+        this._testDataPlugin = testDataPlugin;
         this.fnslogger = zendatraLogger;
         this._fileProvider = fileProvider;
     }
@@ -187,7 +188,7 @@ public partial class ElasticSearchSettingsController : BaseAdminController
 
     #region Utilities
 
-    private async Task LogErrorAsync(string message)
+    private async Task LogMessageAsync(string message)
     {
         await fnslogger.LogMessageAsync(message);
     }
@@ -207,7 +208,7 @@ public partial class ElasticSearchSettingsController : BaseAdminController
     }
 
     /// <summary>Redirects back to the settings page (Configure).</summary>
-    private IActionResult Saved()
+    private IActionResult RedirectToConfigure()
     {
         return RedirectToAction("Configure");
     }
@@ -300,7 +301,7 @@ public partial class ElasticSearchSettingsController : BaseAdminController
         return null;
     }
 
-    private static bool IsReservedSortId(int sortId) => sortId == 103 || sortId == 104;
+    private static bool IsReservedSortId(int sortId) => sortId == ZendatraSortIds.BrandAsc || sortId == ZendatraSortIds.BrandDesc;
 
     private static bool HasReservedPrefix(string value)
     {
@@ -322,7 +323,7 @@ public partial class ElasticSearchSettingsController : BaseAdminController
             return string.Empty;
 
         string normalized = new string(value.Where(c => c != ':' && c != '-' && !char.IsWhiteSpace(c)).ToArray()).ToLowerInvariant();
-        if (!glp.IsMatch(normalized))
+        if (!FingerprintRegex.IsMatch(normalized))
             return null;
 
         return normalized;

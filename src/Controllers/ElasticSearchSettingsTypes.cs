@@ -17,13 +17,6 @@ public enum ClusterHealthState
     Unreachable
 }
 
-/// <summary>The cluster health under the names the enable/disable piece uses.</summary>
-public enum zt
-{
-    b = (int)ClusterHealthState.Green,
-    c = (int)ClusterHealthState.Unreachable
-}
-
 /// <summary>How the plug-in's index is scoped; CurrentStore is replaced by CurrentStoreLanguage on save.</summary>
 public enum ElasticScopeMode
 {
@@ -39,10 +32,4 @@ public static class OfficialDefaults
 
     /// <summary>One of its setting keys (the server URL key the controller lists).</summary>
     public const string ElasticSettingsKey = "elasticsettings.serverurl";
-}
-
-/// <summary>The locale resources of the admin page.</summary>
-public static class ElasticSearchLocaleResources
-{
-    public const string Prefix = ElasticDefaults.AdminLocalePrefix;
 }
