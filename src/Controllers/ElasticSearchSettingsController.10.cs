@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using MelveVo.Plugin.Search.Elastic.Domain;
 using MelveVo.Plugin.Search.Elastic.Models;
 using MelveVo.Plugin.Search.Elastic.Services;
 using MelveVo.Plugin.Search.Elastic.Services.Sorting;
@@ -78,7 +79,7 @@ public partial class ElasticSearchSettingsController : BaseAdminController
 
         if (!PageTypeIds.Contains(model.ConsolePageTypeId))
         {
-            model.ConsolePageTypeId = 50;
+            model.ConsolePageTypeId = (int)ListingPageType.Search;
         }
 
         if (!storeNames.ContainsKey(model.ConsoleStoreId))

@@ -24,7 +24,7 @@ public partial class ElasticSearchSettingsController : BaseAdminController
     {
         model.EngineConfigured = _engineClient.IsConfigured;
         model.CircuitOpen = _engineClient.IsCircuitOpen;
-        model.PluginMappingVersion = 2;
+        model.PluginMappingVersion = ElasticDefaults.MappingVersion;
 
         model.ProductServiceIsDecorated = _productService is ElasticProductServiceDecorator;
         model.ProductServiceTypeName = _productService.GetType().FullName;

@@ -22,7 +22,7 @@ namespace MelveVo.Plugin.Search.Elastic.Controllers
               {
                     if (_settings.Enabled)
                     {
-                        var dt = DateTime.UtcNow;
+                        var disabledOnUtc = DateTime.UtcNow;
 
                         _settings.Enabled = false;
 
@@ -34,7 +34,7 @@ namespace MelveVo.Plugin.Search.Elastic.Controllers
 
                         try
                         {
-                              await _stateStore.SetDateAsync(c.bd, dt);
+                              await _stateStore.SetDateAsync(c.bd, disabledOnUtc);
                         }
                         catch (Exception e)
                         {
@@ -61,9 +61,9 @@ namespace MelveVo.Plugin.Search.Elastic.Controllers
 
                     await NotifySuccessAsync(c.bh);
 
-                    var t = await GetClusterHealthAsync(c.bi);
+                    var health = await GetClusterHealthAsync(c.bi);
 
-                    if (t == ClusterHealthState.Green)
+                    if (health == ClusterHealthState.Green)
                     {
                           if (await _rebuildService.StartAsync(c.bj))
                           {
@@ -76,7 +76,7 @@ namespace MelveVo.Plugin.Search.Elastic.Controllers
                               await ShowWarningAsync(c.bm);
                           }
                     }
-                    else if (t == ClusterHealthState.Unreachable)
+                    else if (health == ClusterHealthState.Unreachable)
                     {
                           await EnsureServingIndexReadyAsync(c.bl);
 

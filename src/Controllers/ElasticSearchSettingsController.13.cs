@@ -30,8 +30,8 @@ public partial class ElasticSearchSettingsController : BaseAdminController
 
         await ValidateAllowedValueAsync(nameof(model.AuthTypeId), model.AuthTypeId, AuthTypeIds);
 
-        var usernameClean = (model.UserName ?? string.Empty).Trim();
-        if (model.AuthTypeId == (int)EngineAuthType.Basic && usernameClean.Length == 0)
+        var cleanedUserName = (model.UserName ?? string.Empty).Trim();
+        if (model.AuthTypeId == (int)EngineAuthType.Basic && cleanedUserName.Length == 0)
             await AddModelErrorAsync(nameof(model.UserName), "Plugins.Search.Elastic.UserNameRequiredForBasic");
 
         var hasApiKey = !model.ClearApiKey && (!string.IsNullOrWhiteSpace(model.ApiKey) || !string.IsNullOrEmpty(_settings.ApiKey));
@@ -118,7 +118,7 @@ public partial class ElasticSearchSettingsController : BaseAdminController
         settings.ServerUrls = cleanedServerUrls;
         settings.CloudId = cleanedCloudId;
         settings.AuthTypeId = model.AuthTypeId;
-        settings.UserName = usernameClean;
+        settings.UserName = cleanedUserName;
         if (model.ClearPassword)
             settings.Password = string.Empty;
         else if (!string.IsNullOrEmpty(model.Password))

@@ -191,8 +191,8 @@ namespace MelveVo.Plugin.Search.Elastic.Controllers
             try
             {
                 var query = (model.ConsoleQuery ?? string.Empty).Trim();
-                if (query.Length > 400)
-                    query = query.Substring(0, 400);
+                if (query.Length > MAX_QUERY_LENGTH)
+                    query = query.Substring(0, MAX_QUERY_LENGTH);
 
                 var request = new ConsoleRequest
                 {

@@ -68,19 +68,19 @@ public partial class ElasticSearchSettingsController : BaseAdminController
     /// <returns>A task that represents the asynchronous operation</returns>
     private async Task PrepareStatusModelAsync(ConfigurationModel model)
     {
-        Task AttributeNamesFuture()
+        Task AliasName()
         {
             model.AliasName = _indexManager.GetAliasName();
             return Task.CompletedTask;
         }
 
-        async Task CountQuery()
+        async Task EligibleProductCount()
         {
             model.EligibleProductCount = await _productRepository.Table
                 .CountAsync(x => x.Published && !x.Deleted && x.VisibleIndividually);
         }
 
-        async Task Telemetry()
+        async Task Stats()
         {
             model.StatsReady = await _statsService.IsStatsReadyAsync();
             model.RatingMean = (await _statsService.GetRatingMeanAsync()).ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
@@ -132,9 +132,9 @@ public partial class ElasticSearchSettingsController : BaseAdminController
         }
 
         await Task.WhenAll(
-            AttributeNamesFuture(),
-            CountQuery(),
-            Telemetry(),
+            AliasName(),
+            EligibleProductCount(),
+            Stats(),
             Watermarks(),
             ScheduleTasks(),
             OfficialPlugin());

@@ -27,8 +27,8 @@ public partial class ElasticSearchSettingsController : BaseAdminController
     private async Task PrepareModelAsync(ConfigurationModel model)
     {
         RebuildState state = await _rebuildService.GetStateAsync() ?? new RebuildState { Status = RebuildStatus.Idle };
-        string rebuildReason = "RebuildReason_" + FormatNumber((int)state.Status);
-        model.RebuildStatusText = await GetFormattedStringAsync(rebuildReason);
+        string statusResourceName = "RebuildReason_" + FormatNumber((int)state.Status);
+        model.RebuildStatusText = await GetFormattedStringAsync(statusResourceName);
 
         model.RebuildRunning = state.Status == RebuildStatus.Running;
         model.RebuildProcessed = state.Processed;

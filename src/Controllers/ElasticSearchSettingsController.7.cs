@@ -31,14 +31,14 @@ public partial class ElasticSearchSettingsController : BaseAdminController
 
         if (string.IsNullOrWhiteSpace(query))
             await AddModelErrorAsync(ElasticDefaults.AdminLocalePrefix + "GoldenQueries.Query", ElasticDefaults.AdminLocalePrefix + "GoldenQueries.Query.Required");
-        else if (query.Length > 400)
-            await AddModelErrorAsync(ElasticDefaults.AdminLocalePrefix + "GoldenQueries.Query", ElasticDefaults.AdminLocalePrefix + "GoldenQueries.Query.TooLong", FormatNumber(400));
+        else if (query.Length > MAX_QUERY_LENGTH)
+            await AddModelErrorAsync(ElasticDefaults.AdminLocalePrefix + "GoldenQueries.Query", ElasticDefaults.AdminLocalePrefix + "GoldenQueries.Query.TooLong", FormatNumber(MAX_QUERY_LENGTH));
 
-        var expectedProductStrings = new List<string>();
-        var expectedProductIds = NormalizeIdList(model.NewGoldenExpectedIds, expectedProductStrings);
+        var invalidExpectedIds = new List<string>();
+        var expectedProductIds = NormalizeIdList(model.NewGoldenExpectedIds, invalidExpectedIds);
 
-        if (expectedProductStrings.Any())
-            await AddModelErrorAsync(ElasticDefaults.AdminLocalePrefix + "GoldenQueries.Expected", ElasticDefaults.AdminLocalePrefix + "GoldenQueries.Expected.Invalid", string.Join(", ", expectedProductStrings));
+        if (invalidExpectedIds.Any())
+            await AddModelErrorAsync(ElasticDefaults.AdminLocalePrefix + "GoldenQueries.Expected", ElasticDefaults.AdminLocalePrefix + "GoldenQueries.Expected.Invalid", string.Join(", ", invalidExpectedIds));
         else if (string.IsNullOrEmpty(expectedProductIds))
             await AddModelErrorAsync(ElasticDefaults.AdminLocalePrefix + "GoldenQueries.Expected", ElasticDefaults.AdminLocalePrefix + "GoldenQueries.Expected.Required");
         else if (expectedProductIds.Length > 2000)
