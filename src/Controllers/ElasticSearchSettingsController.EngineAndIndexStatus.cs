@@ -114,5 +114,5 @@ public partial class ElasticSearchSettingsController : BaseAdminController
     }
 
     private async Task AddModelErrorAsync(string field, string name, params object[] args)
-        => ModelState.AddModelError(field, await this.GetFormattedStringAsync(name, args));
+        => ModelState.AddModelError(field, await GetFormattedStringAsync(name, args));
 }

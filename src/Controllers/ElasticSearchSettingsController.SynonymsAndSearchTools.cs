@@ -29,9 +29,9 @@ namespace MelveVo.Plugin.Search.Elastic.Controllers
                 string validationError;
 
                 if (synonymRule.Length == 0)
-                    validationError = await this.GetFormattedStringAsync("ZENDATRA_SearchElastic.Synonyms.RuleRequired");
+                    validationError = await GetFormattedStringAsync("ZENDATRA_SearchElastic.Synonyms.RuleRequired");
                 else if (synonymRule.Length > 2000)
-                    validationError = await this.GetFormattedStringAsync("ZENDATRA_SearchElastic.Synonyms.Errors.RuleTooLong", new object[] { FormatNumber(2000) });
+                    validationError = await GetFormattedStringAsync("ZENDATRA_SearchElastic.Synonyms.Errors.RuleTooLong", new object[] { FormatNumber(2000) });
                 else
                     validationError = _synonymService.Validate(synonymRule);
 
@@ -41,7 +41,7 @@ namespace MelveVo.Plugin.Search.Elastic.Controllers
                     !languages.Any(language => language.Id == model.NewSynonymLanguageId))
                 {
                     var languageText = await GetFieldLabelAsync(nameof(model.NewSynonymLanguageId));
-                    validationError = await this.GetFormattedStringAsync("ZENDATRA_SearchElastic.Synonyms.Errors.LanguageInvalid", new object[] { languageText });
+                    validationError = await GetFormattedStringAsync("ZENDATRA_SearchElastic.Synonyms.Errors.LanguageInvalid", new object[] { languageText });
                 }
 
                 if (!string.IsNullOrEmpty(validationError))
@@ -60,9 +60,9 @@ namespace MelveVo.Plugin.Search.Elastic.Controllers
                     DisplayOrder = synonyms.Any() ? synonyms.Max(synonym => synonym.DisplayOrder) + 1 : 1
                 });
 
-                var message = await this.GetFormattedStringAsync("ZENDATRA_SearchElastic.Synonyms.Added");
+                var message = await GetFormattedStringAsync("ZENDATRA_SearchElastic.Synonyms.Added");
                 await LogMessageAsync(message);
-                await this.NotifySuccessAsync("ZENDATRA_SearchElastic.Synonyms.Added", new object[0]);
+                await NotifySuccessAsync("ZENDATRA_SearchElastic.Synonyms.Added", new object[0]);
             }
             catch (Exception exception)
             {
@@ -91,9 +91,9 @@ namespace MelveVo.Plugin.Search.Elastic.Controllers
 
                 await _synonymService.DeleteAsync(synonym);
 
-                var message = await this.GetFormattedStringAsync("ZENDATRA_SearchElastic.Synonyms.Deleted");
+                var message = await GetFormattedStringAsync("ZENDATRA_SearchElastic.Synonyms.Deleted");
                 await LogMessageAsync(message);
-                await this.NotifySuccessAsync("ZENDATRA_SearchElastic.Synonyms.Deleted", new object[0]);
+                await NotifySuccessAsync("ZENDATRA_SearchElastic.Synonyms.Deleted", new object[0]);
             }
             catch (Exception exception)
             {
@@ -123,9 +123,9 @@ namespace MelveVo.Plugin.Search.Elastic.Controllers
                 synonym.Enabled = !synonym.Enabled;
                 await _synonymService.UpdateAsync(synonym);
 
-                var message = await this.GetFormattedStringAsync("ZENDATRA_SearchElastic.Synonyms.Updated");
+                var message = await GetFormattedStringAsync("ZENDATRA_SearchElastic.Synonyms.Updated");
                 await LogMessageAsync(message);
-                await this.NotifySuccessAsync("ZENDATRA_SearchElastic.Synonyms.Updated", new object[0]);
+                await NotifySuccessAsync("ZENDATRA_SearchElastic.Synonyms.Updated", new object[0]);
             }
             catch (Exception exception)
             {
@@ -152,11 +152,11 @@ namespace MelveVo.Plugin.Search.Elastic.Controllers
                 var importedCount = await _synonymService.ImportCsvAsync(model.SynonymsImportText);
                 if (importedCount > 0)
                 {
-                    var message = await this.GetFormattedStringAsync("ZENDATRA_SearchElastic.Synonyms.ImportSuccess");
+                    var message = await GetFormattedStringAsync("ZENDATRA_SearchElastic.Synonyms.ImportSuccess");
                     await LogMessageAsync(message);
                 }
 
-                await this.NotifySuccessAsync("ZENDATRA_SearchElastic.Synonyms.Imported", new object[] { FormatNumber(importedCount) });
+                await NotifySuccessAsync("ZENDATRA_SearchElastic.Synonyms.Imported", new object[] { FormatNumber(importedCount) });
             }
             catch (Exception exception)
             {
@@ -173,7 +173,7 @@ namespace MelveVo.Plugin.Search.Elastic.Controllers
             {
                 var csvContent = await _synonymService.ExportCsvAsync();
                 var bytes = new UTF8Encoding(false).GetBytes(csvContent ?? string.Empty);
-                return base.File(bytes, "text/csv", "elastic-synonyms.csv");
+                return File(bytes, "text/csv", "elastic-synonyms.csv");
             }
             catch (Exception exception)
             {
@@ -211,7 +211,7 @@ namespace MelveVo.Plugin.Search.Elastic.Controllers
                     consoleResult = new ConsoleResult
                     {
                         Success = false,
-                        Error = await this.GetFormattedStringAsync("Common.UnknownColumn")
+                        Error = await GetFormattedStringAsync("Common.UnknownColumn")
                     };
 
                 consoleResult.Hits = (consoleResult.Hits ?? new List<ConsoleHit>()).Where(hit => hit != null).ToList();
@@ -219,7 +219,7 @@ namespace MelveVo.Plugin.Search.Elastic.Controllers
             }
             catch (Exception exception)
             {
-                await this.LogMessageAsync("ZENDATRA_SearchElastic.Errors.RunConsole" + exception?.ToString());
+                await LogMessageAsync("ZENDATRA_SearchElastic.Errors.RunConsole" + exception?.ToString());
                 model.ConsoleResult = new ConsoleResult
                 {
                     Success = false,
@@ -247,7 +247,7 @@ namespace MelveVo.Plugin.Search.Elastic.Controllers
                     model.AnalyzeResult = new AnalyzeResult
                     {
                         Success = false,
-                        Error = await this.GetFormattedStringAsync("ZENDATRA_SearchElastic.Analyze.TextRequired")
+                        Error = await GetFormattedStringAsync("ZENDATRA_SearchElastic.Analyze.TextRequired")
                     };
                     return await ShowSettingPageAsync(model);
                 }
@@ -257,7 +257,7 @@ namespace MelveVo.Plugin.Search.Elastic.Controllers
                     model.AnalyzeResult = new AnalyzeResult
                     {
                         Success = false,
-                        Error = await this.GetFormattedStringAsync("ZENDATRA_SearchElastic.Analyze.FieldOrAnalyzerRequired")
+                        Error = await GetFormattedStringAsync("ZENDATRA_SearchElastic.Analyze.FieldOrAnalyzerRequired")
                     };
                     return await ShowSettingPageAsync(model);
                 }
@@ -270,7 +270,7 @@ namespace MelveVo.Plugin.Search.Elastic.Controllers
                     analyzeResult = new AnalyzeResult
                     {
                         Success = false,
-                        Error = await this.GetFormattedStringAsync("Common.UnknownColumn")
+                        Error = await GetFormattedStringAsync("Common.UnknownColumn")
                     };
 
                 if (analyzeResult.Tokens == null)
@@ -280,7 +280,7 @@ namespace MelveVo.Plugin.Search.Elastic.Controllers
             }
             catch (Exception exception)
             {
-                await this.LogMessageAsync("ZENDATRA_SearchElastic.Errors.RunAnalyzer" + exception?.ToString());
+                await LogMessageAsync("ZENDATRA_SearchElastic.Errors.RunAnalyzer" + exception?.ToString());
                 model.AnalyzeResult = new AnalyzeResult
                 {
                     Success = false,
@@ -308,7 +308,7 @@ namespace MelveVo.Plugin.Search.Elastic.Controllers
                 }
 
                 await _goldenQueryRepository.DeleteAsync(goldenQuery);
-                await this.NotifySuccessAsync("ZENDATRA_SearchElastic.GoldenSet.Deleted", new object[0]);
+                await NotifySuccessAsync("ZENDATRA_SearchElastic.GoldenSet.Deleted", new object[0]);
             }
             catch (Exception exception)
             {
@@ -330,7 +330,7 @@ namespace MelveVo.Plugin.Search.Elastic.Controllers
                 if (report == null)
                     report = new GoldenSetReport
                     {
-                        Error = await this.GetFormattedStringAsync("Common.UnknownColumn")
+                        Error = await GetFormattedStringAsync("Common.UnknownColumn")
                     };
 
                 report.Results = (report.Results ?? new List<GoldenQueryResult>()).Where(result => result != null).ToList();
@@ -344,7 +344,7 @@ namespace MelveVo.Plugin.Search.Elastic.Controllers
             }
             catch (Exception exception)
             {
-                await this.LogMessageAsync("ZENDATRA_SearchElastic.Errors.RunGoldenSet" + exception?.ToString());
+                await LogMessageAsync("ZENDATRA_SearchElastic.Errors.RunGoldenSet" + exception?.ToString());
                 model.GoldenReport = new GoldenSetReport
                 {
                     Error = exception.Message

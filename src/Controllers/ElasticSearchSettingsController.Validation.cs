@@ -21,7 +21,7 @@ namespace MelveVo.Plugin.Search.Elastic.Controllers
     {
         private async Task ShowWarningAsync(string name, params object[] args)
         {
-            this._notificationService.WarningNotification(await this.GetFormattedStringAsync(name, args), true);
+            _notificationService.WarningNotification(await GetFormattedStringAsync(name, args), true);
         }
 
         private async Task ValidateAllowedValueAsync(
@@ -30,9 +30,9 @@ namespace MelveVo.Plugin.Search.Elastic.Controllers
           int[] allowed)
         {
             if (!allowed.Contains(value))
-                await this.AddModelErrorAsync(field, "Admin.Validation.ValueNotAllowed", new object[]
+                await AddModelErrorAsync(field, "Admin.Validation.ValueNotAllowed", new object[]
                 {
-                    await this.GetFieldLabelAsync(field)
+                    await GetFieldLabelAsync(field)
                 });
         }
 
@@ -43,11 +43,11 @@ namespace MelveVo.Plugin.Search.Elastic.Controllers
           int max)
         {
             if (value < min || value > max)
-                await this.AddModelErrorAsync(field, "Admin.Validation.IntegerOutOfRange", new object[]
+                await AddModelErrorAsync(field, "Admin.Validation.IntegerOutOfRange", new object[]
                 {
-                    await this.GetFieldLabelAsync(field),
-                    ElasticSearchSettingsController.FormatNumber(min),
-                    ElasticSearchSettingsController.FormatNumber(max)
+                    await GetFieldLabelAsync(field),
+                    FormatNumber(min),
+                    FormatNumber(max)
                 });
         }
 
@@ -58,9 +58,9 @@ namespace MelveVo.Plugin.Search.Elastic.Controllers
           Decimal max)
         {
             if (value < min || value > max)
-                await this.AddModelErrorAsync(field, "Admin.Validation.DecimalOutOfRange", new object[]
+                await AddModelErrorAsync(field, "Admin.Validation.DecimalOutOfRange", new object[]
                 {
-                    await this.GetFieldLabelAsync(field),
+                    await GetFieldLabelAsync(field),
                     min.ToString(CultureInfo.InvariantCulture),
                     max.ToString(CultureInfo.InvariantCulture)
                 });

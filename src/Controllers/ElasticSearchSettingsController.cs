@@ -180,9 +180,9 @@ public partial class ElasticSearchSettingsController : BaseAdminController
         _searchConsoleService = searchConsoleService;
         _goldenSetRunner = goldenSetRunner;
         _parityHarness = parityHarness;
-        this._testDataPlugin = testDataPlugin;
-        this.fnslogger = zendatraLogger;
-        this._fileProvider = fileProvider;
+        _testDataPlugin = testDataPlugin;
+        fnslogger = zendatraLogger;
+        _fileProvider = fileProvider;
     }
     #endregion
 
