@@ -26,11 +26,11 @@ public partial class ProductDocumentBuilder : IProductDocumentBuilder
 
         var timer = Stopwatch.StartNew();
         var requestedIds = productIds.Distinct().ToList();
-        var languageIds = AllLanguageIds(meta);
+        var languageIds = GetLanguageIds(meta);
 
-        var loadedProducts = await LoadAsync(requestedIds.Where(id => id > 0), Products, cancellationToken);
+        var loadedProducts = await GetInChunksAsync(requestedIds.Where(id => id > 0), BuildProductBatchQuery, cancellationToken);
         var eligibleProducts = loadedProducts
-            .Where(IsEligible)
+            .Where(IsVisible)
             .OrderBy(p => p.Id)
             .ToList();
 
@@ -74,7 +74,7 @@ public partial class ProductDocumentBuilder : IProductDocumentBuilder
                     : new ProductDocument { ProductId = productId, Eligible = false });
         }
 
-        if (_settings.showDebugInfo)
+        if (_elasticSearchSettings.showDebugInfo)
         {
             await _logger.LogMessageAsync(
                 $"[CloudElastic] Built {requestedIds.Count} requested product documents; " +
@@ -94,51 +94,51 @@ public partial class ProductDocumentBuilder : IProductDocumentBuilder
         int languageId,
         ProductDocumentContext context)
     {
-        var name = NormalizeText(context.ProductLocalizations.Get(product.Id, languageId, nameof(Product.Name), product.Name));
+        var name = NormalizeWhitespace(context.ProductLocalizations.Get(product.Id, languageId, nameof(Product.Name), product.Name));
         if (name.Length > 0)
             node[IndexFields.Lang(IndexFields.Name, languageId)] = name;
 
         var manufacturerNames = parts.ManufacturerIds
-            .Select(id => NormalizeText(context.ManufacturerLocalizations.Get(
+            .Select(id => NormalizeWhitespace(context.ManufacturerLocalizations.Get(
                 id,
                 languageId,
                 nameof(Manufacturer.Name),
                 context.ManufacturerNames[id])))
             .ToList();
-        WriteStringList(node, IndexFields.Lang(IndexFields.ManufacturerNames, languageId), manufacturerNames);
+        SetStrings(node, IndexFields.Lang(IndexFields.Brand, languageId), manufacturerNames);
 
-        WriteStringList(
+        SetStrings(
             node,
-            IndexFields.Lang(IndexFields.CategoryNames, languageId),
+            IndexFields.Lang(IndexFields.Categories, languageId),
             parts.CategoryIds
                 .Where(id => context.Categories.TryGetValue(id, out var category) && category.Published)
-                .Select(id => NormalizeText(context.CategoryLocalizations.Get(
+                .Select(id => NormalizeWhitespace(context.CategoryLocalizations.Get(
                     id,
                     languageId,
                     nameof(Category.Name),
                     context.Categories[id].Name))));
 
-        WriteStringList(
+        SetStrings(
             node,
-            IndexFields.Lang(IndexFields.TagNames, languageId),
+            IndexFields.Lang(IndexFields.Tags, languageId),
             parts.TagIds
                 .Where(id => context.TagNames.ContainsKey(id))
-                .Select(id => NormalizeText(context.TagLocalizations.Get(
+                .Select(id => NormalizeWhitespace(context.TagLocalizations.Get(
                     id,
                     languageId,
                     nameof(ProductTag.Name),
                     context.TagNames[id]))));
 
-        WriteStringList(
+        SetStrings(
             node,
-            IndexFields.Lang(IndexFields.SpecificationNames, languageId),
-            SpecificationTexts(parts.Specifications, languageId, context));
+            IndexFields.Lang(IndexFields.Specs, languageId),
+            GetSpecificationValues(parts.Specifications, languageId, context));
 
-        if (_settings.SearchMetaKeywords)
+        if (_elasticSearchSettings.SearchMetaKeywords)
         {
-            WriteStringList(
+            SetStrings(
                 node,
-                IndexFields.Lang(IndexFields.MetaKeywords, languageId),
+                IndexFields.Lang(IndexFields.Keywords, languageId),
                 SplitKeywords(context.ProductLocalizations.Get(
                     product.Id,
                     languageId,
@@ -146,10 +146,10 @@ public partial class ProductDocumentBuilder : IProductDocumentBuilder
                     product.MetaKeywords)));
         }
 
-        WriteStringList(
+        SetStrings(
             node,
-            IndexFields.Lang(IndexFields.ChildNames, languageId),
-            parts.Children.Select(child => NormalizeText(context.ChildLocalizations.Get(
+            IndexFields.Lang(IndexFields.Variants, languageId),
+            parts.Children.Select(child => NormalizeWhitespace(context.ChildLocalizations.Get(
                 child.Id,
                 languageId,
                 nameof(Product.Name),
@@ -180,9 +180,9 @@ public partial class ProductDocumentBuilder : IProductDocumentBuilder
         if (!string.IsNullOrEmpty(brand))
             node[IndexFields.Lang(IndexFields.BrandSort, languageId)] = Truncate(brand, 200);
 
-        WriteStringList(
+        SetStrings(
             node,
-            IndexFields.Lang(IndexFields.NameNGrams, languageId),
+            IndexFields.Lang(IndexFields.NameCompact, languageId),
             CodeNormalizer.CompactNGrams(name, 3, 64));
     }
 
@@ -216,101 +216,101 @@ public partial class ProductDocumentBuilder : IProductDocumentBuilder
             [IndexFields.ProductId] = product.Id,
             [IndexFields.DisplayOrder] = product.DisplayOrder,
             [IndexFields.VendorId] = product.VendorId,
-            [IndexFields.ProductTypeId] = product.ProductTypeId,
+            [IndexFields.ProductType] = product.ProductTypeId,
             [IndexFields.ParentGroupedProductId] = product.ParentGroupedProductId
         };
 
         if (isGrouped)
-            WriteIntList(node, IndexFields.AssociatedProducts, context.AssociatedProductIds[product.Id]);
+            SetIds(node, IndexFields.ChildIds, context.AssociatedProductIds[product.Id]);
 
-        node[IndexFields.Stores] = product.LimitedToStores
-            ? IntArray(context.StoreIds[product.Id])
-            : IntArray(AllStoreIds);
-        node[IndexFields.Customers] = product.SubjectToAcl
-            ? IntArray(context.CustomerRoleIds[product.Id])
-            : IntArray(AllStoreIds);
-        node[IndexFields.Visibility] = true;
-        node[IndexFields.Has] = true;
-        WriteDate(node, IndexFields.AvailableStartDateTime, product.AvailableStartDateTimeUtc);
-        WriteDate(node, IndexFields.AvailableEndDateTime, product.AvailableEndDateTimeUtc);
+        node[IndexFields.StoreIds] = product.LimitedToStores
+            ? ToSortedArray(context.StoreIds[product.Id])
+            : ToSortedArray(SingleZeroArray);
+        node[IndexFields.Acl] = product.SubjectToAcl
+            ? ToSortedArray(context.CustomerRoleIds[product.Id])
+            : ToSortedArray(SingleZeroArray);
+        node[IndexFields.VisibleIndividually] = true;
+        node[IndexFields.Published] = true;
+        SetDate(node, IndexFields.AvailableFrom, product.AvailableStartDateTimeUtc);
+        SetDate(node, IndexFields.AvailableTo, product.AvailableEndDateTimeUtc);
         node[IndexFields.MarkAsNew] = product.MarkAsNew;
-        WriteDate(node, IndexFields.MarkAsNewStartDateTime, product.MarkAsNewStartDateTimeUtc);
-        WriteDate(node, IndexFields.MarkAsNewEndDateTime, product.MarkAsNewEndDateTimeUtc);
-        node[IndexFields.CreatedOn] = Timestamp(product.CreatedOnUtc);
-        node[IndexFields.UpdatedOn] = Timestamp(GetUpdatedOnUtc(product));
+        SetDate(node, IndexFields.NewFrom, product.MarkAsNewStartDateTimeUtc);
+        SetDate(node, IndexFields.NewTo, product.MarkAsNewEndDateTimeUtc);
+        node[IndexFields.CreatedOn] = FormatDate(product.CreatedOnUtc);
+        node[IndexFields.NewestOn] = FormatDate(GetNewestDate(product));
         node[IndexFields.Price] = product.Price;
 
         var displayPrice = GetDisplayPrice(product, isGrouped, parts.Children);
         if (displayPrice.HasValue)
-            node[IndexFields.DisplayPrice] = displayPrice.Value;
+            node[IndexFields.PriceSort] = displayPrice.Value;
 
         if (product.OldPrice > decimal.Zero)
             node[IndexFields.OldPrice] = product.OldPrice;
 
-        node[IndexFields.DiscountActive] = product.OldPrice > product.Price && product.Price > decimal.Zero;
-        node[IndexFields.Instock] = isGrouped
-            ? parts.Children.Any(child => InStock(child, context))
-            : InStock(product, context);
+        node[IndexFields.OnSale] = product.OldPrice > product.Price && product.Price > decimal.Zero;
+        node[IndexFields.InStock] = isGrouped
+            ? parts.Children.Any(child => IsInStock(child, context))
+            : IsInStock(product, context);
 
-        WriteIntList(node, IndexFields.CategoryIds, categoryMappings.Select(mapping => mapping.CategoryId));
-        WriteIntList(
+        SetIds(node, IndexFields.CategoryIds, categoryMappings.Select(mapping => mapping.CategoryId));
+        SetIds(
             node,
-            IndexFields.NonFeaturedCategories,
+            IndexFields.CategoryIdsNotFeatured,
             categoryMappings
                 .Where(mapping => !mapping.IsFeaturedProduct)
                 .Select(mapping => mapping.CategoryId));
-        WriteIntList(node, IndexFields.CategoryPaths, parts.CategoryIds);
-        WriteObjectList(
+        SetIds(node, IndexFields.CategoryPath, parts.CategoryIds);
+        SetMappings(
             node,
-            IndexFields.CategoriesArray,
-            IndexFields.CategoryIdChild,
+            IndexFields.CategoryPositions,
+            IndexFields.NestedCategoryId,
             categoryMappings.Select(mapping => (
                 mapping.CategoryId,
                 mapping.DisplayOrder,
                 mapping.IsFeaturedProduct)));
 
-        WriteIntList(
+        SetIds(
             node,
-            IndexFields.Manufacturers,
+            IndexFields.ManufacturerIds,
             manufacturerMappings.Select(mapping => mapping.ManufacturerId));
-        WriteIntList(
+        SetIds(
             node,
-            IndexFields.NonFeaturedManufacturers,
+            IndexFields.ManufacturerIdsNotFeatured,
             manufacturerMappings
                 .Where(mapping => !mapping.IsFeaturedProduct)
                 .Select(mapping => mapping.ManufacturerId));
-        WriteObjectList(
+        SetMappings(
             node,
-            IndexFields.ManufacturersArray,
-            IndexFields.ManufacturerIdChild,
+            IndexFields.ManufacturerPositions,
+            IndexFields.NestedManufacturerId,
             manufacturerMappings.Select(mapping => (
                 mapping.ManufacturerId,
                 mapping.DisplayOrder,
                 mapping.IsFeaturedProduct)));
 
-        WriteIntList(node, IndexFields.ProductTags, parts.TagIds);
-        WriteIntList(
+        SetIds(node, IndexFields.TagIds, parts.TagIds);
+        SetIds(
             node,
-            IndexFields.FilterableSpecificationAttributeOptions,
+            IndexFields.SpecOptionIds,
             parts.Specifications
                 .Where(mapping => mapping.AllowFiltering)
                 .Select(mapping => mapping.SpecificationAttributeOptionId));
-        WriteIntList(
+        SetIds(
             node,
-            IndexFields.SpecificationAttributeOption,
+            IndexFields.SpecOptionIdsAll,
             parts.Specifications.Select(mapping => mapping.SpecificationAttributeOptionId));
-        WriteIntList(
+        SetIds(
             node,
-            IndexFields.SpecificationAttributeGroup,
+            IndexFields.SpecAttributeIds,
             parts.Specifications.Select(mapping =>
-                context.SpecificationOptions.TryGetValue(
+                context.OptionsById.TryGetValue(
                     mapping.SpecificationAttributeOptionId,
                     out var specificationOption)
                     ? specificationOption.SpecificationAttributeId
                     : 0));
 
-        AppendStoreLanguageSearchFields(node, product, context);
-        AppendChildProductFields(node, product, parts.Children, context);
+        AddStats(node, product, context);
+        AddCodes(node, product, parts.Children, context);
 
         foreach (var languageId in context.LanguageIds)
             AppendLanguageFields(node, product, parts, languageId, context);
@@ -321,47 +321,11 @@ public partial class ProductDocumentBuilder : IProductDocumentBuilder
     private static string Serialize(JsonObject root)
     {
         var buffer = new ArrayBufferWriter<byte>(16 * 1024);
-        using (var writer = new Utf8JsonWriter(buffer, JsonOptions))
+        using (var writer = new Utf8JsonWriter(buffer, DocumentJsonWriterOptions))
             root.WriteTo(writer);
 
         return Encoding.UTF8.GetString(buffer.WrittenSpan);
     }
-
-    private ElasticSearchSettings _settings => _elasticSearchSettings;
-    private IRepository<Product> eic => _productRepository;
-    private IRepository<Category> ehz => _categoryRepository;
-    private IStatsService ag => _statsService;
-    private static Regex eht => HtmlTagsPattern;
-    private static Regex ehu => HtmlTagsPattern;
-    private static JsonWriterOptions JsonOptions => DetailedFacetJsonWriterOptions;
-    private static int[] AllStoreIds => SingleZeroArray;
-
-    private int o() => GetRatingMinReviews();
-    private static List<int> AllLanguageIds(IndexMeta meta) => GetLanguageIds(meta);
-    private IQueryable<Product> Products(List<int> chunk) => BuildProductBatchQuery(chunk);
-    private static Task<List<T>> LoadAsync<T>(IEnumerable<int> ids, Func<List<int>, IQueryable<T>> buildQuery, CancellationToken cancellationToken)
-        => GetInChunksAsync(ids, buildQuery, cancellationToken);
-    private static bool IsEligible(Product product) => IsVisible(product);
-    private static string NormalizeText(string value) => NormalizeWhitespace(value);
-    private static void WriteStringList(JsonObject node, string field, IEnumerable<string> values) => SetStrings(node, field, values);
-    private static void WriteIntList(JsonObject node, string field, IEnumerable<int> ids) => SetIds(node, field, ids);
-    private static void WriteObjectList(JsonObject node, string field, string idField, IEnumerable<(int Id, int DisplayOrder, bool Flag)> mappings)
-        => SetMappings(node, field, idField, mappings);
-    private static void WriteDate(JsonObject node, string field, DateTime? value) => SetDate(node, field, value);
-    private static JsonArray IntArray(IEnumerable<int> ids) => ToSortedArray(ids);
-    private static string Timestamp(DateTime value) => FormatDate(value);
-    private static bool InStock(Product product, ProductDocumentContext context) => IsInStock(product, context);
-    private DateTime GetUpdatedOnUtc(Product product) => GetNewestDate(product);
-    private static IEnumerable<string> SpecificationTexts(IEnumerable<ProductSpecificationAttribute> mappings, int languageId, ProductDocumentContext context)
-        => GetSpecificationValues(mappings, languageId, context);
-    private static string Sanitize(string value) => NormalizeWhitespace(value);
-    private static string SanitizeCustomValue(string value) => StripHtml(value);
-
-    private void AppendStoreLanguageSearchFields(JsonObject node, Product product, ProductDocumentContext context)
-        => AddStats(node, product, context);
-
-    private static void AppendChildProductFields(JsonObject node, Product product, IList<Product> children, ProductDocumentContext context)
-        => AddCodes(node, product, children, context);
 
     /// <summary>
     /// Loads, for a batch of eligible products, every related row their documents are written from.

@@ -19,7 +19,7 @@ public partial class ProductDocumentBuilder : IProductDocumentBuilder
         @"[,;|]+",
         RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
-    private static readonly JsonWriterOptions DetailedFacetJsonWriterOptions = new()
+    private static readonly JsonWriterOptions DocumentJsonWriterOptions = new()
     {
         Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
         Indented = false
@@ -31,7 +31,7 @@ public partial class ProductDocumentBuilder : IProductDocumentBuilder
 
     private IQueryable<Product> BuildProductBatchQuery(List<int> chunk)
     {
-        return eic.Table.Where(product => chunk.Contains(product.Id));
+        return _productRepository.Table.Where(product => chunk.Contains(product.Id));
     }
 
     /// <summary>
@@ -56,9 +56,6 @@ public partial class ProductDocumentBuilder : IProductDocumentBuilder
                 : fallback;
         }
 
-        public string? GetLocalizedValue(int id, int languageId, string attributeName, string? fallback)
-            => Get(id, languageId, attributeName, fallback);
-
         private static string BuildKey(int id, int languageId, string attributeName)
         {
             return FormattableString.Invariant($"{id}:{languageId}:{attributeName}");
@@ -69,7 +66,6 @@ public partial class ProductDocumentBuilder : IProductDocumentBuilder
     {
         public string Name { get; set; }
         public int ParentCategoryId { get; set; }
-        public int ParentId => ParentCategoryId;
         public bool Published { get; set; }
     }
 
@@ -164,7 +160,6 @@ public partial class ProductDocumentBuilder : IProductDocumentBuilder
         public ILookup<int, ProductManufacturer> ManufacturerMappings { get; set; }
         public ILookup<int, ProductProductTagMapping> TagMappings { get; set; }
         public ILookup<int, ProductSpecificationAttribute> SpecificationMappings { get; set; }
-        public IDictionary<int, SpecificationAttributeOption> SpecificationOptions => OptionsById;
         public ILookup<int, Product> Children { get; set; }
         public ILookup<int, int> AssociatedProductIds { get; set; }
         public ILookup<int, int> StoreIds { get; set; }

@@ -48,12 +48,12 @@ public partial class ProductDocumentBuilder : IProductDocumentBuilder
             switch (mapping.AttributeTypeId)
             {
                 case (int)SpecificationAttributeType.Option:
-                    value = Sanitize(data.OptionLocalizedValues.GetLocalizedValue(option.Id, languageId, nameof(SpecificationAttributeOption.Name), option.Name));
+                    value = NormalizeWhitespace(data.OptionLocalizedValues.Get(option.Id, languageId, nameof(SpecificationAttributeOption.Name), option.Name));
                     break;
 
                 case (int)SpecificationAttributeType.CustomText:
                 case (int)SpecificationAttributeType.CustomHtmlText:
-                    value = SanitizeCustomValue(data.MappingLocalizedValues.GetLocalizedValue(mapping.Id, languageId, nameof(ProductSpecificationAttribute.CustomValue), mapping.CustomValue));
+                    value = StripHtml(data.MappingLocalizedValues.Get(mapping.Id, languageId, nameof(ProductSpecificationAttribute.CustomValue), mapping.CustomValue));
                     break;
 
                 default:
@@ -64,7 +64,7 @@ public partial class ProductDocumentBuilder : IProductDocumentBuilder
                 continue;
 
             var groupName = data.AttributesById.TryGetValue(option.SpecificationAttributeId, out var attribute)
-                ? Sanitize(data.AttributeLocalizedValues.GetLocalizedValue(attribute.Id, languageId, nameof(SpecificationAttribute.Name), attribute.Name))
+                ? NormalizeWhitespace(data.AttributeLocalizedValues.Get(attribute.Id, languageId, nameof(SpecificationAttribute.Name), attribute.Name))
                 : string.Empty;
 
             yield return groupName.Length > 0 ? $"{groupName}: {value}" : value;

@@ -7,7 +7,7 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Index;
 public partial class ProductDocumentBuilder : IProductDocumentBuilder {
 
     private async Task<Dictionary<int, CategoryNode>> LoadCategoriesAsync(CancellationToken cancellationToken = default) {
-        var rows = await this.ehz.Table
+        var rows = await _categoryRepository.Table
             .Where(category => !category.Deleted)
             .Select(category => new { category.Id, category.Name, category.ParentCategoryId, category.Published })
             .ToListAsync(cancellationToken);
@@ -38,20 +38,20 @@ public partial class ProductDocumentBuilder : IProductDocumentBuilder {
             yield break;
         }
 
-        var size = new List<int>();
+        var chunk = new List<int>();
 
         foreach (var id in ids.Distinct()) {
-            size.Add(id);
+            chunk.Add(id);
 
-            if (size.Count >= 1000) {
-                yield return size;
+            if (chunk.Count >= IN_ID_CHUNK) {
+                yield return chunk;
 
-                size = new List<int>();
+                chunk = new List<int>();
             }
         }
 
-        if (size.Count > 0) {
-            yield return size;
+        if (chunk.Count > 0) {
+            yield return chunk;
         }
     }
 
@@ -59,7 +59,7 @@ public partial class ProductDocumentBuilder : IProductDocumentBuilder {
         var rows = new List<ElasticProductStats>();
 
         foreach (var chunk in SplitIntoChunks(productIds)) {
-            var page = await ag.GetStatsAsync(chunk);
+            var page = await _statsService.GetStatsAsync(chunk);
 
             if (page != null) {
                 rows.AddRange(page.Where(row => row is not null));
@@ -94,7 +94,7 @@ public partial class ProductDocumentBuilder : IProductDocumentBuilder {
     }
 
     private async Task<decimal?> GetFallbackRatingMeanAsync(ILookup<int, ElasticProductStats> stats, IList<Product> products) {
-        var minReviews = o();
+        var minReviews = GetRatingMinReviews();
 
         var hasEligibleProducts = products.Any(product =>
             product.ApprovedTotalReviews >= minReviews &&
@@ -104,7 +104,7 @@ public partial class ProductDocumentBuilder : IProductDocumentBuilder {
             return null;
         }
 
-        var mean = await ag.GetRatingMeanAsync();
+        var mean = await _statsService.GetRatingMeanAsync();
 
         return mean > decimal.Zero ? mean : 4m;
     }

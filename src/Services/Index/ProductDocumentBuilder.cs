@@ -128,11 +128,11 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Index
                 var depth = 0;
                 while (depth++ < MAX_INHERITANCE_DEPTH
                        && nodes.TryGetValue(currentId, out var node)
-                       && node.ParentId > 0
-                       && nodes.ContainsKey(node.ParentId)
-                       && result.Add(node.ParentId))
+                       && node.ParentCategoryId > 0
+                       && nodes.ContainsKey(node.ParentCategoryId)
+                       && result.Add(node.ParentCategoryId))
                 {
-                    currentId = node.ParentId;
+                    currentId = node.ParentCategoryId;
                 }
             }
             return result.OrderBy(id => id).ToList();
@@ -213,8 +213,8 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Index
             var text = html;
             if (text.Contains('<'))
             {
-                text = eht.Replace(text, "");
-                text = ehu.Replace(text, "");
+                text = HtmlTagsPattern.Replace(text, "");
+                text = HtmlTagsPattern.Replace(text, "");
             }
             if (text.Contains('&'))
                 text = WebUtility.HtmlDecode(text);
