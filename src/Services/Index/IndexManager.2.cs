@@ -32,12 +32,12 @@ public partial class IndexManager : IIndexManager
     private const string GenerationTimestampFormat = "yyyyMMddHHmmss";
     private const int RetryBaseDelayMilliseconds = 2000;
     private const int BulkMaxRetryAttempts = 3;
-    private const string NoActiveIndexPath = "-1";
-    private const int GetResponseTimeoutMilliseconds = 30000;
-    private const int ImportResponseTimeoutMilliseconds = 10000;
+    private const string RefreshIntervalDisabled = "-1";
+    private const int DefaultBulkTimeoutMilliseconds = 30000;
+    private const int ShortBulkTimeoutMilliseconds = 10000;
     private const int MaximumBulkRetryAttempts = 3;
     private const string AllocationExplainFilterPath = "current_state,allocate_explanation,unassigned_info.reason,unassigned_info.details,node_allocation_decisions.node_name,node_allocation_decisions.deciders.decision,node_allocation_decisions.deciders.explanation";
-    private const int minShardCountAllowedByPublicElasticApi = 16;
+    private const int MaxPrimaryShardLimit = 16;
     private static int _processId;
     private readonly ElasticSearchSettings _settings;
     private readonly ZENDATRALogger _zendatraLogger;
@@ -52,7 +52,7 @@ public partial class IndexManager : IIndexManager
     private readonly IStoreService _storeService;
     private readonly ISynonymService _synonymService;
     private string? _indexPrefix;
-    private Store? _alwaysOnPublicStore;
+    private Store? _defaultStore;
 
     public IndexManager(ElasticSearchSettings settings,
         ZENDATRALogger zendatraLogger,
@@ -155,32 +155,32 @@ public partial class IndexManager : IIndexManager
         return "default";
     }
 
-    private static string GetActiveIndexExpression(string alias, DateTime timestamp)
-        => alias + IndexGenerationPrefix + 2.ToString(CultureInfo.InvariantCulture) + "." + timestamp.ToString(GenerationTimestampFormat, CultureInfo.InvariantCulture);
+    private static string BuildGenerationIndexName(string alias, DateTime timestamp)
+        => alias + IndexGenerationPrefix + ElasticDefaults.MappingVersion.ToString(CultureInfo.InvariantCulture) + "." + timestamp.ToString(GenerationTimestampFormat, CultureInfo.InvariantCulture);
 
-    private static bool TryParseActiveGenerationName(string alias, string? indexName, out DateTime createdUtc)
+    private static bool TryParseGenerationName(string alias, string? indexName, out DateTime createdUtc)
     {
         createdUtc = DateTime.MinValue;
         var aliasPrefix = alias + IndexGenerationPrefix;
         if (string.IsNullOrEmpty(indexName) || !indexName.StartsWith(aliasPrefix, StringComparison.Ordinal))
             return false;
 
-        var expansion = indexName[aliasPrefix.Length..];
-        var separator = expansion.IndexOf('.');
-        if (separator <= 0 || !expansion[..separator].All(char.IsAsciiDigit))
+        var generation = indexName[aliasPrefix.Length..];
+        var separator = generation.IndexOf('.');
+        if (separator <= 0 || !generation[..separator].All(char.IsAsciiDigit))
             return false;
 
         return DateTime.TryParseExact(
-            expansion[(separator + 1)..],
+            generation[(separator + 1)..],
             GenerationTimestampFormat,
             CultureInfo.InvariantCulture,
             DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal,
             out createdUtc);
     }
 
-    private static List<string> OrderGenerationNewestFirst(IEnumerable<string> indexNames, string alias)
+    private static List<string> OrderGenerationsNewestFirst(IEnumerable<string> indexNames, string alias)
         => indexNames
-            .Select(name => (Name: name, CreatedUtc: TryParseActiveGenerationName(alias, name, out var createdUtc)
+            .Select(name => (Name: name, CreatedUtc: TryParseGenerationName(alias, name, out var createdUtc)
                 ? createdUtc
                 : DateTime.MinValue))
             .OrderByDescending(item => item.CreatedUtc)
@@ -258,13 +258,13 @@ public partial class IndexManager : IIndexManager
         if (response == null || response.StatusCode != (int)HttpStatusCode.BadRequest)
             return false;
 
-        var match = dsb.Match(response.Body ?? string.Empty);
+        var match = PrimaryShardLimitPattern.Match(response.Body ?? string.Empty);
         if (!match.Success)
-            match = dsb.Match(response.Error ?? string.Empty);
+            match = PrimaryShardLimitPattern.Match(response.Error ?? string.Empty);
 
         return match.Success
                && int.TryParse(match.Groups[1].Value, NumberStyles.None, CultureInfo.InvariantCulture, out primaryShardLimit)
-               && primaryShardLimit is > 1 and <= minShardCountAllowedByPublicElasticApi;
+               && primaryShardLimit is > 1 and <= MaxPrimaryShardLimit;
     }
 
     private static string? AbsorbPrimaryShardLimit(string? requestBody, int primaryShardLimit)
@@ -288,7 +288,7 @@ public partial class IndexManager : IIndexManager
             settings.Remove("refresh_interval");
             settings["number_of_shards"] = primaryShardLimit - 1;
 
-            return root.ToJsonString(dse);
+            return root.ToJsonString(RelaxedJsonOptions);
         }
         catch (JsonException)
         {
@@ -303,7 +303,7 @@ public partial class IndexManager : IIndexManager
         if (primaryShardLimit > 1)
             settings["number_of_shards"] = primaryShardLimit - 1;
         else
-            settings["refresh_interval"] = NoActiveIndexPath;
+            settings["refresh_interval"] = RefreshIntervalDisabled;
 
         return new JsonObject
         {
@@ -311,17 +311,17 @@ public partial class IndexManager : IIndexManager
         }.ToJsonString();
     }
 
-    private static bool IsIndexActive(string? indexAlias)
+    private static bool IsIndexActive(string? value)
     {
-        return string.Equals(indexAlias?.Trim(), "True", StringComparison.Ordinal);
+        return string.Equals(value?.Trim(), "True", StringComparison.Ordinal);
     }
 
     private int GetBulkTimeoutMilliseconds()
     {
         var configured = _settings.BulkTimeoutMs > 0
             ? _settings.BulkTimeoutMs
-            : GetResponseTimeoutMilliseconds;
-        if (configured < ImportResponseTimeoutMilliseconds)
+            : DefaultBulkTimeoutMilliseconds;
+        if (configured < ShortBulkTimeoutMilliseconds)
             return Math.Max(500, configured * 2 / 3);
         return configured - 5000;
     }
@@ -459,10 +459,10 @@ public partial class IndexManager : IIndexManager
     private static readonly TimeSpan ServingCacheDuration = TimeSpan.FromSeconds(30);
     private static readonly ConcurrentDictionary<string, ServingState> ServingCache = new(StringComparer.Ordinal);
 
-    private static readonly Regex dsb = new(@"number_of_shards\]? must be <= (\d+)",
+    private static readonly Regex PrimaryShardLimitPattern = new(@"number_of_shards\]? must be <= (\d+)",
         RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
-    private static readonly JsonSerializerOptions dse = new()
+    private static readonly JsonSerializerOptions RelaxedJsonOptions = new()
     {
         Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping
     };
@@ -575,18 +575,18 @@ public partial class IndexManager : IIndexManager
     {
         var alias = GetAliasName();
         var createdUtc = DateTime.UtcNow;
-        var indexName = GetActiveIndexExpression(alias, createdUtc);
+        var indexName = BuildGenerationIndexName(alias, createdUtc);
         while (await IndexExistsSafeAsync(indexName, cancellationToken) == true)
         {
             createdUtc = createdUtc.AddSeconds(1);
-            indexName = GetActiveIndexExpression(alias, createdUtc);
+            indexName = BuildGenerationIndexName(alias, createdUtc);
         }
 
         if (!IsValidConcreteIndexName(indexName))
             return IndexCreateResult.Failed($"Invalid index name '{indexName}'.");
 
         var languages = await GetLanguagesAsync();
-        var store = await GetCurrentStoreAsync();
+        var store = await GetDefaultStoreAsync();
         var body = _indexSchemaBuilder.BuildCreateIndexBody(new IndexSchemaContext
         {
             Settings = _settings,
@@ -654,7 +654,7 @@ public partial class IndexManager : IIndexManager
 
         if (current == null || !response.IsSuccess)
         {
-            await LogFailureAsync($"Pointing alias '{alias}' at '{newIndexName}' failed.", response, null);
+            await LogElasticsearchAsync(response, $"Pointing alias '{alias}' at '{newIndexName}' failed.", null);
             return false;
         }
 
@@ -686,7 +686,7 @@ public partial class IndexManager : IIndexManager
         var (serving, _) = await GetAliasIndicesAsync(alias, EngineRequestKind.Admin, cancellationToken);
         if (!response.IsSuccess || serving == null)
         {
-            await LogFailureAsync($"Listing the generations of '{alias}' failed.", response, null);
+            await LogElasticsearchAsync(response, $"Listing the generations of '{alias}' failed.", null);
             return;
         }
 
@@ -695,7 +695,7 @@ public partial class IndexManager : IIndexManager
         foreach (var row in document.RootElement.EnumerateArray())
         {
             var name = row.TryGetProperty("index", out var index) ? index.GetString() : null;
-            if (TryParseActiveGenerationName(alias, name, out _) && !serving.Contains(name) && name != previous)
+            if (TryParseGenerationName(alias, name, out _) && !serving.Contains(name) && name != previous)
                 await DeleteIndexAsync(name, cancellationToken);
         }
     }

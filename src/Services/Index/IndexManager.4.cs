@@ -15,16 +15,16 @@ public partial class IndexManager
 {
     public async Task<bool> DeleteIndexAsync(string indexName, CancellationToken cancellationToken = default)
     {
-        var deleteResponse = await SendRequestAsync(EngineRequest.Delete(indexName, EngineRequestKind.Admin), cancellationToken);
+        var deleteResponse = await _engine.SendAsync(EngineRequest.Delete(indexName, EngineRequestKind.Admin), cancellationToken);
         if (!deleteResponse.IsSuccess && deleteResponse.StatusCode != (int)HttpStatusCode.NotFound)
         {
-            await LogFailureAsync($"Failed to delete previous index '{indexName}'.", deleteResponse, null);
+            await LogElasticsearchAsync(deleteResponse, $"Failed to delete previous index '{indexName}'.", null);
             return false;
         }
 
-        var activeIndex = await _keyValueStore.GetAsync("IndexActiveName");
+        var activeIndex = await _stateStore.GetAsync("IndexActiveName");
         if (string.Equals(activeIndex?.Trim(), indexName, StringComparison.Ordinal))
-            await _keyValueStore.RemoveAsync("IndexActiveName");
+            await _stateStore.RemoveAsync("IndexActiveName");
 
         if (_settings.showDebugInfo)
             await _zendatraLogger.LogMessageAsync($"Index '{indexName}' deleted.");
@@ -40,7 +40,7 @@ public partial class IndexManager
         EngineRequestKind kind,
         CancellationToken cancellationToken = default)
     {
-        var response = await SendRequestAsync(EngineRequest.Get($"_alias/{alias}", kind), cancellationToken);
+        var response = await _engine.SendAsync(EngineRequest.Get($"_alias/{alias}", kind), cancellationToken);
 
         if (response.StatusCode == (int)HttpStatusCode.NotFound)
             return (new List<string>(), response);
@@ -65,14 +65,14 @@ public partial class IndexManager
 
     private async Task<string?> GetIndexPatternAsync(CancellationToken cancellationToken = default)
     {
-        if (_indexBaseName == null)
+        if (_indexPrefix == null)
         {
-            var prefix = NormalizePrefix(_settings.IndexPrefix);
+            var prefix = NormalizeIndexSuffix(_settings.IndexPrefix);
             var store = string.IsNullOrEmpty(prefix) ? await GetDefaultStoreAsync() : null;
-            _indexBaseName = BuildIndexBaseName(store);
+            _indexPrefix = ResolveIndexPrefix(store);
         }
 
-        return $"{_indexBaseName}*";
+        return $"{_indexPrefix}*";
     }
 
     private async Task<Store?> GetDefaultStoreAsync()
@@ -83,22 +83,6 @@ public partial class IndexManager
             .FirstOrDefault();
     }
 
-    private string? _indexBaseName { get => _indexPrefix; set => _indexPrefix = value; }
-
-    private Store? _defaultStore { get => _alwaysOnPublicStore; set => _alwaysOnPublicStore = value; }
-
-    private IElasticStateStore _keyValueStore => _stateStore;
-
-    private Task<EngineResponse> SendRequestAsync(EngineRequest request, CancellationToken cancellationToken)
-        => _engine.SendAsync(request, cancellationToken);
-
-    private Task LogFailureAsync(string message, EngineResponse response, Exception? exception)
-        => LogElasticsearchAsync(response, message, exception);
-
-    private static string NormalizePrefix(string? raw) => NormalizeIndexSuffix(raw);
-
-    private string BuildIndexBaseName(Store? store) => ResolveIndexPrefix(store);
-
     private static List<string> FilterAliasIndices(List<string> names, string alias)
-        => OrderGenerationNewestFirst(names.Where(IsValidConcreteIndexName), alias);
+        => OrderGenerationsNewestFirst(names.Where(IsValidConcreteIndexName), alias);
 }

@@ -10,6 +10,7 @@ using Nop.Services.Catalog;
 using Nop.Services.Localization;
 using Nop.Services.Security;
 using Nop.Services.Stores;
+using System.Net;
 using System.Text.Json;
 using Nop.Core.Infrastructure;
 using Nop.Core.Domain.Catalog;
@@ -29,7 +30,7 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Index
         /// </summary>
         private async Task<string> GetCurrentSiteUrlAsync()
         {
-            var store = await GetCurrentStoreAsync();
+            var store = await GetDefaultStoreAsync();
 
             return NormalizeSiteUrl(store?.Url);
         }
@@ -77,14 +78,14 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Index
             string indexName,
             CancellationToken cancellationToken)
         {
-            var response = await SendAsync(
+            var response = await _engine.SendAsync(
                 EngineRequest.Head(indexName, EngineRequestKind.Admin),
                 cancellationToken);
 
             if (response.IsSuccess)
                 return true;
 
-            if (response.StatusCode == 404)
+            if (response.StatusCode == (int)HttpStatusCode.NotFound)
                 return false;
 
             return null;
@@ -104,7 +105,7 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Index
             catch (Exception ex)
             {
                 if (_settings.showDebugInfo)
-                    await _debugLogger.LogMessageAsync(
+                    await _zendatraLogger.LogMessageAsync(
                         "Elasticsearch Nop.IndexManager ClearCache caught exception: " + ex.Message);
             }
         }
@@ -130,7 +131,7 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Index
             }
 
             if (_settings.showDebugInfo)
-                await _debugLogger.LogMessageAsync(
+                await _zendatraLogger.LogMessageAsync(
                     exception == null
                         ? message
                         : message + Environment.NewLine + exception);
@@ -148,7 +149,7 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Index
             bool isError)
         {
             if (_settings.showDebugInfo && exception != null)
-                await _debugLogger.LogMessageAsync(message + Environment.NewLine + exception);
+                await _zendatraLogger.LogMessageAsync(message + Environment.NewLine + exception);
 
             if (!_settings.Enabled || !ShouldRunInterval(kind, interval))
                 return;
@@ -166,13 +167,6 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Index
         }
 
         private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, DateTime> LastRunByKind = new(StringComparer.Ordinal);
-
-        private ZENDATRALogger _debugLogger => _zendatraLogger;
-
-        private Task<Store?> GetCurrentStoreAsync() => GetDefaultStoreAsync();
-
-        private Task<EngineResponse> SendAsync(EngineRequest request, CancellationToken cancellationToken)
-            => _engine.SendAsync(request, cancellationToken);
 
         /// <summary>
         /// Describes a response in one line: the status and the engine's error, or the start of the body.
