@@ -34,7 +34,7 @@ public class IndexSchemaBuilder : IIndexSchemaBuilder
         IndexFields.ManufacturerIdsNotFeatured, IndexFields.TagIds, IndexFields.SpecOptionIds,
         IndexFields.SpecOptionIdsAll, IndexFields.SpecAttributeIds, IndexFields.ChildIds, IndexFields.RatingCount
     ];
-    private static readonly string[] _longFields =
+    private static readonly string[] _dateFields =
     [
         IndexFields.AvailableFrom, IndexFields.AvailableTo, IndexFields.NewFrom, IndexFields.NewTo,
         IndexFields.CreatedOn, IndexFields.NewestOn
@@ -48,10 +48,10 @@ public class IndexSchemaBuilder : IIndexSchemaBuilder
     private static readonly string[] _localizedTextFields =
         [IndexFields.Brand, IndexFields.Categories, IndexFields.Tags, IndexFields.Specs, IndexFields.Keywords];
     private static readonly string[] _localizedShortFields = [IndexFields.ShortDescription, IndexFields.FullDescription];
-    private const string UnitsNumberTokenizer = "zendatra_units";
+    private const string UnitsCharFilter = "zendatra_units";
 
-    private const string SeparatorsTokenizer = "zendatra_separators";
-    private const string FoldDecimalPointFilter = "zendatra_fold_po";
+    private const string SeparatorsCharFilter = "zendatra_separators";
+    private const string FoldPreserveOriginalFilter = "zendatra_fold_po";
     private const string ShingleFilter = "zendatra_shingle";
     private const string EdgeOneTwentyFilter = "zendatra_edge_1_20";
     private const string TruncateTwentyFilter = "zendatra_truncate_20";
@@ -78,7 +78,7 @@ public class IndexSchemaBuilder : IIndexSchemaBuilder
     private const string UnitTokensField = "unit_tokens";
     private const string UtcDateFormat = "yyyy-MM-dd'T'HH:mm:ss'Z'";
     private const int DefaultMaxResultWindow = 10000;
-    private const int RebuildRefreshLimit = 900;
+    private const int FieldLimitThreshold = 900;
     private const int MaxUnitTokens = 200;
     private const int MaxUnitCharacters = 20;
     private const int TruncateLength = 20;
@@ -102,16 +102,16 @@ public class IndexSchemaBuilder : IIndexSchemaBuilder
         };
     }
 
-    private static JsonObject ParentTypeObject(string type, string parentType = null)
+    private static JsonObject TextObject(string analyzer, string searchAnalyzer = null)
     {
         var result = new JsonObject
         {
             ["type"] = "text",
-            ["analyzer"] = type
+            ["analyzer"] = analyzer
         };
 
-        if (!string.IsNullOrEmpty(parentType) && !string.Equals(parentType, type, StringComparison.Ordinal))
-            result["search_analyzer"] = parentType;
+        if (!string.IsNullOrEmpty(searchAnalyzer) && !string.Equals(searchAnalyzer, analyzer, StringComparison.Ordinal))
+            result["search_analyzer"] = searchAnalyzer;
 
         return result;
     }
@@ -129,38 +129,38 @@ public class IndexSchemaBuilder : IIndexSchemaBuilder
         return result;
     }
 
-    private static JsonObject MapFields(JsonObject target, params string[] copyTo)
+    private static JsonObject WithCopyTo(JsonObject target, params string[] copyTo)
     {
         target["copy_to"] = ToJsonArray(copyTo);
         return target;
     }
 
-    private static JsonObject MapFields(params (string Name, string Type)[] fields)
+    private static JsonObject NestedObject(params (string Name, string Type)[] fields)
     {
-        var target = new JsonObject();
+        var properties = new JsonObject();
 
         foreach (var (name, type) in fields)
-            target[name] = TypeObject(type);
+            properties[name] = TypeObject(type);
 
         return new JsonObject
         {
             ["type"] = "nested",
-            ["properties"] = target
+            ["properties"] = properties
         };
     }
 
-    private static JsonObject CustomAnalyzer(string name, bool hasUnits, IEnumerable<string> filters)
+    private static JsonObject CustomAnalyzer(string tokenizer, bool hasUnits, IEnumerable<string> filters)
     {
-        return CustomAnalyzer(name, hasUnits ? new[] { UnitsNumberTokenizer } : Array.Empty<string>(), filters);
+        return CustomAnalyzer(tokenizer, hasUnits ? new[] { UnitsCharFilter } : Array.Empty<string>(), filters);
     }
 
-    private static JsonObject CustomAnalyzer(string name, IEnumerable<string> charFilters,
+    private static JsonObject CustomAnalyzer(string tokenizer, IEnumerable<string> charFilters,
         IEnumerable<string> filters)
     {
         var result = new JsonObject
         {
             ["type"] = "custom",
-            ["tokenizer"] = name
+            ["tokenizer"] = tokenizer
         };
 
         var validCharFilters = charFilters.Where(charFilter => !string.IsNullOrEmpty(charFilter)).ToList();
@@ -273,7 +273,7 @@ public class IndexSchemaBuilder : IIndexSchemaBuilder
 
         var textCharFilters = new List<string> { mappingCharFilter };
         if (hasUnits)
-            textCharFilters.Add(UnitsNumberTokenizer);
+            textCharFilters.Add(UnitsCharFilter);
 
         var preFilters = new List<string>();
         if (profile.ElisionArticles.Any())
@@ -378,7 +378,7 @@ public class IndexSchemaBuilder : IIndexSchemaBuilder
             };
         }
 
-        var textFilters = new List<string>(preFilters) { lowercaseFilter, FoldDecimalPointFilter };
+        var textFilters = new List<string>(preFilters) { lowercaseFilter, FoldPreserveOriginalFilter };
         textFilters.AddRange(cjkFilters);
         textFilters.AddRange(languageFilters);
         analyzers[IndexFields.TextAnalyzer(languageId)] = CustomAnalyzer(Standard, textCharFilters, textFilters);
@@ -391,9 +391,9 @@ public class IndexSchemaBuilder : IIndexSchemaBuilder
         searchFilters.Add(extraStopFilter);
         analyzers[IndexFields.SearchAnalyzer(languageId)] = CustomAnalyzer(Standard, textCharFilters, searchFilters);
 
-        var partsCharFilters = new List<string> { mappingCharFilter, SeparatorsTokenizer };
+        var partsCharFilters = new List<string> { mappingCharFilter, SeparatorsCharFilter };
         if (hasUnits)
-            partsCharFilters.Add(UnitsNumberTokenizer);
+            partsCharFilters.Add(UnitsCharFilter);
 
         var partsFilters = new List<string> { WdgIndexFilter, lowercaseFilter, AsciiFold };
         partsFilters.AddRange(languageFilters);
@@ -536,14 +536,14 @@ public class IndexSchemaBuilder : IIndexSchemaBuilder
             .ToList();
 
         var maxResultWindow = context.AllowIndexSettings
-            ? Math.Min(Math.Max(context.MaxResultWindow, DefaultMaxResultWindow), 50000)
+            ? Math.Min(Math.Max(context.MaxResultWindow, DefaultMaxResultWindow), ElasticDefaults.MaxResultWindowCap)
             : DefaultMaxResultWindow;
         var mappings = BuildMappingsObject(context, languages, maxResultWindow);
 
-        var analyzerJoinSettings = BuildAnalyzerJoinSettings(context, languages);
+        var analysisSettings = BuildAnalysisSettings(context, languages);
 
         var settings = BuildSettingsObject(context, maxResultWindow,
-            CountSchemaValues(mappings["properties"] as JsonObject), analyzerJoinSettings);
+            CountMappedFields(mappings["properties"] as JsonObject), analysisSettings);
         var wrapper = new JsonObject();
         wrapper["settings"] = settings;
         wrapper["mappings"] = mappings;
@@ -562,7 +562,7 @@ public class IndexSchemaBuilder : IIndexSchemaBuilder
         foreach (var field in _intFields)
             documentProperties[field] = TypeObject("integer");
 
-        foreach (var field in _longFields)
+        foreach (var field in _dateFields)
             documentProperties[field] = TypeObject("date");
 
         foreach (var field in _keywordFields)
@@ -575,17 +575,17 @@ public class IndexSchemaBuilder : IIndexSchemaBuilder
         foreach (var field in _doubleFields)
             documentProperties[field] = TypeObject("double");
 
-        documentProperties[IndexFields.CategoryPositions] = MapFields(
+        documentProperties[IndexFields.CategoryPositions] = NestedObject(
             (IndexFields.NestedCategoryId, "integer"),
             (IndexFields.NestedPosition, "integer"),
             (IndexFields.NestedFeatured, "boolean"));
 
-        documentProperties[IndexFields.ManufacturerPositions] = MapFields(
+        documentProperties[IndexFields.ManufacturerPositions] = NestedObject(
             (IndexFields.NestedManufacturerId, "integer"),
             (IndexFields.NestedPosition, "integer"),
             (IndexFields.NestedFeatured, "boolean"));
 
-        documentProperties[IndexFields.Stats] = MapFields(
+        documentProperties[IndexFields.Stats] = NestedObject(
             (IndexFields.NestedStoreId, "integer"),
             (IndexFields.NestedBestSeller, "double"),
             (IndexFields.NestedUnits, "integer"),
@@ -595,8 +595,8 @@ public class IndexSchemaBuilder : IIndexSchemaBuilder
 
         documentProperties[IndexFields.Codes] = KeywordObject("zendatra_keyword_sort");
         documentProperties[IndexFields.Gtin] = KeywordObject();
-        documentProperties[IndexFields.CodesPrefix] = ParentTypeObject("zendatra_prefix", "zendatra_prefix_search");
-        documentProperties[IndexFields.CodesTrigram] = ParentTypeObject("zendatra_ngram");
+        documentProperties[IndexFields.CodesPrefix] = TextObject("zendatra_prefix", "zendatra_prefix_search");
+        documentProperties[IndexFields.CodesTrigram] = TextObject("zendatra_ngram");
 
         foreach (var language in languages)
             AddPerLanguageMappings(documentProperties, language.Id);
@@ -611,44 +611,44 @@ public class IndexSchemaBuilder : IIndexSchemaBuilder
 
     private static void AddPerLanguageMappings(JsonObject indexProperties, int languageId)
     {
-        var name = IndexFields.Lang(IndexFields.All, languageId);
-        var descriptionShort = IndexFields.Lang(IndexFields.AllWithDescriptions, languageId);
-        var material = IndexFields.Lang(IndexFields.AllParts, languageId);
+        var allField = IndexFields.Lang(IndexFields.All, languageId);
+        var allWithDescriptionsField = IndexFields.Lang(IndexFields.AllWithDescriptions, languageId);
+        var allPartsField = IndexFields.Lang(IndexFields.AllParts, languageId);
         var textAnalyzer = IndexFields.TextAnalyzer(languageId);
         var searchAnalyzer = IndexFields.SearchAnalyzer(languageId);
 
-        var fullText = MapFields(ParentTypeObject(textAnalyzer, searchAnalyzer), name, descriptionShort, material);
-        fullText["fields"] = new JsonObject
+        var nameField = WithCopyTo(TextObject(textAnalyzer, searchAnalyzer), allField, allWithDescriptionsField, allPartsField);
+        nameField["fields"] = new JsonObject
         {
-            [IndexFields.SubExact] = ParentTypeObject("zendatra_folded"),
-            [IndexFields.SubAutocomplete] = ParentTypeObject("zendatra_word_prefix", "zendatra_word"),
-            [IndexFields.SubShingle] = ParentTypeObject(ShingleFilter),
-            [IndexFields.SubTrigram] = ParentTypeObject("zendatra_word_ngram")
+            [IndexFields.SubExact] = TextObject("zendatra_folded"),
+            [IndexFields.SubAutocomplete] = TextObject("zendatra_word_prefix", "zendatra_word"),
+            [IndexFields.SubShingle] = TextObject(ShingleFilter),
+            [IndexFields.SubTrigram] = TextObject("zendatra_word_ngram")
         };
-        indexProperties[IndexFields.Lang(IndexFields.Name, languageId)] = fullText;
+        indexProperties[IndexFields.Lang(IndexFields.Name, languageId)] = nameField;
 
-        var titleText = MapFields(ParentTypeObject(textAnalyzer, searchAnalyzer), name, descriptionShort, material);
-        titleText["fields"] = new JsonObject
+        var variantsField = WithCopyTo(TextObject(textAnalyzer, searchAnalyzer), allField, allWithDescriptionsField, allPartsField);
+        variantsField["fields"] = new JsonObject
         {
-            [IndexFields.SubAutocomplete] = ParentTypeObject("zendatra_word_prefix", "zendatra_word")
+            [IndexFields.SubAutocomplete] = TextObject("zendatra_word_prefix", "zendatra_word")
         };
-        indexProperties[IndexFields.Lang(IndexFields.Variants, languageId)] = titleText;
+        indexProperties[IndexFields.Lang(IndexFields.Variants, languageId)] = variantsField;
 
         foreach (var field in _localizedTextFields)
             indexProperties[IndexFields.Lang(field, languageId)] =
-                MapFields(ParentTypeObject(textAnalyzer, searchAnalyzer), name, descriptionShort, material);
+                WithCopyTo(TextObject(textAnalyzer, searchAnalyzer), allField, allWithDescriptionsField, allPartsField);
 
         foreach (var field in _localizedShortFields)
             indexProperties[IndexFields.Lang(field, languageId)] =
-                MapFields(ParentTypeObject(textAnalyzer, searchAnalyzer), descriptionShort);
+                WithCopyTo(TextObject(textAnalyzer, searchAnalyzer), allWithDescriptionsField);
 
-        indexProperties[name] = ParentTypeObject(textAnalyzer, searchAnalyzer);
-        indexProperties[name]["fields"] = new JsonObject
+        indexProperties[allField] = TextObject(textAnalyzer, searchAnalyzer);
+        indexProperties[allField]["fields"] = new JsonObject
         {
-            [IndexFields.SubAutocomplete] = ParentTypeObject("zendatra_word_prefix", "zendatra_word")
+            [IndexFields.SubAutocomplete] = TextObject("zendatra_word_prefix", "zendatra_word")
         };
-        indexProperties[descriptionShort] = ParentTypeObject(textAnalyzer, searchAnalyzer);
-        indexProperties[material] = ParentTypeObject(IndexFields.PartsAnalyzer(languageId),
+        indexProperties[allWithDescriptionsField] = TextObject(textAnalyzer, searchAnalyzer);
+        indexProperties[allPartsField] = TextObject(IndexFields.PartsAnalyzer(languageId),
             IndexFields.PartsSearchAnalyzer(languageId));
         indexProperties[IndexFields.Lang(IndexFields.NameSort, languageId)] =
             KeywordObject("zendatra_keyword_lowercase");
@@ -665,7 +665,7 @@ public class IndexSchemaBuilder : IIndexSchemaBuilder
 
         return BuildMetaObject(new IndexMeta
         {
-            MappingVersion = 2,
+            MappingVersion = ElasticDefaults.MappingVersion,
             PluginVersion = string.IsNullOrEmpty(current.PluginVersion)
                 ? CurrentPluginVersion
                 : current.PluginVersion,
@@ -680,14 +680,14 @@ public class IndexSchemaBuilder : IIndexSchemaBuilder
         });
     }
 
-    private static JsonObject BuildAnalyzerJoinSettings(IndexSchemaContext context, IList<Language> languages)
+    private static JsonObject BuildAnalysisSettings(IndexSchemaContext context, IList<Language> languages)
     {
         var charFilters = new JsonObject();
         var filters = new JsonObject();
         var analyzers = new JsonObject();
         var normalizers = new JsonObject();
 
-        charFilters[SeparatorsTokenizer] = new JsonObject
+        charFilters[SeparatorsCharFilter] = new JsonObject
         {
             ["type"] = "pattern_replace",
             ["pattern"] = AdjacentNumberSeparatorPattern,
@@ -697,14 +697,14 @@ public class IndexSchemaBuilder : IIndexSchemaBuilder
         var unitsPattern = BuildUnitsPattern(context.Settings?.UnitTokens);
         var hasUnits = unitsPattern != null;
         if (hasUnits)
-            charFilters[UnitsNumberTokenizer] = new JsonObject
+            charFilters[UnitsCharFilter] = new JsonObject
             {
                 ["type"] = "pattern_replace",
                 ["pattern"] = unitsPattern,
                 ["replacement"] = ""
             };
 
-        filters[FoldDecimalPointFilter] = new JsonObject
+        filters[FoldPreserveOriginalFilter] = new JsonObject
         {
             ["type"] = AsciiFold,
             ["preserve_original"] = true
@@ -725,7 +725,7 @@ public class IndexSchemaBuilder : IIndexSchemaBuilder
         filters[TruncateTwentyFilter] = new JsonObject
         {
             ["type"] = "truncate",
-            ["length"] = 20
+            ["length"] = TruncateLength
         };
         filters[EdgeThreeThirtyFilter] = new JsonObject
         {
@@ -742,7 +742,7 @@ public class IndexSchemaBuilder : IIndexSchemaBuilder
         filters[WdgIndexFilter] = WordDelimiterGraphFilterDefinition(true);
         filters[WdgSearchFilter] = WordDelimiterGraphFilterDefinition(false);
 
-        analyzers["zendatra_folded"] = CustomAnalyzer(Standard, false, [Lowercase, FoldDecimalPointFilter]);
+        analyzers["zendatra_folded"] = CustomAnalyzer(Standard, false, [Lowercase, FoldPreserveOriginalFilter]);
         analyzers["zendatra_prefix"] = CustomAnalyzer(Standard, hasUnits, [Lowercase, AsciiFold, EdgeOneTwentyFilter]);
         analyzers["zendatra_prefix_search"] =
             CustomAnalyzer(Standard, hasUnits, [Lowercase, AsciiFold, TruncateTwentyFilter]);
@@ -760,19 +760,19 @@ public class IndexSchemaBuilder : IIndexSchemaBuilder
             AddLanguageAnalysis(charFilters, filters, analyzers, language.Id, LanguageProfiles.GetProfile(language),
                 hasUnits, GetSynonymRules(context.Synonyms, language.Id));
 
-        var analyzerJoinSettings = new JsonObject();
+        var analysisSettings = new JsonObject();
         if (charFilters.Count > 0)
-            analyzerJoinSettings["char_filter"] = charFilters;
+            analysisSettings["char_filter"] = charFilters;
 
-        analyzerJoinSettings["filter"] = filters;
-        analyzerJoinSettings["analyzer"] = analyzers;
-        analyzerJoinSettings["normalizer"] = normalizers;
+        analysisSettings["filter"] = filters;
+        analysisSettings["analyzer"] = analyzers;
+        analysisSettings["normalizer"] = normalizers;
 
-        return analyzerJoinSettings;
+        return analysisSettings;
     }
 
     private static JsonObject BuildSettingsObject(IndexSchemaContext context, int maxResultWindow,
-        int dynamicMappingLimit, JsonObject analyzerJoinSettings)
+        int mappedFieldCount, JsonObject analysisSettings)
     {
         var settings = new JsonObject();
 
@@ -791,15 +791,15 @@ public class IndexSchemaBuilder : IIndexSchemaBuilder
             }
 
             settings["max_result_window"] = maxResultWindow;
-            if (dynamicMappingLimit > RebuildRefreshLimit)
-                settings["mapping.total_fields.limit"] = dynamicMappingLimit + 500;
+            if (mappedFieldCount > FieldLimitThreshold)
+                settings["mapping.total_fields.limit"] = mappedFieldCount + 500;
         }
 
-        settings["analysis"] = analyzerJoinSettings;
+        settings["analysis"] = analysisSettings;
         return settings;
     }
 
-    private static int CountSchemaValues(JsonObject target)
+    private static int CountMappedFields(JsonObject target)
     {
         if (target == null)
             return 0;
@@ -816,7 +816,7 @@ public class IndexSchemaBuilder : IIndexSchemaBuilder
                 result += simpleProperties.Count;
 
             if (properties["properties"] is JsonObject nestedProperties)
-                result += CountSchemaValues(nestedProperties);
+                result += CountMappedFields(nestedProperties);
         }
 
         return result;
