@@ -17,18 +17,18 @@ public static class CodeNormalizer
         }
 
         var decomposed = text.ToLowerInvariant().Normalize(NormalizationForm.FormD);
-        var sb2 = new StringBuilder(decomposed.Length);
+        var sb = new StringBuilder(decomposed.Length);
 
         foreach (var ch in decomposed)
         {
             //drop combining (accent) marks
             if (CharUnicodeInfo.GetUnicodeCategory(ch) != UnicodeCategory.NonSpacingMark)
             {
-                sb2.Append(ch);
+                sb.Append(ch);
             }
         }
 
-        return sb2.ToString().Normalize(NormalizationForm.FormC);
+        return sb.ToString().Normalize(NormalizationForm.FormC);
     }
 
     //normalized phrase - words joined by single spaces (punctuation collapsed away)

@@ -144,7 +144,6 @@ public static class IndexFields
 
     public const string SubShingle = "shingle";
 
-    // The names the query side reads, each pointing at the field the document writes.
     public const string Brands = Brand;
 
     public const string Gtins = Gtin;

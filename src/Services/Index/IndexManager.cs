@@ -13,7 +13,7 @@ public class IndexMeta
 
     public int DefaultLanguageId { get; set; }
 
-    public int MaxResultWindow { get; set; } = 10000;
+    public int MaxResultWindow { get; set; } = ElasticDefaults.DefaultMaxResultWindow;
 
     public string UnitTokens { get; set; }
 

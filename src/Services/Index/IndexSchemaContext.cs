@@ -15,7 +15,7 @@ public class IndexSchemaContext
 
     public IList<ElasticSynonym> Synonyms { get; set; } = new List<ElasticSynonym>();
 
-    public int MaxResultWindow { get; set; } = 10000;
+    public int MaxResultWindow { get; set; } = ElasticDefaults.DefaultMaxResultWindow;
 
     public bool AllowIndexSettings { get; set; } = true;
 

@@ -117,7 +117,7 @@ public static class LanguageProfiles
         "UNREADABLE_STOPWORD_85", "UNREADABLE_STOPWORD_86", "UNREADABLE_STOPWORD_87", "UNREADABLE_STOPWORD_88"
     ];
 
-    private static readonly HashSet<string> MapKnownLocales = new(StringComparer.Ordinal)
+    private static readonly HashSet<string> KnownLocales = new(StringComparer.Ordinal)
     {
         "UNREADABLE_LOCALE_01", "UNREADABLE_LOCALE_02", "UNREADABLE_LOCALE_03", "UNREADABLE_LOCALE_04",
         "UNREADABLE_LOCALE_05", "UNREADABLE_LOCALE_06", "UNREADABLE_LOCALE_07", "UNREADABLE_LOCALE_08",
@@ -156,14 +156,14 @@ public static class LanguageProfiles
     {
         var byCulture = Primary(NormalizeCode(languageCulture));
 
-        if (MapKnownLocales.Contains(byCulture))
+        if (KnownLocales.Contains(byCulture))
         {
             return byCulture;
         }
 
         var bySeo = Primary(NormalizeCode(uniqueSeoCode));
 
-        if (MapKnownLocales.Contains(bySeo))
+        if (KnownLocales.Contains(bySeo))
         {
             return bySeo;
         }

@@ -76,7 +76,7 @@ public partial class ProductDocumentBuilder : IProductDocumentBuilder
 
         if (_elasticSearchSettings.showDebugInfo)
         {
-            await _logger.LogMessageAsync(
+            await _zendatraLogger.LogMessageAsync(
                 $"[CloudElastic] Built {requestedIds.Count} requested product documents; " +
                 $"{eligibleProducts.Count} eligible, " +
                 $"context {categoryCount} category rows, languages [{string.Join(",", languageIds)}], " +

@@ -11,7 +11,7 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Index
     public partial class ProductDocumentBuilder : IProductDocumentBuilder
     {
         private readonly ElasticSearchSettings _elasticSearchSettings;
-        private readonly Logger.ZENDATRALogger _logger;
+        private readonly Logger.ZENDATRALogger _zendatraLogger;
         private readonly IRepository<Nop.Core.Domain.Security.AclRecord> _aclRecordRepository;
         private readonly IRepository<Nop.Core.Domain.Catalog.Category> _categoryRepository;
         private readonly IRepository<Nop.Core.Domain.Localization.LocalizedProperty> _localizedPropertyRepository;
@@ -59,7 +59,7 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Index
             IStatsService statsService)
         {
             _elasticSearchSettings = elasticSearchSettings;
-            _logger = zendatraLogger;
+            _zendatraLogger = zendatraLogger;
             _aclRecordRepository = aclRecordRepository;
             _categoryRepository = categoryRepository;
             _localizedPropertyRepository = localizedPropertyRepository;

@@ -14,7 +14,7 @@ public static class StopwordForms
             return Array.Empty<string>();
 
         var key = profileCode == "en" ? "en-US" : profileCode;
-        return Forms.TryGetValue($"{key}|{stopwordList}", out var arr) ? arr : Array.Empty<string>();
+        return Forms.TryGetValue($"{key}|{stopwordList}", out var forms) ? forms : Array.Empty<string>();
     }
 
     private static readonly Dictionary<string, string[]> Forms = new(StringComparer.Ordinal)
