@@ -140,7 +140,7 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Index
 
         private DateTime GetNewestDate(Nop.Core.Domain.Catalog.Product product)
         {
-            if (_elasticSearchSettings.NewestDateSourceId == 10)
+            if (_elasticSearchSettings.NewestDateSourceId == (int)NewestDateSource.MarkAsNewStartOrCreatedOn)
                 return product.MarkAsNewStartDateTimeUtc ?? product.CreatedOnUtc;
 
             return product.CreatedOnUtc;
