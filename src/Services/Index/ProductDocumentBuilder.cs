@@ -11,7 +11,7 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Index
     public partial class ProductDocumentBuilder : IProductDocumentBuilder
     {
         private readonly ElasticSearchSettings _elasticSearchSettings;
-        private readonly Logger.ZENDATRALogger _logger;
+        private readonly Logger.ZENDATRALogger _zendatraLogger;
         private readonly IRepository<Nop.Core.Domain.Security.AclRecord> _aclRecordRepository;
         private readonly IRepository<Nop.Core.Domain.Catalog.Category> _categoryRepository;
         private readonly IRepository<Nop.Core.Domain.Localization.LocalizedProperty> _localizedPropertyRepository;
@@ -59,7 +59,7 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Index
             IStatsService statsService)
         {
             _elasticSearchSettings = elasticSearchSettings;
-            _logger = zendatraLogger;
+            _zendatraLogger = zendatraLogger;
             _aclRecordRepository = aclRecordRepository;
             _categoryRepository = categoryRepository;
             _localizedPropertyRepository = localizedPropertyRepository;
@@ -128,11 +128,11 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Index
                 var depth = 0;
                 while (depth++ < MAX_INHERITANCE_DEPTH
                        && nodes.TryGetValue(currentId, out var node)
-                       && node.ParentId > 0
-                       && nodes.ContainsKey(node.ParentId)
-                       && result.Add(node.ParentId))
+                       && node.ParentCategoryId > 0
+                       && nodes.ContainsKey(node.ParentCategoryId)
+                       && result.Add(node.ParentCategoryId))
                 {
-                    currentId = node.ParentId;
+                    currentId = node.ParentCategoryId;
                 }
             }
             return result.OrderBy(id => id).ToList();
@@ -140,7 +140,7 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Index
 
         private DateTime GetNewestDate(Nop.Core.Domain.Catalog.Product product)
         {
-            if (_elasticSearchSettings.NewestDateSourceId == 10)
+            if (_elasticSearchSettings.NewestDateSourceId == (int)NewestDateSource.MarkAsNewStartOrCreatedOn)
                 return product.MarkAsNewStartDateTimeUtc ?? product.CreatedOnUtc;
 
             return product.CreatedOnUtc;
@@ -213,8 +213,8 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Index
             var text = html;
             if (text.Contains('<'))
             {
-                text = eht.Replace(text, "");
-                text = ehu.Replace(text, "");
+                text = HtmlTagsPattern.Replace(text, "");
+                text = HtmlTagsPattern.Replace(text, "");
             }
             if (text.Contains('&'))
                 text = WebUtility.HtmlDecode(text);
