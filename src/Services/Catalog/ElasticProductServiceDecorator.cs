@@ -419,7 +419,7 @@ public class ElasticProductServiceDecorator : ProductServiceDecoratorBase
             return "no serving index";
 
         var meta = await indexManager.GetServingMetaAsync();
-        var maxResultWindow = meta != null && meta.MaxResultWindow > 0 ? meta.MaxResultWindow : 10000;
+        var maxResultWindow = meta != null && meta.MaxResultWindow > 0 ? meta.MaxResultWindow : ElasticDefaults.DefaultMaxResultWindow;
         if ((long)call.PageIndex * call.EffectivePageSize + call.EffectivePageSize > maxResultWindow)
             return $"page lies beyond the result window of {maxResultWindow}";
 
@@ -759,7 +759,7 @@ public class ElasticProductServiceDecorator : ProductServiceDecoratorBase
         {
             sort = ProductSortingEnum.Position;
             if (isPrimaryListing)
-                _listingContext.EffectiveSortId = 0;
+                _listingContext.EffectiveSortId = ZendatraSortIds.Position;
         }
 
         var innerProducts = await SearchInnerAsync(call, sort);

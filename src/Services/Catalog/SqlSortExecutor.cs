@@ -6,6 +6,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using MelveVo.Plugin.Search.Elastic.Domain;
 using MelveVo.Plugin.Search.Elastic.Logger;
+using MelveVo.Plugin.Search.Elastic.Services.Sorting;
 using MelveVo.Plugin.Search.Elastic.Services.Sync;
 using Nop.Core;
 using Nop.Core.Domain.Catalog;
@@ -293,18 +294,18 @@ public partial class SqlSortExecutor : ISqlSortExecutor
             case (int)ProductSortingEnum.CreatedOn:
                 var workingLanguage = await _workContext.GetWorkingLanguageAsync();
                 return Nop.Services.Catalog.ProductExtensions.OrderBy(query, _localizedPropertyRepository, workingLanguage, (ProductSortingEnum)sortId);
-            case 100:
+            case ZendatraSortIds.BestSellers:
                 return await ApplyStoreStatsSortingAsync(query, storeId);
-            case 101:
+            case ZendatraSortIds.TopRated:
                 return await ApplyRatingSortingAsync(query);
-            case 102:
+            case ZendatraSortIds.MostRated:
                 return ApplyReviewCountSorting(query);
-            case 103:
-            case 104:
+            case ZendatraSortIds.BrandAsc:
+            case ZendatraSortIds.BrandDesc:
                 var sortLanguageId = languageId > 0
                     ? languageId
                     : (await _workContext.GetWorkingLanguageAsync()).Id;
-                return await ApplyManufacturerNameSortingAsync(query, sortLanguageId, sortId == 104);
+                return await ApplyManufacturerNameSortingAsync(query, sortLanguageId, sortId == ZendatraSortIds.BrandDesc);
             default:
                 return ApplyFallbackSorting(query, categoryIds, manufacturerIds, excludeFeaturedProducts);
         }

@@ -100,7 +100,7 @@ public class SortCatalog : ISortCatalog
             configured = ZendatraSortIds.ParseList(sortOptionsFor(FallbackSettings.Value, pageType));
 
         if (pageType == ListingPageType.Manufacturer)
-            configured = configured.Where(id => id != 103 && id != 104).ToList();
+            configured = configured.Where(id => id != ZendatraSortIds.BrandAsc && id != ZendatraSortIds.BrandDesc).ToList();
 
         if (!configured.Any())
             configured.Add((int)ProductSortingEnum.Position);
@@ -158,11 +158,11 @@ public class SortCatalog : ISortCatalog
         {
             (int)ProductSortingEnum.Position => isSearchStyleListing(pageType) ? "Relevance" : "Position",
             (int)ProductSortingEnum.CreatedOn => "Date added",
-            100 => "Best sellers",
-            101 => "Top rated",
-            102 => "Most rated",
-            103 => "Brand: A to Z",
-            104 => "Brand: Z to A",
+            ZendatraSortIds.BestSellers => "Best sellers",
+            ZendatraSortIds.TopRated => "Top rated",
+            ZendatraSortIds.MostRated => "Most rated",
+            ZendatraSortIds.BrandAsc => "Brand: A to Z",
+            ZendatraSortIds.BrandDesc => "Brand: Z to A",
             _ => sortId.ToString(CultureInfo.InvariantCulture)
         };
     }
@@ -244,7 +244,7 @@ public class SortCatalog : ISortCatalog
         if (!available.Contains(defaultSortId))
             defaultSortId = available.FirstOrDefault();
 
-        if (defaultSortId == 100 && !await isStatsReadyAsync())
+        if (defaultSortId == ZendatraSortIds.BestSellers && !await isStatsReadyAsync())
             defaultSortId = (int)ProductSortingEnum.Position;
 
         return defaultSortId;
