@@ -319,7 +319,7 @@ internal static class BatchOperation
             var frame = BuildActionLine(entry);
             var frameBytes = Encoding.UTF8.GetByteCount(frame);
 
-            if (chunk.Count > 0 && (chunk.Count >= 500 || chunkBytes + frameBytes > MaxChunkBodyBytes))
+            if (chunk.Count > 0 && (chunk.Count >= ElasticDefaults.BulkBatchSize || chunkBytes + frameBytes > MaxChunkBodyBytes))
             {
                 await PostChunkWithFallbackAsync(engineClient, path, chunk, result, cancellationToken);
                 chunk = new List<(BatchEntry Entry, string Frame)>();

@@ -36,7 +36,7 @@ public class ElasticProductServiceDecorator : ProductServiceDecoratorBase
     /// <summary>
     /// Number of ids read per query when products are loaded straight from the table.
     /// </summary>
-    private const int InnerBypassFetchChunk = 1000;
+    private const int ProductFetchChunkSize = 1000;
 
     /// <summary>
     /// Page size requested from the engine for price probes.
@@ -46,12 +46,12 @@ public class ElasticProductServiceDecorator : ProductServiceDecoratorBase
     /// <summary>
     /// Minimum interval between two logged warnings of the same kind.
     /// </summary>
-    private static readonly TimeSpan LicenseGuardRefreshWindow = TimeSpan.FromMinutes(1);
+    private static readonly TimeSpan WarningLogInterval = TimeSpan.FromMinutes(1);
 
     /// <summary>
     /// Last time a warning of each kind was logged.
     /// </summary>
-    private static readonly ConcurrentDictionary<string, DateTime> LicenseGuardCache = new();
+    private static readonly ConcurrentDictionary<string, DateTime> WarningLogTimes = new();
     private readonly AppSettings _appSettings;
     private readonly CatalogSettings _catalogSettings;
     private readonly ElasticSearchSettings _elasticSearchSettings;
@@ -159,11 +159,11 @@ public class ElasticProductServiceDecorator : ProductServiceDecoratorBase
             await LogDebugAsync(exception != null ? $"{message} {exception}" : message);
 
             var now = DateTime.UtcNow;
-            if (LicenseGuardCache.TryGetValue(kind, out var last) &&
-                now - last < LicenseGuardRefreshWindow)
+            if (WarningLogTimes.TryGetValue(kind, out var last) &&
+                now - last < WarningLogInterval)
                 return;
 
-            LicenseGuardCache[kind] = now;
+            WarningLogTimes[kind] = now;
             if (exception == null)
                 await _logger.WarningAsync($"{PluginLog.SystemName}: {message}");
             else
@@ -546,9 +546,9 @@ public class ElasticProductServiceDecorator : ProductServiceDecoratorBase
             return await _inner.GetProductsByIdsAsync(ids);
 
         var fetched = new List<Product>(ids.Length);
-        for (var offset = 0; offset < ids.Length; offset += InnerBypassFetchChunk)
+        for (var offset = 0; offset < ids.Length; offset += ProductFetchChunkSize)
         {
-            var chunk = ids.Skip(offset).Take(InnerBypassFetchChunk).ToList();
+            var chunk = ids.Skip(offset).Take(ProductFetchChunkSize).ToList();
             fetched.AddRange(await _productRepository.Table
                 .Where(x => chunk.Contains(x.Id) && !x.Deleted)
                 .ToListAsync());
@@ -616,9 +616,9 @@ public class ElasticProductServiceDecorator : ProductServiceDecoratorBase
 
         foreach (var id in ids)
         {
-            var safe = byId.TryGetValue(id, out var product)
+            var visible = byId.TryGetValue(id, out var product)
                 && await IsVisibleAsync(product, request, customer, nowUtc);
-            if (safe)
+            if (visible)
                 listed.Add(product);
             else
                 stale.Add(id);
@@ -714,10 +714,10 @@ public class ElasticProductServiceDecorator : ProductServiceDecoratorBase
         if (isPrimaryListing && !_catalogSettings.AllowProductSorting)
             sort = (ProductSortingEnum)_listingContext.EffectiveSortId;
 
-        var keywords = call.NormalizedKeywords.Length > 0;
+        var hasKeywords = call.NormalizedKeywords.Length > 0;
         var publishedOnly = !call.ShowHidden && !call.OverridePublished.HasValue && call.WarehouseId == 0;
 
-        if (!keywords &&
+        if (!hasKeywords &&
             ZendatraSortIds.IsCustom((int)sort) &&
             publishedOnly &&
             _listingContext.IsListing &&

@@ -25,7 +25,7 @@ public partial class SqlSortExecutor : ISqlSortExecutor
 {
     #region Fields
 
-    private const string sortName = "Name";
+    private const string nameLocaleKey = "Name";
     private const decimal defaultRatingPrior = 0.01m;
 
     private readonly ElasticSearchSettings _elasticSearchSettings;
@@ -214,17 +214,17 @@ public partial class SqlSortExecutor : ISqlSortExecutor
 
     private async Task<IQueryable<Product>> ApplyRatingSortingAsync(IQueryable<Product> query)
     {
-        var priorWeightFinal = _elasticSearchSettings.RatingPrior > 0m
+        var priorWeight = _elasticSearchSettings.RatingPrior > 0m
             ? _elasticSearchSettings.RatingPrior
             : defaultRatingPrior;
-        var priorSum = priorWeightFinal * await _statsService.GetRatingMeanAsync();
+        var priorSum = priorWeight * await _statsService.GetRatingMeanAsync();
         var minReviews = _elasticSearchSettings.RatingMinReviews;
 
         return query
             .OrderBy(product => product.ApprovedTotalReviews < minReviews ? 1 : 0)
             .ThenByDescending(product =>
                 (priorSum + product.ApprovedRatingSum) /
-                (priorWeightFinal + product.ApprovedTotalReviews))
+                (priorWeight + product.ApprovedTotalReviews))
             .ThenByDescending(product => product.ApprovedTotalReviews)
             .ThenBy(product => product.Id);
     }
@@ -242,7 +242,7 @@ public partial class SqlSortExecutor : ISqlSortExecutor
         var localizedNames = _localizedPropertyRepository.Table
             .Where(lp => lp.LanguageId == languageId &&
                 lp.LocaleKeyGroup == localeKeyGroup &&
-                lp.LocaleKey == sortName &&
+                lp.LocaleKey == nameLocaleKey &&
                 lp.LocaleValue != "");
 
         if (!useLocalizedNames)
