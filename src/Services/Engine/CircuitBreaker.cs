@@ -23,36 +23,33 @@ public class CircuitBreaker
     private const int Open = 1;
     private const int HalfOpen = 2;
     /// <summary>
-    /// Environment.TickCount64 counts milliseconds, so this is the open period in milliseconds: 30
-    /// 000.
+    /// Environment.TickCount64 counts milliseconds, so this is the open period in milliseconds.
     /// </summary>
-    private const long openPeriodTicks = OpenSeconds * 1000L;
-    private const long WindowMilliseconds = OpenSeconds * 1000L;
+    private const long OpenPeriodMs = OpenSeconds * 1000L;
 
     private int _state = Closed;
-    private long _openedAtTicks;   // TickCount64 OpenedAtTick
+    private long _openedAtTicks;
     /// <summary>
     /// Time the current trial request was handed out; another trial is allowed only once this claim
     /// is a full open period old.
     /// </summary>
     private long _halfOpenClaimTicks;
     private DateTime? _openedUtc;
-    private static long CurrentTicks => Environment.TickCount64;
 
     // Ring buffer of per-second failure and success counts
-    private readonly long[] _secs = new long[WindowSeconds];
+    private readonly long[] _slotSeconds = new long[WindowSeconds];
     private readonly int[] _failures = new int[WindowSeconds];
     private readonly int[] _successes = new int[WindowSeconds];
 
     private void Record(long now, bool failure)
     {
         long sec = now / 1000;
-        int idx = (int)(sec % WindowSeconds);
+        int slot = (int)(sec % WindowSeconds);
         // Seconds 30 apart share a slot, so a slot stamped with an older second has stale counts,
         // which are cleared first; for example, now = 65 400 ms gives second 65 and slot 5,
         // reusing the slot of second 35.
-        if (_secs[idx] != sec) { _secs[idx] = sec; _failures[idx] = 0; _successes[idx] = 0; }
-        if (failure) _failures[idx]++; else _successes[idx]++;
+        if (_slotSeconds[slot] != sec) { _slotSeconds[slot] = sec; _failures[slot] = 0; _successes[slot] = 0; }
+        if (failure) _failures[slot]++; else _successes[slot]++;
     }
 
     private void GetCounts(long now, out int failures, out int successes)
@@ -62,7 +59,7 @@ public class CircuitBreaker
         // Only slots stamped within the last 30 seconds are summed, so stale slots drop out
         // without being cleared.
         for (int i = 0; i < WindowSeconds; i++)
-            if (nowSec - _secs[i] < WindowSeconds) { failures += _failures[i]; successes += _successes[i]; }
+            if (nowSec - _slotSeconds[i] < WindowSeconds) { failures += _failures[i]; successes += _successes[i]; }
     }
 
     private void OpenNow(long now)
@@ -76,7 +73,7 @@ public class CircuitBreaker
     {
         Volatile.Write(ref _state, Closed);
         _openedUtc = null;
-        Array.Clear(_secs);
+        Array.Clear(_slotSeconds);
         Array.Clear(_failures);
         Array.Clear(_successes);
     }
@@ -92,42 +89,42 @@ public class CircuitBreaker
                 return false;
             lock (_lock)
             {
-                long now = CurrentTicks;
+                long now = Environment.TickCount64;
                 if (_state == Open)
-                    return now - _openedAtTicks < openPeriodTicks;
+                    return now - _openedAtTicks < OpenPeriodMs;
                 if (_state == HalfOpen)
-                    return now - _halfOpenClaimTicks < openPeriodTicks;
+                    return now - _halfOpenClaimTicks < OpenPeriodMs;
                 return false;
             }
         }
     }
 
-    /// <summary>Failures recent on 30-second window.</summary>
+    /// <summary>Failures recorded in the 30-second window.</summary>
     public int RecentFailures
     {
         get
         {
-            int n, z;
-            lock (_lock) { GetCounts(CurrentTicks, out n, out z); z = n; }
-            return z;
+            int failures;
+            lock (_lock) { GetCounts(Environment.TickCount64, out failures, out _); }
+            return failures;
         }
     }
 
     /// <summary>Timestamp UTC when CB opened (null when closed).</summary>
     public DateTime? OpenedUtc { get { lock (_lock) return _openedUtc; } }
 
-    /// <summary>Request allow: refused while OPEN, moves to HALF_OPEN after the open period.</summary>
+    /// <summary>Whether a request may go: refused while open, half-open after the open period.</summary>
     public bool AllowRequest()
     {
         if (Volatile.Read(ref _state) == Closed)
             return true;
         lock (_lock)
         {
-            long now = CurrentTicks;
+            long now = Environment.TickCount64;
             switch (_state)
             {
                 case Open:
-                    if (now - _openedAtTicks < openPeriodTicks)
+                    if (now - _openedAtTicks < OpenPeriodMs)
                         return false;
                     // The first caller after the open period becomes the single trial request;
                     // concurrent callers then see HalfOpen and are refused.
@@ -137,7 +134,7 @@ public class CircuitBreaker
                 case HalfOpen:
                     // If a trial is never reported, a new one is allowed once the old claim
                     // expires.
-                    if (now - _halfOpenClaimTicks < openPeriodTicks)
+                    if (now - _halfOpenClaimTicks < OpenPeriodMs)
                         return false;
                     _halfOpenClaimTicks = now;  // TryClaimHalfOpen
                     return true;
@@ -159,7 +156,7 @@ public class CircuitBreaker
                     ResetToClosed();   // CloseAfterHalfOpenSuccess
                     break;
                 case Closed:
-                    Record(CurrentTicks, false);
+                    Record(Environment.TickCount64, false);
                     break;
                 // Open: late success - window unchanged
             }
@@ -170,7 +167,7 @@ public class CircuitBreaker
     {
         lock (_lock)
         {
-            long now = CurrentTicks;
+            long now = Environment.TickCount64;
             switch (_state)
             {
                 case HalfOpen:
@@ -178,10 +175,10 @@ public class CircuitBreaker
                     break;
                 case Closed:
                     Record(now, true);
-                    GetCounts(now, out int f, out int s);
+                    GetCounts(now, out int failures, out int successes);
                     // Failures must reach the threshold and be at least as many as successes: 5
                     // failures and 4 successes open it, 5 failures and 6 successes do not.
-                    if (f >= FailureThreshold && f >= s) OpenNow(now);
+                    if (failures >= FailureThreshold && failures >= successes) OpenNow(now);
                     break;
                     // Open: late failure - noop
             }
@@ -197,11 +194,11 @@ public class CircuitBreaker
             Volatile.Write(ref _state, Open);
             // Back-dating the open time by exactly one period lets the next AllowRequest call hand
             // out a new trial at once.
-            _openedAtTicks = CurrentTicks - openPeriodTicks;
+            _openedAtTicks = Environment.TickCount64 - OpenPeriodMs;
         }
     }
 
-    /// <summary>Sync reset to closed.</summary>
+    /// <summary>Resets the breaker to closed.</summary>
     public void Reset()
     {
         lock (_lock)

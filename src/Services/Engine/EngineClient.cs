@@ -288,7 +288,7 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Engine
         /// Splits a trailing ":port" off <paramref name="value"/> and stores it in
         /// <paramref name="defaultPort"/>; false when the port is not a valid number.
         /// </summary>
-        private static bool tryParseNodeUrl(ref string value, ref int defaultPort)
+        private static bool trySplitPort(ref string value, ref int defaultPort)
         {
             var colon = value.LastIndexOf(':');
             if (colon < 0)
@@ -428,7 +428,7 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Engine
         /// next node after a retryable outcome. Breaker-protected requests are gated by the
         /// circuit breaker and report their outcome to it.
         /// </summary>
-        private async Task<EngineResponse> receiveAsync(
+        private async Task<EngineResponse> sendWithRetryAsync(
             EngineConnection connection,
             EngineRequest request,
             int timeoutMs,
@@ -515,7 +515,7 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Engine
                         catch (OperationCanceledException)
                         {
                             outcome = EngineInvocationOutcome.ConnectionError;
-                            response = EngineResponse.Fail($"Connection to {node.Authority} timed out after {3} s", true);
+                            response = EngineResponse.Fail($"Connection to {node.Authority} timed out after {EngineConnectionPool.ConnectTimeoutSeconds} s", true);
                             connection.MarkNodeDead(nodeIndex);
                         }
                         catch (HttpRequestException ex)
@@ -622,7 +622,7 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Engine
                 if (!wasOpen && circuitBreaker.IsOpen)
                 {
                     await advisoryAsync("Engine.CircuitOpened", false,
-                        $"Engine circuit opened for {30} s after repeated failures: {response.Error}");
+                        $"Engine circuit opened for {CircuitBreaker.OpenSeconds} s after repeated failures: {response.Error}");
                 }
             }
 
@@ -844,7 +844,7 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Engine
         /// Parses the engine's root info response into an <see cref="EngineInfo"/>; the distribution
         /// is OpenSearch when the version's distribution field or the tagline says so.
         /// </summary>
-        private static EngineInfo applyRootInfoJson(EngineResponse response)
+        private static EngineInfo parseRootInfo(EngineResponse response)
         {
             var info = new EngineInfo { ElapsedMs = response.ElapsedMs };
             if (response.IsTransportError)
@@ -1095,8 +1095,8 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Engine
                 var esSegment = parts[1].Trim();
 
                 var defaultPort = 443;
-                if (!tryParseNodeUrl(ref serverHost, ref defaultPort)
-                    || !tryParseNodeUrl(ref esSegment, ref defaultPort))
+                if (!trySplitPort(ref serverHost, ref defaultPort)
+                    || !trySplitPort(ref esSegment, ref defaultPort))
                     return null;
 
                 if (serverHost.Length == 0 || esSegment.Length == 0)
@@ -1188,7 +1188,7 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Engine
                 if (!string.IsNullOrEmpty(connection.Error))
                     return EngineResponse.Fail(connection.Error, true);
 
-                return await receiveAsync(
+                return await sendWithRetryAsync(
                     connection, request, resolveTimeoutMs(request.Kind), cancellationToken);
             }
             catch (Exception ex)
@@ -1221,7 +1221,7 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Engine
                 if (!forceRefresh && connection.TryGetInfo(out var cached))
                     return cached;
 
-                var probe = await receiveAsync(connection,
+                var probe = await sendWithRetryAsync(connection,
                     EngineRequest.Get(string.Empty, EngineRequestKind.Admin), AdminTimeoutMs, cancellationToken);
                 if (cancellationToken.IsCancellationRequested)
                 {
@@ -1229,10 +1229,10 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Engine
                     return new EngineInfo { Message = "Caller cancelled", ElapsedMs = probe.ElapsedMs };
                 }
 
-                var info = applyRootInfoJson(probe);
+                var info = parseRootInfo(probe);
                 if (info.Distribution == EngineDistribution.OpenSearch && info.Major == 7)
                 {
-                    var nodes = await receiveAsync(connection,
+                    var nodes = await sendWithRetryAsync(connection,
                         EngineRequest.Get("_nodes/_all/version", EngineRequestKind.Admin), AdminTimeoutMs, cancellationToken);
                     applyNodesVersion(info, nodes);
                     info.ElapsedMs += nodes.ElapsedMs;
