@@ -59,14 +59,14 @@ internal static class BatchOperation
     }
 
     // Replaces embedded CR/LF with spaces so the value stays on a single NDJSON line.
-    private static string SanitizeReason(string reason)
+    private static string ToSingleLine(string value)
     {
-        if (string.IsNullOrEmpty(reason))
+        if (string.IsNullOrEmpty(value))
             return string.Empty;
 
-        return (reason.IndexOf('\n') >= 0 || reason.IndexOf('\r') >= 0)
-            ? reason.Replace('\r', ' ').Replace('\n', ' ')
-            : reason;
+        return (value.IndexOf('\n') >= 0 || value.IndexOf('\r') >= 0)
+            ? value.Replace('\r', ' ').Replace('\n', ' ')
+            : value;
     }
 
     private static string BuildActionLine(BatchEntry entry)
@@ -91,7 +91,7 @@ internal static class BatchOperation
         }
 
         var line = new JsonObject { [actionName] = target }.ToJsonString();
-        return entry.Action == BatchAction.Delete ? line + "\n" : line + "\n" + SanitizeReason(entry.Content) + "\n";
+        return entry.Action == BatchAction.Delete ? line + "\n" : line + "\n" + ToSingleLine(entry.Content) + "\n";
     }
 
     private static bool IsRetryable(int httpStatusCode)
@@ -230,7 +230,7 @@ internal static class BatchOperation
         }
     }
 
-    private static async Task PostChunkWithFallbackAsync(IEngineClient engineClient, string path, IList<(BatchEntry Entry, string Frame)> chunk, BulkOperationResult result, CancellationToken cancellationToken)
+    private static async Task PostChunkWithRetryAsync(IEngineClient engineClient, string path, IList<(BatchEntry Entry, string Frame)> chunk, BulkOperationResult result, CancellationToken cancellationToken)
     {
         if (result.UnsupportedOperation)
         {
@@ -243,7 +243,7 @@ internal static class BatchOperation
 
         while (true)
         {
-            var body = string.Concat(workItems.Select(entry => entry.Frame));
+            var body = string.Concat(workItems.Select(item => item.Frame));
             var response = await engineClient.SendAsync(EngineRequest.Post(path, body, EngineRequestKind.Bulk, BulkNdjsonMediaType), cancellationToken);
 
             if (!response.IsSuccess)
@@ -269,19 +269,19 @@ internal static class BatchOperation
 
             var retryable = new List<(BatchEntry Entry, string Frame)>();
 
-            foreach (var frame in workItems)
+            foreach (var item in workItems)
             {
-                if (!failures.TryGetValue(frame.Entry.Identifier, out var failure))
+                if (!failures.TryGetValue(item.Entry.Identifier, out var failure))
                 {
-                    result.Indexed.Add(frame.Entry.Identifier);
+                    result.Indexed.Add(item.Entry.Identifier);
                 }
-                else if (IsIgnorableConflict(frame.Entry, failure))
+                else if (IsIgnorableConflict(item.Entry, failure))
                 {
-                    result.Ignored.Add(frame.Entry.Identifier);
+                    result.Ignored.Add(item.Entry.Identifier);
                 }
                 else if (attempt < MaxRetryAttempts && IsRetryableFailure(failure.Status))
                 {
-                    retryable.Add(frame);
+                    retryable.Add(item);
                 }
                 else
                 {
@@ -321,7 +321,7 @@ internal static class BatchOperation
 
             if (chunk.Count > 0 && (chunk.Count >= ElasticDefaults.BulkBatchSize || chunkBytes + frameBytes > MaxChunkBodyBytes))
             {
-                await PostChunkWithFallbackAsync(engineClient, path, chunk, result, cancellationToken);
+                await PostChunkWithRetryAsync(engineClient, path, chunk, result, cancellationToken);
                 chunk = new List<(BatchEntry Entry, string Frame)>();
                 chunkBytes = 0;
             }
@@ -331,7 +331,7 @@ internal static class BatchOperation
         }
 
         if (chunk.Count > 0)
-            await PostChunkWithFallbackAsync(engineClient, path, chunk, result, cancellationToken);
+            await PostChunkWithRetryAsync(engineClient, path, chunk, result, cancellationToken);
 
         return result;
     }

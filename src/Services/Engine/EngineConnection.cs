@@ -23,7 +23,7 @@ public class EngineConnection : IDisposable
     private readonly string certificateFingerprint;
 
     //Custom trust roots; owned by this connection and disposed with it.
-    private readonly X509Certificate2Collection certificateChain;
+    private readonly X509Certificate2Collection caCertificates;
 
     private EngineInfoSnapshot infoSnapshot;
     private volatile string lastCertificateError;
@@ -37,7 +37,7 @@ public class EngineConnection : IDisposable
         string key,
         IList<Uri> nodes,
         string certificateFingerprint,
-        X509Certificate2Collection certificateChain,
+        X509Certificate2Collection caCertificates,
         string error)
     {
         Key = key;
@@ -45,7 +45,7 @@ public class EngineConnection : IDisposable
         Error = error;
         deadNodesUntil = new long[Nodes.Count];
         this.certificateFingerprint = certificateFingerprint;
-        this.certificateChain = certificateChain;
+        this.caCertificates = caCertificates;
     }
 
     public string Key { get; }
@@ -206,12 +206,12 @@ public class EngineConnection : IDisposable
             // Disposal failures are ignored.
         }
 
-        if (certificateChain == null)
+        if (caCertificates == null)
         {
             return;
         }
 
-        foreach (X509Certificate2 cert in certificateChain)
+        foreach (X509Certificate2 cert in caCertificates)
         {
             cert.Dispose();
         }
@@ -368,7 +368,7 @@ public class EngineConnection : IDisposable
             return true;
         }
 
-        X509Certificate2 certificate2 = null;
+        X509Certificate2 leafCertificate = null;
         bool ownsCertificate = false;
 
         try
@@ -379,14 +379,14 @@ public class EngineConnection : IDisposable
                 return false;
             }
 
-            certificate2 = certificate as X509Certificate2;
-            if (certificate2 == null)
+            leafCertificate = certificate as X509Certificate2;
+            if (leafCertificate == null)
             {
-                certificate2 = X509CertificateLoader.LoadCertificate(certificate.GetRawCertData());
+                leafCertificate = X509CertificateLoader.LoadCertificate(certificate.GetRawCertData());
                 ownsCertificate = true;
             }
 
-            string fingerprint = ComputeFingerprint(certificate2);
+            string fingerprint = ComputeFingerprint(leafCertificate);
             IList<CertificateCandidate> presentedChain = BuildCandidates(fingerprint, chain);
 
             if (certificateFingerprint != null)
@@ -404,36 +404,36 @@ public class EngineConnection : IDisposable
                         continue;
                     }
 
-                    if (TryBuildChain(certificate2, [authority.Certificate], presentedChain, errors,
+                    if (TryBuildChain(leafCertificate, [authority.Certificate], presentedChain, errors,
                             out string verificationFailure))
                     {
                         return true;
                     }
 
-                    SetLastCertificateError(BuildCertificateError(certificate2, fingerprint, presentedChain,
+                    SetLastCertificateError(BuildCertificateError(leafCertificate, fingerprint, presentedChain,
                         "pinned as a CA and did not verify the engine's own certificate: " + verificationFailure,
                         errors));
                     return false;
                 }
 
-                SetLastCertificateError(BuildCertificateError(certificate2, fingerprint, presentedChain,
+                SetLastCertificateError(BuildCertificateError(leafCertificate, fingerprint, presentedChain,
                     "no pinned certificate was found on the chain the engine presents", errors));
                 return false;
             }
 
-            if (certificateChain != null && certificateChain.Count > 0)
+            if (caCertificates != null && caCertificates.Count > 0)
             {
-                if (TryBuildChain(certificate2, certificateChain, presentedChain, errors, out string reason))
+                if (TryBuildChain(leafCertificate, caCertificates, presentedChain, errors, out string reason))
                 {
                     return true;
                 }
 
-                SetLastCertificateError(BuildCertificateError(certificate2, fingerprint, presentedChain,
+                SetLastCertificateError(BuildCertificateError(leafCertificate, fingerprint, presentedChain,
                     "did not verify against the configured certificates: " + reason, errors));
                 return false;
             }
 
-            SetLastCertificateError(BuildCertificateError(certificate2, fingerprint, presentedChain,
+            SetLastCertificateError(BuildCertificateError(leafCertificate, fingerprint, presentedChain,
                 "certificate is not trusted and no certificate is pinned in the store", errors));
             return false;
         }
@@ -446,7 +446,7 @@ public class EngineConnection : IDisposable
         {
             if (ownsCertificate)
             {
-                certificate2?.Dispose();
+                leafCertificate?.Dispose();
             }
         }
     }
@@ -465,7 +465,7 @@ public class EngineConnection : IDisposable
     }
 
     /// <summary>Opens a TCP connection to the endpoint; a failed attempt sidelines the matching node.</summary>
-    internal async ValueTask<Stream> ConnectToEntryNodeAsync(SocketsHttpConnectionContext context,
+    internal async ValueTask<Stream> ConnectToNodeAsync(SocketsHttpConnectionContext context,
         CancellationToken cancellationToken)
     {
         var socket = new Socket(SocketType.Stream, ProtocolType.Tcp) { NoDelay = true };

@@ -106,7 +106,7 @@ public class EngineConnectionPool : IDisposable
                 ConnectTimeout = TimeSpan.FromSeconds(ConnectTimeoutSeconds),
                 AllowAutoRedirect = false,
                 UseCookies = false,
-                ConnectCallback = connection.ConnectToEntryNodeAsync,
+                ConnectCallback = connection.ConnectToNodeAsync,
                 SslOptions = new SslClientAuthenticationOptions
                 {
                     RemoteCertificateValidationCallback = new RemoteCertificateValidationCallback(connection.ValidateCertificate)
