@@ -43,7 +43,7 @@ public class BatchOperationTests : IClassFixture<ElasticStandInFixture>, IClassF
 
         var pushed = await _client.BulkAsync("bulk-test", enrichmentOnly: true, [BulkItem.Create(1, """{"rank":2}"""), BulkItem.Create(9, """{"rank":1}""")]);
         Assert.Equal([1], pushed.Updated);
-        Assert.Equal(Core.Constants.ReasonDocumentMissing, Assert.Single(pushed.Failed, f => f.Id == 9).Reason);
+        Assert.Equal(DocumentMissingExceptionType, Assert.Single(pushed.Failed, f => f.Id == 9).Reason);
         Assert.Equal(1, await CountAsync("""{"query":{"bool":{"filter":[{"term":{"name":"kettle"}},{"term":{"rank":2}}]}}}"""));
     }
 }

@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Globalization;
 using System.Text.Json.Nodes;
 using MelveVo.Plugin.Search.Elastic.Domain;
+using MelveVo.Plugin.Search.Elastic.Indexing;
 using MelveVo.Plugin.Search.Elastic.Logger;
 using MelveVo.Plugin.Search.Elastic.Services.Engine;
 using MelveVo.Plugin.Search.Elastic.Services.Index;
@@ -542,7 +543,7 @@ public class StatsService : IStatsService
         var pendingIds = ParsePendingIds(await _stateStore.GetAsync(PushPendingKey));
         pendingIds.UnionWith(changedProductIds);
 
-        var fullPush = !string.IsNullOrEmpty(await _stateStore.GetAsync(MelveVo.Plugin.Search.Elastic.Core.Constants.StateKeyStatsFullPushPending));
+        var fullPush = !string.IsNullOrEmpty(await _stateStore.GetAsync(ElasticDefaults.StateStatsPushAll));
         var ids = new HashSet<int>(pendingIds);
 
         if (fullPush)
@@ -552,7 +553,7 @@ public class StatsService : IStatsService
         {
             // Nothing to push, but a full-push flag must not linger forever.
             if (fullPush)
-                await _stateStore.RemoveAsync(MelveVo.Plugin.Search.Elastic.Core.Constants.StateKeyStatsFullPushPending);
+                await _stateStore.RemoveAsync(ElasticDefaults.StateStatsPushAll);
 
             return;
         }
@@ -591,7 +592,7 @@ public class StatsService : IStatsService
         var result = await _engineClient.BulkAsync(aliasName, enrichmentOnly: true, products, cancellationToken);
 
         var missingIds = new HashSet<int>(result.Failed
-            .Where(failure => failure.Status == 404 && string.Equals(failure.Reason, MelveVo.Plugin.Search.Elastic.Core.Constants.ReasonDocumentMissing, StringComparison.Ordinal))
+            .Where(failure => failure.Status == 404 && string.Equals(failure.Reason, BatchOperation.DocumentMissingExceptionType, StringComparison.Ordinal))
             .Select(failure => failure.Id));
 
         if (missingIds.Count > 0)
@@ -621,7 +622,7 @@ public class StatsService : IStatsService
         await EnqueueRebuildPendingAsync(retryIds);
 
         if (fullPush && !result.Aborted)
-            await _stateStore.RemoveAsync(MelveVo.Plugin.Search.Elastic.Core.Constants.StateKeyStatsFullPushPending);
+            await _stateStore.RemoveAsync(ElasticDefaults.StateStatsPushAll);
 
         await DebugLogAsync(string.Format(_zendatraLogger.Text("Index.StatsService.Core.PushSummary"), result.Updated.Count,
             fullPush ? _zendatraLogger.Text("Index.StatsService.Core.PushSummaryFull") : string.Empty,
@@ -716,17 +717,17 @@ public class StatsService : IStatsService
 
         var ready = totalUnits >= _elasticSearchSettings.StatsReadyMinUnits && soldProductIds.Count >= _elasticSearchSettings.StatsReadyMinProducts;
 
-        await _stateStore.SetAsync(MelveVo.Plugin.Search.Elastic.Core.Constants.StateKeyStatsReady, ready ? "1" : "0");
+        await _stateStore.SetAsync(ElasticDefaults.StateStatsReady, ready ? "1" : "0");
         _statsReadyCache = ready;
 
-        await _stateStore.SetAsync(MelveVo.Plugin.Search.Elastic.Core.Constants.StateKeyRatingMean, mean.ToString(CultureInfo.InvariantCulture));
+        await _stateStore.SetAsync(ElasticDefaults.StateRatingMean, mean.ToString(CultureInfo.InvariantCulture));
         _ratingMeanCache = mean > 0m ? mean : 4.0m;
 
         await ClearCacheAsync();
 
         await PushToIndexAsync(rows, changedProductIds, cancellationToken);
 
-        await _stateStore.SetDateAsync(MelveVo.Plugin.Search.Elastic.Core.Constants.StateKeyStatsLastRun, nowUtc);
+        await _stateStore.SetDateAsync(ElasticDefaults.StateLastStatsRunUtc, nowUtc);
 
         await DebugLogAsync(string.Format(_zendatraLogger.Text("Index.StatsService.Core.Summary"),
             (DateTime.UtcNow - nowUtc).TotalSeconds.ToString(CultureInfo.InvariantCulture),
@@ -778,7 +779,7 @@ public class StatsService : IStatsService
         {
             var value = await _staticCacheManager.GetAsync(Prepare(StatsReadyCacheKey), async () =>
             {
-                var state = await _stateStore.GetAsync(MelveVo.Plugin.Search.Elastic.Core.Constants.StateKeyStatsReady);
+                var state = await _stateStore.GetAsync(ElasticDefaults.StateStatsReady);
 
                 return string.Equals(state, "1", StringComparison.OrdinalIgnoreCase);
             });
@@ -807,7 +808,7 @@ public class StatsService : IStatsService
         {
             var mean = await _staticCacheManager.GetAsync(Prepare(RatingMeanCacheKey), async () =>
             {
-                var state = await _stateStore.GetAsync(MelveVo.Plugin.Search.Elastic.Core.Constants.StateKeyRatingMean);
+                var state = await _stateStore.GetAsync(ElasticDefaults.StateRatingMean);
 
                 return decimal.TryParse(state, NumberStyles.Number, CultureInfo.InvariantCulture, out var value) && value > 0
                     ? value
