@@ -1212,7 +1212,7 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Engine
             try
             {
                 if (!IsConfigured)
-                    return new EngineInfo { Message = "Engine connection is not configured" };
+                    return new EngineInfo { Message = NotConfiguredError };
 
                 var connection = getConnection();
                 if (!string.IsNullOrEmpty(connection.Error))
