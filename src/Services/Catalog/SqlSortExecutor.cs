@@ -6,6 +6,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using MelveVo.Plugin.Search.Elastic.Domain;
 using MelveVo.Plugin.Search.Elastic.Logger;
+using MelveVo.Plugin.Search.Elastic.Services.Sorting;
 using MelveVo.Plugin.Search.Elastic.Services.Sync;
 using Nop.Core;
 using Nop.Core.Domain.Catalog;
@@ -24,7 +25,7 @@ public partial class SqlSortExecutor : ISqlSortExecutor
 {
     #region Fields
 
-    private const string sortName = "Name";
+    private const string nameLocaleKey = "Name";
     private const decimal defaultRatingPrior = 0.01m;
 
     private readonly ElasticSearchSettings _elasticSearchSettings;
@@ -213,17 +214,17 @@ public partial class SqlSortExecutor : ISqlSortExecutor
 
     private async Task<IQueryable<Product>> ApplyRatingSortingAsync(IQueryable<Product> query)
     {
-        var priorWeightFinal = _elasticSearchSettings.RatingPrior > 0m
+        var priorWeight = _elasticSearchSettings.RatingPrior > 0m
             ? _elasticSearchSettings.RatingPrior
             : defaultRatingPrior;
-        var priorSum = priorWeightFinal * await _statsService.GetRatingMeanAsync();
+        var priorSum = priorWeight * await _statsService.GetRatingMeanAsync();
         var minReviews = _elasticSearchSettings.RatingMinReviews;
 
         return query
             .OrderBy(product => product.ApprovedTotalReviews < minReviews ? 1 : 0)
             .ThenByDescending(product =>
                 (priorSum + product.ApprovedRatingSum) /
-                (priorWeightFinal + product.ApprovedTotalReviews))
+                (priorWeight + product.ApprovedTotalReviews))
             .ThenByDescending(product => product.ApprovedTotalReviews)
             .ThenBy(product => product.Id);
     }
@@ -241,7 +242,7 @@ public partial class SqlSortExecutor : ISqlSortExecutor
         var localizedNames = _localizedPropertyRepository.Table
             .Where(lp => lp.LanguageId == languageId &&
                 lp.LocaleKeyGroup == localeKeyGroup &&
-                lp.LocaleKey == sortName &&
+                lp.LocaleKey == nameLocaleKey &&
                 lp.LocaleValue != "");
 
         if (!useLocalizedNames)
@@ -293,18 +294,18 @@ public partial class SqlSortExecutor : ISqlSortExecutor
             case (int)ProductSortingEnum.CreatedOn:
                 var workingLanguage = await _workContext.GetWorkingLanguageAsync();
                 return Nop.Services.Catalog.ProductExtensions.OrderBy(query, _localizedPropertyRepository, workingLanguage, (ProductSortingEnum)sortId);
-            case 100:
+            case ZendatraSortIds.BestSellers:
                 return await ApplyStoreStatsSortingAsync(query, storeId);
-            case 101:
+            case ZendatraSortIds.TopRated:
                 return await ApplyRatingSortingAsync(query);
-            case 102:
+            case ZendatraSortIds.MostRated:
                 return ApplyReviewCountSorting(query);
-            case 103:
-            case 104:
+            case ZendatraSortIds.BrandAsc:
+            case ZendatraSortIds.BrandDesc:
                 var sortLanguageId = languageId > 0
                     ? languageId
                     : (await _workContext.GetWorkingLanguageAsync()).Id;
-                return await ApplyManufacturerNameSortingAsync(query, sortLanguageId, sortId == 104);
+                return await ApplyManufacturerNameSortingAsync(query, sortLanguageId, sortId == ZendatraSortIds.BrandDesc);
             default:
                 return ApplyFallbackSorting(query, categoryIds, manufacturerIds, excludeFeaturedProducts);
         }
