@@ -4,38 +4,38 @@ namespace MelveVo.Plugin.Search.Elastic;
 
 internal static class FullReconcileState
 {
-    private const int MaxOffset = 1000;
+    private const int MaxLevel = 1000;
     private static readonly TimeSpan InitialBackoff = TimeSpan.FromMinutes(5);   // initial backoff
     private static readonly TimeSpan MaxBackoff = TimeSpan.FromHours(6);    // cap
 
 
-    public static string FormatCursor(int offset, DateTime timestamp) =>
-        Math.Clamp(offset, 0, MaxOffset).ToString(CultureInfo.InvariantCulture)
+    public static string FormatCursor(int level, DateTime timestamp) =>
+        Math.Clamp(level, 0, MaxLevel).ToString(CultureInfo.InvariantCulture)
         + '|'
         + timestamp.ToString("O", CultureInfo.InvariantCulture);
 
 
-    public static (int offset, DateTime? timestamp) Parse(string? cursor)
+    public static (int level, DateTime? timestamp) Parse(string? cursor)
     {
         if (string.IsNullOrWhiteSpace(cursor))
             return (0, null);
 
-        var bar = cursor.IndexOf('|');
+        var separator = cursor.IndexOf('|');
 
-        var left = bar < 0 ? cursor : cursor[..bar];
+        var levelText = separator < 0 ? cursor : cursor[..separator];
 
         if (!int.TryParse(
-               left.Trim(),
+               levelText.Trim(),
                NumberStyles.None,
                CultureInfo.InvariantCulture,
-               out var offset))
-            offset = 0;
+               out var level))
+            level = 0;
 
         DateTime? timestamp = null;
-        if (bar >= 0)
+        if (separator >= 0)
         {
             if (DateTime.TryParse(
-                    cursor[(bar + 1)..].Trim(),
+                    cursor[(separator + 1)..].Trim(),
                     CultureInfo.InvariantCulture,
                     DateTimeStyles.AdjustToUniversal
                   | DateTimeStyles.AssumeUniversal,
@@ -43,17 +43,17 @@ internal static class FullReconcileState
                 timestamp = parsed;
         }
 
-        return (Math.Min(offset, MaxOffset), timestamp);
+        return (Math.Min(level, MaxLevel), timestamp);
     }
 
 
 
-    public static TimeSpan ToInterval(int attempt)
+    public static TimeSpan ToInterval(int level)
     {
-        if (attempt <= 0)
+        if (level <= 0)
             return TimeSpan.Zero;
 
-        var p = Math.Min(attempt - 1, 16);
-        return TimeSpan.FromTicks(Math.Min(InitialBackoff.Ticks << p, MaxBackoff.Ticks));
+        var shift = Math.Min(level - 1, 16);
+        return TimeSpan.FromTicks(Math.Min(InitialBackoff.Ticks << shift, MaxBackoff.Ticks));
     }
 }
