@@ -213,10 +213,10 @@ namespace MelveVo.Plugin.Search.Elastic
 
             if (_elasticSearchSettings.Enabled)
             {
-                zones.Add(WidgetZoneNames.Search);
+                zones.Add(ElasticDefaults.SearchNoticeWidgetZone);
 
                 if (_elasticSearchSettings.AutocompleteShowSku || _elasticSearchSettings.AutocompleteShowPrice)
-                    zones.Add(WidgetZoneNames.SearchBox);
+                    zones.Add(ElasticDefaults.SearchBoxWidgetZone);
             }
 
             return Task.FromResult(zones);
@@ -224,10 +224,10 @@ namespace MelveVo.Plugin.Search.Elastic
 
         public Type GetWidgetViewComponent(string widgetZone)
         {
-            if (string.Equals(widgetZone, WidgetZoneNames.Search, StringComparison.InvariantCultureIgnoreCase))
+            if (string.Equals(widgetZone, ElasticDefaults.SearchNoticeWidgetZone, StringComparison.InvariantCultureIgnoreCase))
                 return typeof(Components.SearchNoticeViewComponent);
 
-            if (string.Equals(widgetZone, WidgetZoneNames.SearchBox, StringComparison.InvariantCultureIgnoreCase))
+            if (string.Equals(widgetZone, ElasticDefaults.SearchBoxWidgetZone, StringComparison.InvariantCultureIgnoreCase))
                 return typeof(Components.SearchBoxSuggestionsViewComponent);
 
             return null;

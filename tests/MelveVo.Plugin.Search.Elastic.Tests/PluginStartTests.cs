@@ -161,10 +161,10 @@ public sealed class PluginStartTests : IClassFixture<TestDatabase>, IClassFixtur
         Assert.Empty(await plugin.GetWidgetZonesAsync());
 
         plugin = await InstallAsync(settings => { settings.Enabled = true; settings.AutocompleteShowSku = false; settings.AutocompleteShowPrice = false; });
-        Assert.Equal(new[] { WidgetZoneNames.Search }, await plugin.GetWidgetZonesAsync());
+        Assert.Equal(new[] { ElasticDefaults.SearchNoticeWidgetZone }, await plugin.GetWidgetZonesAsync());
 
         plugin = await InstallAsync(settings => settings.AutocompleteShowPrice = true);
-        Assert.Equal(new[] { WidgetZoneNames.Search, WidgetZoneNames.SearchBox }, await plugin.GetWidgetZonesAsync());
+        Assert.Equal(new[] { ElasticDefaults.SearchNoticeWidgetZone, ElasticDefaults.SearchBoxWidgetZone }, await plugin.GetWidgetZonesAsync());
 
         var services = Scope();
         var listing = services.GetRequiredService<ListingContext>();
@@ -173,7 +173,7 @@ public sealed class PluginStartTests : IClassFixture<TestDatabase>, IClassFixtur
         listing.LastResult = new EngineSearchResult { Success = true, Stage = SearchStage.Fuzzy };
         var component = ActivatorUtilities.CreateInstance<SearchNoticeViewComponent>(services);
 
-        var result = Assert.IsType<ViewViewComponentResult>(await component.InvokeAsync(WidgetZoneNames.Search, null));
+        var result = Assert.IsType<ViewViewComponentResult>(await component.InvokeAsync(ElasticDefaults.SearchNoticeWidgetZone, null));
         var model = Assert.IsType<SearchNoticeModel>(result.ViewData.Model);
         Assert.True(model.IsRelaxed);
         Assert.Equal("No exact matches for \"shirt\". Showing similar results.", model.RelaxedMessage);
