@@ -10,8 +10,6 @@ namespace MelveVo.Plugin.Search.Elastic
 
         public const string LocalePrefix = "MelveVo.Search.Elastic.";
 
-        public const string LocaleResourceMask = "MelveVo.Search.Elastic.";
-
         public const int MappingVersion = 2;
 
         public const string DefaultIndexPrefix = "nop";
@@ -106,8 +104,10 @@ namespace MelveVo.Plugin.Search.Elastic
 
         public const string DefaultFacetsWidgetZone = "left_side_column_before";
 
+        /// <summary>Above the results of the search page: the relaxed-match notice and the "did you mean" link.</summary>
         public const string SearchNoticeWidgetZone = "productsearch_page_before_results";
 
+        /// <summary>The search box, where the store passes its <c>SearchBoxModel</c>: SKU and price in the suggestions.</summary>
         public const string SearchBoxWidgetZone = "searchbox";
 
         public const string FacetsRouteName = "MelveVo.Elastic.Facets";
