@@ -35,7 +35,6 @@ public class SystemWarningCreatedEventConsumer : IConsumer<SystemWarningCreatedE
     private readonly IWebHelper _webHelper;
 
     private const int LagGraceSeconds = 900; // 15 minutes floor
-    private const string PluginSystemName = ElasticDefaults.SystemName;
     public static readonly TimeSpan QueueLagThreshold = TimeSpan.FromMinutes(5);
 
     public SystemWarningCreatedEventConsumer(TestDataPlugin testDataPlugin,
@@ -109,9 +108,9 @@ public class SystemWarningCreatedEventConsumer : IConsumer<SystemWarningCreatedE
             return false;
         }
 
-        var cutoverGrace = TimeSpan.FromSeconds(Math.Max(2L * task.Seconds, LagGraceSeconds));
+        var lagGrace = TimeSpan.FromSeconds(Math.Max(2L * task.Seconds, LagGraceSeconds));
 
-        return utcNow - reference.Value > cutoverGrace;
+        return utcNow - reference.Value > lagGrace;
     }
 
     /// <summary>
@@ -177,7 +176,7 @@ public class SystemWarningCreatedEventConsumer : IConsumer<SystemWarningCreatedE
             await AddWarningAsync(eventMessage, "warning.productServiceNotDecorated", _productService.GetType().FullName);
         }
 
-        if (string.Equals(_catalogSettings.ActiveSearchProviderSystemName, PluginSystemName, StringComparison.InvariantCultureIgnoreCase))
+        if (string.Equals(_catalogSettings.ActiveSearchProviderSystemName, ElasticDefaults.SystemName, StringComparison.InvariantCultureIgnoreCase))
         {
             await AddWarningAsync(eventMessage, "warning.searchProviderWithoutStock");
         }
@@ -201,7 +200,7 @@ public class SystemWarningCreatedEventConsumer : IConsumer<SystemWarningCreatedE
 
     private async Task RebuildRequiredCheckAsync(SystemWarningCreatedEvent eventMessage)
     {
-        var stateValue = await _stateStore.GetAsync(IElasticStateStore.RebuildRequiredKey);
+        var stateValue = await _stateStore.GetAsync(ElasticDefaults.StateRebuildRequired);
         var reason = GetRebuildRequiredReason(stateValue);
 
         if (reason is not null)

@@ -23,8 +23,6 @@ public class LanguageEventConsumer(
  IConsumer<EntityUpdatedEvent<Language>>,
  IConsumer<EntityDeletedEvent<Language>>
 {
- private const string LanguagesDirtyStateKey = IElasticStateStore.RebuildRequiredKey;
-
  private readonly IElasticStateStore _elasticStateStore = elasticStateStore;
  private readonly IStaticCacheManager _staticCacheManager = staticCacheManager;
 
@@ -36,7 +34,7 @@ public class LanguageEventConsumer(
   await RunSafeAsync($"Language {language.Id} {actionName}", async () =>
   {
    await _elasticStateStore.SetAsync(
-    LanguagesDirtyStateKey,
+    ElasticDefaults.StateRebuildRequired,
     $"{DateTime.UtcNow.ToString("O", CultureInfo.InvariantCulture)}|language-scope-change");
   });
  }
