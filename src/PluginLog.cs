@@ -12,11 +12,11 @@ namespace MelveVo.Plugin.Search.Elastic
         /// <summary>
         /// The store's search page route, which the "did you mean" link points at.
         /// </summary>
-        public static string FacetsRouteName => "ProductSearch";
+        public static string SearchRouteName => "ProductSearch";
         /// <summary>
         /// The key under which the search notice's errors are logged at most once a minute.
         /// </summary>
-        public static string Component => "SearchNotice";
+        public static string SearchNoticeErrorLogKey => "SearchNotice";
         public const int ReleaseVersion = 101;
         /// <summary>
         /// The date when the nopCommerce version was released.

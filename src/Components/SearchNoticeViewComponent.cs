@@ -21,7 +21,7 @@ namespace MelveVo.Plugin.Search.Elastic.Components;
 [ViewComponent(Name = "MelveVoElasticSearchNotice")]
 public class SearchNoticeViewComponent : NopViewComponent
 {
-    private const string MadLibsViewPath = "~/Plugins/MelveVo.ElasticSearch/Views/SearchNotice/Default.cshtml";
+    private const string ViewPath = "~/Plugins/MelveVo.ElasticSearch/Views/SearchNotice/Default.cshtml";
     private const string NoticeFallbackResourceName = ElasticDefaults.LocalePrefix + "Notice.Relaxed";
     private const string FallbackTemplate = "No exact matches for \"{0}\". Showing similar results.";
 
@@ -84,10 +84,10 @@ public class SearchNoticeViewComponent : NopViewComponent
                 Suggestion = suggestion ?? string.Empty,
                 SuggestionUrl = string.IsNullOrEmpty(suggestion)
                     ? string.Empty
-                    : Url.RouteUrl(PluginLog.FacetsRouteName, new RouteValueDictionary { { "q", suggestion } })
+                    : Url.RouteUrl(PluginLog.SearchRouteName, new RouteValueDictionary { { "q", suggestion } })
             };
 
-            return View(MadLibsViewPath, model);
+            return View(ViewPath, model);
         }
         catch (Exception exception)
         {
@@ -124,12 +124,12 @@ public class SearchNoticeViewComponent : NopViewComponent
             }
 
             var now = DateTime.UtcNow;
-            if (LastErrorUtc.TryGetValue(PluginLog.Component, out var last) && now - last < ErrorLogDedup)
+            if (LastErrorUtc.TryGetValue(PluginLog.SearchNoticeErrorLogKey, out var last) && now - last < ErrorLogDedup)
             {
                 return;
             }
 
-            LastErrorUtc[PluginLog.Component] = now;
+            LastErrorUtc[PluginLog.SearchNoticeErrorLogKey] = now;
             await _logger.ErrorAsync($"{PluginLog.SystemName} view component failed: {message}", exception);
         }
         catch
