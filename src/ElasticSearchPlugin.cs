@@ -96,10 +96,10 @@ namespace MelveVo.Plugin.Search.Elastic
                 VendorSortOptions = "",
                 TagSortOptions = "",
                 SearchDefaultSort = (int)ProductSortingEnum.Position,
-                CategoryDefaultSort = 100,
-                ManufacturerDefaultSort = 100,
-                VendorDefaultSort = 100,
-                TagDefaultSort = 100,
+                CategoryDefaultSort = ZendatraSortIds.BestSellers,
+                ManufacturerDefaultSort = ZendatraSortIds.BestSellers,
+                VendorDefaultSort = ZendatraSortIds.BestSellers,
+                TagDefaultSort = ZendatraSortIds.BestSellers,
                 OutOfStockLast = false,
                 NewestDateSourceId = (int)NewestDateSource.CreatedOn,
                 BestSellersHalfLifeDays = 30,
@@ -116,7 +116,7 @@ namespace MelveVo.Plugin.Search.Elastic
                 AutoRebuild = true,
                 showDebugInfo = false,
                 SerialNumber = "",
-                Version = 101
+                Version = PluginLog.ReleaseVersion
             };
         }
 
@@ -169,9 +169,9 @@ namespace MelveVo.Plugin.Search.Elastic
 
         public override async Task UpdateAsync(string currentVersion, string targetVersion)
         {
-            if (_elasticSearchSettings.Version < 101)
+            if (_elasticSearchSettings.Version < PluginLog.ReleaseVersion)
             {
-                _elasticSearchSettings.Version = 101;
+                _elasticSearchSettings.Version = PluginLog.ReleaseVersion;
                 await _settingService.SaveSettingAsync(_elasticSearchSettings);
                 await InstallLocaleResources.UpdateAsync();
             }
