@@ -21,22 +21,22 @@ namespace MelveVo.Plugin.Search.Elastic.Components
 
         public SearchBoxSuggestionsViewComponent(ElasticSearchSettings elasticSearchSettings, ZENDATRALogger zendatraLogger, ILogger logger)
         {
-            this._elasticSearchSettings = elasticSearchSettings;
-            this._zendatraLogger = zendatraLogger;
-            this._logger = logger;
+            _elasticSearchSettings = elasticSearchSettings;
+            _zendatraLogger = zendatraLogger;
+            _logger = logger;
         }
 
         private async Task LogErrorAsync(string message, Exception exception)
         {
             try
             {
-                if (this._elasticSearchSettings.showDebugInfo)
-                    await this._zendatraLogger.LogMessageAsync($"Search box suggestions error: {message}, exception: {exception}");
+                if (_elasticSearchSettings.showDebugInfo)
+                    await _zendatraLogger.LogMessageAsync($"Search box suggestions error: {message}, exception: {exception}");
                 DateTime utcNow = DateTime.UtcNow;
-                if (SearchBoxSuggestionsViewComponent.LastErrorLogTimes.TryGetValue("SearchBoxSuggestions", out DateTime lastLogged) && utcNow - lastLogged < SearchBoxSuggestionsViewComponent.ErrorLogInterval)
+                if (LastErrorLogTimes.TryGetValue("SearchBoxSuggestions", out DateTime lastLogged) && utcNow - lastLogged < ErrorLogInterval)
                     return;
-                SearchBoxSuggestionsViewComponent.LastErrorLogTimes["SearchBoxSuggestions"] = utcNow;
-                await this._logger.ErrorAsync(PluginLog.SystemName + ": " + message, exception);
+                LastErrorLogTimes["SearchBoxSuggestions"] = utcNow;
+                await _logger.ErrorAsync(PluginLog.SystemName + ": " + message, exception);
             }
             catch
             {
@@ -47,16 +47,16 @@ namespace MelveVo.Plugin.Search.Elastic.Components
         {
             try
             {
-                if (!this._elasticSearchSettings.Enabled || !this._elasticSearchSettings.AutocompleteShowSku && !this._elasticSearchSettings.AutocompleteShowPrice)
-                    return this.Content(string.Empty);
+                if (!_elasticSearchSettings.Enabled || !_elasticSearchSettings.AutocompleteShowSku && !_elasticSearchSettings.AutocompleteShowPrice)
+                    return Content(string.Empty);
                 if (additionalData is SearchBoxModel model && !model.AutoCompleteEnabled)
-                    return this.Content(string.Empty);
-                return this.View(ViewPath);
+                    return Content(string.Empty);
+                return View(ViewPath);
             }
             catch (Exception ex)
             {
-                await this.LogErrorAsync("SearchBoxSuggestionsViewComponent.InvokeAsync", ex);
-                return this.Content(string.Empty);
+                await LogErrorAsync("SearchBoxSuggestionsViewComponent.InvokeAsync", ex);
+                return Content(string.Empty);
             }
         }
     }
