@@ -50,8 +50,8 @@ public class LocalizedPropertyEventConsumer :
             async () =>
             {
                 var productId = await _productSpecificationAttributeRepository.Table
-                    .Where(a => a.Id == mappingId)
-                    .Select(a => a.ProductId)
+                    .Where(mapping => mapping.Id == mappingId)
+                    .Select(mapping => mapping.ProductId)
                     .FirstOrDefaultAsync();
 
                 if (productId > 0)
