@@ -9,7 +9,7 @@ using Nop.Services.Logging;
 namespace MelveVo.Plugin.Search.Elastic.Infrastructure.EventConsumers;
 
 /// <summary>
-/// Отвечает за CatalogEntityEventConsumer
+/// Queues a reindex of the products under a category, manufacturer, tag, specification attribute or option that is updated or deleted.
 /// </summary>
 public class CatalogEntityEventConsumer(
     ElasticSearchSettings elasticSearchSettings,
@@ -30,43 +30,43 @@ public class CatalogEntityEventConsumer(
  private readonly IQueueWriter _queueWriter = queueWriter;
 
  /// <summary>
- /// Обрабатывает событие EntityUpdatedEventAsync
+ /// Queues the category for reindexing when it is updated.
  /// </summary>
  public async Task HandleEventAsync(EntityUpdatedEvent<Category> eventMessage) => await EnqueueAsync(_queueWriter,QueueItemKind.Category, eventMessage?.Entity?.Id ?? 0, nameof(Category));
  /// <summary>
- /// Обрабатывает событие EntityDeletedEventAsync
+ /// Queues the category for reindexing when it is deleted.
  /// </summary>
  public async Task HandleEventAsync(EntityDeletedEvent<Category> eventMessage) => await EnqueueAsync(_queueWriter,QueueItemKind.Category, eventMessage?.Entity?.Id ?? 0, nameof(Category));
  /// <summary>
- /// Обрабатывает событие EntityUpdatedEventAsync
+ /// Queues the manufacturer for reindexing when it is updated.
  /// </summary>
  public async Task HandleEventAsync(EntityUpdatedEvent<Manufacturer> eventMessage) => await EnqueueAsync(_queueWriter,QueueItemKind.Manufacturer, eventMessage?.Entity?.Id ?? 0, nameof(Manufacturer));
  /// <summary>
- /// Обрабатывает событие EntityDeletedEventAsync
+ /// Queues the manufacturer for reindexing when it is deleted.
  /// </summary>
  public async Task HandleEventAsync(EntityDeletedEvent<Manufacturer> eventMessage) => await EnqueueAsync(_queueWriter,QueueItemKind.Manufacturer, eventMessage?.Entity?.Id ?? 0, nameof(Manufacturer));
  /// <summary>
- /// Обрабатывает событие EntityUpdatedEventAsync
+ /// Queues the product tag for reindexing when it is updated.
  /// </summary>
  public async Task HandleEventAsync(EntityUpdatedEvent<ProductTag> eventMessage) => await EnqueueAsync(_queueWriter,QueueItemKind.ProductTag, eventMessage?.Entity?.Id ?? 0, nameof(ProductTag));
  /// <summary>
- /// Обрабатывает событие EntityDeletedEventAsync
+ /// Queues the product tag for reindexing when it is deleted.
  /// </summary>
  public async Task HandleEventAsync(EntityDeletedEvent<ProductTag> eventMessage) => await EnqueueAsync(_queueWriter,QueueItemKind.ProductTag, eventMessage?.Entity?.Id ?? 0, nameof(ProductTag));
  /// <summary>
- /// Обрабатывает событие EntityUpdatedEventAsync
+ /// Queues the specification attribute for reindexing when it is updated.
  /// </summary>
  public async Task HandleEventAsync(EntityUpdatedEvent<SpecificationAttribute> eventMessage) => await EnqueueAsync(_queueWriter,QueueItemKind.SpecificationAttribute, eventMessage?.Entity?.Id ?? 0, nameof(SpecificationAttribute));
  /// <summary>
- /// Обрабатывает событие EntityDeletedEventAsync
+ /// Queues the specification attribute for reindexing when it is deleted.
  /// </summary>
  public async Task HandleEventAsync(EntityDeletedEvent<SpecificationAttribute> eventMessage) => await EnqueueAsync(_queueWriter,QueueItemKind.SpecificationAttribute, eventMessage?.Entity?.Id ?? 0, nameof(SpecificationAttribute));
  /// <summary>
- /// Обрабатывает событие EntityUpdatedEventAsync
+ /// Queues the specification attribute option for reindexing when it is updated.
  /// </summary>
  public async Task HandleEventAsync(EntityUpdatedEvent<SpecificationAttributeOption> eventMessage) => await EnqueueAsync(_queueWriter,QueueItemKind.SpecificationAttributeOption, eventMessage?.Entity?.Id ?? 0, nameof(SpecificationAttributeOption));
  /// <summary>
- /// Обрабатывает событие EntityDeletedEventAsync
+ /// Queues the specification attribute option for reindexing when it is deleted.
  /// </summary>
  public async Task HandleEventAsync(EntityDeletedEvent<SpecificationAttributeOption> eventMessage) => await EnqueueAsync(_queueWriter,QueueItemKind.SpecificationAttributeOption, eventMessage?.Entity?.Id ?? 0, nameof(SpecificationAttributeOption));
 }

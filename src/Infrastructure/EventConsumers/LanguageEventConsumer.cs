@@ -11,7 +11,7 @@ using System.Transactions;
 namespace MelveVo.Plugin.Search.Elastic.Infrastructure.EventConsumers;
 
 /// <summary>
-/// Отвечает за LanguageEventConsumer
+/// Marks the index for a rebuild when a language is created, updated or deleted, and adds the plug-in's texts to a new language.
 /// </summary>
 public class LanguageEventConsumer(
     ElasticSearchSettings elasticSearchSettings,
