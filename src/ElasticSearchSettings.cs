@@ -195,7 +195,7 @@ namespace MelveVo.Plugin.Search.Elastic
 
         /// <summary>
         /// Comma-separated sort option IDs for the search page most-appropriate ('Relevance') sort.
-        /// See <see cref="SortOptionId"/> for ID constants.
+        /// See <see cref="Services.Sorting.ZendatraSortIds"/> for ID constants.
         /// </summary>
         public string SearchSortOptions { get; set; }
 
