@@ -47,14 +47,14 @@ public static class ProductServiceDecoration
         {
             // All constructor parameters come from the provider. The descriptor is removed below,
             // so this inner instance never resolves the decorator itself.
-            var innerConstructor = Microsoft.Extensions.DependencyInjection.ActivatorUtilities.CreateFactory(
+            var innerConstructor = ActivatorUtilities.CreateFactory(
                 existing.ImplementationType!, Type.EmptyTypes);
             innerFactory = provider => (IProductService)innerConstructor(provider, null);
             InnerImplementationType = existing.ImplementationType;
         }
         // The inner service is passed as an explicit argument, and the decorator's other
         // parameters come from the provider.
-        var decoratorFactory = Microsoft.Extensions.DependencyInjection.ActivatorUtilities.CreateFactory(
+        var decoratorFactory = ActivatorUtilities.CreateFactory(
             typeof(ElasticProductServiceDecorator), new[] { typeof(IProductService) });
 
         services.Remove(existing);
