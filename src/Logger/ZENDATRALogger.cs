@@ -26,14 +26,14 @@ public class ZENDATRALogger
         if (_logFilePath is not null)
             return _logFilePath;
 
-        var elasticName = PluginLog.SystemName.Replace("ZENDATRA.Search.", "");
+        var logName = PluginLog.SystemName.Replace("ZENDATRA.Search.", "");
 
-        if (elasticName.Length == 0)
-            elasticName = "es";
+        if (logName.Length == 0)
+            logName = "es";
 
         var fileProvider = EngineContext.Current.Resolve<INopFileProvider>();
 
-        _logFilePath = fileProvider.MapPath($"~/Logs/{elasticName}_debug.txt");
+        _logFilePath = fileProvider.MapPath($"~/Logs/{logName}_debug.txt");
         
         return _logFilePath;
     }
