@@ -22,7 +22,7 @@ namespace MelveVo.Plugin.Search.Elastic.Components;
 public class SearchNoticeViewComponent : NopViewComponent
 {
     private const string ViewPath = "~/Plugins/MelveVo.ElasticSearch/Views/SearchNotice/Default.cshtml";
-    private const string NoticeFallbackResourceName = ElasticDefaults.LocalePrefix + "Notice.Relaxed";
+    private const string RelaxedNoticeResourceName = ElasticDefaults.LocalePrefix + "Notice.Relaxed";
     private const string FallbackTemplate = "No exact matches for \"{0}\". Showing similar results.";
 
     private static readonly TimeSpan ErrorLogDedup = TimeSpan.FromMinutes(1);
@@ -103,7 +103,7 @@ public class SearchNoticeViewComponent : NopViewComponent
     private async Task<string> FormatMessageAsync(string query)
     {
         var language = await _workContext.GetWorkingLanguageAsync();
-        var template = await _localizationService.GetResourceAsync(NoticeFallbackResourceName, language.Id, false, FallbackTemplate);
+        var template = await _localizationService.GetResourceAsync(RelaxedNoticeResourceName, language.Id, false, FallbackTemplate);
         try
         {
             return string.Format(template, query);
