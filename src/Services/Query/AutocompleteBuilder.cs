@@ -13,10 +13,10 @@ public static class AutocompleteBuilder
 {
     #region Fields
 
-    private const double ExactBoost = 3.0;
-    private const double PrefixBoost = 2.0;
-    private const double SkuBoost = 100.0;
-    private const double EveryWordBoost = 10.0;
+    private const double NameFieldBoost = 3.0;
+    private const double SearchTextFieldBoost = 2.0;
+    private const double ExactCodeBoost = 100.0;
+    private const double CodePrefixBoost = 10.0;
 
     #endregion
 
@@ -36,8 +36,8 @@ public static class AutocompleteBuilder
             ["operator"] = "and",
             ["fields"] = new JsonArray
             {
-                BoostedField(primaryField, ExactBoost),
-                BoostedField(secondaryField, PrefixBoost)
+                BoostedField(primaryField, NameFieldBoost),
+                BoostedField(secondaryField, SearchTextFieldBoost)
             }
         };
         if (fuzzy)
@@ -56,61 +56,61 @@ public static class AutocompleteBuilder
                 ["type"] = "phrase",
                 ["fields"] = new JsonArray
                 {
-                    BoostedField(primaryField, ExactBoost),
-                    BoostedField(secondaryField, PrefixBoost)
+                    BoostedField(primaryField, NameFieldBoost),
+                    BoostedField(secondaryField, SearchTextFieldBoost)
                 }
             }
         };
     }
 
-    private static JsonObject? UnitWordClause(string word, LanguageFields lang, string unitTokens)
+    private static JsonObject? UnitWordClause(string word, LanguageFields fields, string unitTokens)
     {
-        if (!QueryNormalizer.TrySplitUnitWord(word, unitTokens, out string value, out string unit, out bool isPrefix))
+        if (!QueryNormalizer.TrySplitUnitWord(word, unitTokens, out string number, out string unit, out bool hyphenated))
             return null;
 
-        if (!isPrefix)
-            return MultiMatchPhraseClause(value + " " + unit, lang.Name, lang.SearchText);
+        if (!hyphenated)
+            return MultiMatchPhraseClause(number + " " + unit, fields.Name, fields.SearchText);
 
-        return MultiMatchPrefixClause(value + unit, lang.NamePrefix, lang.SearchTextPrefix, fuzzy: false);
+        return MultiMatchPrefixClause(number + unit, fields.NamePrefix, fields.SearchTextPrefix, fuzzy: false);
     }
 
-    private static JsonObject WordClause(string word, LanguageFields lang, string unitTokens)
+    private static JsonObject WordClause(string word, LanguageFields fields, string unitTokens)
     {
         JsonArray branches =
         [
-            MultiMatchPrefixClause(word, lang.Name, lang.SearchText, fuzzy: true),
-            MultiMatchPrefixClause(word, lang.NamePrefix, lang.SearchTextPrefix, fuzzy: false)
+            MultiMatchPrefixClause(word, fields.Name, fields.SearchText, fuzzy: true),
+            MultiMatchPrefixClause(word, fields.NamePrefix, fields.SearchTextPrefix, fuzzy: false)
         ];
-        JsonObject? unitClause = UnitWordClause(word, lang, unitTokens);
+        JsonObject? unitClause = UnitWordClause(word, fields, unitTokens);
         if (unitClause is not null)
             branches.Add(unitClause);
 
         return QueryDsl.Bool(should: branches, minimumShouldMatch: 1);
     }
 
-    private static JsonObject WordsClause(IList<string> words, LanguageFields lang, string unitTokens)
+    private static JsonObject WordsClause(IList<string> words, LanguageFields fields, string unitTokens)
     {
         if (words.Count == 1)
-            return WordClause(words[0], lang, unitTokens);
+            return WordClause(words[0], fields, unitTokens);
 
         JsonArray wordClauses = [];
         foreach (string word in words)
-            wordClauses.Add(WordClause(word, lang, unitTokens));
+            wordClauses.Add(WordClause(word, fields, unitTokens));
 
         JsonArray choices =
         [
             QueryDsl.Bool(must: wordClauses),
-            MultiMatchPrefixClause(string.Join(" ", words), lang.Name, lang.SearchText, fuzzy: true)
+            MultiMatchPrefixClause(string.Join(" ", words), fields.Name, fields.SearchText, fuzzy: true)
         ];
         return QueryDsl.Bool(should: choices, minimumShouldMatch: 1);
     }
 
-    private static JsonObject WithLeadingWords(IList<string> leadingWords, JsonObject lastClause, LanguageFields lang, string unitTokens)
+    private static JsonObject WithLeadingWords(IList<string> leadingWords, JsonObject lastClause, LanguageFields fields, string unitTokens)
     {
         if (leadingWords.Count == 0)
             return lastClause;
 
-        JsonArray bothParts = [WordsClause(leadingWords, lang, unitTokens), lastClause];
+        JsonArray bothParts = [WordsClause(leadingWords, fields, unitTokens), lastClause];
         return QueryDsl.Bool(must: bothParts);
     }
 
@@ -141,33 +141,33 @@ public static class AutocompleteBuilder
     /// </summary>
     private static JsonObject? PrefixClause(NormalizedQuery query, int languageId, string unitTokens)
     {
-        IList<string> items = QueryNormalizer.GetWords(query, unitTokens);
-        if (items.Count == 0)
+        IList<string> words = QueryNormalizer.GetWords(query, unitTokens);
+        if (words.Count == 0)
             return null;
 
-        LanguageFields lang = new(languageId);
+        LanguageFields fields = new(languageId);
 
-        string word = items[items.Count - 1];
+        string word = words[words.Count - 1];
         JsonArray branches =
         [
-            MultiMatchPrefixClause(word, lang.NamePrefix, lang.SearchTextPrefix, fuzzy: false),
-            MultiMatchPrefixClause(word, lang.Name, lang.SearchText, fuzzy: false)
+            MultiMatchPrefixClause(word, fields.NamePrefix, fields.SearchTextPrefix, fuzzy: false),
+            MultiMatchPrefixClause(word, fields.Name, fields.SearchText, fuzzy: false)
         ];
-        JsonObject? unitClause = UnitWordClause(word, lang, unitTokens);
+        JsonObject? unitClause = UnitWordClause(word, fields, unitTokens);
         if (unitClause is not null)
             branches.Add(unitClause);
 
         JsonObject lastClause = QueryDsl.Bool(should: branches, minimumShouldMatch: 1);
-        JsonObject plain = WithLeadingWords(items.Take(items.Count - 1).ToList(), lastClause, lang, unitTokens);
+        JsonObject plain = WithLeadingWords(words.Take(words.Count - 1).ToList(), lastClause, fields, unitTokens);
 
-        string? joined = JoinedPartialUnit(items, unitTokens);
+        string? joined = JoinedPartialUnit(words, unitTokens);
         if (joined is null)
             return plain;
 
         JsonObject joinedClause = WithLeadingWords(
-            items.Take(items.Count - 2).ToList(),
-            MultiMatchPrefixClause(joined, lang.NamePrefix, lang.SearchTextPrefix, fuzzy: false),
-            lang,
+            words.Take(words.Count - 2).ToList(),
+            MultiMatchPrefixClause(joined, fields.NamePrefix, fields.SearchTextPrefix, fuzzy: false),
+            fields,
             unitTokens);
 
         return QueryDsl.Bool(should: [plain, joinedClause], minimumShouldMatch: 1);
@@ -197,12 +197,12 @@ public static class AutocompleteBuilder
         if (compact.Length >= 2)
         {
             should.Add(QueryDsl.ConstantScore(
-                QueryDsl.Terms(IndexFields.Codes, new[] { compact }), SkuBoost));
+                QueryDsl.Terms(IndexFields.Codes, new[] { compact }), ExactCodeBoost));
         }
 
         if (query.LooksLikeCode && compact.Length >= 3)
         {
-            should.Add(QueryDsl.ConstantScore(QueryDsl.Match(IndexFields.CodesPrefix, compact), EveryWordBoost));
+            should.Add(QueryDsl.ConstantScore(QueryDsl.Match(IndexFields.CodesPrefix, compact), CodePrefixBoost));
         }
 
         if (should.Count == 0)

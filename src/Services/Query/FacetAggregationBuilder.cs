@@ -41,7 +41,7 @@ public static class FacetAggregationBuilder
     /// the whole match set and, while facet clauses are active, the match-set total.
     /// </summary>
     /// <param name="request">The search request (candidate category ids).</param>
-    /// <param name="clauses">The parsed, cleaned facet clauses (see <see cref="FacetClauseParser"/>).</param>
+    /// <param name="clauses">The parsed, cleaned facet clauses (see <see cref="FilterBuilder.BuildFacetClauses"/>).</param>
     /// <param name="specGroupOptions">
     /// The option ids of each selected spec group, in selection order, or <c>null</c> when the
     /// caller computed none (then all spec groups share one wrapper).
@@ -206,7 +206,7 @@ public static class FacetAggregationBuilder
             new JsonObject { ["specs"] = SpecOptionsCountAggregation(null, null) });
     }
 
-    private static JsonObject SpecOptionsCountAggregation(IList<int> optionIds, IList<int> extraOptionIds)
+    private static JsonObject SpecOptionsCountAggregation(IList<int> optionIds, IList<int> excludedOptionIds)
     {
         var terms = new JsonObject
         {
@@ -217,8 +217,8 @@ public static class FacetAggregationBuilder
         if (optionIds != null)
             terms["include"] = QueryDsl.IntArray(optionIds);
 
-        if (extraOptionIds is { Count: > 0 })
-            terms["exclude"] = QueryDsl.IntArray(extraOptionIds);
+        if (excludedOptionIds is { Count: > 0 })
+            terms["exclude"] = QueryDsl.IntArray(excludedOptionIds);
 
         return new JsonObject { ["terms"] = terms };
     }
@@ -243,11 +243,11 @@ public static class FacetAggregationBuilder
 
     private static JsonObject BuildRatingLevelsAggregation()
     {
-        var filters = new JsonArray();
+        var ranges = new JsonArray();
 
         foreach (var rating in RatingLevels)
         {
-            filters.Add(new JsonObject
+            ranges.Add(new JsonObject
             {
                 ["key"] = rating.ToString(CultureInfo.InvariantCulture),
                 ["from"] = rating
@@ -259,7 +259,7 @@ public static class FacetAggregationBuilder
             ["range"] = new JsonObject
             {
                 ["field"] = "rating_bucket",
-                ["ranges"] = filters
+                ["ranges"] = ranges
             }
         };
     }

@@ -20,18 +20,18 @@ public static class FilterBuilder
     /// </summary>
     private static JsonObject Window(decimal? gte, decimal? lte)
     {
-        var b = new JsonObject();
+        var bounds = new JsonObject();
         if (gte.HasValue)
         {
-            b["gte"] = gte.Value;
+            bounds["gte"] = gte.Value;
         }
 
         if (lte.HasValue)
         {
-            b["lte"] = lte.Value;
+            bounds["lte"] = lte.Value;
         }
 
-        return QueryDsl.Range(d.a("", 59409), b);
+        return QueryDsl.Range(d.a("", 59409), bounds);
     }
 
     /// <summary>
@@ -78,11 +78,11 @@ public static class FilterBuilder
     /// </summary>
     public static JsonObject Availability(string moment)
     {
-        var m = string.IsNullOrEmpty(moment) ? d.a("", 59267) : moment;
-        var body = new JsonArray();
-        body.Add(QueryDsl.Range(d.a("", 63459), d.a("", 58696), m));
-        body.Add(QueryDsl.Range(d.a("", 61000), d.a("", 62339), m));
-        return QueryDsl.Bool(mustNot: body);
+        var instant = string.IsNullOrEmpty(moment) ? d.a("", 59267) : moment;
+        var outsideWindow = new JsonArray();
+        outsideWindow.Add(QueryDsl.Range(d.a("", 63459), d.a("", 58696), instant));
+        outsideWindow.Add(QueryDsl.Range(d.a("", 61000), d.a("", 62339), instant));
+        return QueryDsl.Bool(mustNot: outsideWindow);
     }
 
     /// <summary>
@@ -91,14 +91,14 @@ public static class FilterBuilder
     /// </summary>
     public static JsonObject NewWindow()
     {
-        var nw = new JsonArray();
-        nw.Add(QueryDsl.Term(d.a("", 57371), true));
+        var flag = new JsonArray();
+        flag.Add(QueryDsl.Term(d.a("", 57371), true));
 
         var branches = new JsonArray();
         branches.Add(QueryDsl.Range(d.a("", 61726), d.a("", 57978), d.a("", 63179)));
         branches.Add(QueryDsl.Range(d.a("", 63663), d.a("", 61391), d.a("", 63179)));
 
-        return QueryDsl.Bool(filter: nw, mustNot: branches);
+        return QueryDsl.Bool(filter: flag, mustNot: branches);
     }
 
     /// <summary>
@@ -349,14 +349,14 @@ public static class FilterBuilder
 
         // One clause per spec attribute group.
         var specGroups = GetFacetSpecGroups(facets);
-        for (var g = 0; g < specGroups.Count; g++)
+        for (var groupIndex = 0; groupIndex < specGroups.Count; groupIndex++)
         {
             clauses.Add(new FacetClause
             {
-                Key = FacetKeys.SpecGroup(g),
-                Clause = QueryDsl.Terms(d.a("", 58230), specGroups[g]),
+                Key = FacetKeys.SpecGroup(groupIndex),
+                Clause = QueryDsl.Terms(d.a("", 58230), specGroups[groupIndex]),
                 IsSpecGroup = true,
-                OptionIds = specGroups[g]
+                OptionIds = specGroups[groupIndex]
             });
         }
 
@@ -414,12 +414,12 @@ public static class FilterBuilder
     /// </summary>
     public static JsonObject BuildPostFilter(IList<FacetClause> clauses)
     {
-        var must = new JsonArray();
+        var filters = new JsonArray();
         foreach (var clause in clauses ?? new List<FacetClause>())
         {
-            must.Add(clause.Clause.DeepClone());
+            filters.Add(clause.Clause.DeepClone());
         }
 
-        return QueryDsl.Bool(filter: must);
+        return QueryDsl.Bool(filter: filters);
     }
 }

@@ -27,20 +27,20 @@ public static class QueryNormalizer
 
 	private const int MaxUnitTokens = 200;
 
-	private static readonly char[] quoteChars = new[] { '"', '“', '”', '„', '«', '»' };
-	private static readonly TimeSpan unitRegexTimeout = TimeSpan.FromMilliseconds(100);
-	private static readonly ConcurrentDictionary<string, string[]> unitTokensCache = new(StringComparer.Ordinal);
+	private static readonly char[] _quoteChars = new[] { '"', '“', '”', '„', '«', '»' };
+	private static readonly TimeSpan _unitRegexTimeout = TimeSpan.FromMilliseconds(100);
+	private static readonly ConcurrentDictionary<string, string[]> _unitTokensCache = new(StringComparer.Ordinal);
 
 	/// <summary>
 	/// Unit tokens from the comma, semicolon or newline separated list, lowercased, over-long units
 	/// dropped, longest first. Cached.
 	/// </summary>
-	private static string[] unitTokensFor(string unitTokens)
+	private static string[] GetUnitTokens(string unitTokens)
 	{
 		if (string.IsNullOrWhiteSpace(unitTokens))
 			return Array.Empty<string>();
 
-		if (unitTokensCache.TryGetValue(unitTokens, out var cached))
+		if (_unitTokensCache.TryGetValue(unitTokens, out var cached))
 			return cached;
 
 		var parsed = unitTokens
@@ -53,25 +53,25 @@ public static class QueryNormalizer
 			.Take(MaxUnitTokens)
 			.ToArray();
 
-		if (unitTokensCache.Count >= MaxCacheEntries)
-			unitTokensCache.Clear();
+		if (_unitTokensCache.Count >= MaxCacheEntries)
+			_unitTokensCache.Clear();
 
-		unitTokensCache[unitTokens] = parsed;
+		_unitTokensCache[unitTokens] = parsed;
 
 		return parsed;
 	}
 
-	private static readonly ConcurrentDictionary<string, Regex> literalMergeCache = new(StringComparer.Ordinal);
+	private static readonly ConcurrentDictionary<string, Regex> _unitMergePatternCache = new(StringComparer.Ordinal);
 
 	/// <summary>
 	/// The pattern depends only on the unit set, so it compiles once per set.
 	/// </summary>
-	private static Regex literalMergePattern(string unitTokens)
+	private static Regex GetUnitMergePattern(string unitTokens)
 	{
 		if (string.IsNullOrWhiteSpace(unitTokens))
 			return null;
 
-		if (literalMergeCache.TryGetValue(unitTokens, out var cached))
+		if (_unitMergePatternCache.TryGetValue(unitTokens, out var cached))
 			return cached;
 
 		Regex compiled = null;
@@ -79,14 +79,14 @@ public static class QueryNormalizer
 
 		if (source != null)
 		{
-			try { compiled = new Regex(source, RegexOptions.Compiled | RegexOptions.ECMAScript, unitRegexTimeout); }
+			try { compiled = new Regex(source, RegexOptions.Compiled | RegexOptions.ECMAScript, _unitRegexTimeout); }
 			catch (ArgumentException) { compiled = null; }
 		}
 
-		if (literalMergeCache.Count >= MaxCacheEntries)
-			literalMergeCache.Clear();
+		if (_unitMergePatternCache.Count >= MaxCacheEntries)
+			_unitMergePatternCache.Clear();
 
-		literalMergeCache[unitTokens] = compiled;
+		_unitMergePatternCache[unitTokens] = compiled;
 
 		return compiled;
 	}
@@ -138,7 +138,7 @@ public static class QueryNormalizer
 		try { normalized = normalized.Normalize(NormalizationForm.FormC); }
 		catch (ArgumentException) { }
 
-		return truncate(collapse(normalized), MaxDisplayLength);
+		return Truncate(Collapse(normalized), MaxDisplayLength);
 	}
 
 	public static NormalizedQuery Normalize(string query)
@@ -160,7 +160,7 @@ public static class QueryNormalizer
 		{
 			var ch = display[index];
 
-			if (!isQuoteChar(ch))
+			if (!IsQuoteChar(ch))
 			{
 				text.Append(ch);
 				index++;
@@ -169,7 +169,7 @@ public static class QueryNormalizer
 			}
 
 			var isOpen = index == 0 || display[index - 1] == ' ' || display[index - 1] == '(';
-			var close = isOpen ? display.IndexOfAny(quoteChars, index + 1) : -1;
+			var close = isOpen ? display.IndexOfAny(_quoteChars, index + 1) : -1;
 
 			if (close < 0)
 			{
@@ -180,7 +180,7 @@ public static class QueryNormalizer
 			}
 
 			var inner = display.Substring(index + 1, close - index - 1);
-			var cleaned = collapse(inner);
+			var cleaned = Collapse(inner);
 
 			if (cleaned.Any(char.IsLetterOrDigit) && phrases.Count < MaxPhraseCount &&
 				!phrases.Contains(cleaned, StringComparer.OrdinalIgnoreCase))
@@ -192,7 +192,7 @@ public static class QueryNormalizer
 			index = close + 1;
 		}
 
-		normalized.Text = collapse(text.ToString());
+		normalized.Text = Collapse(text.ToString());
 		normalized.Phrases = phrases;
 		normalized.Tokens = CodeNormalizer.Tokenize(normalized.Text);
 		normalized.Words = normalized.Text.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)
@@ -210,7 +210,7 @@ public static class QueryNormalizer
 		if (string.IsNullOrEmpty(text))
 			return string.Empty;
 
-		var regex = literalMergePattern(unitTokens);
+		var regex = GetUnitMergePattern(unitTokens);
 
 		if (regex == null)
 			return text;
@@ -269,7 +269,7 @@ public static class QueryNormalizer
 
 		var lower = word.ToLowerInvariant();
 
-		foreach (var token in unitTokensFor(unitTokens))
+		foreach (var token in GetUnitTokens(unitTokens))
 		{
 			if (token.Length > lower.Length && token.StartsWith(lower, StringComparison.Ordinal))
 				return true;
@@ -287,7 +287,7 @@ public static class QueryNormalizer
 		unit = null;
 		hyphenated = false;
 
-		var tokens = unitTokensFor(unitTokens);
+		var tokens = GetUnitTokens(unitTokens);
 
 		if (string.IsNullOrEmpty(word) || tokens.Length == 0)
 			return false;
@@ -348,9 +348,9 @@ public static class QueryNormalizer
 		return lower.Length <= maxLength ? lower : lower.Substring(0, maxLength).TrimEnd();
 	}
 
-	private static bool isQuoteChar(char ch) => Array.IndexOf(quoteChars, ch) >= 0;
+	private static bool IsQuoteChar(char ch) => Array.IndexOf(_quoteChars, ch) >= 0;
 
-	private static string collapse(string text)
+	private static string Collapse(string text)
 	{
 		if (string.IsNullOrEmpty(text))
 			return string.Empty;
@@ -358,7 +358,7 @@ public static class QueryNormalizer
 		return string.Join(" ", text.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries));
 	}
 
-	private static string truncate(string text, int maxLength)
+	private static string Truncate(string text, int maxLength)
 	{
 		if (text.Length <= maxLength)
 			return text;

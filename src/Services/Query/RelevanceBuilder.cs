@@ -21,9 +21,9 @@ public static class RelevanceBuilder
     // Score floors — exact code hits must outrank fuzzy noise.
     private const double ExactCodeBoost = 1000;
     private const double CodeMatchBoost = 50;
-    private const double CatNGramBoost = 20;
+    private const double CodeNGramBoost = 20;
     private const double CompactTermBoost = 20;
-    private const double CompactBoost = 5;
+    private const double InfixBoost = 5;
     private const double ExactPhraseBoost = 8;
     private const double ExactMatchBoost = 4;
     private const double TieBreaker = 0.3;
@@ -32,11 +32,11 @@ public static class RelevanceBuilder
     private const int FuzzyPrefixLength = 1;
     private const int MaxExpansions = 50;
     private const string PhraseMinMatch = "2<-25%";
-    private const double CodeBoost = 5.0;
+    private const double CompactNGramBoost = 5.0;
     private const int NGramLength = 3;
     private const int MaxNGrams = 40;
 
-    private const string EscapeTemplate = "{{suggestion}}";
+    private const string SuggestionPlaceholder = "{{suggestion}}";
     private const string NowParameter = "now";
     public const string SuggestionNowPlaceholder = "{{now}}";
 
@@ -148,7 +148,7 @@ public static class RelevanceBuilder
 
             if (enableInfix && compact.Length >= MinFuzzyWordLength)
             {
-                var ngrams = NGramFilter(IndexFields.CodeNGrams, new[] { compact }, CatNGramBoost);
+                var ngrams = NGramFilter(IndexFields.CodeNGrams, new[] { compact }, CodeNGramBoost);
                 if (ngrams is not null)
                     clauses.Add(ngrams);
             }
@@ -159,55 +159,55 @@ public static class RelevanceBuilder
     }
 
     /// <summary>Score-only clauses: weighted fields, exact name phrase/match and compact n-grams.</summary>
-    private static JsonArray GetBoostsFor(NormalizedQuery query, RelevanceOptions options)
+    private static JsonArray BuildBoosts(NormalizedQuery query, RelevanceOptions options)
     {
         int lang = options.LanguageId;
         ElasticSearchSettings settings = options.Settings;
         var boosts = new JsonArray();
-        var boostRequests = new JsonArray();
-        Boost(boostRequests, IndexFields.Name, settings.NameBoost, lang);
-        Boost(boostRequests, IndexFields.Brands, settings.BrandBoost, lang);
-        Boost(boostRequests, IndexFields.Variants, settings.VariantBoost, lang);
-        Boost(boostRequests, IndexFields.Categories, settings.CategoryBoost, lang);
-        Boost(boostRequests, IndexFields.Tags, settings.TagBoost, lang);
-        Boost(boostRequests, IndexFields.Specifications, settings.SpecBoost, lang);
+        var boostedFields = new JsonArray();
+        Boost(boostedFields, IndexFields.Name, settings.NameBoost, lang);
+        Boost(boostedFields, IndexFields.Brands, settings.BrandBoost, lang);
+        Boost(boostedFields, IndexFields.Variants, settings.VariantBoost, lang);
+        Boost(boostedFields, IndexFields.Categories, settings.CategoryBoost, lang);
+        Boost(boostedFields, IndexFields.Tags, settings.TagBoost, lang);
+        Boost(boostedFields, IndexFields.Specifications, settings.SpecBoost, lang);
         if (settings.SearchMetaKeywords)
-            Boost(boostRequests, IndexFields.MetaKeywords, settings.KeywordBoost, lang);
+            Boost(boostedFields, IndexFields.MetaKeywords, settings.KeywordBoost, lang);
         if (options.ScoreShortDescription)
-            Boost(boostRequests, IndexFields.ShortDescription, settings.ShortDescriptionBoost, lang);
+            Boost(boostedFields, IndexFields.ShortDescription, settings.ShortDescriptionBoost, lang);
         if (options.SearchDescriptions)
-            Boost(boostRequests, IndexFields.HtmlDescription, settings.FullDescriptionBoost, lang);
-        if (boostRequests.Count > 0)
-            boosts.Add(new JsonObject{["multi_match"]=new JsonObject{ ["query"] = query.Text,["type"]="best_fields", ["fields"]=boostRequests,["tie_breaker"]=TieBreaker}});
+            Boost(boostedFields, IndexFields.HtmlDescription, settings.FullDescriptionBoost, lang);
+        if (boostedFields.Count > 0)
+            boosts.Add(new JsonObject{["multi_match"]=new JsonObject{ ["query"] = query.Text,["type"]="best_fields", ["fields"]=boostedFields,["tie_breaker"]=TieBreaker}});
 
         var exactName = IndexFields.Sub(IndexFields.Lang(IndexFields.Name, lang), IndexFields.Exact);
         boosts.Add(QueryDsl.MatchPhrase(exactName, query.Text, 1, ExactPhraseBoost, false));
         boosts.Add(QueryDsl.Match(exactName, query.Text, true, ExactMatchBoost, null, null, false));
         if (query.CompactNGrams is not null && query.CompactNGrams.Count > 0)
-            boosts.Add(QueryDsl.Terms(IndexFields.Lang(IndexFields.Compact, lang), query.CompactNGrams, CodeBoost));
+            boosts.Add(QueryDsl.Terms(IndexFields.Lang(IndexFields.Compact, lang), query.CompactNGrams, CompactNGramBoost));
         return boosts;
     }
 
-    /* Language-aware: pass options.LanguageId (from IWorkContext.WorkingLanguage, same as ProductDTOFactory) */
+    /// <summary>Strict matching in the fields of <c>options.LanguageId</c>; code and GTIN hits and exact name phrases add score.</summary>
     public static JsonObject BuildStrict(NormalizedQuery query, RelevanceOptions options, JsonArray filters)
     {
         int lang = options.LanguageId;
         string nameField = IndexFields.Lang(IndexFields.Name, lang);
-        var relevanceContent = new JsonArray();
-        relevanceContent.Add(QueryDsl.Match(nameField, query.Text, true, 0, null, null, false));
+        var matchClauses = new JsonArray();
+        matchClauses.Add(QueryDsl.Match(nameField, query.Text, true, 0, null, null, false));
         if (options.SearchDescriptions)
-            relevanceContent.Add(QueryDsl.Match(IndexFields.Lang(IndexFields.Desc, lang), query.Text, true, 0, null, null, false));
-        relevanceContent.Add(QueryDsl.Match(nameField, query.Text, true, 0, IndexFields.TextAnalyzer(lang), null, false));
-        relevanceContent.Add(QueryDsl.Match(IndexFields.Lang(IndexFields.General, lang), query.Text, true, 0, null, null, false));
-        AddCodeClauses(relevanceContent, query, lang, options.Settings.EnableInfixStage);
+            matchClauses.Add(QueryDsl.Match(IndexFields.Lang(IndexFields.Desc, lang), query.Text, true, 0, null, null, false));
+        matchClauses.Add(QueryDsl.Match(nameField, query.Text, true, 0, IndexFields.TextAnalyzer(lang), null, false));
+        matchClauses.Add(QueryDsl.Match(IndexFields.Lang(IndexFields.General, lang), query.Text, true, 0, null, null, false));
+        AddCodeClauses(matchClauses, query, lang, options.Settings.EnableInfixStage);
 
         var must = new JsonArray();
-        must.Add(QueryDsl.Bool(null, null, relevanceContent, null, 1));
+        must.Add(QueryDsl.Bool(null, null, matchClauses, null, 1));
         if (query.Phrases is not null)
-            foreach (var p in query.Phrases)
-                must.Add(QueryDsl.MatchPhrase(nameField, p, 0, 0, true));
+            foreach (var phrase in query.Phrases)
+                must.Add(QueryDsl.MatchPhrase(nameField, phrase, 0, 0, true));
 
-        return QueryDsl.Bool(filters, must, GetBoostsFor(query, options), null, 0);
+        return QueryDsl.Bool(filters, must, BuildBoosts(query, options), null, 0);
     }
 
     /// <summary>Prefix / autocomplete strategy; quoted phrases become name phrase filters.</summary>
@@ -215,8 +215,8 @@ public static class RelevanceBuilder
         if (query.Phrases is not null)
         {
             var nameField = IndexFields.Lang(IndexFields.Name, options.LanguageId);
-            foreach (var p in query.Phrases)
-                filters.Add(QueryDsl.MatchPhrase(nameField, p, 0, 0, true));
+            foreach (var phrase in query.Phrases)
+                filters.Add(QueryDsl.MatchPhrase(nameField, phrase, 0, 0, true));
         }
         return AutocompleteBuilder.BuildQuery(query, options.LanguageId, filters, UnitTokens(options));
     }
@@ -229,14 +229,14 @@ public static class RelevanceBuilder
 
         var words = QueryNormalizer.GetWords(query, UnitTokens(options));
         var perWord = new JsonArray();
-        foreach (var w in words)
+        foreach (var word in words)
         {
-            if (w.Any(char.IsDigit))
+            if (word.Any(char.IsDigit))
             {
-                perWord.Add(WordMatch(nameField, nameMisspelled, w, true));
+                perWord.Add(WordMatch(nameField, nameMisspelled, word, true));
             }
             else{
-                foreach (var token in CodeNormalizer.Tokenize(w)){
+                foreach (var token in CodeNormalizer.Tokenize(word)){
                     if (token.Length >= MinFuzzyWordLength && token.All(char.IsLetter))
                         perWord.Add(FuzzyMatch(nameField, token, true));
                     else if (token.Length >= 2)
@@ -263,7 +263,7 @@ public static class RelevanceBuilder
         IList<string> parts = enableInfix ? SplitAlphanumeric(query.Text) : new List<string>();
 
         JsonObject primary = QueryDsl.Match(nameField, query.Text, false, 0, null, PhraseMinMatch, false);
-        JsonObject? infix = enableInfix && query.Tokens.Count == 1 ? NGramFilter(substringField, parts, CompactBoost) : null;
+        JsonObject? infix = enableInfix && query.Tokens.Count == 1 ? NGramFilter(substringField, parts, InfixBoost) : null;
         if (infix is not null)
         {
             var either = new JsonArray();
@@ -282,7 +282,7 @@ public static class RelevanceBuilder
         }
 
         var should = new JsonArray();
-        JsonObject? infixBoost = enableInfix ? NGramFilter(substringField, parts, CompactBoost) : null;
+        JsonObject? infixBoost = enableInfix ? NGramFilter(substringField, parts, InfixBoost) : null;
         if (infixBoost is not null)
             should.Add(infixBoost);
 
@@ -297,27 +297,27 @@ public static class RelevanceBuilder
     {
         if (settings is null) return query;
 
-        decimal pop = settings.PopularityWeight;
-        decimal stock = settings.InStockBoost;
-        if (pop <= 0 && stock <= 0 || settings.MaxBusinessBoost <= 1) return query;
+        decimal popularityWeight = settings.PopularityWeight;
+        decimal inStockBoost = settings.InStockBoost;
+        if (popularityWeight <= 0 && inStockBoost <= 0 || settings.MaxBusinessBoost <= 1) return query;
 
         var functions = new JsonArray{ new JsonObject { ["weight"] = 1 } };
-        if (pop > 0)
+        if (popularityWeight > 0)
         {
             functions.Add(new JsonObject
             {
                 ["field_value_factor"] = new JsonObject
                 {
                     ["field"] = IndexFields.Popularity, ["modifier"] = "log1p",
-                    ["factor"] = (double)pop, ["missing"] = 0
+                    ["factor"] = (double)popularityWeight, ["missing"] = 0
                 }
             });
         }
-        if (stock > 0)
+        if (inStockBoost > 0)
         {
             functions.Add(new JsonObject
             {
-                ["filter"] = QueryDsl.Term(IndexFields.InStock, true), ["weight"] = (double)stock
+                ["filter"] = QueryDsl.Term(IndexFields.InStock, true), ["weight"] = (double)inStockBoost
             });
         }
 
@@ -340,7 +340,7 @@ public static class RelevanceBuilder
     {
         string suggestField = IndexFields.Lang(IndexFields.Suggest, languageId);
         var collateMust = new JsonArray();
-        collateMust.Add(QueryDsl.Match(IndexFields.Lang(IndexFields.Name, languageId), EscapeTemplate, true, 0, null, null, false));
+        collateMust.Add(QueryDsl.Match(IndexFields.Lang(IndexFields.Name, languageId), SuggestionPlaceholder, true, 0, null, null, false));
         JsonObject collateQuery = QueryDsl.Bool(visibilityFilters, collateMust, null, null, 0);
 
         var generators = new JsonArray();

@@ -134,7 +134,7 @@ public static class SearchResponseParser
             return CreateError(DescribeError(errorElement));
         }
 
-        var outParsed = new ParsedSearchResponse
+        var parsed = new ParsedSearchResponse
         {
             Success = true,
         };
@@ -142,14 +142,14 @@ public static class SearchResponseParser
             tookElement.ValueKind == JsonValueKind.Number &&
             tookElement.TryGetInt64(out var took))
         {
-            outParsed.TookMs = took;
+            parsed.TookMs = took;
         }
 
         if (response.TryGetProperty("hits", out var hitsElement) && hitsElement.ValueKind == JsonValueKind.Object)
         {
             if (hitsElement.TryGetProperty("total", out var totalElement))
             {
-                outParsed.Total = ParseDocCount(totalElement);
+                parsed.Total = ParseDocCount(totalElement);
             }
 
             if (hitsElement.TryGetProperty("hits", out var hitItems) && hitItems.ValueKind == JsonValueKind.Array)
@@ -159,7 +159,7 @@ public static class SearchResponseParser
                     var rawId = StringValueOf(hit, "_id");
                     if (int.TryParse(rawId, NumberStyles.Integer, CultureInfo.InvariantCulture, out var id))
                     {
-                        outParsed.ProductIds.Add(id);
+                        parsed.ProductIds.Add(id);
                     }
                 }
             }
@@ -170,33 +170,33 @@ public static class SearchResponseParser
         {
             if (aggregations.TryGetProperty(FacetAggregationBuilder.BaseCountAggregation, out var baseCount))
             {
-                outParsed.BaseCount = FacetAggregationBuilder.ReadDocCount(baseCount);
+                parsed.BaseCount = FacetAggregationBuilder.ReadDocCount(baseCount);
             }
 
             if (aggregations.TryGetProperty(FacetAggregationBuilder.BasePriceAggregation, out var basePrice))
             {
                 FacetAggregationBuilder.ReadStats(basePrice, out var minPrice, out var maxPrice);
-                outParsed.BaseMinPrice = minPrice;
-                outParsed.BaseMaxPrice = maxPrice;
+                parsed.BaseMinPrice = minPrice;
+                parsed.BaseMaxPrice = maxPrice;
             }
 
             if (parseFacets)
             {
-                outParsed.Facets = FacetAggregationBuilder.Parse(aggregations);
+                parsed.Facets = FacetAggregationBuilder.Parse(aggregations);
             }
         }
 
-        if (parseFacets && outParsed.Facets == null)
+        if (parseFacets && parsed.Facets == null)
         {
-            outParsed.Facets = new FacetResult();
+            parsed.Facets = new FacetResult();
         }
 
         if (response.TryGetProperty("suggest", out var suggestElement))
         {
-            outParsed.Suggestion = ParseSuggest(suggestElement);
+            parsed.Suggestion = ParseSuggest(suggestElement);
         }
 
-        return outParsed;
+        return parsed;
     }
 
     /// <summary>
@@ -319,10 +319,10 @@ public static class SearchResponseParser
     /// <returns>Результат.</returns>
     public static IList<ParsedSearchResponse> ParseMultiSearch(string json, IList<bool> parseFacets)
     {
-        var outList = new List<ParsedSearchResponse>();
+        var parsedList = new List<ParsedSearchResponse>();
         if (string.IsNullOrWhiteSpace(json))
         {
-            return outList;
+            return parsedList;
         }
 
         try
@@ -333,22 +333,22 @@ public static class SearchResponseParser
                 !root.TryGetProperty("responses", out var responses) ||
                 responses.ValueKind != JsonValueKind.Array)
             {
-                return outList;
+                return parsedList;
             }
 
             var i = 0;
             foreach (var response in responses.EnumerateArray())
             {
                 var withFacets = parseFacets != null && i < parseFacets.Count && parseFacets[i];
-                outList.Add(ParseOneResponse(response, withFacets));
+                parsedList.Add(ParseOneResponse(response, withFacets));
                 i++;
             }
         }
         catch (JsonException)
         {
-            outList.Clear();
+            parsedList.Clear();
         }
 
-        return outList;
+        return parsedList;
     }
 }
