@@ -79,7 +79,7 @@ public static class SortBuilder
     /// </summary>
     /// <param name="order">Параметр order.</param>
     /// <returns>Результат.</returns>
-    private static JsonObject BuildParentIdSort(string order)
+    private static JsonObject BuildProductIdSort(string order)
     {
         return Sort(IndexFields.ProductId, order);
     }
@@ -155,7 +155,7 @@ public static class SortBuilder
         [
             BuildScoreSort(),
             BuildInStockSort(),
-            BuildParentIdSort(AscOrder),
+            BuildProductIdSort(AscOrder),
         ];
     }
 
@@ -183,64 +183,64 @@ public static class SortBuilder
 
         switch (sortId)
         {
-            case 5:
-            case 6:
-                sorts.Add(Sort(nameField, sortId == 5 ? AscOrder : DescOrder, "min"));
-                sorts.Add(BuildParentIdSort(AscOrder));
+            case ZendatraSortIds.NameAsc:
+            case ZendatraSortIds.NameDesc:
+                sorts.Add(Sort(nameField, sortId == ZendatraSortIds.NameAsc ? AscOrder : DescOrder, "min"));
+                sorts.Add(BuildProductIdSort(AscOrder));
                 break;
-            case 10:
-            case 11:
+            case ZendatraSortIds.PriceAsc:
+            case ZendatraSortIds.PriceDesc:
             {
-                var dir = sortId == 10 ? AscOrder : DescOrder;
+                var order = sortId == ZendatraSortIds.PriceAsc ? AscOrder : DescOrder;
                 if (request.RawPriceSort)
                 {
-                    sorts.Add(Sort(IndexFields.Price, dir, "min"));
+                    sorts.Add(Sort(IndexFields.Price, order, "min"));
                 }
                 else
                 {
-                    sorts.Add(Sort(IndexFields.PriceSort, dir, "min", true));
+                    sorts.Add(Sort(IndexFields.PriceSort, order, "min", true));
                     sorts.Add(BuildInStockSort());
                 }
 
-                sorts.Add(BuildParentIdSort(AscOrder));
+                sorts.Add(BuildProductIdSort(AscOrder));
                 break;
             }
 
-            case 15:
+            case ZendatraSortIds.Newest:
                 sorts.Add(Sort(IndexFields.NewestOn, DescOrder, "max", true));
-                sorts.Add(BuildParentIdSort(DescOrder));
+                sorts.Add(BuildProductIdSort(DescOrder));
                 break;
-            case 100:
+            case ZendatraSortIds.BestSellers:
                 sorts.Add(
                     useStoreStats
                         ? BuildNestedValueSort(IndexFields.NestedBestSeller, request.StoreId)
                         : BuildInStockSort());
                 sorts.Add(Sort(IndexFields.Popularity, DescOrder, "max"));
                 sorts.Add(Sort(IndexFields.NewestOn, DescOrder, "max", true));
-                sorts.Add(BuildParentIdSort(DescOrder));
+                sorts.Add(BuildProductIdSort(DescOrder));
                 break;
-            case 101:
+            case ZendatraSortIds.TopRated:
                 sorts.Add(
                     useStoreStats
                         ? BuildNestedValueSort(IndexFields.NestedRatingBayes, request.StoreId)
                         : Sort(IndexFields.RatingBayes, DescOrder, "max", true));
                 sorts.Add(Sort(IndexFields.Popularity, DescOrder, "max"));
                 sorts.Add(BuildInStockSort());
-                sorts.Add(BuildParentIdSort(AscOrder));
+                sorts.Add(BuildProductIdSort(AscOrder));
                 break;
-            case 102:
+            case ZendatraSortIds.MostRated:
                 sorts.Add(Sort(IndexFields.RatingCount, DescOrder, "max"));
                 sorts.Add(Sort(IndexFields.RatingAvg, DescOrder, "max"));
                 sorts.Add(BuildInStockSort());
-                sorts.Add(BuildParentIdSort(AscOrder));
+                sorts.Add(BuildProductIdSort(AscOrder));
                 break;
-            case 103:
-            case 104:
+            case ZendatraSortIds.BrandAsc:
+            case ZendatraSortIds.BrandDesc:
             {
-                var numericField = IndexFields.Lang(IndexFields.BrandSort, languageId);
-                sorts.Add(Sort(numericField, sortId == 103 ? AscOrder : DescOrder, "min", true));
+                var brandField = IndexFields.Lang(IndexFields.BrandSort, languageId);
+                sorts.Add(Sort(brandField, sortId == ZendatraSortIds.BrandAsc ? AscOrder : DescOrder, "min", true));
                 sorts.Add(Sort(nameField, AscOrder, "min"));
-                sorts.Add(BuildParentIdSort(AscOrder));
+                sorts.Add(BuildProductIdSort(AscOrder));
                 break;
             }
 
@@ -249,7 +249,7 @@ public static class SortBuilder
                 {
                     sorts.Add(BuildScoreSort());
                     sorts.Add(BuildInStockSort());
-                    sorts.Add(BuildParentIdSort(AscOrder));
+                    sorts.Add(BuildProductIdSort(AscOrder));
                 }
                 else
                 {
@@ -267,7 +267,7 @@ public static class SortBuilder
                         sorts.Add(Sort(IndexFields.DisplayOrder, AscOrder, "min"));
                     }
 
-                    sorts.Add(BuildParentIdSort(AscOrder));
+                    sorts.Add(BuildProductIdSort(AscOrder));
                 }
 
                 break;
