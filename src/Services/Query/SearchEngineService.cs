@@ -261,7 +261,7 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Query
                 }
 
                 return response.Total == 1 && response.ProductIds.Count == 1
-                    ? (int?)response.ProductIds[0]
+                    ? response.ProductIds[0]
                     : null;
             }
             catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
@@ -362,7 +362,7 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Query
 
         private SearchPlan BuildPlan(EngineSearchRequest request, IndexMeta meta)
         {
-            int maxWindow = meta != null && meta.MaxResultWindow > 0 ? meta.MaxResultWindow : 10000;
+            int maxWindow = meta != null && meta.MaxResultWindow > 0 ? meta.MaxResultWindow : ElasticDefaults.DefaultMaxResultWindow;
             int size = Math.Max(1, request.PageSize);
             long offset = (long)Math.Max(0, request.PageIndex) * size;
             NormalizedQuery query = QueryNormalizer.Normalize(request.Keywords);
@@ -370,7 +370,7 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Query
             int languageId = ResolveLanguageId(request.LanguageId, meta);
 
             // Unit tokens recorded with the index take precedence over the current settings.
-            DescriptionSearchMode modeId = (DescriptionSearchMode)_elasticSearchSettings.DescriptionSearchModeId;
+            DescriptionSearchMode descriptionMode = (DescriptionSearchMode)_elasticSearchSettings.DescriptionSearchModeId;
             string unitTokens = meta?.UnitTokens ?? _elasticSearchSettings.UnitTokens;
 
             return new SearchPlan
@@ -389,9 +389,9 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Query
                 Relevance = new RelevanceOptions
                 {
                     LanguageId = languageId,
-                    SearchDescriptions = modeId == DescriptionSearchMode.Always
-                        || (modeId == DescriptionSearchMode.WhenRequested && request.SearchDescriptions),
-                    ScoreShortDescription = modeId != DescriptionSearchMode.Never,
+                    SearchDescriptions = descriptionMode == DescriptionSearchMode.Always
+                        || (descriptionMode == DescriptionSearchMode.WhenRequested && request.SearchDescriptions),
+                    ScoreShortDescription = descriptionMode != DescriptionSearchMode.Never,
                     Settings = _elasticSearchSettings,
                     UnitTokens = unitTokens
                 },
@@ -536,7 +536,7 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Query
             EngineSearchRequest request = plan.Request;
             JsonArray filters = FilterBuilder.BuildVisibilityFilters(request.StoreId, request.CustomerRoleIds,
                 request.VisibleIndividuallyOnly, request.IgnoreStoreLimitations, request.IgnoreAcl,
-                (DateTime?)DateTime.UtcNow);
+                DateTime.UtcNow);
 
             return new JsonObject
             {
@@ -612,7 +612,7 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Query
             }
 
             SearchStage initialStage = trackCounts ? SearchStage.Strict : SearchStage.None;
-            EngineRequestKind kind = SearchEngineService.ResolveRequestKind(request);
+            EngineRequestKind kind = ResolveRequestKind(request);
             string operation = request.Autocomplete ? "Search (Autocomplete)" : trackCounts ? "Search (Fast)" : "Search (Ranking)";
             ParsedSearchResponse parsed = await SendSearchAsync(ConstructBody(plan, initialStage), kind, plan.IncludeFacets,
                 operation, cancellationToken);
@@ -787,7 +787,7 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Query
 
             if (engineResponse == null || !engineResponse.IsSuccess)
             {
-                string error = SearchEngineService.DescribeTransportFailure(engineResponse);
+                string error = DescribeTransportFailure(engineResponse);
 
                 // A request aborted because the caller cancelled it is not an engine defect, so
                 // it is not logged.
