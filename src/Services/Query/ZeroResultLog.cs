@@ -27,10 +27,7 @@ public class ZeroResultLog : IZeroResultLog
     private static readonly TimeSpan WarningInterval = TimeSpan.FromMinutes(10);
     private static readonly TimeSpan FlushInterval = TimeSpan.FromSeconds(30);
 
-    private const int queryLength = 400;
-    private const int maxPendingQueries = 1000;
-    private const int retentionDays = 90;
-    private const int maxZeroResultRows = 5000;
+    private const int MaxQueryLength = 400;
 
     #endregion
 
@@ -98,7 +95,7 @@ public class ZeroResultLog : IZeroResultLog
 
         public ConcurrentDictionary<string, Entry> Pending => _pending;
 
-        public bool ReachedLimit => Volatile.Read(ref _pendingCount) >= maxPendingQueries;
+        public bool ReachedLimit => Volatile.Read(ref _pendingCount) >= ElasticDefaults.ZeroResultBufferLimit;
 
         public void RegisterNewKey()
         {
@@ -118,12 +115,12 @@ public class ZeroResultLog : IZeroResultLog
     private static string TrimQuery(string? query)
     {
         var text = (query ?? string.Empty).Trim();
-        if (text.Length <= queryLength)
+        if (text.Length <= MaxQueryLength)
             return text;
 
-        var length = char.IsHighSurrogate(text[queryLength - 1])
-            ? queryLength - 1
-            : queryLength;
+        var length = char.IsHighSurrogate(text[MaxQueryLength - 1])
+            ? MaxQueryLength - 1
+            : MaxQueryLength;
 
         return text[..length].TrimEnd();
     }
@@ -237,25 +234,25 @@ public class ZeroResultLog : IZeroResultLog
         {
             Interlocked.Exchange(ref _lastMaintenanceUtcTicks, now);
 
-            var cutoffUtc = new DateTime(now, DateTimeKind.Utc).AddDays(-retentionDays);
+            var cutoffUtc = new DateTime(now, DateTimeKind.Utc).AddDays(-ElasticDefaults.ZeroResultRetentionDays);
 
             var deletedCount = await _zeroResultRepository.DeleteAsync(row => row.LastSearchedOnUtc < cutoffUtc);
 
-            var rowToDelete = await _zeroResultRepository.Table
+            var firstRowOverLimit = await _zeroResultRepository.Table
                 .OrderByDescending(row => row.Count)
                 .ThenByDescending(row => row.LastSearchedOnUtc)
                 .ThenByDescending(row => row.Id)
-                .Skip(maxZeroResultRows)
+                .Skip(ElasticDefaults.ZeroResultMaxRows)
                 .Select(row => new { row.Id, row.Count, row.LastSearchedOnUtc })
                 .FirstOrDefaultAsync();
 
             var forcedDeleted = 0;
 
-            if (rowToDelete is not null)
+            if (firstRowOverLimit is not null)
             {
-                var count = rowToDelete.Count;
-                var lastSearchedOnUtc = rowToDelete.LastSearchedOnUtc;
-                var id = rowToDelete.Id;
+                var count = firstRowOverLimit.Count;
+                var lastSearchedOnUtc = firstRowOverLimit.LastSearchedOnUtc;
+                var id = firstRowOverLimit.Id;
 
                 forcedDeleted = await _zeroResultRepository.DeleteAsync(
                     row => row.Count < count ||
@@ -265,9 +262,9 @@ public class ZeroResultLog : IZeroResultLog
             }
 
             await LogMessageAsync("Deleted " + deletedCount +
-                                  " zero result records older than " + retentionDays +
+                                  " zero result records older than " + ElasticDefaults.ZeroResultRetentionDays +
                                   " days and additionally " + forcedDeleted +
-                                  " rows to keep the table below " + maxZeroResultRows + ".");
+                                  " rows to keep the table below " + ElasticDefaults.ZeroResultMaxRows + ".");
         }
         catch (Exception exception)
         {
