@@ -162,12 +162,11 @@ public class GoldenSetRunner
 
     private static decimal PrecisionAtK(IList<int> actual, IList<int> expected)
     {
-        var expectedList = expected;
-        if (expectedList.Count == 0)
+        if (expected.Count == 0)
             return 0M;
 
-        var hits = actual.Take(PrecisionWindow).Count(id => expectedList.Contains(id));
-        return (decimal)hits / Math.Min(PrecisionWindow, expectedList.Count);
+        var hits = actual.Take(PrecisionWindow).Count(id => expected.Contains(id));
+        return (decimal)hits / Math.Min(PrecisionWindow, expected.Count);
     }
 
     private static int FirstExpectedRank(IList<int> actual, IList<int> expected)
@@ -231,25 +230,25 @@ public class GoldenSetRunner
     /// <summary>
     /// Logs the specified message
     /// </summary>
-    /// <param name="m">message</param>
+    /// <param name="message">message</param>
     /// <returns>A task that represents the asynchronous operation</returns>
-    private async Task LogMessageAsync(string m)
+    private async Task LogMessageAsync(string message)
     {
         if (_elasticSearchSettings.showDebugInfo)
-           await _zendatraLogger.LogMessageAsync(m);
+           await _zendatraLogger.LogMessageAsync(message);
     }
 
     /// <summary>
     /// Logs the specified message
     /// </summary>
-    /// <param name="m">message</param>
-    /// <param name="e">exceptionn</param>
+    /// <param name="message">message</param>
+    /// <param name="exception">exception</param>
     /// <returns>A task that represents the asynchronous operation</returns>
-    private async Task LogErrorAsync(string m, Exception e)
+    private async Task LogErrorAsync(string message, Exception exception)
     {
         try
         {
-            await _logger.ErrorAsync($"{PluginLog.SystemName}: {m}{e.Message}", e);
+            await _logger.ErrorAsync($"{PluginLog.SystemName}: {message}{exception.Message}", exception);
         }
         catch
         {

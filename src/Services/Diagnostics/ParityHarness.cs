@@ -5,6 +5,7 @@ using MelveVo.Plugin.Search.Elastic.Logger;
 using MelveVo.Plugin.Search.Elastic.Services.Catalog;
 using MelveVo.Plugin.Search.Elastic.Services.Engine;
 using MelveVo.Plugin.Search.Elastic.Services.Query;
+using MelveVo.Plugin.Search.Elastic.Services.Sorting;
 using Nop.Core;
 using Nop.Core.Domain.Catalog;
 using Nop.Services.Catalog;
@@ -364,11 +365,11 @@ public class ParityHarness
 
     private async Task<IList<int>> GetCatalogCategoryIdsAsync(IDictionary<int, Category> categoriesById)
     {
-        var productCategoryIds = await (from pc in _productCategoryRepository.Table
-                                        join p in _productRepository.Table
-                                            on pc.ProductId equals p.Id
-                                        where p.Published && !p.Deleted && p.VisibleIndividually
-                                        select pc.CategoryId)
+        var productCategoryIds = await (from productCategory in _productCategoryRepository.Table
+                                        join product in _productRepository.Table
+                                            on productCategory.ProductId equals product.Id
+                                        where product.Published && !product.Deleted && product.VisibleIndividually
+                                        select productCategory.CategoryId)
             .Distinct()
             .ToListAsync();
 
@@ -424,20 +425,20 @@ public class ParityHarness
                                categoryIds.Contains(productCategory.CategoryId)
                          select product.Price;
 
-        var psaQuery = from product in _productRepository.Table
+        var specificationOptionQuery = from product in _productRepository.Table
                        join productCategory in _productCategoryRepository.Table
                            on product.Id equals productCategory.ProductId
-                       join psa in _productSpecificationAttributeRepository.Table
-                           on product.Id equals psa.ProductId
+                       join productSpecificationAttribute in _productSpecificationAttributeRepository.Table
+                           on product.Id equals productSpecificationAttribute.ProductId
                        join option in _specificationAttributeOptionRepository.Table
-                           on psa.SpecificationAttributeOptionId equals option.Id
+                           on productSpecificationAttribute.SpecificationAttributeOptionId equals option.Id
                        where product.Published && !product.Deleted && product.VisibleIndividually &&
                              categoryIds.Contains(productCategory.CategoryId) &&
-                             psa.AllowFiltering
-                       select new { OptionId = psa.SpecificationAttributeOptionId, AttributeId = option.SpecificationAttributeId };
+                             productSpecificationAttribute.AllowFiltering
+                       select new { OptionId = productSpecificationAttribute.SpecificationAttributeOptionId, AttributeId = option.SpecificationAttributeId };
 
         filters.Prices = (await priceQuery.Distinct().ToListAsync()).OrderBy(price => price).ToList();
-        filters.SpecificationOptions = (await psaQuery.Distinct().ToListAsync())
+        filters.SpecificationOptions = (await specificationOptionQuery.Distinct().ToListAsync())
             .Select(option => (option.OptionId, option.AttributeId))
             .OrderBy(option => option.AttributeId)
             .ThenBy(option => option.OptionId)
@@ -490,7 +491,7 @@ public class ParityHarness
             PriceMin = sample.PriceMin,
             PriceMax = sample.PriceMax,
             VisibleIndividuallyOnly = true,
-            SortId = 15,
+            SortId = ZendatraSortIds.Newest,
             PageIndex = 0,
             PageSize = EngineMaximum,
             IncludeFacets = false

@@ -35,9 +35,9 @@ public class SearchConsoleService
         "sgroup_*",
         "sgroup_display_*",
     ];
-    private readonly Nop.Core.Domain.Catalog.CatalogSettings _catalogSettings;
+    private readonly CatalogSettings _catalogSettings;
     private readonly ElasticSearchSettings _settings;
-    private readonly ZENDATRALogger _zendaTraLogger;
+    private readonly ZENDATRALogger _zendatraLogger;
     private readonly ICategoryService _categoryService;
     private readonly ICustomerService _customerService;
     private readonly IEngineClient _engineClient;
@@ -47,11 +47,11 @@ public class SearchConsoleService
     private readonly IProductService _productService;
     private readonly ISearchEngineService _searchEngineService;
 
-    public SearchConsoleService(Nop.Core.Domain.Catalog.CatalogSettings catalogSettings, ElasticSearchSettings settings, ZENDATRALogger zendatraLogger, ICategoryService categoryService, ICustomerService customerService, IEngineClient engineClient, IIndexManager indexManager, ILocalizationService localizationService, ILogger logger, IProductService productService, ISearchEngineService searchEngineService)
+    public SearchConsoleService(CatalogSettings catalogSettings, ElasticSearchSettings settings, ZENDATRALogger zendatraLogger, ICategoryService categoryService, ICustomerService customerService, IEngineClient engineClient, IIndexManager indexManager, ILocalizationService localizationService, ILogger logger, IProductService productService, ISearchEngineService searchEngineService)
     {
         _catalogSettings = catalogSettings;
         _settings = settings;
-        _zendaTraLogger = zendatraLogger;
+        _zendatraLogger = zendatraLogger;
         _categoryService = categoryService;
         _customerService = customerService;
         _engineClient = engineClient;
@@ -68,7 +68,7 @@ public class SearchConsoleService
         if (!_settings.showDebugInfo)
             return;
 
-        await _zendaTraLogger.LogMessageAsync(message);
+        await _zendatraLogger.LogMessageAsync(message);
     }
 
 
@@ -76,8 +76,7 @@ public class SearchConsoleService
     {
         try
         {
-            var pluginLogId = PluginLog.SystemName;
-            await _logger.ErrorAsync($"{pluginLogId}: {message}. Reason: {exception.Message}", exception);
+            await _logger.ErrorAsync($"{PluginLog.SystemName}: {message}. Reason: {exception.Message}", exception);
         }
         catch
         {
@@ -319,9 +318,9 @@ public class SearchConsoleService
         if (productIds == null || !productIds.Any())
             return hits;
         var products = await _productService.GetProductsByIdsAsync(productIds.Distinct().ToArray());
-        var map = new Dictionary<int, Product>();
+        var productsById = new Dictionary<int, Product>();
         foreach (var product in products)
-            map.TryAdd(product.Id, product);
+            productsById.TryAdd(product.Id, product);
         for (var i = 0; i < productIds.Count; i++)
         {
             var hit = new ConsoleHit
@@ -329,7 +328,7 @@ public class SearchConsoleService
                 Position = i + 1,
                 ProductId = productIds[i]
             };
-            if (map.TryGetValue(productIds[i], out var product))
+            if (productsById.TryGetValue(productIds[i], out var product))
             {
                 hit.Name = languageId > 0
                     ? await _localizationService.GetLocalizedAsync(product, x => x.Name, languageId)
@@ -383,7 +382,7 @@ public class SearchConsoleService
         var separator = field.LastIndexOf(IndexFields.LanguageSeparator, StringComparison.Ordinal);
         if (separator <= 0 || field.IndexOf('.') >= 0)
             return null;
-        var suffix = field[(separator + 2)..];
+        var suffix = field[(separator + IndexFields.LanguageSeparator.Length)..];
         if (!int.TryParse(suffix, NumberStyles.None, CultureInfo.InvariantCulture, out var languageId))
             return null;
         var baseName = field[..separator];
