@@ -95,33 +95,32 @@ public class ListingActionFilter : IAsyncActionFilter
             return request.HasFormContentType ? request.Form[name].ToString() : null;
         }
 
-        var listing = _listingContext;
-        listing.PageType = target.PageType;
-        if (listing.IsSearch)
-            listing.Query = Value(target.Key)?.Trim() ?? string.Empty;
+        _listingContext.PageType = target.PageType;
+        if (_listingContext.IsSearch)
+            _listingContext.Query = Value(target.Key)?.Trim() ?? string.Empty;
         else
-            listing.EntityId = ParseInt(Value(target.Key)) ?? 0;
+            _listingContext.EntityId = ParseInt(Value(target.Key)) ?? 0;
 
-        listing.IsAdvancedSearch = bool.TryParse(Value("advs"), out var advanced) && advanced;
-        listing.Facets = ParseFacets(Value);
-        listing.StoreId = (await _storeContext.GetCurrentStoreAsync()).Id;
-        listing.LanguageId = (await _workContext.GetWorkingLanguageAsync()).Id;
-        listing.CustomerRoleIds = await _customerService.GetCustomerRoleIdsAsync(await _workContext.GetCurrentCustomerAsync());
-        listing.InScope = listing.IsSearch || (ListingScope)_settings.ScopeId != ListingScope.SearchOnly;
-        listing.ExpectsPriceProbes = listing.PageType is ListingPageType.Category or ListingPageType.Manufacturer;
+        _listingContext.IsAdvancedSearch = bool.TryParse(Value("advs"), out var advanced) && advanced;
+        _listingContext.Facets = ParseFacets(Value);
+        _listingContext.StoreId = (await _storeContext.GetCurrentStoreAsync()).Id;
+        _listingContext.LanguageId = (await _workContext.GetWorkingLanguageAsync()).Id;
+        _listingContext.CustomerRoleIds = await _customerService.GetCustomerRoleIdsAsync(await _workContext.GetCurrentCustomerAsync());
+        _listingContext.InScope = _listingContext.IsSearch || (ListingScope)_settings.ScopeId != ListingScope.SearchOnly;
+        _listingContext.ExpectsPriceProbes = _listingContext.PageType is ListingPageType.Category or ListingPageType.Manufacturer;
 
         var executor = await GetExpectedExecutorAsync();
         context.HttpContext.Items[RequestKeys.ListingExecutor] = executor;
-        listing.RequestedSortId = ParseInt(Value("orderby"));
-        listing.EffectiveSortId = await _sortCatalog.ResolveSortIdAsync(listing.PageType, listing.RequestedSortId, executor);
+        _listingContext.RequestedSortId = ParseInt(Value("orderby"));
+        _listingContext.EffectiveSortId = await _sortCatalog.ResolveSortIdAsync(_listingContext.PageType, _listingContext.RequestedSortId, executor);
 
         if (string.Equals(action, "Search", StringComparison.OrdinalIgnoreCase)
             && _settings.ExactCodeRedirect
-            && !string.IsNullOrEmpty(listing.Query)
+            && !string.IsNullOrEmpty(_listingContext.Query)
             && executor == ListingExecutor.Engine
             && await IsLicensedAsync())
         {
-            var productId = await _searchEngineService.Value.FindExactCodeProductIdAsync(listing.Query, listing.StoreId, listing.CustomerRoleIds);
+            var productId = await _searchEngineService.Value.FindExactCodeProductIdAsync(_listingContext.Query, _listingContext.StoreId, _listingContext.CustomerRoleIds);
             if (productId is { } id)
             {
                 context.Result = new RedirectToActionResult("ProductDetails", "Product", new { productId = id });
@@ -131,8 +130,8 @@ public class ListingActionFilter : IAsyncActionFilter
 
         await next();
 
-        if (listing.Executor != ListingExecutor.None)
-            context.HttpContext.Items[RequestKeys.ListingExecutor] = listing.Executor;
+        if (_listingContext.Executor != ListingExecutor.None)
+            context.HttpContext.Items[RequestKeys.ListingExecutor] = _listingContext.Executor;
     }
 
     /// <summary>
