@@ -65,13 +65,13 @@ public static class AutocompleteBuilder
 
     private static JsonObject? UnitWordClause(string word, LanguageFields fields, string unitTokens)
     {
-        if (!QueryNormalizer.TrySplitUnitWord(word, unitTokens, out string number, out string unit, out bool hyphenated))
+        if (!QueryNormalizer.TrySplitUnitWord(word, unitTokens, out string value, out string unit, out bool hyphenated))
             return null;
 
         if (!hyphenated)
-            return MultiMatchPhraseClause(number + " " + unit, fields.Name, fields.SearchText);
+            return MultiMatchPhraseClause(value + " " + unit, fields.Name, fields.SearchText);
 
-        return MultiMatchPrefixClause(number + unit, fields.NamePrefix, fields.SearchTextPrefix, fuzzy: false);
+        return MultiMatchPrefixClause(value + unit, fields.NamePrefix, fields.SearchTextPrefix, fuzzy: false);
     }
 
     private static JsonObject WordClause(string word, LanguageFields fields, string unitTokens)

@@ -18,7 +18,7 @@ public static class FilterBuilder
     /// A bounds object with the given lower and upper bound wrapped in a <c>range</c>;
     /// a missing bound is omitted.
     /// </summary>
-    private static JsonObject Window(decimal? gte, decimal? lte)
+    private static JsonObject PriceRange(decimal? gte, decimal? lte)
     {
         var bounds = new JsonObject();
         if (gte.HasValue)
@@ -233,7 +233,7 @@ public static class FilterBuilder
 
         if (request.PriceMin.HasValue || request.PriceMax.HasValue)
         {
-            filters.Add(Window(request.PriceMin, request.PriceMax));
+            filters.Add(PriceRange(request.PriceMin, request.PriceMax));
         }
 
         return filters;
@@ -365,7 +365,7 @@ public static class FilterBuilder
             clauses.Add(new FacetClause
             {
                 Key = d.a("", 57413),
-                Clause = Window(facets.PriceFrom, facets.PriceTo)
+                Clause = PriceRange(facets.PriceFrom, facets.PriceTo)
             });
         }
 

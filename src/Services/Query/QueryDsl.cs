@@ -25,11 +25,11 @@ public static class QueryDsl
     /// <summary><c>{ terms: { field: [ ... ], boost: x } }</c> for string values.</summary>
     public static JsonObject Terms(string field, IEnumerable<string> values, double boost = 0)
     {
-        var arr = new JsonArray();
-        foreach (var v in values ?? Enumerable.Empty<string>())
-            arr.Add(v);
+        var array = new JsonArray();
+        foreach (var item in values ?? Enumerable.Empty<string>())
+            array.Add(item);
 
-        var inner = new JsonObject { [field] = arr };
+        var inner = new JsonObject { [field] = array };
         if (boost > 0)
             inner["boost"] = boost;
 
@@ -133,10 +133,10 @@ public static class QueryDsl
     /// <summary>A <see cref="JsonArray"/> of ints.</summary>
     public static JsonArray IntArray(IEnumerable<int> values)
     {
-        var arr = new JsonArray();
-        foreach (var v in values ?? Enumerable.Empty<int>())
-            arr.Add(v);
-        return arr;
+        var array = new JsonArray();
+        foreach (var item in values ?? Enumerable.Empty<int>())
+            array.Add(item);
+        return array;
     }
 
     /// <summary>

@@ -326,7 +326,7 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Query
             public bool DeepPage { get; set; }
             public int From { get; set; }
             public int Size { get; set; }
-            public bool NoKeywords { get; set; }
+            public bool KeywordsNormalizedAway { get; set; }
             public int SortId { get; set; }
             public bool UseRelevance { get; set; }
             public RelevanceOptions Relevance { get; set; }
@@ -383,7 +383,7 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Query
                 DeepPage = offset >= maxWindow,
                 From = (int)Math.Min(offset, maxWindow),
                 Size = offset >= maxWindow ? 0 : (int)Math.Min(size, maxWindow - offset),
-                NoKeywords = !string.IsNullOrWhiteSpace(request.Keywords) && query.IsEmpty,
+                KeywordsNormalizedAway = !string.IsNullOrWhiteSpace(request.Keywords) && query.IsEmpty,
                 SortId = sortId,
                 UseRelevance = SortBuilder.IsRelevance(sortId, !query.IsEmpty),
                 Relevance = new RelevanceOptions
@@ -494,7 +494,7 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Query
                 ["sort"] = sort,
                 ["from"] = plan.From,
                 ["size"] = plan.Size,
-                ["track_total_hits"] = ResolveRankWindow(plan),
+                ["track_total_hits"] = ResolveTrackTotalHits(plan),
                 ["_source"] = false
             };
 
@@ -515,7 +515,7 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Query
         /// Resolves how many hits the listing query tracks: one for raw price sorting, a small
         /// window for autocomplete, and the index's result window otherwise.
         /// </summary>
-        private static int ResolveRankWindow(SearchPlan plan)
+        private static int ResolveTrackTotalHits(SearchPlan plan)
         {
             if (plan.Request.RawPriceSort)
             {
@@ -585,7 +585,7 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Query
             SearchPlan plan = BuildPlan(request, meta);
             bool trackCounts = plan.HasTokens && !request.Autocomplete;
 
-            if (plan.NoKeywords || (request.Autocomplete && !plan.HasTokens))
+            if (plan.KeywordsNormalizedAway || (request.Autocomplete && !plan.HasTokens))
             {
                 return new EngineSearchResult
                 {
@@ -640,7 +640,7 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Query
                 return strictResult;
             }
 
-            EngineSearchResult result = await ExecuteRankFallbackAsync(plan, strictResult, allowSuggestion, cancellationToken);
+            EngineSearchResult result = await ExecuteFallbackStagesAsync(plan, strictResult, allowSuggestion, cancellationToken);
 
             // Only a query that genuinely yielded nothing is worth diagnosing.
             if (result.TotalCount == 0 && logZeroResults)
@@ -669,7 +669,7 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Query
         /// Runs the remaining recall variants, and the did-you-mean suggestion when enabled, as one
         /// multi-search request and returns the first variant that matched anything.
         /// </summary>
-        private async Task<EngineSearchResult> ExecuteRankFallbackAsync(SearchPlan plan, EngineSearchResult strictResult,
+        private async Task<EngineSearchResult> ExecuteFallbackStagesAsync(SearchPlan plan, EngineSearchResult strictResult,
             bool allowSuggestion, CancellationToken cancellationToken)
         {
             List<SearchStage> stages = new List<SearchStage>();
