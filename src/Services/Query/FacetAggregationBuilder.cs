@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using MelveVo.Plugin.Search.Elastic.Services.Listing;
 
 namespace MelveVo.Plugin.Search.Elastic.Services.Query;
 
@@ -79,9 +80,9 @@ public static class FacetAggregationBuilder
     }
 
     /// <summary>Parses the facet aggregations of a search response into a facet result.</summary>
-    public static MelveVo.Plugin.Search.Elastic.Services.Listing.FacetResult Parse(JsonElement aggregations)
+    public static FacetResult Parse(JsonElement aggregations)
     {
-        var result = new MelveVo.Plugin.Search.Elastic.Services.Listing.FacetResult();
+        var result = new FacetResult();
 
         if (aggregations.ValueKind != JsonValueKind.Object)
             return result;
@@ -338,9 +339,9 @@ public static class FacetAggregationBuilder
         }
     }
 
-    private static IList<MelveVo.Plugin.Search.Elastic.Services.Listing.FacetValue> ReadFacetTerms(JsonElement element)
+    private static IList<FacetValue> ReadFacetTerms(JsonElement element)
     {
-        var values = new List<MelveVo.Plugin.Search.Elastic.Services.Listing.FacetValue>();
+        var values = new List<FacetValue>();
 
         if (!element.TryGetProperty("buckets", out var buckets) || buckets.ValueKind != JsonValueKind.Array)
             return values;
@@ -353,7 +354,7 @@ public static class FacetAggregationBuilder
             if (!bucket.TryGetProperty("key", out var key) || !TryReadInt32(key, out var id))
                 continue;
 
-            values.Add(new MelveVo.Plugin.Search.Elastic.Services.Listing.FacetValue
+            values.Add(new FacetValue
             {
                 Id = id,
                 Count = ReadDocCount(bucket)

@@ -181,7 +181,7 @@ public class ZeroResultLog : IZeroResultLog
 
     #region Fields
 
-    private readonly Nop.Data.IRepository<ElasticZeroResult> _zeroResultRepository;
+    private readonly IRepository<ElasticZeroResult> _zeroResultRepository;
     private readonly ILogger _logger;
     private readonly ZENDATRALogger _zendatraLogger;
     private readonly ElasticSearchSettings _elasticSearchSettings;
@@ -202,7 +202,7 @@ public class ZeroResultLog : IZeroResultLog
     public ZeroResultLog(ElasticSearchSettings elasticSearchSettings,
         ZENDATRALogger zendatraLogger,
         ILogger logger,
-        Nop.Data.IRepository<ElasticZeroResult> zeroResultRepository, IServiceScopeFactory serviceScopeFactory)
+        IRepository<ElasticZeroResult> zeroResultRepository, IServiceScopeFactory serviceScopeFactory)
     {
         _elasticSearchSettings = elasticSearchSettings;
         _zendatraLogger = zendatraLogger;
