@@ -14,6 +14,7 @@ using Nop.Services.Customers;
 using Nop.Services.Localization;
 using Nop.Services.Logging;
 using MelveVo.Plugin.Search.Elastic.Services.Index;
+using MelveVo.Plugin.Search.Elastic.Services.Sorting;
 
 namespace MelveVo.Plugin.Search.Elastic.Services.Diagnostics;
 
@@ -125,7 +126,7 @@ public class GoldenSetRunner
             IgnoreAcl = _catalogSettings.IgnoreAcl || fallbackRoleIds.Count == 0,
             IgnoreStoreLimitations = _catalogSettings.IgnoreStoreLimitations,
             VisibleIndividuallyOnly = true,
-            SortId = 0,
+            SortId = ZendatraSortIds.Position,
             PageIndex = 0,
             PageSize = MaxResultsPerQuery,
             IncludeFacets = false,

@@ -186,7 +186,7 @@ public class SearchConsoleService
             IgnoreAcl = _catalogSettings.IgnoreAcl || !roleIds.Any(),
             IgnoreStoreLimitations = _catalogSettings.IgnoreStoreLimitations,
             VisibleIndividuallyOnly = true,
-            SortId = ZendatraSortIds.IsKnown(request.SortId) ? request.SortId : 0,
+            SortId = ZendatraSortIds.IsKnown(request.SortId) ? request.SortId : ZendatraSortIds.Position,
             PageIndex = 0,
             PageSize = request.PageSize <= 0 ? DefaultPageSize : Math.Min(request.PageSize, MaxPageSize),
             Autocomplete = pageType == ListingPageType.Autocomplete,

@@ -16,6 +16,7 @@ using MelveVo.Plugin.Search.Elastic.Logger;
 using MelveVo.Plugin.Search.Elastic.Services.Engine;
 using MelveVo.Plugin.Search.Elastic.Services.Listing;
 using MelveVo.Plugin.Search.Elastic.Services.Index;
+using MelveVo.Plugin.Search.Elastic.Services.Sorting;
 using Nop.Core;
 using Nop.Core.Domain.Catalog;
 using Nop.Data;
@@ -177,7 +178,7 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Query
                     CustomerRoleIds = customerRoleIds ?? new List<int>(),
                     IgnoreAcl = customerRoleIds == null,
                     VisibleIndividuallyOnly = true,
-                    SortId = 0,
+                    SortId = ZendatraSortIds.Position,
                     PageIndex = 0,
                     PageSize = Math.Max(1, maxResults)
                 };

@@ -134,7 +134,7 @@ public static class SortBuilder
     /// <param name="sortId">Параметр sortId.</param>
     /// <returns>Результат.</returns>
     public static int NormalizeSortId(int sortId)
-        => ZendatraSortIds.IsKnown(sortId) ? sortId : 0;
+        => ZendatraSortIds.IsKnown(sortId) ? sortId : ZendatraSortIds.Position;
 
     /// <summary>
     /// Параметр is relevance.
@@ -142,7 +142,7 @@ public static class SortBuilder
     /// <param name="sortId">Параметр sortId.</param>
     /// <param name="hasKeywords">Параметр hasKeywords.</param>
     /// <returns>Результат.</returns>
-    public static bool IsRelevance(int sortId, bool hasKeywords) => NormalizeSortId(sortId) == 0 && hasKeywords;
+    public static bool IsRelevance(int sortId, bool hasKeywords) => NormalizeSortId(sortId) == ZendatraSortIds.Position && hasKeywords;
 
     /// <summary>
     /// Параметр build relevance.
