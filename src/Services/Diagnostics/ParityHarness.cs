@@ -8,6 +8,7 @@ using MelveVo.Plugin.Search.Elastic.Services.Query;
 using MelveVo.Plugin.Search.Elastic.Services.Sorting;
 using Nop.Core;
 using Nop.Core.Domain.Catalog;
+using Nop.Data;
 using Nop.Services.Catalog;
 using Nop.Services.Customers;
 using Nop.Services.Localization;
@@ -37,14 +38,14 @@ public class ParityHarness
     private readonly ILocalizationService _localizationService;
     private readonly ILogger _logger;
     private readonly IProductService _productService;
-    private readonly Nop.Data.IRepository<Category> _categoryRepository;
-    private readonly Nop.Data.IRepository<Product> _productRepository;
-    private readonly Nop.Data.IRepository<ProductCategory> _productCategoryRepository;
-    private readonly Nop.Data.IRepository<ProductSpecificationAttribute> _productSpecificationAttributeRepository;
-    private readonly Nop.Data.IRepository<SpecificationAttributeOption> _specificationAttributeOptionRepository;
+    private readonly IRepository<Category> _categoryRepository;
+    private readonly IRepository<Product> _productRepository;
+    private readonly IRepository<ProductCategory> _productCategoryRepository;
+    private readonly IRepository<ProductSpecificationAttribute> _productSpecificationAttributeRepository;
+    private readonly IRepository<SpecificationAttributeOption> _specificationAttributeOptionRepository;
     private readonly ISearchEngineService _searchEngineService;
-    private readonly Nop.Core.IStoreContext _storeContext;
-    private readonly Nop.Core.IWorkContext _workContext;
+    private readonly IStoreContext _storeContext;
+    private readonly IWorkContext _workContext;
     public ParityHarness(CatalogSettings catalogSettings,
         ElasticSearchSettings settings,
         ZENDATRALogger zendatraLogger,
@@ -52,14 +53,14 @@ public class ParityHarness
         ILocalizationService localizationService,
         ILogger logger,
         IProductService productService,
-        Nop.Data.IRepository<Category> categoryRepository,
-        Nop.Data.IRepository<Product> productRepository,
-        Nop.Data.IRepository<ProductCategory> productCategoryRepository,
-        Nop.Data.IRepository<ProductSpecificationAttribute> productSpecificationAttributeRepository,
-        Nop.Data.IRepository<SpecificationAttributeOption> specificationAttributeOptionRepository,
+        IRepository<Category> categoryRepository,
+        IRepository<Product> productRepository,
+        IRepository<ProductCategory> productCategoryRepository,
+        IRepository<ProductSpecificationAttribute> productSpecificationAttributeRepository,
+        IRepository<SpecificationAttributeOption> specificationAttributeOptionRepository,
         ISearchEngineService searchEngineService,
-        Nop.Core.IStoreContext storeContext,
-        Nop.Core.IWorkContext workContext)
+        IStoreContext storeContext,
+        IWorkContext workContext)
     {
         _catalogSettings = catalogSettings;
         _settings = settings;
