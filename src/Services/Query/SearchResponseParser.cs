@@ -63,7 +63,7 @@ public static class SearchResponseParser
     }
 
     /// <summary>
-    /// Параметр suggest.
+    /// Первый непустой вариант фразовой подсказки.
     /// </summary>
     /// <param name="suggest">Параметр suggest.</param>
     /// <returns>Результат.</returns>
@@ -99,7 +99,7 @@ public static class SearchResponseParser
     }
 
     /// <summary>
-    /// Параметр string value of.
+    /// Строковое значение свойства объекта или null.
     /// </summary>
     /// <param name="element">Параметр element.</param>
     /// <param name="name">Параметр name.</param>
@@ -117,7 +117,7 @@ public static class SearchResponseParser
     }
 
     /// <summary>
-    /// Параметр parse one response.
+    /// Разбор одного ответа поиска: total, ID товаров, агрегации и подсказка.
     /// </summary>
     /// <param name="response">Параметр response.</param>
     /// <param name="parseFacets">Параметр parseFacets.</param>
@@ -200,7 +200,7 @@ public static class SearchResponseParser
     }
 
     /// <summary>
-    /// Параметр describe error.
+    /// Текст ошибки Elasticsearch: тип, причина, первопричина и вложенная причина.
     /// </summary>
     /// <param name="error">Параметр error.</param>
     /// <returns>Результат.</returns>
@@ -286,7 +286,6 @@ public static class SearchResponseParser
     }
 
     /// <summary>
-    /// Параметр parse search.
     /// Разбор JSON-ответа Elasticsearch для одного поиска.
     /// </summary>
     /// <param name="json">Параметр json.</param>
@@ -311,7 +310,6 @@ public static class SearchResponseParser
     }
 
     /// <summary>
-    /// Параметр parse multi search.
     /// Разбор ответа msearch: по одному элементу responses на каждый запрос в батче.
     /// </summary>
     /// <param name="json">Параметр json.</param>

@@ -21,7 +21,7 @@ public static class SortBuilder
     private const string DescOrder = "desc";
 
     /// <summary>
-    /// Параметр sort.
+    /// Одно правило сортировки по полю: порядок, режим, вложенный фильтр и место товаров без значения.
     /// </summary>
     /// <param name="field">Параметр field.</param>
     /// <param name="order">Параметр order.</param>
@@ -60,7 +60,7 @@ public static class SortBuilder
     }
 
     /// <summary>
-    /// Параметр build score sort.
+    /// Сортировка по релевантности (_score), по убыванию.
     /// </summary>
     /// <returns>Результат.</returns>
     private static JsonObject BuildScoreSort()
@@ -75,7 +75,7 @@ public static class SortBuilder
     }
 
     /// <summary>
-    /// Параметр build parent id sort.
+    /// Сортировка по ID товара — последнее правило, дающее устойчивый порядок.
     /// </summary>
     /// <param name="order">Параметр order.</param>
     /// <returns>Результат.</returns>
@@ -85,7 +85,7 @@ public static class SortBuilder
     }
 
     /// <summary>
-    /// Параметр build nested filtered sort.
+    /// Сортировка по позиции товара в заданных категориях или у заданных производителей (вложенные документы).
     /// </summary>
     /// <param name="path">Параметр path.</param>
     /// <param name="idField">Параметр idField.</param>
@@ -111,7 +111,7 @@ public static class SortBuilder
     }
 
     /// <summary>
-    /// Параметр build nested value sort.
+    /// Сортировка по значению вложенной статистики заданного магазина, по убыванию.
     /// </summary>
     /// <param name="field">Параметр field.</param>
     /// <param name="value">Параметр value.</param>
@@ -137,7 +137,7 @@ public static class SortBuilder
         => ZendatraSortIds.IsKnown(sortId) ? sortId : ZendatraSortIds.Position;
 
     /// <summary>
-    /// Параметр is relevance.
+    /// Сортировка по релевантности: номер сортировки по умолчанию при наличии ключевых слов.
     /// </summary>
     /// <param name="sortId">Параметр sortId.</param>
     /// <param name="hasKeywords">Параметр hasKeywords.</param>
@@ -145,7 +145,6 @@ public static class SortBuilder
     public static bool IsRelevance(int sortId, bool hasKeywords) => NormalizeSortId(sortId) == ZendatraSortIds.Position && hasKeywords;
 
     /// <summary>
-    /// Параметр build relevance.
     /// Релевантность для поиска по ключевым словам. Порядок: _score → в наличии → ID.
     /// </summary>
     /// <returns>Результат.</returns>
@@ -160,7 +159,6 @@ public static class SortBuilder
     }
 
     /// <summary>
-    /// Параметр build.
     /// Построение сортировок по номеру сортировки в запросе.
     /// Номера: 0 — по умолчанию, 5/6 по имени, 10/11 по цене, 15 новизна, 100+ спец.
     /// </summary>
