@@ -28,10 +28,10 @@ public class ConsoleResult
     public int TotalCount { get; set; }
     public IList<ConsoleHit> Hits { get; set; } = new List<ConsoleHit>();
 
-    /// <summary>Which tier's filter shape produced this answer.</summary>
+    /// <summary>The search stage that produced this answer.</summary>
     public SearchStage Stage { get; set; }
 
-    /// <summary>A text the final relaxation tier offers when the request had terms to give up.</summary>
+    /// <summary>The did-you-mean text offered when the search found nothing.</summary>
     public string Suggestion { get; set; }
 
     /// <summary>The body that was sent, for the console's request pane.</summary>
