@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using MelveVo.Plugin.Search.Elastic.Services.Listing;
 
 namespace MelveVo.Plugin.Search.Elastic.Services.Query;
 
@@ -41,7 +42,7 @@ public static class FacetAggregationBuilder
     /// the whole match set and, while facet clauses are active, the match-set total.
     /// </summary>
     /// <param name="request">The search request (candidate category ids).</param>
-    /// <param name="clauses">The parsed, cleaned facet clauses (see <see cref="FacetClauseParser"/>).</param>
+    /// <param name="clauses">The parsed, cleaned facet clauses (see <see cref="FilterBuilder.BuildFacetClauses"/>).</param>
     /// <param name="specGroupOptions">
     /// The option ids of each selected spec group, in selection order, or <c>null</c> when the
     /// caller computed none (then all spec groups share one wrapper).
@@ -79,9 +80,9 @@ public static class FacetAggregationBuilder
     }
 
     /// <summary>Parses the facet aggregations of a search response into a facet result.</summary>
-    public static MelveVo.Plugin.Search.Elastic.Services.Listing.FacetResult Parse(JsonElement aggregations)
+    public static FacetResult Parse(JsonElement aggregations)
     {
-        var result = new MelveVo.Plugin.Search.Elastic.Services.Listing.FacetResult();
+        var result = new FacetResult();
 
         if (aggregations.ValueKind != JsonValueKind.Object)
             return result;
@@ -206,7 +207,7 @@ public static class FacetAggregationBuilder
             new JsonObject { ["specs"] = SpecOptionsCountAggregation(null, null) });
     }
 
-    private static JsonObject SpecOptionsCountAggregation(IList<int> optionIds, IList<int> extraOptionIds)
+    private static JsonObject SpecOptionsCountAggregation(IList<int> optionIds, IList<int> excludedOptionIds)
     {
         var terms = new JsonObject
         {
@@ -217,8 +218,8 @@ public static class FacetAggregationBuilder
         if (optionIds != null)
             terms["include"] = QueryDsl.IntArray(optionIds);
 
-        if (extraOptionIds is { Count: > 0 })
-            terms["exclude"] = QueryDsl.IntArray(extraOptionIds);
+        if (excludedOptionIds is { Count: > 0 })
+            terms["exclude"] = QueryDsl.IntArray(excludedOptionIds);
 
         return new JsonObject { ["terms"] = terms };
     }
@@ -243,11 +244,11 @@ public static class FacetAggregationBuilder
 
     private static JsonObject BuildRatingLevelsAggregation()
     {
-        var filters = new JsonArray();
+        var ranges = new JsonArray();
 
         foreach (var rating in RatingLevels)
         {
-            filters.Add(new JsonObject
+            ranges.Add(new JsonObject
             {
                 ["key"] = rating.ToString(CultureInfo.InvariantCulture),
                 ["from"] = rating
@@ -259,7 +260,7 @@ public static class FacetAggregationBuilder
             ["range"] = new JsonObject
             {
                 ["field"] = "rating_bucket",
-                ["ranges"] = filters
+                ["ranges"] = ranges
             }
         };
     }
@@ -338,9 +339,9 @@ public static class FacetAggregationBuilder
         }
     }
 
-    private static IList<MelveVo.Plugin.Search.Elastic.Services.Listing.FacetValue> ReadFacetTerms(JsonElement element)
+    private static IList<FacetValue> ReadFacetTerms(JsonElement element)
     {
-        var values = new List<MelveVo.Plugin.Search.Elastic.Services.Listing.FacetValue>();
+        var values = new List<FacetValue>();
 
         if (!element.TryGetProperty("buckets", out var buckets) || buckets.ValueKind != JsonValueKind.Array)
             return values;
@@ -353,7 +354,7 @@ public static class FacetAggregationBuilder
             if (!bucket.TryGetProperty("key", out var key) || !TryReadInt32(key, out var id))
                 continue;
 
-            values.Add(new MelveVo.Plugin.Search.Elastic.Services.Listing.FacetValue
+            values.Add(new FacetValue
             {
                 Id = id,
                 Count = ReadDocCount(bucket)

@@ -16,6 +16,7 @@ using MelveVo.Plugin.Search.Elastic.Logger;
 using MelveVo.Plugin.Search.Elastic.Services.Engine;
 using MelveVo.Plugin.Search.Elastic.Services.Listing;
 using MelveVo.Plugin.Search.Elastic.Services.Index;
+using MelveVo.Plugin.Search.Elastic.Services.Sorting;
 using Nop.Core;
 using Nop.Core.Domain.Catalog;
 using Nop.Data;
@@ -177,7 +178,7 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Query
                     CustomerRoleIds = customerRoleIds ?? new List<int>(),
                     IgnoreAcl = customerRoleIds == null,
                     VisibleIndividuallyOnly = true,
-                    SortId = 0,
+                    SortId = ZendatraSortIds.Position,
                     PageIndex = 0,
                     PageSize = Math.Max(1, maxResults)
                 };
@@ -261,7 +262,7 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Query
                 }
 
                 return response.Total == 1 && response.ProductIds.Count == 1
-                    ? (int?)response.ProductIds[0]
+                    ? response.ProductIds[0]
                     : null;
             }
             catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
@@ -326,7 +327,7 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Query
             public bool DeepPage { get; set; }
             public int From { get; set; }
             public int Size { get; set; }
-            public bool NoKeywords { get; set; }
+            public bool KeywordsNormalizedAway { get; set; }
             public int SortId { get; set; }
             public bool UseRelevance { get; set; }
             public RelevanceOptions Relevance { get; set; }
@@ -362,7 +363,7 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Query
 
         private SearchPlan BuildPlan(EngineSearchRequest request, IndexMeta meta)
         {
-            int maxWindow = meta != null && meta.MaxResultWindow > 0 ? meta.MaxResultWindow : 10000;
+            int maxWindow = meta != null && meta.MaxResultWindow > 0 ? meta.MaxResultWindow : ElasticDefaults.DefaultMaxResultWindow;
             int size = Math.Max(1, request.PageSize);
             long offset = (long)Math.Max(0, request.PageIndex) * size;
             NormalizedQuery query = QueryNormalizer.Normalize(request.Keywords);
@@ -370,7 +371,7 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Query
             int languageId = ResolveLanguageId(request.LanguageId, meta);
 
             // Unit tokens recorded with the index take precedence over the current settings.
-            DescriptionSearchMode modeId = (DescriptionSearchMode)_elasticSearchSettings.DescriptionSearchModeId;
+            DescriptionSearchMode descriptionMode = (DescriptionSearchMode)_elasticSearchSettings.DescriptionSearchModeId;
             string unitTokens = meta?.UnitTokens ?? _elasticSearchSettings.UnitTokens;
 
             return new SearchPlan
@@ -383,15 +384,15 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Query
                 DeepPage = offset >= maxWindow,
                 From = (int)Math.Min(offset, maxWindow),
                 Size = offset >= maxWindow ? 0 : (int)Math.Min(size, maxWindow - offset),
-                NoKeywords = !string.IsNullOrWhiteSpace(request.Keywords) && query.IsEmpty,
+                KeywordsNormalizedAway = !string.IsNullOrWhiteSpace(request.Keywords) && query.IsEmpty,
                 SortId = sortId,
                 UseRelevance = SortBuilder.IsRelevance(sortId, !query.IsEmpty),
                 Relevance = new RelevanceOptions
                 {
                     LanguageId = languageId,
-                    SearchDescriptions = modeId == DescriptionSearchMode.Always
-                        || (modeId == DescriptionSearchMode.WhenRequested && request.SearchDescriptions),
-                    ScoreShortDescription = modeId != DescriptionSearchMode.Never,
+                    SearchDescriptions = descriptionMode == DescriptionSearchMode.Always
+                        || (descriptionMode == DescriptionSearchMode.WhenRequested && request.SearchDescriptions),
+                    ScoreShortDescription = descriptionMode != DescriptionSearchMode.Never,
                     Settings = _elasticSearchSettings,
                     UnitTokens = unitTokens
                 },
@@ -494,7 +495,7 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Query
                 ["sort"] = sort,
                 ["from"] = plan.From,
                 ["size"] = plan.Size,
-                ["track_total_hits"] = ResolveRankWindow(plan),
+                ["track_total_hits"] = ResolveTrackTotalHits(plan),
                 ["_source"] = false
             };
 
@@ -515,7 +516,7 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Query
         /// Resolves how many hits the listing query tracks: one for raw price sorting, a small
         /// window for autocomplete, and the index's result window otherwise.
         /// </summary>
-        private static int ResolveRankWindow(SearchPlan plan)
+        private static int ResolveTrackTotalHits(SearchPlan plan)
         {
             if (plan.Request.RawPriceSort)
             {
@@ -536,7 +537,7 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Query
             EngineSearchRequest request = plan.Request;
             JsonArray filters = FilterBuilder.BuildVisibilityFilters(request.StoreId, request.CustomerRoleIds,
                 request.VisibleIndividuallyOnly, request.IgnoreStoreLimitations, request.IgnoreAcl,
-                (DateTime?)DateTime.UtcNow);
+                DateTime.UtcNow);
 
             return new JsonObject
             {
@@ -585,7 +586,7 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Query
             SearchPlan plan = BuildPlan(request, meta);
             bool trackCounts = plan.HasTokens && !request.Autocomplete;
 
-            if (plan.NoKeywords || (request.Autocomplete && !plan.HasTokens))
+            if (plan.KeywordsNormalizedAway || (request.Autocomplete && !plan.HasTokens))
             {
                 return new EngineSearchResult
                 {
@@ -612,7 +613,7 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Query
             }
 
             SearchStage initialStage = trackCounts ? SearchStage.Strict : SearchStage.None;
-            EngineRequestKind kind = SearchEngineService.ResolveRequestKind(request);
+            EngineRequestKind kind = ResolveRequestKind(request);
             string operation = request.Autocomplete ? "Search (Autocomplete)" : trackCounts ? "Search (Fast)" : "Search (Ranking)";
             ParsedSearchResponse parsed = await SendSearchAsync(ConstructBody(plan, initialStage), kind, plan.IncludeFacets,
                 operation, cancellationToken);
@@ -640,7 +641,7 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Query
                 return strictResult;
             }
 
-            EngineSearchResult result = await ExecuteRankFallbackAsync(plan, strictResult, allowSuggestion, cancellationToken);
+            EngineSearchResult result = await ExecuteFallbackStagesAsync(plan, strictResult, allowSuggestion, cancellationToken);
 
             // Only a query that genuinely yielded nothing is worth diagnosing.
             if (result.TotalCount == 0 && logZeroResults)
@@ -669,7 +670,7 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Query
         /// Runs the remaining recall variants, and the did-you-mean suggestion when enabled, as one
         /// multi-search request and returns the first variant that matched anything.
         /// </summary>
-        private async Task<EngineSearchResult> ExecuteRankFallbackAsync(SearchPlan plan, EngineSearchResult strictResult,
+        private async Task<EngineSearchResult> ExecuteFallbackStagesAsync(SearchPlan plan, EngineSearchResult strictResult,
             bool allowSuggestion, CancellationToken cancellationToken)
         {
             List<SearchStage> stages = new List<SearchStage>();
@@ -787,7 +788,7 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Query
 
             if (engineResponse == null || !engineResponse.IsSuccess)
             {
-                string error = SearchEngineService.DescribeTransportFailure(engineResponse);
+                string error = DescribeTransportFailure(engineResponse);
 
                 // A request aborted because the caller cancelled it is not an engine defect, so
                 // it is not logged.

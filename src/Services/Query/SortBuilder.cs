@@ -21,7 +21,7 @@ public static class SortBuilder
     private const string DescOrder = "desc";
 
     /// <summary>
-    /// Параметр sort.
+    /// Одно правило сортировки по полю: порядок, режим, вложенный фильтр и место товаров без значения.
     /// </summary>
     /// <param name="field">Параметр field.</param>
     /// <param name="order">Параметр order.</param>
@@ -60,7 +60,7 @@ public static class SortBuilder
     }
 
     /// <summary>
-    /// Параметр build score sort.
+    /// Сортировка по релевантности (_score), по убыванию.
     /// </summary>
     /// <returns>Результат.</returns>
     private static JsonObject BuildScoreSort()
@@ -75,17 +75,17 @@ public static class SortBuilder
     }
 
     /// <summary>
-    /// Параметр build parent id sort.
+    /// Сортировка по ID товара — последнее правило, дающее устойчивый порядок.
     /// </summary>
     /// <param name="order">Параметр order.</param>
     /// <returns>Результат.</returns>
-    private static JsonObject BuildParentIdSort(string order)
+    private static JsonObject BuildProductIdSort(string order)
     {
         return Sort(IndexFields.ProductId, order);
     }
 
     /// <summary>
-    /// Параметр build nested filtered sort.
+    /// Сортировка по позиции товара в заданных категориях или у заданных производителей (вложенные документы).
     /// </summary>
     /// <param name="path">Параметр path.</param>
     /// <param name="idField">Параметр idField.</param>
@@ -111,7 +111,7 @@ public static class SortBuilder
     }
 
     /// <summary>
-    /// Параметр build nested value sort.
+    /// Сортировка по значению вложенной статистики заданного магазина, по убыванию.
     /// </summary>
     /// <param name="field">Параметр field.</param>
     /// <param name="value">Параметр value.</param>
@@ -134,18 +134,17 @@ public static class SortBuilder
     /// <param name="sortId">Параметр sortId.</param>
     /// <returns>Результат.</returns>
     public static int NormalizeSortId(int sortId)
-        => ZendatraSortIds.IsKnown(sortId) ? sortId : 0;
+        => ZendatraSortIds.IsKnown(sortId) ? sortId : ZendatraSortIds.Position;
 
     /// <summary>
-    /// Параметр is relevance.
+    /// Сортировка по релевантности: номер сортировки по умолчанию при наличии ключевых слов.
     /// </summary>
     /// <param name="sortId">Параметр sortId.</param>
     /// <param name="hasKeywords">Параметр hasKeywords.</param>
     /// <returns>Результат.</returns>
-    public static bool IsRelevance(int sortId, bool hasKeywords) => NormalizeSortId(sortId) == 0 && hasKeywords;
+    public static bool IsRelevance(int sortId, bool hasKeywords) => NormalizeSortId(sortId) == ZendatraSortIds.Position && hasKeywords;
 
     /// <summary>
-    /// Параметр build relevance.
     /// Релевантность для поиска по ключевым словам. Порядок: _score → в наличии → ID.
     /// </summary>
     /// <returns>Результат.</returns>
@@ -155,12 +154,11 @@ public static class SortBuilder
         [
             BuildScoreSort(),
             BuildInStockSort(),
-            BuildParentIdSort(AscOrder),
+            BuildProductIdSort(AscOrder),
         ];
     }
 
     /// <summary>
-    /// Параметр build.
     /// Построение сортировок по номеру сортировки в запросе.
     /// Номера: 0 — по умолчанию, 5/6 по имени, 10/11 по цене, 15 новизна, 100+ спец.
     /// </summary>
@@ -183,64 +181,64 @@ public static class SortBuilder
 
         switch (sortId)
         {
-            case 5:
-            case 6:
-                sorts.Add(Sort(nameField, sortId == 5 ? AscOrder : DescOrder, "min"));
-                sorts.Add(BuildParentIdSort(AscOrder));
+            case ZendatraSortIds.NameAsc:
+            case ZendatraSortIds.NameDesc:
+                sorts.Add(Sort(nameField, sortId == ZendatraSortIds.NameAsc ? AscOrder : DescOrder, "min"));
+                sorts.Add(BuildProductIdSort(AscOrder));
                 break;
-            case 10:
-            case 11:
+            case ZendatraSortIds.PriceAsc:
+            case ZendatraSortIds.PriceDesc:
             {
-                var dir = sortId == 10 ? AscOrder : DescOrder;
+                var order = sortId == ZendatraSortIds.PriceAsc ? AscOrder : DescOrder;
                 if (request.RawPriceSort)
                 {
-                    sorts.Add(Sort(IndexFields.Price, dir, "min"));
+                    sorts.Add(Sort(IndexFields.Price, order, "min"));
                 }
                 else
                 {
-                    sorts.Add(Sort(IndexFields.PriceSort, dir, "min", true));
+                    sorts.Add(Sort(IndexFields.PriceSort, order, "min", true));
                     sorts.Add(BuildInStockSort());
                 }
 
-                sorts.Add(BuildParentIdSort(AscOrder));
+                sorts.Add(BuildProductIdSort(AscOrder));
                 break;
             }
 
-            case 15:
+            case ZendatraSortIds.Newest:
                 sorts.Add(Sort(IndexFields.NewestOn, DescOrder, "max", true));
-                sorts.Add(BuildParentIdSort(DescOrder));
+                sorts.Add(BuildProductIdSort(DescOrder));
                 break;
-            case 100:
+            case ZendatraSortIds.BestSellers:
                 sorts.Add(
                     useStoreStats
                         ? BuildNestedValueSort(IndexFields.NestedBestSeller, request.StoreId)
                         : BuildInStockSort());
                 sorts.Add(Sort(IndexFields.Popularity, DescOrder, "max"));
                 sorts.Add(Sort(IndexFields.NewestOn, DescOrder, "max", true));
-                sorts.Add(BuildParentIdSort(DescOrder));
+                sorts.Add(BuildProductIdSort(DescOrder));
                 break;
-            case 101:
+            case ZendatraSortIds.TopRated:
                 sorts.Add(
                     useStoreStats
                         ? BuildNestedValueSort(IndexFields.NestedRatingBayes, request.StoreId)
                         : Sort(IndexFields.RatingBayes, DescOrder, "max", true));
                 sorts.Add(Sort(IndexFields.Popularity, DescOrder, "max"));
                 sorts.Add(BuildInStockSort());
-                sorts.Add(BuildParentIdSort(AscOrder));
+                sorts.Add(BuildProductIdSort(AscOrder));
                 break;
-            case 102:
+            case ZendatraSortIds.MostRated:
                 sorts.Add(Sort(IndexFields.RatingCount, DescOrder, "max"));
                 sorts.Add(Sort(IndexFields.RatingAvg, DescOrder, "max"));
                 sorts.Add(BuildInStockSort());
-                sorts.Add(BuildParentIdSort(AscOrder));
+                sorts.Add(BuildProductIdSort(AscOrder));
                 break;
-            case 103:
-            case 104:
+            case ZendatraSortIds.BrandAsc:
+            case ZendatraSortIds.BrandDesc:
             {
-                var numericField = IndexFields.Lang(IndexFields.BrandSort, languageId);
-                sorts.Add(Sort(numericField, sortId == 103 ? AscOrder : DescOrder, "min", true));
+                var brandField = IndexFields.Lang(IndexFields.BrandSort, languageId);
+                sorts.Add(Sort(brandField, sortId == ZendatraSortIds.BrandAsc ? AscOrder : DescOrder, "min", true));
                 sorts.Add(Sort(nameField, AscOrder, "min"));
-                sorts.Add(BuildParentIdSort(AscOrder));
+                sorts.Add(BuildProductIdSort(AscOrder));
                 break;
             }
 
@@ -249,7 +247,7 @@ public static class SortBuilder
                 {
                     sorts.Add(BuildScoreSort());
                     sorts.Add(BuildInStockSort());
-                    sorts.Add(BuildParentIdSort(AscOrder));
+                    sorts.Add(BuildProductIdSort(AscOrder));
                 }
                 else
                 {
@@ -267,7 +265,7 @@ public static class SortBuilder
                         sorts.Add(Sort(IndexFields.DisplayOrder, AscOrder, "min"));
                     }
 
-                    sorts.Add(BuildParentIdSort(AscOrder));
+                    sorts.Add(BuildProductIdSort(AscOrder));
                 }
 
                 break;
