@@ -7,12 +7,12 @@ public partial class RebuildService : IRebuildService
 
     #region Fields
 
-    private static readonly TimeSpan HeartbeatInterval = TimeSpan.FromMinutes(10);
-    private static readonly TimeSpan RunningHeartbeatFreshness = TimeSpan.FromSeconds(30);
-    private static readonly TimeSpan LockIdleThreshold = TimeSpan.FromSeconds(5);
-    private static readonly TimeSpan LockMinAge = TimeSpan.FromMinutes(2);
+    private static readonly TimeSpan RebuildLockExpiration = TimeSpan.FromMinutes(10);
+    private static readonly TimeSpan RebuildLockHeartbeatInterval = TimeSpan.FromSeconds(30);
+    private static readonly TimeSpan StartConfirmationTimeout = TimeSpan.FromSeconds(5);
+    private static readonly TimeSpan RunningStateFreshness = TimeSpan.FromMinutes(2);
 
-    private static readonly SemaphoreSlim RunningLock = new(1, 1);
+    private static readonly SemaphoreSlim StartLock = new(1, 1);
 
     #endregion
 
@@ -20,17 +20,17 @@ public partial class RebuildService : IRebuildService
 
     public async Task<bool> IsRunningAsync()
     {
-        if (await LevelOneSignalsBusyAsync() == true)
+        if (await IsRebuildTaskRunningAsync() == true)
             return true;
 
         try
         {
-            var (state, heartbeat) = await ReadIdleSnapshotAsync();
-            return IsRunning(state, heartbeat);
+            var (state, lastSeenOnUtc) = await ReadStateAsync();
+            return IsFreshRunningState(state, lastSeenOnUtc);
         }
         catch (Exception ex)
         {
-            await LogErrorAsync("IsRunningAsync failed: " + ex.Message);
+            await _logger.ErrorAsync("IsRunningAsync failed: " + ex.Message);
             return false;
         }
     }

@@ -13,12 +13,12 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Sync
         /// by the snapshot, clears the markers that were set when the rebuild started and refreshes local
         /// caches. Every step is best-effort; failures are written to the debug log and the next step runs.
         /// </summary>
-        private async Task FinalizeRebuildAsync(IList<(int Id, DateTime LastAttemptUtc)> coveredQueueRows,
+        private async Task FinalizeRebuildAsync(IList<(int Id, DateTime EnqueuedOnUtc)> coveredQueueRows,
             string rebuildRequiredAtStart, string fullPassRequestedAtStart)
         {
             try
             {
-                await generationManager.DeleteOldGenerationsAsync(CancellationToken.None);
+                await _indexManager.DeleteOldGenerationsAsync(CancellationToken.None);
             }
             catch (Exception ex)
             {
@@ -29,7 +29,7 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Sync
             {
                 if (coveredQueueRows != null && coveredQueueRows.Count > 0)
                 {
-                    int drained = await DrainSyncQueueAsync(coveredQueueRows);
+                    int drained = await DrainPendingAsync(coveredQueueRows);
 
                     if (drained > 0)
                         await DebugAsync("Rebuild complete, drained " + drained.ToString(CultureInfo.InvariantCulture) + " queue entries accumulated during the run");
@@ -42,11 +42,11 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Sync
 
             try
             {
-                string rebuildRequiredNow = await settingService.GetAsync(RebuildRequiredSettingKey);
+                string rebuildRequiredNow = await _stateStore.GetAsync(IElasticStateStore.RebuildRequiredKey);
                 if (!string.IsNullOrEmpty(rebuildRequiredNow))
                 {
                     if (string.Equals(rebuildRequiredNow, rebuildRequiredAtStart, StringComparison.Ordinal))
-                        await settingService.RemoveAsync(RebuildRequiredSettingKey);
+                        await _stateStore.RemoveAsync(IElasticStateStore.RebuildRequiredKey);
                     else
                         await DebugAsync("Rebuild: UI flag was updated during rebuild; preserving new value " + rebuildRequiredNow);
                 }
@@ -60,10 +60,10 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Sync
             {
                 if (!string.IsNullOrEmpty(fullPassRequestedAtStart))
                 {
-                    string fullPassRequestedNow = await settingService.GetAsync(FullPassRequestedSettingKey);
+                    string fullPassRequestedNow = await _stateStore.GetAsync(ElasticDefaults.StateFullPassRequested);
                     if (string.Equals(fullPassRequestedNow, fullPassRequestedAtStart, StringComparison.Ordinal))
                     {
-                        await settingService.RemoveAsync(FullPassRequestedSettingKey);
+                        await _stateStore.RemoveAsync(ElasticDefaults.StateFullPassRequested);
                         await DebugAsync("Rebuild: full-pass deferral cleared after OpenSearch was already closed: " + fullPassRequestedAtStart);
                     }
                     else if (!string.IsNullOrEmpty(fullPassRequestedNow))
@@ -79,9 +79,9 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Sync
 
             try
             {
-                generationManager.Invalidate();
+                _indexManager.Invalidate();
 
-                syncWorker.Kick();
+                _syncKicker.Kick();
             }
             catch (Exception ex)
             {
@@ -95,10 +95,10 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Sync
         /// </summary>
         private async Task DebugAsync(string message)
         {
-            if (!settings.showDebugInfo)
+            if (!_settings.showDebugInfo)
                 return;
 
-            await logWriter.LogMessageAsync(message);
+            await _zendatraLogger.LogMessageAsync(message);
         }
     }
 }

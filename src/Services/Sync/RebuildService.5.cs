@@ -9,21 +9,21 @@ public partial class RebuildService : IRebuildService
 {
     #region Methods
 
-    public async Task<int> DrainPendingAsync(IList<(int eid, DateTime stamp)> coveredRows)
+    public async Task<int> DrainPendingAsync(IList<(int Id, DateTime EnqueuedOnUtc)> coveredRows)
     {
-        var pending = 0;
+        var pending = (int)QueueItemStatus.Pending;
         var deleted = 0;
 
-        foreach (var chunk in coveredRows.OrderBy(row => row.stamp).ThenBy(row => row.eid).Chunk(500))
+        foreach (var chunk in coveredRows.OrderBy(row => row.EnqueuedOnUtc).ThenBy(row => row.Id).Chunk(500))
         {
-            var ids = chunk.Select(row => row.eid).ToArray();
-            var fingerprint = await _elasticQueueItemRepository.Table
+            var ids = chunk.Select(row => row.Id).ToArray();
+            var current = await _queueItemRepository.Table
                 .Where(x => ids.Contains(x.Id) && x.Status == pending)
                 .Select(x => new { Id = x.Id, EnqueuedOnUtc = x.EnqueuedOnUtc })
                 .ToListAsync();
 
-            var stampsAtStart = chunk.ToDictionary(row => row.eid, row => row.stamp);
-            var unchanged = fingerprint
+            var stampsAtStart = chunk.ToDictionary(row => row.Id, row => row.EnqueuedOnUtc);
+            var unchanged = current
                 .Where(item => stampsAtStart.TryGetValue(item.Id, out var startStamp) && item.EnqueuedOnUtc == startStamp)
                 .ToList();
 
@@ -34,7 +34,7 @@ public partial class RebuildService : IRebuildService
             var minStamp = unchanged.Min(item => item.EnqueuedOnUtc);
             var maxStamp = unchanged.Max(item => item.EnqueuedOnUtc);
 
-            deleted += await _elasticQueueItemRepository.DeleteAsync(x => unchangedIds.Contains(x.Id)
+            deleted += await _queueItemRepository.DeleteAsync(x => unchangedIds.Contains(x.Id)
                                                      && x.Status == pending
                                                      && x.EnqueuedOnUtc >= minStamp
                                                      && x.EnqueuedOnUtc <= maxStamp);

@@ -31,20 +31,20 @@ public partial class RebuildService : IRebuildService
     }
 
     /// <inheritdoc />
-    public async Task<(RebuildState state, DateTime? queuedAt)> GetStatusAsync()
+    public async Task<(RebuildState state, DateTime? lastSeenOnUtc)> ReadStateAsync()
     {
-        var raw = await _stateStore.GetAsync(RebuildStateKey);
-        var st = ParseState(raw, out var queued);
-        return (st, queued);
+        var raw = await _stateStore.GetAsync(ElasticDefaults.StateRebuild);
+        var state = DeserializeState(raw, out var lastSeenOnUtc);
+        return (state, lastSeenOnUtc);
     }
 
     /// <inheritdoc />
-    public async Task<bool?> EngineJobRunningAsync()
+    public async Task<bool?> IsRebuildTaskRunningAsync()
     {
         try { return await _locker.IsTaskRunningAsync(ElasticDefaults.RebuildLockKey); }
         catch (Exception ex)
         {
-            await LogAsync($"[ElasticSearch] EngineJobRunningAsync failed: {ex.Message}");
+            await DebugAsync($"[ElasticSearch] EngineJobRunningAsync failed: {ex.Message}");
             return null;
         }
     }
@@ -56,19 +56,18 @@ public partial class RebuildService : IRebuildService
 
         try
         {
-            var engineIndex = await index.GetIndexAsync();
+            var engineIndex = await _docStateGuard.GetIndexAsync();
             if (string.Equals(engineIndex, indexName, StringComparison.Ordinal))
             {
                 var nowUtc = DateTime.UtcNow;
                 var query = productIds.Distinct();
-                var hashMap = hashes;
 
                 var rows = query
-                    .Where(hashMap.ContainsKey)
+                    .Where(hashes.ContainsKey)
                     .Select(productId => new ElasticDocState
                     {
                         ProductId = productId,
-                        DocHash = hashMap[productId],
+                        DocHash = hashes[productId],
                         IndexedOnUtc = nowUtc
                     })
                     .ToList();
@@ -76,18 +75,18 @@ public partial class RebuildService : IRebuildService
                 if (rows.Count > 0)
                 {
                     var ids = rows.Select(row => row.ProductId).ToList();
-                    await repository.DeleteAsync(x => ids.Contains(x.ProductId));
-                    await repository.InsertAsync(rows, false);
+                    await _docStateRepository.DeleteAsync(x => ids.Contains(x.ProductId));
+                    await _docStateRepository.InsertAsync(rows, false);
                 }
             }
             else
             {
-                await LogAsync($"[ElasticSearch] RebuildService reconcile skipped: engine index is '{engineIndex ?? "(none)"}', target is '{indexName}'.");
+                await DebugAsync($"[ElasticSearch] RebuildService reconcile skipped: engine index is '{engineIndex ?? "(none)"}', target is '{indexName}'.");
             }
         }
         catch (Exception ex)
         {
-            await LogAsync($"[ElasticSearch] RebuildService reconcile failed: {ex.Message}");
+            await DebugAsync($"[ElasticSearch] RebuildService reconcile failed: {ex.Message}");
         }
     }
 }

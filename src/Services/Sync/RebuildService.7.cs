@@ -10,7 +10,7 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Sync;
 
 public partial class RebuildService : IRebuildService
 {
-    public async Task<IList<(int EntityId, DateTime ExpectedEnqueuedOnUtc)>> GetQueueSnapshotAsync()
+    public async Task<IList<(int Id, DateTime EnqueuedOnUtc)>> GetQueueSnapshotAsync()
     {
         try
         {
@@ -18,7 +18,7 @@ public partial class RebuildService : IRebuildService
             var pending = (int)QueueItemStatus.Pending;
 
             // Critical selection: only rows pending, take a cap to protect DB/memory
-            var rows = await _queueRepository.Table
+            var rows = await _queueItemRepository.Table
                 .Where(x => x.Status == pending)
                 .Select(x => new { x.Id, x.EnqueuedOnUtc })
                 .Take(take + 1)
@@ -26,7 +26,7 @@ public partial class RebuildService : IRebuildService
 
             if (rows.Count > take)
             {
-                await LogWarningAsync($"Rebuild: queue snapshot capped at {take} rows. " +
+                await DebugAsync($"Rebuild: queue snapshot capped at {take} rows. " +
                                       $"Switch to 'apply-as-we-stream' for unbounded queues.");
                 return null;
             }
@@ -35,7 +35,7 @@ public partial class RebuildService : IRebuildService
         }
         catch (Exception ex)
         {
-            await LogWarningAsync($"Rebuild: failed to snapshot queue — {ex.Message}");
+            await DebugAsync($"Rebuild: failed to snapshot queue — {ex.Message}");
             return null;
         }
     }
@@ -44,11 +44,11 @@ public partial class RebuildService : IRebuildService
     {
         try
         {
-            await RebuildStateStore.SetAsync(RebuildStateKey, SerializeState(state));
+            await _stateStore.SetAsync(ElasticDefaults.StateRebuild, SerializeState(state));
         }
         catch (Exception ex)
         {
-            await LogWarningAsync($"Rebuild: failed to save rebuild state — {ex.Message}");
+            await DebugAsync($"Rebuild: failed to save rebuild state — {ex.Message}");
         }
     }
 
@@ -57,7 +57,7 @@ public partial class RebuildService : IRebuildService
     {
         try
         {
-            // exclusive rebuild lock key (any name you like)
+            // the rebuild runs under the rebuild lock, renewed by a heartbeat
             await using var scope = serviceScopeFactory.CreateAsyncScope();
             var locker = scope.ServiceProvider.GetRequiredService<ILocker>();
             var rebuildService = scope.ServiceProvider.GetRequiredService<IRebuildService>();
@@ -72,7 +72,7 @@ public partial class RebuildService : IRebuildService
         {
             // don’t leave callers waiting if something blows up before we mark running
             startedSignal.TrySetResult(false);
-            await WindDownAsync(serviceScopeFactory, ex);
+            await LogExceptionAsync(serviceScopeFactory, ex);
         }
     }
 }

@@ -1,59 +1,13 @@
 using MelveVo.Plugin.Search.Elastic.Domain;
 using MelveVo.Plugin.Search.Elastic.Indexing;
-using MelveVo.Plugin.Search.Elastic.Services.Index;
-using Microsoft.Extensions.DependencyInjection;
-using Nop.Data;
 
 namespace MelveVo.Plugin.Search.Elastic.Services.Sync;
 
 /// <summary>
-/// The rebuild itself, and the names the pieces use for the core fields.
+/// The rebuild itself, and the clean-up of a Running state whose task no longer runs.
 /// </summary>
 public partial class RebuildService
 {
-    #region Names used by the pieces
-
-    private const string RebuildStateKey = ElasticDefaults.StateRebuild;
-    private const string RebuildRequiredSettingKey = IElasticStateStore.RebuildRequiredKey;
-    private const string FullPassRequestedSettingKey = ElasticDefaults.StateFullPassRequested;
-
-    private static SemaphoreSlim bvz => RunningLock;
-    private static TimeSpan bvx => LockIdleThreshold;
-    private static TimeSpan bvy => LockMinAge;
-    private static TimeSpan bvv => HeartbeatInterval;
-    private static TimeSpan RebuildLockExpiration => HeartbeatInterval;
-    private static TimeSpan RebuildLockHeartbeatInterval => RunningHeartbeatFreshness;
-
-    private IElasticStateStore RebuildStateStore => _stateStore;
-    private IElasticStateStore settingService => _stateStore;
-    private ElasticSearchSettings settings => _settings;
-    private Logger.ZENDATRALogger logWriter => _zendatraLogger;
-    private IIndexManager generationManager => _indexManager;
-    private IDocStateGuard index => _docStateGuard;
-    private ISyncKicker syncWorker => _syncKicker;
-    private IRepository<ElasticDocState> repository => _docStateRepository;
-    private IRepository<ElasticQueueItem> _queueRepository => _queueItemRepository;
-    private IRepository<ElasticQueueItem> _elasticQueueItemRepository => _queueItemRepository;
-
-    private Task ElasticLog(string message) => DebugAsync(message);
-    private Task LogAsync(string message) => DebugAsync(message);
-    private Task LogWarningAsync(string message) => DebugAsync(message);
-    private Task LogErrorAsync(string message) => _logger.ErrorAsync(message);
-    private Task WriteStateAsync(RebuildState state) => SetStateAsync(state);
-    private Task<(RebuildState state, DateTime? lastSeenOnUtc)> ReadStateAsync() => GetStatusAsync();
-    private Task<(RebuildState state, DateTime? lastSeenOnUtc)> ReadIdleSnapshotAsync() => GetStatusAsync();
-    private Task<bool?> IsRebuildTaskRunningAsync() => EngineJobRunningAsync();
-    private Task<bool?> LevelOneSignalsBusyAsync() => EngineJobRunningAsync();
-    private static bool IsRunning(RebuildState state, DateTime? lastSeenOnUtc) => IsFreshRunningState(state, lastSeenOnUtc);
-    private static RebuildState ParseState(string raw, out DateTime? lastSeenOnUtc) => DeserializeState(raw, out lastSeenOnUtc);
-    private Task<int> DrainSyncQueueAsync(IList<(int, DateTime)> coveredRows) => DrainPendingAsync(coveredRows);
-    private static Task WindDownAsync(IServiceScopeFactory serviceScopeFactory, Exception exception) => LogExceptionAsync(serviceScopeFactory, exception);
-
-    private static Task BeginRebuildTask(IServiceScopeFactory serviceScopeFactory, string reason, TaskCompletionSource<bool> startedSignal)
-        => RunExclusiveRebuildAsync(startedSignal, reason, serviceScopeFactory);
-
-    #endregion
-
     #region Methods
 
     /// <summary>
@@ -65,7 +19,7 @@ public partial class RebuildService
         state.Status = status;
         state.FinishedOnUtc = DateTime.UtcNow;
         state.Message = "The rebuild stopped without finishing: " + status;
-        await WriteStateAsync(state);
+        await SetStateAsync(state);
         return state;
     }
 
@@ -79,8 +33,8 @@ public partial class RebuildService
         string indexName = null;
         try
         {
-            var rebuildRequiredAtStart = await _stateStore.GetAsync(RebuildRequiredSettingKey);
-            var fullPassRequestedAtStart = await _stateStore.GetAsync(FullPassRequestedSettingKey);
+            var rebuildRequiredAtStart = await _stateStore.GetAsync(IElasticStateStore.RebuildRequiredKey);
+            var fullPassRequestedAtStart = await _stateStore.GetAsync(ElasticDefaults.StateFullPassRequested);
             var snapshot = await GetQueueSnapshotAsync();
 
             var created = await _indexManager.CreateIndexAsync(true, cancellationToken);
@@ -90,7 +44,7 @@ public partial class RebuildService
             indexName = state.IndexName = created.IndexName;
             state.Total = await _documentBuilder.CountEligibleProductsAsync(cancellationToken);
             state.Message = "Loading " + indexName;
-            await WriteStateAsync(state);
+            await SetStateAsync(state);
             startedSignal.TrySetResult(true);
 
             var meta = await _indexManager.GetIndexMetaAsync(indexName, cancellationToken);
@@ -114,7 +68,7 @@ public partial class RebuildService
 
                 state.Processed += bulk.Indexed.Count;
                 state.Failed += bulk.Failed.Count;
-                await WriteStateAsync(state);
+                await SetStateAsync(state);
             }
 
             if (!await _indexManager.FinishBulkLoadAsync(indexName, cancellationToken))
@@ -130,7 +84,7 @@ public partial class RebuildService
             state.Status = RebuildStatus.Succeeded;
             state.FinishedOnUtc = DateTime.UtcNow;
             state.Message = $"Rebuild completed | index={indexName}";
-            await WriteStateAsync(state);
+            await SetStateAsync(state);
 
             await FinalizeRebuildAsync(snapshot, rebuildRequiredAtStart, fullPassRequestedAtStart);
         }
@@ -139,7 +93,7 @@ public partial class RebuildService
             state.Status = cancellationToken.IsCancellationRequested ? RebuildStatus.Cancelled : RebuildStatus.Failed;
             state.FinishedOnUtc = DateTime.UtcNow;
             state.Message = state.Status == RebuildStatus.Cancelled ? "Rebuild cancelled by user." : "Rebuild failed: " + exception.Message;
-            await WriteStateAsync(state);
+            await SetStateAsync(state);
 
             if (!string.IsNullOrEmpty(indexName))
                 await _indexManager.DeleteIndexAsync(indexName);

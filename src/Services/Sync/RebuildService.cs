@@ -148,9 +148,9 @@ public partial class RebuildService : IRebuildService
 
     private static RebuildState DeserializeState(
         string raw,
-        out DateTime? rebuildRequiredOnUtc)
+        out DateTime? lastSeenOnUtc)
     {
-        rebuildRequiredOnUtc = null;
+        lastSeenOnUtc = null;
         var state = new RebuildState { Status = RebuildStatus.Idle };
 
         if (string.IsNullOrWhiteSpace(raw))
@@ -178,7 +178,7 @@ public partial class RebuildService : IRebuildService
             state.StartedOnUtc = GetDateTime(element, "StartedOnUtc");
             state.FinishedOnUtc = GetDateTime(element, "FinishedOnUtc");
             state.Message = GetString(element, "Message");
-            rebuildRequiredOnUtc = GetDateTime(element, "UpdatedOnUtc");
+            lastSeenOnUtc = GetDateTime(element, "UpdatedOnUtc");
             return state;
         }
         catch (Exception)
@@ -220,7 +220,7 @@ public partial class RebuildService : IRebuildService
             return false;
 
         var age = DateTime.UtcNow - reference.Value;
-        return age <= bvy && age >= -bvy;
+        return age <= RunningStateFreshness && age >= -RunningStateFreshness;
     }
 
     // ------------------------
@@ -239,25 +239,25 @@ public partial class RebuildService : IRebuildService
     /// </summary>
     public async Task<bool> StartAsync(string reason)
     {
-        await bvz.WaitAsync();
+        await StartLock.WaitAsync();
         try
         {
             if (await IsRunningAsync())
             {
-                await ElasticLog("Перестроение уже выполняется - повторный запуск пропущен");
+                await DebugAsync("Перестроение уже выполняется - повторный запуск пропущен");
                 return false;
             }
 
             reason = NormalizeReason(reason);
             // Сначала переводим состояние в running.
-            await WriteStateAsync(new RebuildState
+            await SetStateAsync(new RebuildState
             {
                 Status = RebuildStatus.Running,
                 Reason = reason,
                 StartedOnUtc = DateTime.UtcNow,
                 Message = "Старт задачи перестроения"
             });
-            await ElasticLog("Перестроение запущено. Причина: " + reason);
+            await DebugAsync("Перестроение запущено. Причина: " + reason);
 
             var serviceScopeFactory = _serviceScopeFactory;
             var startedSignal = new TaskCompletionSource<bool>(
@@ -266,32 +266,32 @@ public partial class RebuildService : IRebuildService
             if (ExecutionContext.IsFlowSuppressed())
             {
                 _ = Task.Run(async () =>
-                    await BeginRebuildTask(
-                        serviceScopeFactory,
+                    await RunExclusiveRebuildAsync(
+                        startedSignal,
                         reason,
-                        startedSignal));
+                        serviceScopeFactory));
             }
             else
             {
                 using (ExecutionContext.SuppressFlow())
                 {
                     _ = Task.Run(async () =>
-                        await BeginRebuildTask(
-                            serviceScopeFactory,
+                        await RunExclusiveRebuildAsync(
+                            startedSignal,
                             reason,
-                            startedSignal));
+                            serviceScopeFactory));
                 }
             }
 
             var notStarted = await Task.WhenAny(
                 startedSignal.Task,
-                Task.Delay(bvx)) != startedSignal.Task;
+                Task.Delay(StartConfirmationTimeout)) != startedSignal.Task;
             if (!notStarted)
                 notStarted = !await startedSignal.Task;
 
             if (notStarted)
             {
-                await ElasticLog(
+                await DebugAsync(
                     "Фоновый запуск перестроения не подтвержден - повторите позже");
                 return false;
             }
@@ -306,7 +306,7 @@ public partial class RebuildService : IRebuildService
         }
         finally
         {
-            bvz.Release();
+            StartLock.Release();
         }
     }
 
@@ -334,7 +334,7 @@ public partial class RebuildService : IRebuildService
         }
         catch (Exception ex)
         {
-            await ElasticLog("Ошибка чтения состояния перестроения: " + ex.Message);
+            await DebugAsync("Ошибка чтения состояния перестроения: " + ex.Message);
             return new RebuildState { Status = RebuildStatus.Idle };
         }
     }
@@ -348,8 +348,8 @@ public partial class RebuildService : IRebuildService
         {
             if (await _locker.IsTaskRunningAsync(ElasticDefaults.RebuildLockKey))
             {
-                await _locker.CancelTaskAsync(ElasticDefaults.RebuildLockKey, bvv);
-                await ElasticLog("Запрошена отмена перестроения");
+                await _locker.CancelTaskAsync(ElasticDefaults.RebuildLockKey, RebuildLockExpiration);
+                await DebugAsync("Запрошена отмена перестроения");
                 return;
             }
 
@@ -359,9 +359,9 @@ public partial class RebuildService : IRebuildService
 
             if (IsFreshRunningState(state, lastSeenOnUtc))
             {
-                await ElasticLog(
+                await DebugAsync(
                     "Перестроение выполняется на другом узле - отмена невозможна. Состояние будет сброшено через "
-                    + bvy.TotalMinutes.ToString("0", CultureInfo.InvariantCulture)
+                    + RunningStateFreshness.TotalMinutes.ToString("0", CultureInfo.InvariantCulture)
                     + " мин. без обновлений");
                 return;
             }
