@@ -136,7 +136,7 @@ public class QueueWriter : IQueueWriter
             if (!candidates.Any()) return;
 
             // skip while a generation task is already running
-            if (await _locker.IsTaskRunningAsync(GenerationTaskSchedule.SystemName))
+            if (await _locker.IsTaskRunningAsync(ElasticDefaults.RebuildLockKey))
                 return;
 
             var kind = (int)QueueItemKind.Product;
