@@ -41,7 +41,7 @@ public class DocStateGuard : IDocStateGuard
         // diverge again on the next run).
         using (CreateIsolatedScope())
         {
-            var storedIndex = Normalize(await _stateStore.GetAsync(ElasticStateKeys.ServingIndexKey));
+            var storedIndex = Normalize(await _stateStore.GetAsync(ElasticDefaults.StateDocStateIndex));
 
             // Stored index is current -> incremental mode, nothing to do.
             if (string.Equals(storedIndex, servingIndex, System.StringComparison.Ordinal))
@@ -111,7 +111,7 @@ public class DocStateGuard : IDocStateGuard
 
     public async Task<string> GetIndexAsync()
     {
-        return Normalize(await _stateStore.GetAsync(ElasticStateKeys.ServingIndexKey));
+        return Normalize(await _stateStore.GetAsync(ElasticDefaults.StateDocStateIndex));
     }
 
     /// <summary>
@@ -125,9 +125,9 @@ public class DocStateGuard : IDocStateGuard
     private async Task StoreIndexAsync(string indexName)
     {
         if (indexName == null)
-            await _stateStore.RemoveAsync(ElasticStateKeys.ServingIndexKey);
+            await _stateStore.RemoveAsync(ElasticDefaults.StateDocStateIndex);
         else
-            await _stateStore.SetAsync(ElasticStateKeys.ServingIndexKey, indexName);
+            await _stateStore.SetAsync(ElasticDefaults.StateDocStateIndex, indexName);
     }
 
     private Task LogAsync(string message)
