@@ -191,7 +191,7 @@ public class ReconcileServiceTests : IClassFixture<SyncTestHost>
         var (interval, lastRunUtc) = FullReconcileState.Parse(await _host.Get<IElasticStateStore>().GetAsync(ReconcileService.FullPassStateKey));
         Assert.Equal(TimeSpan.FromHours(6), FullReconcileState.ToInterval(interval));
         Assert.InRange(lastRunUtc.Value, DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow);
-        Assert.False(await _host.Get<Nop.Core.Caching.ILocker>().IsTaskRunningAsync(ReconcileService.KeyRun));
+        Assert.False(await _host.Get<Nop.Core.Caching.ILocker>().IsTaskRunningAsync(ElasticDefaults.ReconcileLockKey));
     }
 }
 

@@ -411,7 +411,7 @@ public class ProcessIndexQueueTask : IScheduleTask
                 return;
 
             var started = await _backgroundJobRunner.TryStartAsync(
-                ReconcileService.KeyRun,
+                ElasticDefaults.ReconcileLockKey,
                 "Reconcile full-index pass",
                 (services, cancellationToken) => services.GetRequiredService<IReconcileService>().RunFullPassAsync(cancellationToken));
 

@@ -18,9 +18,6 @@ public class ReconcileService : IReconcileService
 {
     #region Constants
 
-    /// <summary>The lock a full pass holds while it runs.</summary>
-    public const string KeyRun = ElasticDefaults.ReconcileLockKey;
-
     /// <summary>The full-pass state that <see cref="FullReconcileState"/> reads: interval level|last run.</summary>
     public const string FullPassStateKey = "sync.reconcile.full";
 
@@ -190,12 +187,12 @@ public class ReconcileService : IReconcileService
     }
 
     /// <summary>
-    /// Runs the full comparison under <see cref="KeyRun"/> and records when the next one is due: after the
+    /// Runs the full comparison under <see cref="ElasticDefaults.ReconcileLockKey"/> and records when the next one is due: after the
     /// regular interval, or after a growing delay once it failed.
     /// </summary>
     public async Task RunFullPassAsync(CancellationToken cancellationToken)
     {
-        await _locker.RunWithHeartbeatAsync(KeyRun, LockExpiration, LockHeartbeat, async token =>
+        await _locker.RunWithHeartbeatAsync(ElasticDefaults.ReconcileLockKey, LockExpiration, LockHeartbeat, async token =>
         {
             using var linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, token);
             try
