@@ -22,8 +22,8 @@ public class StatsService : IStatsService
     #region Fields
 
     private const int BatchSize = 1000;
-    private const int StateChunk = 500;
-    private const int MaxRebuildIds = 50000;
+    private const int UpdateBatchSize = 500;
+    private const int MaxPendingPushIds = 50000;
     private const string PushPendingKey = "stats.push.pending";
     private const int StateCacheMinutes = 5;
     private static readonly TimeSpan RefreshLockTimeout = TimeSpan.FromMinutes(30);
@@ -170,7 +170,7 @@ public class StatsService : IStatsService
         aggregate[key] = (current.Score + score, current.Units + units);
     }
 
-    private async Task<bool> IsTaskActiveAsync()
+    private async Task<bool> IsRebuildActiveAsync()
     {
         if (await _locker.IsTaskRunningAsync(ElasticDefaults.RebuildLockKey))
             return true;
@@ -208,7 +208,7 @@ public class StatsService : IStatsService
     /// <summary>
     /// Stores the product IDs whose push is still pending, or clears the list when there are none.
     /// </summary>
-    private async Task EnqueueRebuildPendingAsync(ICollection<int> productIds)
+    private async Task SavePendingPushIdsAsync(ICollection<int> productIds)
     {
         if (productIds == null || productIds.Count == 0)
         {
@@ -216,7 +216,7 @@ public class StatsService : IStatsService
             return;
         }
 
-        var ids = string.Join(',', productIds.OrderBy(id => id).Take(MaxRebuildIds).Select(id => id.ToString(CultureInfo.InvariantCulture)));
+        var ids = string.Join(',', productIds.OrderBy(id => id).Take(MaxPendingPushIds).Select(id => id.ToString(CultureInfo.InvariantCulture)));
 
         await _stateStore.SetAsync(PushPendingKey, ids);
     }
@@ -484,7 +484,7 @@ public class StatsService : IStatsService
             await _statsRepository.DeleteAsync(chunk, false);
         }
 
-        foreach (var chunk in toUpdate.Chunk(StateChunk))
+        foreach (var chunk in toUpdate.Chunk(UpdateBatchSize))
         {
             await _statsRepository.UpdateAsync(chunk, false);
         }
@@ -557,11 +557,11 @@ public class StatsService : IStatsService
             return;
         }
 
-        var deferred = await IsTaskActiveAsync() || !await _indexManager.IsServingAsync();
+        var deferred = await IsRebuildActiveAsync() || !await _indexManager.IsServingAsync();
 
         if (deferred)
         {
-            await EnqueueRebuildPendingAsync(pendingIds);
+            await SavePendingPushIdsAsync(pendingIds);
 
             await DebugLogAsync(string.Format(_zendatraLogger.Text("Index.StatsService.Core.PushDeferred"), pendingIds.Count)
                 + (fullPush ? _zendatraLogger.Text("Index.StatsService.Core.PushDeferredFull") : _zendatraLogger.Text("Index.StatsService.Core.PushDeferredDelta")));
@@ -618,7 +618,7 @@ public class StatsService : IStatsService
         if (fullPush && result.Aborted)
             retryIds.IntersectWith(pendingIds);
 
-        await EnqueueRebuildPendingAsync(retryIds);
+        await SavePendingPushIdsAsync(retryIds);
 
         if (fullPush && !result.Aborted)
             await _stateStore.RemoveAsync(MelveVo.Plugin.Search.Elastic.Core.Constants.StateKeyStatsFullPushPending);
