@@ -56,8 +56,8 @@ public partial class RebuildService : IRebuildService
 
         try
         {
-            var engineIndex = await _docStateGuard.GetIndexAsync();
-            if (string.Equals(engineIndex, indexName, StringComparison.Ordinal))
+            var docStateIndex = await _docStateGuard.GetIndexAsync();
+            if (string.Equals(docStateIndex, indexName, StringComparison.Ordinal))
             {
                 var nowUtc = DateTime.UtcNow;
                 var query = productIds.Distinct();
@@ -81,7 +81,7 @@ public partial class RebuildService : IRebuildService
             }
             else
             {
-                await DebugAsync($"[ElasticSearch] RebuildService reconcile skipped: engine index is '{engineIndex ?? "(none)"}', target is '{indexName}'.");
+                await DebugAsync($"[ElasticSearch] RebuildService reconcile skipped: engine index is '{docStateIndex ?? "(none)"}', target is '{indexName}'.");
             }
         }
         catch (Exception ex)
