@@ -27,7 +27,7 @@ public partial class RebuildService : IRebuildService
             if (rows.Count > take)
             {
                 await DebugAsync($"Rebuild: queue snapshot capped at {take} rows. " +
-                                      $"Switch to 'apply-as-we-stream' for unbounded queues.");
+                                 $"Switch to 'apply-as-we-stream' for unbounded queues.");
                 return null;
             }
 
