@@ -200,7 +200,7 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Sync
 
                     QueueRunResult runResult = null;
                     var gotKickLock = await locker.PerformActionWithLockAsync(
-                        QueueConstants.LockResource,
+                        ElasticDefaults.QueueLockKey,
                         KickLockTtl,
                         async () => runResult = await queueProcessor.ProcessAsync());
 
