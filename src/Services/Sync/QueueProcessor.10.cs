@@ -7,13 +7,13 @@ public partial class QueueProcessor : IQueueProcessor
 {
     private async Task<string?> CheckPreconditionsAsync()
     {
-        if (!_elasticSettings.Enabled)
+        if (!_elasticSearchSettings.Enabled)
             return "Admin.MelveVo.Search.Elastic.Sync.Disabled";
 
-        if (!_elasticOptions.IsConfigured)
+        if (!_engineClient.IsConfigured)
             return "Admin.MelveVo.Search.Elastic.Sync.NotConfigured";
 
-        if (await _syncState.IsRunningAsync())
+        if (await _rebuildService.IsRunningAsync())
             return "Admin.MelveVo.Search.Elastic.Sync.FullReindexRunning";
 
         if (!await _indexManager.IsServingAsync())
@@ -24,14 +24,14 @@ public partial class QueueProcessor : IQueueProcessor
 
     private async Task TouchClaimAsync(SyncContext context)
     {
-        var token = context.Token;
+        var token = context.ClaimToken;
         var claimedOnUtc = DateTime.UtcNow;
 
         try
         {
-            foreach (var chunk in context.QueueIds.Chunk(500))
+            foreach (var chunk in context.ClaimedQueueItemIds.Chunk(500))
             {
-                await GetTable(_queueRepository)
+                await GetFreshTable(_queueItemRepository)
                     .Where(x => chunk.Contains(x.Id) && x.ClaimToken == token)
                     .Set(x => x.ClaimedOnUtc, (DateTime?)claimedOnUtc)
                     .UpdateAsync();

@@ -1,5 +1,5 @@
 using MelveVo.Plugin.Search.Elastic.Data;
-using EntityKind = MelveVo.Plugin.Search.Elastic.Domain.QueueItemKind;
+using MelveVo.Plugin.Search.Elastic.Domain;
 using Nop.Core.Domain.Catalog;
 using Nop.Data;
 
@@ -13,7 +13,7 @@ public partial class QueueProcessor : IQueueProcessor
     /// <summary>
     /// Fetches names by entity IDs and entity type.
     /// </summary>
-    private async Task<Dictionary<int, string>> FetchNamesByIdsAndKinds(IList<int> entityIds, EntityKind kind)
+    private async Task<Dictionary<int, string>> FetchNamesByIdsAndKinds(IList<int> entityIds, QueueItemKind kind)
     {
         var result = new Dictionary<int, string>();
 
@@ -21,45 +21,45 @@ public partial class QueueProcessor : IQueueProcessor
         {
             switch (kind)
             {
-                case EntityKind.Category:
-                    var categories = await _categoryRepository.Table.Where(c => chunk.Contains(c.Id))
-                        .Select(c => new { c.Id, c.Name, c.ParentCategoryId, c.Published, c.Deleted }).ToListAsync();
+                case QueueItemKind.Category:
+                    var categories = await _categoryRepository.Table.Where(category => chunk.Contains(category.Id))
+                        .Select(category => new { category.Id, category.Name, category.ParentCategoryId, category.Published, category.Deleted }).ToListAsync();
                     
-                    foreach (var c in categories)
-                        result[c.Id] = c.Deleted ? null! : JoinNameParts(new[] { c.Name,
-                            FormatId(c.ParentCategoryId),
-                            FormatFlag(c.Published), FormatFlag(c.Deleted) });
+                    foreach (var category in categories)
+                        result[category.Id] = category.Deleted ? null! : LengthPrefixed(new[] { category.Name,
+                            ToInvariant(category.ParentCategoryId),
+                            FormatFlag(category.Published), FormatFlag(category.Deleted) });
                     break;
 
-                case EntityKind.Manufacturer:
-                    var manufacturers = await _manufacturerRepository.Table.Where(m => chunk.Contains(m.Id))
-                        .Select(m => new { m.Id, m.Name, m.Published, m.Deleted }).ToListAsync();
+                case QueueItemKind.Manufacturer:
+                    var manufacturers = await _manufacturerRepository.Table.Where(manufacturer => chunk.Contains(manufacturer.Id))
+                        .Select(manufacturer => new { manufacturer.Id, manufacturer.Name, manufacturer.Published, manufacturer.Deleted }).ToListAsync();
                     
-                    foreach (var m in manufacturers)
-                        result[m.Id] = m.Deleted ? null! : JoinNameParts(new[] { m.Name, 
-                            FormatFlag(m.Published), FormatFlag(m.Deleted) });
+                    foreach (var manufacturer in manufacturers)
+                        result[manufacturer.Id] = manufacturer.Deleted ? null! : LengthPrefixed(new[] { manufacturer.Name, 
+                            FormatFlag(manufacturer.Published), FormatFlag(manufacturer.Deleted) });
                     break;
 
-                case EntityKind.ProductTag:
-                    var tags = await _productTagRepository.Table.Where(t => chunk.Contains(t.Id)).Select(t => new { t.Id, t.Name })
+                case QueueItemKind.ProductTag:
+                    var tags = await _productTagRepository.Table.Where(tag => chunk.Contains(tag.Id)).Select(tag => new { tag.Id, tag.Name })
                         .ToListAsync();
                     
-                    foreach (var t in tags)
-                        result[t.Id] = JoinNameParts(new[] { t.Name });
+                    foreach (var tag in tags)
+                        result[tag.Id] = LengthPrefixed(new[] { tag.Name });
                     break;
 
-                case EntityKind.SpecificationAttribute:
-                    var attributes = await _specificationAttributeRepository.Table.Where(a => chunk.Contains(a.Id))
-                        .Select(a => new { a.Id, a.Name }).ToListAsync();
-                    foreach (var a in attributes)
-                        result[a.Id] = JoinNameParts(new[] { a.Name });
+                case QueueItemKind.SpecificationAttribute:
+                    var attributes = await _specificationAttributeRepository.Table.Where(attribute => chunk.Contains(attribute.Id))
+                        .Select(attribute => new { attribute.Id, attribute.Name }).ToListAsync();
+                    foreach (var attribute in attributes)
+                        result[attribute.Id] = LengthPrefixed(new[] { attribute.Name });
                     break;
 
-                case EntityKind.SpecificationAttributeOption:
-                    var options = await _specificationAttributeOptionRepository.Table.Where(o => chunk.Contains(o.Id))
-                        .Select(o => new { o.Id, o.Name, o.SpecificationAttributeId }).ToListAsync();
-                    foreach (var o in options)
-                        result[o.Id] = JoinNameParts(new[] { o.Name, FormatId(o.SpecificationAttributeId) });
+                case QueueItemKind.SpecificationAttributeOption:
+                    var options = await _specificationAttributeOptionRepository.Table.Where(option => chunk.Contains(option.Id))
+                        .Select(option => new { option.Id, option.Name, option.SpecificationAttributeId }).ToListAsync();
+                    foreach (var option in options)
+                        result[option.Id] = LengthPrefixed(new[] { option.Name, ToInvariant(option.SpecificationAttributeId) });
                     break;
             }
         }

@@ -7,9 +7,9 @@ public partial class QueueProcessor : IQueueProcessor
 {
     private async Task LogDebugInfoAsync(string message)
     {
-        if (settings.showDebugInfo)
+        if (_elasticSearchSettings.showDebugInfo)
         {
-            await debugLogger.LogMessageAsync("Elastic_Debug: " + message);
+            await _zendatraLogger.LogMessageAsync("Elastic_Debug: " + message);
         }
     }
 
@@ -21,7 +21,7 @@ public partial class QueueProcessor : IQueueProcessor
 
             if (ShouldLogAsError(kind))
             {
-                await logger.ErrorAsync($"{PluginLog.SystemName} {message}", exception);
+                await _logger.ErrorAsync($"{PluginLog.SystemName} {message}", exception);
             }
         }
         catch
@@ -36,7 +36,7 @@ public partial class QueueProcessor : IQueueProcessor
 
         foreach (var chunk in entityIds.Chunk(500))
         {
-            var chunkProperties = await localizedPropertyRepository.Table
+            var chunkProperties = await _localizedPropertyRepository.Table
                 .Where(property => property.LocaleKeyGroup == localeKeyGroup && property.LocaleKey == "Name" && chunk.Contains(property.EntityId))
                 .Select(property => new { property.Id, property.EntityId, property.LanguageId, property.LocaleValue })
                 .ToListAsync();
@@ -72,7 +72,7 @@ public partial class QueueProcessor : IQueueProcessor
 
         foreach (var chunk in keys.Chunk(500))
         {
-            var chunkValues = await stateRepository.Table
+            var chunkValues = await _stateRepository.Table
                 .Where(state => chunk.Contains(state.Key))
                 .Select(state => new { state.Key, state.Value })
                 .ToListAsync();

@@ -14,13 +14,13 @@ public partial class QueueProcessor : IQueueProcessor
         var rebuildRows = rows.Where(row => row.Kind == 100).ToList();
         if (rebuildRows.Any())
         {
-            if (await _rebuildGuard.StartAsync(""))
+            if (await _rebuildService.StartAsync(""))
             {
-                await CompleteRowsAsync(rebuildRows.Select(row => row.Id).ToList(), context);
-                await StartRebuildAsync(context);
+                await DeleteProcessedRowsAsync(context, rebuildRows.Select(row => row.Id).ToList());
+                await ReleaseClaimsAsync(context);
                 result.RebuildStarted = true;
                 result.Message = "";
-                await LogInformationAsync(result.Message);
+                await LogDebugInfoAsync(result.Message);
                 return;
             }
 
@@ -54,7 +54,7 @@ public partial class QueueProcessor : IQueueProcessor
             }
         }
 
-        var failures = context.Failures.Where(failure => !context.DeferredRowIds.Contains(failure.Key)).ToList();
+        var failures = context.RowFailures.Where(failure => !context.DeferredRowIds.Contains(failure.Key)).ToList();
         result.Skipped += context.AlreadySyncedCount;
         result.Failed = failures.Count;
 
@@ -79,7 +79,7 @@ public partial class QueueProcessor : IQueueProcessor
         result.Message = message.ToString();
 
         if (context.PendingReason != null)
-            await LogInformationAsync(string.Concat("", context.PendingReason));
+            await LogDebugInfoAsync(string.Concat("", context.PendingReason));
 
         var rowFailures = failures.Where(failure => !failure.Value.FromRunError).ToList();
         if (rowFailures.Any())

@@ -10,7 +10,7 @@ public partial class QueueProcessor : IQueueProcessor
     {
         foreach (var chunk in claimedIds.Chunk(500))
         {
-            await Query<ElasticQueueItem>(_repo)
+            await GetFreshTable<ElasticQueueItem>(_queueItemRepository)
                 .Where(q => chunk.Contains(q.Id) && q.ClaimToken == token)
                 .Set(q => q.ClaimToken, (string?)null)
                 .Set(q => q.ClaimedOnUtc, (DateTime?)null)
@@ -22,7 +22,7 @@ public partial class QueueProcessor : IQueueProcessor
     {
         var deletedIds = applied.Where(operation => operation.Deleted).Select(operation => operation.ProductId).ToArray();
         if (deletedIds.Any())
-            await _docState.DeleteAsync(docState => deletedIds.Contains(docState.ProductId));
+            await _docStateRepository.DeleteAsync(docState => deletedIds.Contains(docState.ProductId));
 
         var docStatesForUpdate = new List<ElasticDocState>();
         var docStatesForInsert = new List<ElasticDocState>();
@@ -49,14 +49,14 @@ public partial class QueueProcessor : IQueueProcessor
         }
 
         if (docStatesForUpdate.Any())
-            await _docState.UpdateAsync(docStatesForUpdate, publishEvent: false);
+            await _docStateRepository.UpdateAsync(docStatesForUpdate, publishEvent: false);
 
         if (docStatesForInsert.Any())
         {
             var bulkInsertSucceeded = true;
             try
             {
-                await _docState.InsertAsync(docStatesForInsert, false);
+                await _docStateRepository.InsertAsync(docStatesForInsert, false);
             }
             catch
             {

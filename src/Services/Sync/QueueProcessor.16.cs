@@ -56,7 +56,7 @@ public partial class QueueProcessor : IQueueProcessor
 
                 if (!inserted)
                     foreach (var state in rows)
-                        await _settingService.SetAsync(state.Key, state.Value);
+                        await _elasticStateStore.SetAsync(state.Key, state.Value);
             }
         }
         catch (Exception ex)

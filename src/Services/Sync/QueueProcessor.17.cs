@@ -10,15 +10,15 @@ public partial class QueueProcessor : IQueueProcessor
 {
     private async Task<bool> TryRebuildAsync(QueueRunResult result, int productCount)
     {
-        var threshold = _settings.MassChangeRebuildThreshold;
-        if (threshold <= 0 || productCount <= threshold || !_settings.AutoRebuild)
+        var threshold = _elasticSearchSettings.MassChangeRebuildThreshold;
+        if (threshold <= 0 || productCount <= threshold || !_elasticSearchSettings.AutoRebuild)
             return false;
 
         try
         {
-            var rebuildState = await _rebuildStateService.GetStateAsync();
+            var rebuildState = await _rebuildService.GetStateAsync();
             var currentRebuildTotal = rebuildState?.Total ?? 0;
-            var effectiveLimit = Math.Max(threshold, GetMinimumRebuildThreshold(currentRebuildTotal));
+            var effectiveLimit = Math.Max(threshold, FifteenPercentOf(currentRebuildTotal));
 
             if (productCount <= effectiveLimit)
                 return false;
@@ -31,7 +31,7 @@ public partial class QueueProcessor : IQueueProcessor
                 return false;
             }
 
-            var started = await _rebuildStateService.StartAsync("Mass change detected during queue run; automatic rebuild started.");
+            var started = await _rebuildService.StartAsync("Mass change detected during queue run; automatic rebuild started.");
             if (!started)
                 return false;
 
@@ -50,7 +50,7 @@ public partial class QueueProcessor : IQueueProcessor
 
     private async Task<int> UpdateDocStateAsync(int productId, string hash, DateTime nowUtc)
     {
-        return await GetQueryable(_docStateTable)
+        return await GetFreshTable(_docStateRepository)
             .Where(x => x.ProductId == productId)
             .Set(x => x.DocHash, hash)
             .Set(x => x.IndexedOnUtc, nowUtc)
@@ -63,7 +63,7 @@ public partial class QueueProcessor : IQueueProcessor
     /// </summary>
     private async Task<bool> TryHandleBackgroundRebuildAsync(QueueRunResult result)
     {
-        var limit = _settings.MassChangeRebuildThreshold;
+        var limit = _elasticSearchSettings.MassChangeRebuildThreshold;
 
         if (limit <= 0)
         {
@@ -72,7 +72,7 @@ public partial class QueueProcessor : IQueueProcessor
         }
 
         var pending = (int)QueueItemStatus.Pending;
-        var pendingCount = await _queue.Table
+        var pendingCount = await _queueItemRepository.Table
             .CountAsync(x => x.Status == pending);
 
         if (pendingCount <= limit)
@@ -81,8 +81,8 @@ public partial class QueueProcessor : IQueueProcessor
             return false;
         }
 
-        var rebuildState = await _rebuildStateService.GetStateAsync();
-        var effectiveLimit = Math.Max(limit, GetMinimumRebuildThreshold(rebuildState?.Total ?? 0));
+        var rebuildState = await _rebuildService.GetStateAsync();
+        var effectiveLimit = Math.Max(limit, FifteenPercentOf(rebuildState?.Total ?? 0));
 
         if (pendingCount <= effectiveLimit)
         {
@@ -90,7 +90,7 @@ public partial class QueueProcessor : IQueueProcessor
             return false;
         }
 
-        if (!_settings.AutoRebuild)
+        if (!_elasticSearchSettings.AutoRebuild)
         {
             await EnqueueManualRebuildAsync(pendingCount, effectiveLimit);
             return false;
@@ -103,7 +103,7 @@ public partial class QueueProcessor : IQueueProcessor
             return false;
         }
 
-        var started = await _rebuildStateService.StartAsync("Mass change detected in pending queue; automatic rebuild started.");
+        var started = await _rebuildService.StartAsync("Mass change detected in pending queue; automatic rebuild started.");
 
         if (!started)
             return false;

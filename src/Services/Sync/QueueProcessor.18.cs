@@ -6,13 +6,13 @@ public partial class QueueProcessor : IQueueProcessor
 {
     private async Task UpsertDocStateAsync(int productId, string hash, DateTime nowUtc)
     {
-        var inLang = await EnsureLanguageAlignedAsync(productId, hash, nowUtc);
+        var inLang = await UpdateDocStateAsync(productId, hash, nowUtc);
         if (inLang > 0)
             return;
 
         try
         {
-            await _docStateRepo.InsertAsync(new ElasticDocState
+            await _docStateRepository.InsertAsync(new ElasticDocState
             {
                 ProductId = productId,
                 DocHash = hash,
@@ -21,7 +21,7 @@ public partial class QueueProcessor : IQueueProcessor
         }
         catch (Exception)
         {
-            inLang = await EnsureLanguageAlignedAsync(productId, hash, nowUtc);
+            inLang = await UpdateDocStateAsync(productId, hash, nowUtc);
             if (inLang == 0)
                 throw;
         }

@@ -13,59 +13,22 @@ using Nop.Services.Logging;
 namespace MelveVo.Plugin.Search.Elastic.Services.Sync;
 
 /// <summary>
-/// The steps of a queue run that join the pieces: the names the pieces use for the core fields, the product
-/// sync (build, bulk send, doc-state), the dependent rows and the completion of the claimed rows.
+/// The steps of a queue run: the product sync (build, bulk send, doc-state), the dependent rows and the
+/// completion of the claimed rows.
 /// </summary>
 public partial class QueueProcessor
 {
-    #region Names used by the pieces
+    #region Helpers
 
-    private IIndexManager awe => _indexManager;
-    private ILocker awf => _locker;
-    private IDocStateGuard awb => _docStateGuard;
-    private IElasticStateStore awc => _elasticStateStore;
-    private IElasticStateStore _settingService => _elasticStateStore;
-    private ElasticSearchSettings _settings => _elasticSearchSettings;
-    private ElasticSearchSettings _elasticSettings => _elasticSearchSettings;
-    private ElasticSearchSettings settings => _elasticSearchSettings;
-    private IEngineClient _elasticOptions => _engineClient;
-    private IRebuildService _rebuildGuard => _rebuildService;
-    private IRebuildService _rebuildStateService => _rebuildService;
-    private IRebuildService _syncState => _rebuildService;
-    private Logger.ZENDATRALogger debugLogger => _zendatraLogger;
-    private ILogger logger => _logger;
-    private IRepository<LocalizedProperty> localizedPropertyRepository => _localizedPropertyRepository;
-    private IRepository<ElasticState> stateRepository => _stateRepository;
-    private IRepository<ElasticQueueItem> _queueRepository => _queueItemRepository;
-    private IRepository<ElasticQueueItem> _elasticQueueItemRepository => _queueItemRepository;
-    private IRepository<ElasticQueueItem> _repo => _queueItemRepository;
-    private IRepository<ElasticQueueItem> _queue => _queueItemRepository;
-    private IRepository<ElasticQueueItem> _dataProvider => _queueItemRepository;
-    private IRepository<ElasticDocState> _docState => _docStateRepository;
-    private IRepository<ElasticDocState> _docStateRepo => _docStateRepository;
-    private IRepository<ElasticDocState> _docStateTable => _docStateRepository;
-
-    private static IQueryable<T> GetTable<T>(IRepository<T> repository) where T : BaseEntity => GetFreshTable(repository);
-    private static IQueryable<T> Query<T>(IRepository<T> repository) where T : BaseEntity => GetFreshTable(repository);
-    private static IQueryable<T> GetQueryable<T>(IRepository<T> repository) where T : BaseEntity => GetFreshTable(repository);
-    private static string JoinNameParts(string[] parts) => LengthPrefixed(parts);
-    private static string FormatId(int id) => ToInvariant(id);
     private static string FormatFlag(bool flag) => flag ? TrueStateValue : "0";
-    private static int GetMinimumRebuildThreshold(int total) => FifteenPercentOf(total);
     private static bool IsRebuildActive(RebuildState state) => state?.Status == RebuildStatus.Running || FinishedRecently(state);
     private static bool ShouldLogAsError(string kind) => kind == nameof(LogErrorAsync);
 
-    private Task<string> GetDisabledMessageAsync() => CheckPreconditionsAsync();
-    private Task UpdateFailuresAsync(IList<(ElasticQueueItem, ElasticFailure)> rows, SyncContext context) => FlushFailedOutcomesAsync(rows, context);
-    private Task ReleaseClaimAsync(SyncContext context) => ReleaseClaimsAsync(context.Attempt, context.ClaimedQueueItemIds);
-    private Task StartRebuildAsync(SyncContext context) => ReleaseClaimAsync(context);
-    private Task CompleteRowsAsync(IList<int> rowIds, SyncContext context) => DeleteProcessedRowsAsync(context, rowIds);
-    private Task<int> EnsureLanguageAlignedAsync(int productId, string hash, DateTime nowUtc) => UpdateDocStateAsync(productId, hash, nowUtc);
+    private Task ReleaseClaimsAsync(SyncContext context) => ReleaseClaimsAsync(context.ClaimToken, context.ClaimedQueueItemIds);
 
     private async Task<Dictionary<int, HashSet<int>>> ResolveProductIdsAsync(IList<ElasticQueueItem> rows, SyncContext context, CancellationToken cancellationToken)
         => context.ProductsByRow = await ExpandWithParentsAsync(rows, context, cancellationToken);
 
-    private Task LogInformationAsync(string message) => LogDebugInfoAsync(message);
     private Task LogWarningAsync(string source, string message, Exception exception) => LogDebugErrorAsync($"{source} {message}", exception, nameof(LogWarningAsync));
     private Task LogErrorAsync(string source, string message, Exception exception) => LogDebugErrorAsync($"{source} {message}", exception, nameof(LogErrorAsync));
     private Task LogErrorAsync(string message) => LogErrorAsync(nameof(QueueProcessor), message, null);
@@ -263,11 +226,11 @@ public partial class QueueProcessor
         var failedRows = openRows.Where(row => context.RowFailures.ContainsKey(row.Id))
             .Select(row => (row, context.RowFailures[row.Id])).ToList();
 
-        await CompleteRowsAsync(openRows.Where(row => !context.RowFailures.ContainsKey(row.Id)).Select(row => row.Id).ToList(), context);
+        await DeleteProcessedRowsAsync(context, openRows.Where(row => !context.RowFailures.ContainsKey(row.Id)).Select(row => row.Id).ToList());
         var failedForGood = failedRows.Any() ? await FlushFailedOutcomesAsync(failedRows, context) : 0;
 
         context.PendingCount = rows.Count - openRows.Count;
-        await ReleaseClaimAsync(context);
+        await ReleaseClaimsAsync(context);
         return failedForGood;
     }
 

@@ -34,7 +34,7 @@ public partial class QueueProcessor : IQueueProcessor
 
         try
         {
-            var disabledMessage = await GetDisabledMessageAsync();
+            var disabledMessage = await CheckPreconditionsAsync();
             if (disabledMessage != null)
             {
                 result.Message = disabledMessage;
@@ -43,33 +43,33 @@ public partial class QueueProcessor : IQueueProcessor
 
             if (!await TryHandleBackgroundRebuildAsync(result))
             {
-                var servingIndex = (await awe.GetServingIndexNameAsync())?.Trim();
+                var servingIndex = (await _indexManager.GetServingIndexNameAsync())?.Trim();
                 if (string.IsNullOrEmpty(servingIndex))
                 {
                     result.Message = "Serving index is missing.";
                     return result;
                 }
 
-                if (await awf.IsTaskRunningAsync(ElasticDefaults.RebuildLockKey))
+                if (await _locker.IsTaskRunningAsync(ElasticDefaults.RebuildLockKey))
                 {
                     result.Message = "Elastic synchronization task is running; queue processing skipped.";
                     return result;
                 }
 
-                await awb.EnsureAsync(servingIndex);
+                await _docStateGuard.EnsureAsync(servingIndex);
                 var blockedAttempt = await GetDocStateBlockedAttemptAsync(servingIndex);
                 if (blockedAttempt != null)
                 {
                     result.Message = "Elastic document identity check is degraded: " + blockedAttempt;
-                    await LogInformationAsync(result.Message);
+                    await LogDebugInfoAsync(result.Message);
                     return result;
                 }
 
                 var now = DateTime.UtcNow;
                 context = new SyncContext
                 {
-                    Attempt = Guid.NewGuid().ToString("N"),
-                    Now = now,
+                    ClaimToken = Guid.NewGuid().ToString("N"),
+                    NowUtc = now,
                     StaleBefore = now.AddMinutes(-ElasticDefaults.QueueReclaimMinutes),
                     Timer = timer,
                     ServingIndex = servingIndex
@@ -85,7 +85,7 @@ public partial class QueueProcessor : IQueueProcessor
 
             try
             {
-                await awc.SetDateAsync(ElasticDefaults.StateLastQueueRunUtc, DateTime.UtcNow);
+                await _elasticStateStore.SetDateAsync(ElasticDefaults.StateLastQueueRunUtc, DateTime.UtcNow);
             }
             catch (Exception exception)
             {
@@ -93,7 +93,7 @@ public partial class QueueProcessor : IQueueProcessor
             }
 
             if (result.Claimed > 0 || result.RebuildStarted)
-                await LogInformationAsync(result.Message + " Elapsed ms: " + timer.ElapsedMilliseconds + ".");
+                await LogDebugInfoAsync(result.Message + " Elapsed ms: " + timer.ElapsedMilliseconds + ".");
         }
         catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
         {
@@ -102,7 +102,7 @@ public partial class QueueProcessor : IQueueProcessor
             {
                 try
                 {
-                    await ReleaseClaimAsync(context);
+                    await ReleaseClaimsAsync(context);
                 }
                 catch (Exception exception)
                 {
@@ -118,8 +118,8 @@ public partial class QueueProcessor : IQueueProcessor
                 try
                 {
                     var failure = new ElasticFailure(result.Message, false);
-                    await UpdateFailuresAsync(rows.Select(row => (row, failure)).ToList(), context);
-                    await ReleaseClaimAsync(context);
+                    await FlushFailedOutcomesAsync(rows.Select(row => (row, failure)).ToList(), context);
+                    await ReleaseClaimsAsync(context);
                 }
                 catch (Exception cleanupException)
                 {
@@ -152,8 +152,8 @@ public partial class QueueProcessor : IQueueProcessor
 
     private class SyncContext
     {
-        public string Attempt { get; set; }
-        public DateTime Now { get; set; }
+        public string ClaimToken { get; set; }
+        public DateTime NowUtc { get; set; }
         public DateTime StaleBefore { get; set; }
         public Stopwatch Timer { get; set; }
         public string ServingIndex { get; set; }
@@ -173,16 +173,10 @@ public partial class QueueProcessor : IQueueProcessor
         public HashSet<int> ExactCategoryDocumentIds { get; } = new();
         public int ExactCategoryRequests { get; set; }
         public int ExactCategoryMismatches { get; set; }
-        public string ClaimToken => Attempt;
-        public string Token => Attempt;
-        public DateTime NowUtc => Now;
-        public DateTime CutoffUtc => Now;
         public IList<int> CandidateIds { get; set; }
         public IList<int> ClaimedQueueItemIds { get; set; } = new List<int>();
-        public IList<int> QueueIds => ClaimedQueueItemIds;
         public Dictionary<int, HashSet<int>> ProductsByRow { get; set; } = new();
         public Dictionary<int, ElasticFailure> RowFailures { get; } = new();
-        public Dictionary<int, ElasticFailure> Failures => RowFailures;
         public HashSet<int> DeferredRowIds { get; } = new();
         public string AbortReason { get; set; }
         public int AlreadySyncedCount { get; set; }
@@ -204,16 +198,14 @@ public partial class QueueProcessor : IQueueProcessor
 
     private class ElasticFailure
     {
-        public ElasticFailure(string message, bool structuralRejection)
+        public ElasticFailure(string message, bool isPermanent)
         {
             Message = message;
-            StructuralRejection = structuralRejection;
+            IsPermanent = isPermanent;
         }
 
         public string Message { get; }
-        public bool StructuralRejection { get; }
-        public string Error => Message;
-        public bool IsPermanent => StructuralRejection;
+        public bool IsPermanent { get; }
         public bool FromRunError { get; init; }
     }
 

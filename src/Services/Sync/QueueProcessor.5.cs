@@ -28,7 +28,7 @@ public partial class QueueProcessor : IQueueProcessor
         var pending = (int)QueueItemStatus.Pending;
 
         //select a small candidate window first
-        var candidatesQuery = _queueRepository.Table
+        var candidatesQuery = _queueItemRepository.Table
             .Where(row => row.Status == pending &&
                 row.NotBeforeUtc <= nowUtc &&
                     (row.ClaimToken == null || row.ClaimedOnUtc == null || row.ClaimedOnUtc < reclaimBeforeUtc))
@@ -46,7 +46,7 @@ public partial class QueueProcessor : IQueueProcessor
         context.CandidateIds = candidateIds;
 
         //claim the candidate queue items
-        var claimedRows = await GetTable(_queueRepository)
+        var claimedRows = await GetFreshTable(_queueItemRepository)
             .Where(row => candidateIds.Contains(row.Id) &&
                 row.Status == pending &&
                 row.NotBeforeUtc <= nowUtc &&
@@ -59,7 +59,7 @@ public partial class QueueProcessor : IQueueProcessor
             return new List<ElasticQueueItem>();
 
         //load back the rows owned by this worker
-        var batch = await _queueRepository.Table
+        var batch = await _queueItemRepository.Table
             .Where(row => candidateIds.Contains(row.Id) && row.ClaimToken == token)
             .ToListAsync();
 

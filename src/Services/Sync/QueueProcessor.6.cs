@@ -13,11 +13,11 @@ public partial class QueueProcessor : IQueueProcessor
     private async Task DeleteProcessedRowsAsync(SyncContext context, IList<int> rowIds)
     {
         var token = context.ClaimToken;
-        var cutoffUtc = context.CutoffUtc;
+        var cutoffUtc = context.NowUtc;
 
         foreach (var chunk in rowIds.Chunk(BATCH_SIZE))
         {
-            await _elasticQueueItemRepository.DeleteAsync(x =>
+            await _queueItemRepository.DeleteAsync(x =>
                 chunk.Contains(x.Id) && x.ClaimToken == token && x.EnqueuedOnUtc <= cutoffUtc);
         }
     }

@@ -39,21 +39,21 @@ public partial class QueueProcessor : IQueueProcessor
         SyncContext context)
     {
         var flushedCount = 0;
-        var grouped = failedRows.GroupBy(item => (item.Row.Attempts, item.Outcome.Error, item.Outcome.IsPermanent));
+        var grouped = failedRows.GroupBy(item => (item.Row.Attempts, item.Outcome.Message, item.Outcome.IsPermanent));
 
         foreach (var group in grouped)
         {
             var attempts = group.Key.Attempts + 1;
             var giveUp = group.Key.IsPermanent || attempts >= MaxAttempts;
             var status = giveUp ? 10 : 0;
-            var notBeforeUtc = context.Now.AddSeconds(5 * Math.Pow(2, Math.Min(attempts, 6)));
-            var lastError = Truncate(group.Key.Error, 1_000);
+            var notBeforeUtc = context.NowUtc.AddSeconds(5 * Math.Pow(2, Math.Min(attempts, 6)));
+            var lastError = Truncate(group.Key.Message, 1_000);
 
             foreach (var chunk in group.Select(item => item.Row.Id).Chunk(500))
             {
-                var updatedCount = await GetTable<ElasticQueueItem>(_dataProvider)
-                    .Where(row => chunk.Contains(row.Id) && row.ClaimToken == context.Token &&
-                        row.EnqueuedOnUtc <= context.CutoffUtc)
+                var updatedCount = await GetFreshTable<ElasticQueueItem>(_queueItemRepository)
+                    .Where(row => chunk.Contains(row.Id) && row.ClaimToken == context.ClaimToken &&
+                        row.EnqueuedOnUtc <= context.NowUtc)
                     .Set(row => row.Attempts, attempts)
                     .Set(row => row.Status, status)
                     .Set(row => row.NotBeforeUtc, notBeforeUtc)
