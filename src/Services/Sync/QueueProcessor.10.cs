@@ -32,8 +32,8 @@ public partial class QueueProcessor : IQueueProcessor
             foreach (var chunk in context.ClaimedQueueItemIds.Chunk(500))
             {
                 await GetFreshTable(_queueItemRepository)
-                    .Where(x => chunk.Contains(x.Id) && x.ClaimToken == token)
-                    .Set(x => x.ClaimedOnUtc, (DateTime?)claimedOnUtc)
+                    .Where(row => chunk.Contains(row.Id) && row.ClaimToken == token)
+                    .Set(row => row.ClaimedOnUtc, (DateTime?)claimedOnUtc)
                     .UpdateAsync();
             }
         }

@@ -13,7 +13,7 @@ public partial class QueueProcessor : IQueueProcessor
     /// <summary>
     /// Fetches names by entity IDs and entity type.
     /// </summary>
-    private async Task<Dictionary<int, string>> FetchNamesByIdsAndKinds(IList<int> entityIds, QueueItemKind kind)
+    private async Task<Dictionary<int, string>> LoadEntityNamesAsync(IList<int> entityIds, QueueItemKind kind)
     {
         var result = new Dictionary<int, string>();
 

@@ -37,7 +37,7 @@ public partial class QueueProcessor : IQueueProcessor
         foreach (var chunk in entityIds.Chunk(500))
         {
             var chunkProperties = await _localizedPropertyRepository.Table
-                .Where(property => property.LocaleKeyGroup == localeKeyGroup && property.LocaleKey == "Name" && chunk.Contains(property.EntityId))
+                .Where(property => property.LocaleKeyGroup == localeKeyGroup && property.LocaleKey == NameLocaleKey && chunk.Contains(property.EntityId))
                 .Select(property => new { property.Id, property.EntityId, property.LanguageId, property.LocaleValue })
                 .ToListAsync();
 

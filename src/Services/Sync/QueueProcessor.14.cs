@@ -11,7 +11,7 @@ public partial class QueueProcessor : IQueueProcessor
 {
     private async Task ProcessRowsAsync(IList<ElasticQueueItem> rows, SyncContext context, QueueRunResult result, CancellationToken cancellationToken)
     {
-        var rebuildRows = rows.Where(row => row.Kind == 100).ToList();
+        var rebuildRows = rows.Where(row => row.Kind == (int)QueueItemKind.Full).ToList();
         if (rebuildRows.Any())
         {
             if (await _rebuildService.StartAsync(""))
@@ -28,12 +28,12 @@ public partial class QueueProcessor : IQueueProcessor
                 context.RowFailures[row.Id] = new RowFailure("", false);
         }
 
-        var dependentRows = rows.Where(row => row.Kind != 100 && row.Kind != 0).ToList();
-        var entityStates = dependentRows.Any() ? await LoadEntityStatesAsync(dependentRows) : null;
+        var dependentRows = rows.Where(row => row.Kind != (int)QueueItemKind.Full && row.Kind != (int)QueueItemKind.Product).ToList();
+        var fingerprintsByRow = dependentRows.Any() ? await LoadFingerprintsAsync(dependentRows) : null;
 
-        var productRows = rows.Where(row => row.Kind == 0).ToList();
-        var productIdsByStore = await ResolveProductIdsAsync(productRows, context, cancellationToken);
-        var productIds = productIdsByStore.Values.SelectMany(ids => ids).Distinct().OrderBy(id => id).ToList();
+        var productRows = rows.Where(row => row.Kind == (int)QueueItemKind.Product).ToList();
+        var productIdsByRow = await ResolveProductIdsAsync(productRows, context, cancellationToken);
+        var productIds = productIdsByRow.Values.SelectMany(ids => ids).Distinct().OrderBy(id => id).ToList();
         if (productIds.Any())
             await SyncProductsAsync(productIds, context, result, cancellationToken);
 
@@ -50,7 +50,7 @@ public partial class QueueProcessor : IQueueProcessor
             }
             else
             {
-                await ProcessDependentRowsAsync(dependentRows, entityStates, productIds.ToHashSet(), context, result, cancellationToken);
+                await ProcessDependentRowsAsync(dependentRows, fingerprintsByRow, productIds.ToHashSet(), context, result, cancellationToken);
             }
         }
 
@@ -58,7 +58,7 @@ public partial class QueueProcessor : IQueueProcessor
         result.Skipped += context.AlreadySyncedCount;
         result.Failed = failures.Count;
 
-        var requeuedCount = await FinalizeQueueRowsAsync(rows, productIdsByStore, context);
+        var failedForGoodCount = await FinalizeQueueRowsAsync(rows, productIdsByRow, context);
 
         var message = new StringBuilder($"{rows.Count}");
         if (productRows.Any())
@@ -91,7 +91,7 @@ public partial class QueueProcessor : IQueueProcessor
         if (context.AbortReason != null)
             await LogWarningAsync("", string.Concat("", context.AbortReason), null);
 
-        if (requeuedCount > 0)
-            await LogWarningAsync("", $"{requeuedCount}{MaxAttempts}", null);
+        if (failedForGoodCount > 0)
+            await LogWarningAsync("", $"{failedForGoodCount}{MaxAttempts}", null);
     }
 }

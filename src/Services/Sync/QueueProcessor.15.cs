@@ -11,9 +11,9 @@ public partial class QueueProcessor : IQueueProcessor
         foreach (var chunk in claimedIds.Chunk(500))
         {
             await GetFreshTable<ElasticQueueItem>(_queueItemRepository)
-                .Where(q => chunk.Contains(q.Id) && q.ClaimToken == token)
-                .Set(q => q.ClaimToken, (string?)null)
-                .Set(q => q.ClaimedOnUtc, (DateTime?)null)
+                .Where(row => chunk.Contains(row.Id) && row.ClaimToken == token)
+                .Set(row => row.ClaimToken, (string?)null)
+                .Set(row => row.ClaimedOnUtc, (DateTime?)null)
                 .UpdateAsync();
         }
     }

@@ -5,7 +5,7 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Sync;
 
 public partial class QueueProcessor : IQueueProcessor
 {
-    public async Task RebuildFingerprintsAsync(IEnumerable<FingerprintEntry> fingerprints, string? rebuildFromIndex)
+    public async Task RebuildFingerprintsAsync(IEnumerable<Fingerprint> fingerprints, string? indexName)
     {
         var nowUtc = DateTime.UtcNow;
         var updates = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -13,18 +13,18 @@ public partial class QueueProcessor : IQueueProcessor
 
         foreach (var item in fingerprints.Where(item => item is not null))
         {
-            if (item.Fingerprint is null)
+            if (item.CurrentHash is null)
             {
-                if (item.FullKey is not null)
+                if (item.StoredValue is not null)
                     deletes.Add(item.Key);
                 continue;
             }
 
-            var desired = string.IsNullOrEmpty(rebuildFromIndex)
-                ? item.Fingerprint
-                : item.Fingerprint + FingerprintSeparator + rebuildFromIndex;
+            var desired = string.IsNullOrEmpty(indexName)
+                ? item.CurrentHash
+                : item.CurrentHash + FingerprintSeparator + indexName;
 
-            if (!string.Equals(desired, item.FullKey, StringComparison.Ordinal))
+            if (!string.Equals(desired, item.StoredValue, StringComparison.Ordinal))
                 updates[item.Key] = desired;
         }
 

@@ -51,9 +51,9 @@ public partial class QueueProcessor : IQueueProcessor
     private async Task<int> UpdateDocStateAsync(int productId, string hash, DateTime nowUtc)
     {
         return await GetFreshTable(_docStateRepository)
-            .Where(x => x.ProductId == productId)
-            .Set(x => x.DocHash, hash)
-            .Set(x => x.IndexedOnUtc, nowUtc)
+            .Where(state => state.ProductId == productId)
+            .Set(state => state.DocHash, hash)
+            .Set(state => state.IndexedOnUtc, nowUtc)
             .UpdateAsync();
     }
 
@@ -73,7 +73,7 @@ public partial class QueueProcessor : IQueueProcessor
 
         var pending = (int)QueueItemStatus.Pending;
         var pendingCount = await _queueItemRepository.Table
-            .CountAsync(x => x.Status == pending);
+            .CountAsync(row => row.Status == pending);
 
         if (pendingCount <= limit)
         {

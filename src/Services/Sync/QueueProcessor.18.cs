@@ -6,8 +6,8 @@ public partial class QueueProcessor : IQueueProcessor
 {
     private async Task UpsertDocStateAsync(int productId, string hash, DateTime nowUtc)
     {
-        var inLang = await UpdateDocStateAsync(productId, hash, nowUtc);
-        if (inLang > 0)
+        var updated = await UpdateDocStateAsync(productId, hash, nowUtc);
+        if (updated > 0)
             return;
 
         try
@@ -21,8 +21,8 @@ public partial class QueueProcessor : IQueueProcessor
         }
         catch (Exception)
         {
-            inLang = await UpdateDocStateAsync(productId, hash, nowUtc);
-            if (inLang == 0)
+            updated = await UpdateDocStateAsync(productId, hash, nowUtc);
+            if (updated == 0)
                 throw;
         }
     }

@@ -40,7 +40,7 @@ public partial class QueueProcessor
     /// <summary>
     /// Reports a doc-state that does not belong to the serving index (its reset did not hold).
     /// </summary>
-    private async Task<string> GetDocStateBlockedAttemptAsync(string servingIndex)
+    private async Task<string> GetDocStateMismatchAsync(string servingIndex)
     {
         var docStateIndex = await _docStateGuard.GetIndexAsync();
         return string.Equals(docStateIndex, servingIndex, StringComparison.Ordinal)
@@ -150,14 +150,14 @@ public partial class QueueProcessor
     /// Resolves the category, manufacturer, tag and specification rows to their products and syncs those
     /// not synced in this run already; a row whose entity is unchanged since it was last indexed is skipped.
     /// </summary>
-    private async Task ProcessDependentRowsAsync(IList<ElasticQueueItem> rows, Dictionary<int, Fingerprint> entityStates,
+    private async Task ProcessDependentRowsAsync(IList<ElasticQueueItem> rows, Dictionary<int, Fingerprint> fingerprintsByRow,
         HashSet<int> syncedProductIds, SyncContext context, QueueRunResult result, CancellationToken cancellationToken)
     {
-        var productsByRow = await Resolve(rows, context, cancellationToken);
+        var productsByRow = await ResolveDependentRowsAsync(rows, context, cancellationToken);
         var productIds = new HashSet<int>();
         foreach (var row in rows)
         {
-            if (IsUnchanged(entityStates, row, context.ServingIndex))
+            if (IsUnchanged(fingerprintsByRow, row, context.ServingIndex))
             {
                 result.Skipped++;
                 continue;
@@ -177,9 +177,8 @@ public partial class QueueProcessor
 
         var fingerprints = rows
             .Where(row => !context.RowFailures.ContainsKey(row.Id) && !context.DeferredRowIds.Contains(row.Id))
-            .Select(row => GetFingerprint(entityStates, row))
+            .Select(row => GetFingerprint(fingerprintsByRow, row))
             .Where(fingerprint => fingerprint != null)
-            .Select(fingerprint => new FingerprintEntry { Key = fingerprint.Key, FullKey = fingerprint.StoredValue, Fingerprint = fingerprint.CurrentHash })
             .ToList();
         await RebuildFingerprintsAsync(fingerprints, context.ServingIndex);
     }
@@ -188,13 +187,13 @@ public partial class QueueProcessor
     /// Fingerprints (name texts hashed, and the value stored when the entity was last indexed) of the
     /// entities of the dependent rows, by row id.
     /// </summary>
-    private async Task<Dictionary<int, Fingerprint>> LoadEntityStatesAsync(IList<ElasticQueueItem> rows)
+    private async Task<Dictionary<int, Fingerprint>> LoadFingerprintsAsync(IList<ElasticQueueItem> rows)
     {
         var fingerprints = new Dictionary<int, Fingerprint>();
         foreach (var group in rows.GroupBy(row => (QueueItemKind)row.Kind))
         {
             var entityIds = group.Select(row => row.EntityId).Distinct().ToList();
-            var names = await FetchNamesByIdsAndKinds(entityIds, group.Key);
+            var names = await LoadEntityNamesAsync(entityIds, group.Key);
             var localizedNames = await LoadLocalizedPropertiesAsync(group.Key.ToString(), entityIds);
             var keys = group.ToDictionary(row => row.Id, row => ElasticDefaults.StateFingerprintPrefix + ToInvariant(row.Kind) + "." + ToInvariant(row.EntityId));
             var storedValues = await LoadStateValuesAsync(keys.Values.ToList());
@@ -257,18 +256,11 @@ public partial class QueueProcessor
 
     #region Nested classes
 
-    private class Fingerprint
+    public class Fingerprint
     {
         public string Key { get; set; }
-        public string CurrentHash { get; set; }
         public string StoredValue { get; set; }
-    }
-
-    public class FingerprintEntry
-    {
-        public string Key { get; set; }
-        public string FullKey { get; set; }
-        public string Fingerprint { get; set; }
+        public string CurrentHash { get; set; }
     }
 
     private class Operation

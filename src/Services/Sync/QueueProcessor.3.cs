@@ -57,10 +57,10 @@ public partial class QueueProcessor : IQueueProcessor
                 }
 
                 await _docStateGuard.EnsureAsync(servingIndex);
-                var blockedAttempt = await GetDocStateBlockedAttemptAsync(servingIndex);
-                if (blockedAttempt != null)
+                var docStateMismatch = await GetDocStateMismatchAsync(servingIndex);
+                if (docStateMismatch != null)
                 {
-                    result.Message = "Elastic document identity check is degraded: " + blockedAttempt;
+                    result.Message = "Elastic document identity check is degraded: " + docStateMismatch;
                     await LogDebugInfoAsync(result.Message);
                     return result;
                 }

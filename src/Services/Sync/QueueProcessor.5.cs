@@ -24,7 +24,7 @@ public partial class QueueProcessor : IQueueProcessor
     {
         var token = context.ClaimToken;
         var nowUtc = context.NowUtc;
-        var reclaimBeforeUtc = nowUtc.AddMinutes(-5);
+        var reclaimBeforeUtc = nowUtc.AddMinutes(-ElasticDefaults.QueueReclaimMinutes);
         var pending = (int)QueueItemStatus.Pending;
 
         //select a small candidate window first
@@ -37,7 +37,7 @@ public partial class QueueProcessor : IQueueProcessor
             .Select(row => row.Id);
 
         var candidateIds = await candidatesQuery
-            .Take(500)
+            .Take(ElasticDefaults.QueueClaimBatchSize)
             .ToListAsync();
 
         if (!candidateIds.Any())

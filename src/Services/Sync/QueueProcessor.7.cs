@@ -9,13 +9,13 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Sync;
 
 public partial class QueueProcessor : IQueueProcessor
 {
-    async Task<Dictionary<int, HashSet<int>>> Resolve(IList<ElasticQueueItem> rows, SyncContext context, CancellationToken cancellationToken)
+    async Task<Dictionary<int, HashSet<int>>> ResolveDependentRowsAsync(IList<ElasticQueueItem> rows, SyncContext context, CancellationToken cancellationToken)
     {
-        List<ElasticQueueItem> LoadRows(QueueItemKind kind) => rows.Where(row => row.Kind == (int)kind).ToList();
+        List<ElasticQueueItem> RowsOfKind(QueueItemKind kind) => rows.Where(row => row.Kind == (int)kind).ToList();
 
         var result = rows.ToDictionary(row => row.Id, _ => new HashSet<int>());
 
-        var categoryRows = LoadRows(QueueItemKind.Category);
+        var categoryRows = RowsOfKind(QueueItemKind.Category);
 
         if (categoryRows.Any())
         {
@@ -59,7 +59,7 @@ public partial class QueueProcessor : IQueueProcessor
             }
         }
 
-        var manufacturerRows = LoadRows(QueueItemKind.Manufacturer);
+        var manufacturerRows = RowsOfKind(QueueItemKind.Manufacturer);
 
         if (manufacturerRows.Any())
         {
@@ -74,7 +74,7 @@ public partial class QueueProcessor : IQueueProcessor
                 result[manufacturerRow.Id].UnionWith(productsByManufacturer[manufacturerRow.EntityId]);
         }
 
-        var productTagRows = LoadRows(QueueItemKind.ProductTag);
+        var productTagRows = RowsOfKind(QueueItemKind.ProductTag);
 
         if (productTagRows.Any())
         {
@@ -90,8 +90,8 @@ public partial class QueueProcessor : IQueueProcessor
 
         }
 
-        var specificationOptionRows = LoadRows(QueueItemKind.SpecificationAttributeOption);
-        var specificationAttributeRows = LoadRows(QueueItemKind.SpecificationAttribute);
+        var specificationOptionRows = RowsOfKind(QueueItemKind.SpecificationAttributeOption);
+        var specificationAttributeRows = RowsOfKind(QueueItemKind.SpecificationAttribute);
 
         if (specificationOptionRows.Any() || specificationAttributeRows.Any())
         {

@@ -38,15 +38,15 @@ public partial class QueueProcessor : IQueueProcessor
         IList<(ElasticQueueItem Row, ElasticFailure Outcome)> failedRows,
         SyncContext context)
     {
-        var flushedCount = 0;
+        var failedForGoodCount = 0;
         var grouped = failedRows.GroupBy(item => (item.Row.Attempts, item.Outcome.Message, item.Outcome.IsPermanent));
 
         foreach (var group in grouped)
         {
             var attempts = group.Key.Attempts + 1;
             var giveUp = group.Key.IsPermanent || attempts >= MaxAttempts;
-            var status = giveUp ? 10 : 0;
-            var notBeforeUtc = context.NowUtc.AddSeconds(5 * Math.Pow(2, Math.Min(attempts, 6)));
+            var status = giveUp ? (int)QueueItemStatus.Failed : (int)QueueItemStatus.Pending;
+            var notBeforeUtc = context.NowUtc.AddSeconds(5 * Math.Pow(2, Math.Min(attempts, MaxRetryExponent)));
             var lastError = Truncate(group.Key.Message, 1_000);
 
             foreach (var chunk in group.Select(item => item.Row.Id).Chunk(500))
@@ -63,11 +63,11 @@ public partial class QueueProcessor : IQueueProcessor
                     .UpdateAsync();
 
                 if (giveUp)
-                    flushedCount += updatedCount;
+                    failedForGoodCount += updatedCount;
             }
         }
 
-        return flushedCount;
+        return failedForGoodCount;
     }
     #endregion
 }
