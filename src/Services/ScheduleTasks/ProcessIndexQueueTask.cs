@@ -33,7 +33,7 @@ public class ProcessIndexQueueTask : IScheduleTask
     private const int QueueTimeBudgetSeconds = 25;
     private const int WatermarkMinIntervalMinutes = 15;
     private const int LongIntervalMinutes = 60;
-    private const string MappingVersionKey = "mapping-version";
+    private const string MappingVersionReason = "mapping-version";
     private const string MappingChangedReason = "index mapping version changed (plugin update)";
     private static long _lastErrorLogUtcTicks;
 
@@ -279,7 +279,7 @@ public class ProcessIndexQueueTask : IScheduleTask
                 return;
             }
 
-            if (!string.Equals(reason, MappingVersionKey, StringComparison.Ordinal))
+            if (!string.Equals(reason, MappingVersionReason, StringComparison.Ordinal))
                 return;
 
             Volatile.Write(ref _rebuildFailuresReset, 0);
@@ -291,13 +291,13 @@ public class ProcessIndexQueueTask : IScheduleTask
 
             var signature = GetElasticSignature();
 
-            var failureUtcRaw = await _elasticStateStore.GetAsync("sync.rebuild.lastFailure");
-            var failureEntry = ParseRebuildFailureValue(failureUtcRaw);
+            var failureValue = await _elasticStateStore.GetAsync("sync.rebuild.lastFailure");
+            var failureEntry = ParseRebuildFailureValue(failureValue);
             var failures = 0;
 
-            if (failureEntry.Item1.HasValue && string.Equals(failureEntry.Item2, signature, StringComparison.Ordinal))
+            if (failureEntry.attemptUtc.HasValue && string.Equals(failureEntry.signature, signature, StringComparison.Ordinal))
             {
-                var retryState = await GetRebuildRetryStateAsync(failureEntry.Item1.Value, failureEntry.Item3);
+                var retryState = await GetRebuildRetryStateAsync(failureEntry.attemptUtc.Value, failureEntry.failures);
                 if (IsWithinBackoff(retryState.attemptUtc, retryState.delay, attemptUtc))
                     return;
 
@@ -351,7 +351,7 @@ public class ProcessIndexQueueTask : IScheduleTask
                 if (result != null && (result.Claimed > 0 || result.RebuildStarted))
                     await TraceAsync($"Pass {passes}: {result.Message}");
 
-                if (result == null || result.Claimed < 500 || stopwatch.Elapsed >= TimeSpan.FromSeconds(QueueTimeBudgetSeconds))
+                if (result == null || result.Claimed < ElasticDefaults.QueueClaimBatchSize || stopwatch.Elapsed >= TimeSpan.FromSeconds(QueueTimeBudgetSeconds))
                     break;
             }
         }
@@ -377,7 +377,7 @@ public class ProcessIndexQueueTask : IScheduleTask
                 if (elapsed < TimeSpan.FromMinutes(WatermarkMinIntervalMinutes))
                     return;
 
-                if (elapsed < TimeSpan.FromMinutes(LongIntervalMinutes) && await GetExpectedProductCountAsync() > 100000)
+                if (elapsed < TimeSpan.FromMinutes(LongIntervalMinutes) && await GetExpectedProductCountAsync() > ElasticDefaults.LargeCatalogProducts)
                     return;
             }
 
@@ -398,8 +398,8 @@ public class ProcessIndexQueueTask : IScheduleTask
     {
         try
         {
-            var status = await _elasticStateStore.GetAsync(WatermarkKey);
-            if (string.IsNullOrEmpty(status))
+            var watermark = await _elasticStateStore.GetAsync(WatermarkKey);
+            if (string.IsNullOrEmpty(watermark))
                 return;
 
             var (intervalValue, lastRunUtc) = FullReconcileState.Parse(await _elasticStateStore.GetAsync("sync.reconcile.full"));
@@ -430,7 +430,7 @@ public class ProcessIndexQueueTask : IScheduleTask
     /// <summary>
     /// Flushes the buffered zero-result search log.
     /// </summary>
-    private async Task FlushTraceCountersMaybeAsync()
+    private async Task FlushZeroResultLogAsync()
     {
         try
         {
@@ -455,7 +455,7 @@ public class ProcessIndexQueueTask : IScheduleTask
         if (!_elasticSearchSettings.Enabled)
             return;
 
-        await FlushTraceCountersMaybeAsync();
+        await FlushZeroResultLogAsync();
         await ProcessRebuildAsync();
         await ProcessIndexQueueAsync();
         await ProcessWatermarkReconcileAsync();

@@ -104,7 +104,7 @@ public class DocStateGuard : IDocStateGuard
             foreach (var chunk in ids.Chunk(ChunkSize))
             {
                 var chunkIds = chunk.ToList();
-                await _docStateRepository.DeleteAsync(d => chunkIds.Contains(d.ProductId));
+                await _docStateRepository.DeleteAsync(state => chunkIds.Contains(state.ProductId));
             }
         }
     }
@@ -119,7 +119,7 @@ public class DocStateGuard : IDocStateGuard
     /// </summary>
     private async Task<int> ClearAllStateAsync()
     {
-        return await _docStateRepository.DeleteAsync(d => d.Id > 0);
+        return await _docStateRepository.DeleteAsync(state => state.Id > 0);
     }
 
     private async Task StoreIndexAsync(string indexName)

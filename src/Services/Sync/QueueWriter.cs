@@ -17,7 +17,7 @@ public class QueueWriter : IQueueWriter
     private const int ProductIdChunk = 500;
     private const int ProductIdConcurrent = 100;
 
-    private const int SkipOnlyWithinEnqueueBatchTicks = 600_000_000;
+    private const int RecentHintWindowTicks = 600_000_000;
     private const int MaxRecentEnqueueTickEntries = 10_000;
     private static readonly System.Collections.Concurrent.ConcurrentDictionary<int, long> RecentProductEnqueueTicks = new();
 
@@ -25,7 +25,7 @@ public class QueueWriter : IQueueWriter
 
     private readonly ElasticSearchSettings _elasticSearchSettings;
     private readonly ZENDATRALogger _zendatraLogger;
-    private readonly IDocStateGuard _guard;
+    private readonly IDocStateGuard _docStateGuard;
     private readonly ILocker _locker;
     private readonly ILogger _logger;
     private readonly Nop.Data.IRepository<ElasticQueueItem> _queueItemRepository;
@@ -42,7 +42,7 @@ public class QueueWriter : IQueueWriter
     {
         _elasticSearchSettings = elasticSearchSettings;
         _zendatraLogger = zendatraLogger;
-        _guard = docStateGuard;
+        _docStateGuard = docStateGuard;
         _locker = locker;
         _logger = logger;
         _queueItemRepository = queueItemRepository;
@@ -74,7 +74,7 @@ public class QueueWriter : IQueueWriter
         }
 
         var nowUtc = DateTime.UtcNow;
-        var notBeforeUtc = nowUtc.AddSeconds(3);
+        var notBeforeUtc = nowUtc.AddSeconds(ElasticDefaults.QueueDebounceSeconds);
 
         using (CreateQueueWorkScope())
         {
@@ -93,7 +93,7 @@ public class QueueWriter : IQueueWriter
 
         var kind = (int)QueueItemKind.Product;
         var nowUtc = DateTime.UtcNow;
-        var notBeforeUtc = nowUtc.AddSeconds(3);
+        var notBeforeUtc = nowUtc.AddSeconds(ElasticDefaults.QueueDebounceSeconds);
 
         using (CreateQueueWorkScope())
         {
@@ -141,12 +141,12 @@ public class QueueWriter : IQueueWriter
 
             var kind = (int)QueueItemKind.Product;
             var nowUtc = DateTime.UtcNow;
-            var notBeforeUtc = nowUtc.AddSeconds(3);
+            var notBeforeUtc = nowUtc.AddSeconds(ElasticDefaults.QueueDebounceSeconds);
             var enqueued = 0;
 
             using (CreateQueueWorkScope())
             {
-                await _guard.ForgetAsync(candidates);
+                await _docStateGuard.ForgetAsync(candidates);
 
                 foreach (var chunk in candidates.Chunk(ProductIdChunk))
                 {
@@ -186,12 +186,12 @@ public class QueueWriter : IQueueWriter
             var accepted = false;
             while (true)
             {
-                if (RecentProductEnqueueTicks.TryGetValue(id, out var at))
+                if (RecentProductEnqueueTicks.TryGetValue(id, out var hintedTicks))
                 {
-                    if (nowTicks >= at && nowTicks - at < SkipOnlyWithinEnqueueBatchTicks)
+                    if (nowTicks >= hintedTicks && nowTicks - hintedTicks < RecentHintWindowTicks)
                         break;
 
-                    if (!RecentProductEnqueueTicks.TryUpdate(id, nowTicks, at))
+                    if (!RecentProductEnqueueTicks.TryUpdate(id, nowTicks, hintedTicks))
                         continue;
 
                     accepted = true;
@@ -211,10 +211,10 @@ public class QueueWriter : IQueueWriter
 
         if (RecentProductEnqueueTicks.Count > MaxRecentEnqueueTickEntries)
         {
-            foreach (var kv in RecentProductEnqueueTicks)
+            foreach (var entry in RecentProductEnqueueTicks)
             {
-                if (nowTicks < kv.Value || nowTicks - kv.Value >= SkipOnlyWithinEnqueueBatchTicks)
-                    RecentProductEnqueueTicks.TryRemove(kv);
+                if (nowTicks < entry.Value || nowTicks - entry.Value >= RecentHintWindowTicks)
+                    RecentProductEnqueueTicks.TryRemove(entry);
             }
 
             if (RecentProductEnqueueTicks.Count > MaxRecentEnqueueTickEntries)

@@ -208,7 +208,7 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Sync
                         return DrainCheckOutcome.LockedOut;
 
                     // A full batch means more rows are likely waiting.
-                    return runResult != null && runResult.Claimed >= 500
+                    return runResult != null && runResult.Claimed >= ElasticDefaults.QueueClaimBatchSize
                         ? DrainCheckOutcome.MaxClaim
                         : DrainCheckOutcome.Partial;
                 }
