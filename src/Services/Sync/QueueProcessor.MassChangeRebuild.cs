@@ -8,7 +8,7 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Sync;
 
 public partial class QueueProcessor : IQueueProcessor
 {
-    private async Task<bool> TryRebuildAsync(QueueRunResult result, int productCount)
+    private async Task<bool> TryStartMassChangeRebuildAsync(QueueRunResult result, int productCount)
     {
         var threshold = _elasticSearchSettings.MassChangeRebuildThreshold;
         if (threshold <= 0 || productCount <= threshold || !_elasticSearchSettings.AutoRebuild)
@@ -92,7 +92,7 @@ public partial class QueueProcessor : IQueueProcessor
 
         if (!_elasticSearchSettings.AutoRebuild)
         {
-            await EnqueueManualRebuildAsync(pendingCount, effectiveLimit);
+            await RequestManualRebuildAsync(pendingCount, effectiveLimit);
             return false;
         }
 

@@ -33,7 +33,7 @@ public partial class QueueProcessor : IQueueProcessor
             {
                 await GetFreshTable(_queueItemRepository)
                     .Where(row => chunk.Contains(row.Id) && row.ClaimToken == token)
-                    .Set(row => row.ClaimedOnUtc, (DateTime?)claimedOnUtc)
+                    .Set(row => row.ClaimedOnUtc, claimedOnUtc)
                     .UpdateAsync();
             }
         }

@@ -75,7 +75,7 @@ public partial class QueueProcessor
     /// </summary>
     private async Task SyncProductsAsync(IList<int> productIds, SyncContext context, QueueRunResult result, CancellationToken cancellationToken)
     {
-        if (await TryRebuildAsync(result, productIds.Count))
+        if (await TryStartMassChangeRebuildAsync(result, productIds.Count))
         {
             context.DeferredRowIds.UnionWith(context.ClaimedQueueItemIds);
             context.PendingReason = RebuildRunningMessage;
@@ -236,7 +236,7 @@ public partial class QueueProcessor
     /// <summary>
     /// Raises an automatic rebuild request: with automatic rebuilds off, a mass change sets the rebuild-required flag.
     /// </summary>
-    private async Task EnqueueManualRebuildAsync(int pendingCount, int threshold)
+    private async Task RequestManualRebuildAsync(int pendingCount, int threshold)
     {
         await _elasticStateStore.SetAsync(IElasticStateStore.RebuildRequiredKey,
             $"{MassChangeReason}: {ToInvariant(pendingCount)} > {ToInvariant(threshold)}");
