@@ -2,13 +2,7 @@ using System.Security.Cryptography;
 using System.Text;
 using MelveVo.Plugin.Search.Elastic.Domain;
 using MelveVo.Plugin.Search.Elastic.Indexing;
-using MelveVo.Plugin.Search.Elastic.Services.Engine;
 using MelveVo.Plugin.Search.Elastic.Services.Index;
-using Nop.Core;
-using Nop.Core.Caching;
-using Nop.Core.Domain.Localization;
-using Nop.Data;
-using Nop.Services.Logging;
 
 namespace MelveVo.Plugin.Search.Elastic.Services.Sync;
 
