@@ -200,7 +200,7 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Sync
 
                     QueueRunResult runResult = null;
                     var gotKickLock = await locker.PerformActionWithLockAsync(
-                        QueueConstants.LockResource,
+                        ElasticDefaults.QueueLockKey,
                         KickLockTtl,
                         async () => runResult = await queueProcessor.ProcessAsync());
 
@@ -208,7 +208,7 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Sync
                         return DrainCheckOutcome.LockedOut;
 
                     // A full batch means more rows are likely waiting.
-                    return runResult != null && runResult.Claimed >= 500
+                    return runResult != null && runResult.Claimed >= ElasticDefaults.QueueClaimBatchSize
                         ? DrainCheckOutcome.MaxClaim
                         : DrainCheckOutcome.Partial;
                 }

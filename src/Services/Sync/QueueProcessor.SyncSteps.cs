@@ -2,70 +2,27 @@ using System.Security.Cryptography;
 using System.Text;
 using MelveVo.Plugin.Search.Elastic.Domain;
 using MelveVo.Plugin.Search.Elastic.Indexing;
-using MelveVo.Plugin.Search.Elastic.Services.Engine;
 using MelveVo.Plugin.Search.Elastic.Services.Index;
-using Nop.Core;
-using Nop.Core.Caching;
-using Nop.Core.Domain.Localization;
-using Nop.Data;
-using Nop.Services.Logging;
 
 namespace MelveVo.Plugin.Search.Elastic.Services.Sync;
 
 /// <summary>
-/// The steps of a queue run that join the pieces: the names the pieces use for the core fields, the product
-/// sync (build, bulk send, doc-state), the dependent rows and the completion of the claimed rows.
+/// The steps of a queue run: the product sync (build, bulk send, doc-state), the dependent rows and the
+/// completion of the claimed rows.
 /// </summary>
 public partial class QueueProcessor
 {
-    #region Names used by the pieces
+    #region Helpers
 
-    private IIndexManager awe => _indexManager;
-    private ILocker awf => _locker;
-    private IDocStateGuard awb => _docStateGuard;
-    private IElasticStateStore awc => _elasticStateStore;
-    private IElasticStateStore _settingService => _elasticStateStore;
-    private ElasticSearchSettings _settings => _elasticSearchSettings;
-    private ElasticSearchSettings _elasticSettings => _elasticSearchSettings;
-    private ElasticSearchSettings settings => _elasticSearchSettings;
-    private IEngineClient _elasticOptions => _engineClient;
-    private IRebuildService _rebuildGuard => _rebuildService;
-    private IRebuildService _rebuildStateService => _rebuildService;
-    private IRebuildService _syncState => _rebuildService;
-    private Logger.ZENDATRALogger debugLogger => _zendatraLogger;
-    private ILogger logger => _logger;
-    private IRepository<LocalizedProperty> localizedPropertyRepository => _localizedPropertyRepository;
-    private IRepository<ElasticState> stateRepository => _stateRepository;
-    private IRepository<ElasticQueueItem> _queueRepository => _queueItemRepository;
-    private IRepository<ElasticQueueItem> _elasticQueueItemRepository => _queueItemRepository;
-    private IRepository<ElasticQueueItem> _repo => _queueItemRepository;
-    private IRepository<ElasticQueueItem> _queue => _queueItemRepository;
-    private IRepository<ElasticQueueItem> _dataProvider => _queueItemRepository;
-    private IRepository<ElasticDocState> _docState => _docStateRepository;
-    private IRepository<ElasticDocState> _docStateRepo => _docStateRepository;
-    private IRepository<ElasticDocState> _docStateTable => _docStateRepository;
-
-    private static IQueryable<T> GetTable<T>(IRepository<T> repository) where T : BaseEntity => GetFreshTable(repository);
-    private static IQueryable<T> Query<T>(IRepository<T> repository) where T : BaseEntity => GetFreshTable(repository);
-    private static IQueryable<T> GetQueryable<T>(IRepository<T> repository) where T : BaseEntity => GetFreshTable(repository);
-    private static string JoinNameParts(string[] parts) => LengthPrefixed(parts);
-    private static string FormatId(int id) => ToInvariant(id);
     private static string FormatFlag(bool flag) => flag ? TrueStateValue : "0";
-    private static int GetMinimumRebuildThreshold(int total) => FifteenPercentOf(total);
     private static bool IsRebuildActive(RebuildState state) => state?.Status == RebuildStatus.Running || FinishedRecently(state);
     private static bool ShouldLogAsError(string kind) => kind == nameof(LogErrorAsync);
 
-    private Task<string> GetDisabledMessageAsync() => CheckPreconditionsAsync();
-    private Task UpdateFailuresAsync(IList<(ElasticQueueItem, ElasticFailure)> rows, SyncContext context) => FlushFailedOutcomesAsync(rows, context);
-    private Task ReleaseClaimAsync(SyncContext context) => ReleaseClaimsAsync(context.Attempt, context.ClaimedQueueItemIds);
-    private Task StartRebuildAsync(SyncContext context) => ReleaseClaimAsync(context);
-    private Task CompleteRowsAsync(IList<int> rowIds, SyncContext context) => DeleteProcessedRowsAsync(context, rowIds);
-    private Task<int> EnsureLanguageAlignedAsync(int productId, string hash, DateTime nowUtc) => UpdateDocStateAsync(productId, hash, nowUtc);
+    private Task ReleaseClaimsAsync(SyncContext context) => ReleaseClaimsAsync(context.ClaimToken, context.ClaimedQueueItemIds);
 
     private async Task<Dictionary<int, HashSet<int>>> ResolveProductIdsAsync(IList<ElasticQueueItem> rows, SyncContext context, CancellationToken cancellationToken)
         => context.ProductsByRow = await ExpandWithParentsAsync(rows, context, cancellationToken);
 
-    private Task LogInformationAsync(string message) => LogDebugInfoAsync(message);
     private Task LogWarningAsync(string source, string message, Exception exception) => LogDebugErrorAsync($"{source} {message}", exception, nameof(LogWarningAsync));
     private Task LogErrorAsync(string source, string message, Exception exception) => LogDebugErrorAsync($"{source} {message}", exception, nameof(LogErrorAsync));
     private Task LogErrorAsync(string message) => LogErrorAsync(nameof(QueueProcessor), message, null);
@@ -77,7 +34,7 @@ public partial class QueueProcessor
     /// <summary>
     /// Reports a doc-state that does not belong to the serving index (its reset did not hold).
     /// </summary>
-    private async Task<string> GetDocStateBlockedAttemptAsync(string servingIndex)
+    private async Task<string> GetDocStateMismatchAsync(string servingIndex)
     {
         var docStateIndex = await _docStateGuard.GetIndexAsync();
         return string.Equals(docStateIndex, servingIndex, StringComparison.Ordinal)
@@ -112,7 +69,7 @@ public partial class QueueProcessor
     /// </summary>
     private async Task SyncProductsAsync(IList<int> productIds, SyncContext context, QueueRunResult result, CancellationToken cancellationToken)
     {
-        if (await TryRebuildAsync(result, productIds.Count))
+        if (await TryStartMassChangeRebuildAsync(result, productIds.Count))
         {
             context.DeferredRowIds.UnionWith(context.ClaimedQueueItemIds);
             context.PendingReason = RebuildRunningMessage;
@@ -187,14 +144,14 @@ public partial class QueueProcessor
     /// Resolves the category, manufacturer, tag and specification rows to their products and syncs those
     /// not synced in this run already; a row whose entity is unchanged since it was last indexed is skipped.
     /// </summary>
-    private async Task ProcessDependentRowsAsync(IList<ElasticQueueItem> rows, Dictionary<int, Fingerprint> entityStates,
+    private async Task ProcessDependentRowsAsync(IList<ElasticQueueItem> rows, Dictionary<int, Fingerprint> fingerprintsByRow,
         HashSet<int> syncedProductIds, SyncContext context, QueueRunResult result, CancellationToken cancellationToken)
     {
-        var productsByRow = await Resolve(rows, context, cancellationToken);
+        var productsByRow = await ResolveDependentRowsAsync(rows, context, cancellationToken);
         var productIds = new HashSet<int>();
         foreach (var row in rows)
         {
-            if (IsUnchanged(entityStates, row, context.ServingIndex))
+            if (IsUnchanged(fingerprintsByRow, row, context.ServingIndex))
             {
                 result.Skipped++;
                 continue;
@@ -214,9 +171,8 @@ public partial class QueueProcessor
 
         var fingerprints = rows
             .Where(row => !context.RowFailures.ContainsKey(row.Id) && !context.DeferredRowIds.Contains(row.Id))
-            .Select(row => GetFingerprint(entityStates, row))
+            .Select(row => GetFingerprint(fingerprintsByRow, row))
             .Where(fingerprint => fingerprint != null)
-            .Select(fingerprint => new FingerprintEntry { Key = fingerprint.Key, FullKey = fingerprint.StoredValue, Fingerprint = fingerprint.CurrentHash })
             .ToList();
         await RebuildFingerprintsAsync(fingerprints, context.ServingIndex);
     }
@@ -225,13 +181,13 @@ public partial class QueueProcessor
     /// Fingerprints (name texts hashed, and the value stored when the entity was last indexed) of the
     /// entities of the dependent rows, by row id.
     /// </summary>
-    private async Task<Dictionary<int, Fingerprint>> LoadEntityStatesAsync(IList<ElasticQueueItem> rows)
+    private async Task<Dictionary<int, Fingerprint>> LoadFingerprintsAsync(IList<ElasticQueueItem> rows)
     {
         var fingerprints = new Dictionary<int, Fingerprint>();
         foreach (var group in rows.GroupBy(row => (QueueItemKind)row.Kind))
         {
             var entityIds = group.Select(row => row.EntityId).Distinct().ToList();
-            var names = await FetchNamesByIdsAndKinds(entityIds, group.Key);
+            var names = await LoadEntityNamesAsync(entityIds, group.Key);
             var localizedNames = await LoadLocalizedPropertiesAsync(group.Key.ToString(), entityIds);
             var keys = group.ToDictionary(row => row.Id, row => ElasticDefaults.StateFingerprintPrefix + ToInvariant(row.Kind) + "." + ToInvariant(row.EntityId));
             var storedValues = await LoadStateValuesAsync(keys.Values.ToList());
@@ -263,18 +219,18 @@ public partial class QueueProcessor
         var failedRows = openRows.Where(row => context.RowFailures.ContainsKey(row.Id))
             .Select(row => (row, context.RowFailures[row.Id])).ToList();
 
-        await CompleteRowsAsync(openRows.Where(row => !context.RowFailures.ContainsKey(row.Id)).Select(row => row.Id).ToList(), context);
+        await DeleteProcessedRowsAsync(context, openRows.Where(row => !context.RowFailures.ContainsKey(row.Id)).Select(row => row.Id).ToList());
         var failedForGood = failedRows.Any() ? await FlushFailedOutcomesAsync(failedRows, context) : 0;
 
         context.PendingCount = rows.Count - openRows.Count;
-        await ReleaseClaimAsync(context);
+        await ReleaseClaimsAsync(context);
         return failedForGood;
     }
 
     /// <summary>
     /// Raises an automatic rebuild request: with automatic rebuilds off, a mass change sets the rebuild-required flag.
     /// </summary>
-    private async Task EnqueueManualRebuildAsync(int pendingCount, int threshold)
+    private async Task RequestManualRebuildAsync(int pendingCount, int threshold)
     {
         await _elasticStateStore.SetAsync(IElasticStateStore.RebuildRequiredKey,
             $"{MassChangeReason}: {ToInvariant(pendingCount)} > {ToInvariant(threshold)}");
@@ -294,18 +250,11 @@ public partial class QueueProcessor
 
     #region Nested classes
 
-    private class Fingerprint
+    public class Fingerprint
     {
         public string Key { get; set; }
-        public string CurrentHash { get; set; }
         public string StoredValue { get; set; }
-    }
-
-    public class FingerprintEntry
-    {
-        public string Key { get; set; }
-        public string FullKey { get; set; }
-        public string Fingerprint { get; set; }
+        public string CurrentHash { get; set; }
     }
 
     private class Operation

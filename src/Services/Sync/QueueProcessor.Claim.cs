@@ -24,11 +24,11 @@ public partial class QueueProcessor : IQueueProcessor
     {
         var token = context.ClaimToken;
         var nowUtc = context.NowUtc;
-        var reclaimBeforeUtc = nowUtc.AddMinutes(-5);
+        var reclaimBeforeUtc = nowUtc.AddMinutes(-ElasticDefaults.QueueReclaimMinutes);
         var pending = (int)QueueItemStatus.Pending;
 
         //select a small candidate window first
-        var candidatesQuery = _queueRepository.Table
+        var candidatesQuery = _queueItemRepository.Table
             .Where(row => row.Status == pending &&
                 row.NotBeforeUtc <= nowUtc &&
                     (row.ClaimToken == null || row.ClaimedOnUtc == null || row.ClaimedOnUtc < reclaimBeforeUtc))
@@ -37,7 +37,7 @@ public partial class QueueProcessor : IQueueProcessor
             .Select(row => row.Id);
 
         var candidateIds = await candidatesQuery
-            .Take(500)
+            .Take(ElasticDefaults.QueueClaimBatchSize)
             .ToListAsync();
 
         if (!candidateIds.Any())
@@ -46,7 +46,7 @@ public partial class QueueProcessor : IQueueProcessor
         context.CandidateIds = candidateIds;
 
         //claim the candidate queue items
-        var claimedRows = await GetTable(_queueRepository)
+        var claimedRows = await GetFreshTable(_queueItemRepository)
             .Where(row => candidateIds.Contains(row.Id) &&
                 row.Status == pending &&
                 row.NotBeforeUtc <= nowUtc &&
@@ -59,7 +59,7 @@ public partial class QueueProcessor : IQueueProcessor
             return new List<ElasticQueueItem>();
 
         //load back the rows owned by this worker
-        var batch = await _queueRepository.Table
+        var batch = await _queueItemRepository.Table
             .Where(row => candidateIds.Contains(row.Id) && row.ClaimToken == token)
             .ToListAsync();
 
