@@ -25,8 +25,8 @@ public class SearchConsoleService
     private const int DefaultPageSize = 20;
     private static readonly string[] PrefixLanguageFieldBases =
     [
-        IndexFields.CategoryName,
-        IndexFields.ManufacturerName,
+        IndexFields.Categories,
+        IndexFields.Brand,
         "spec_*",
         "cv_*",
         "as_*",
@@ -375,9 +375,9 @@ public class SearchConsoleService
 
     private static string ResolveAnalyzer(string field)
     {
-        if (field.EndsWith(IndexFields.PartsSuffix, StringComparison.Ordinal))
+        if (field.EndsWith(IndexFields.AllParts, StringComparison.Ordinal))
             return IndexFields.PartsAnalyzer(0);
-        if (string.Equals(field, IndexFields.ProductName, StringComparison.Ordinal))
+        if (string.Equals(field, IndexFields.Name, StringComparison.Ordinal))
             return IndexFields.SearchAnalyzer(0);
         var separator = field.LastIndexOf(IndexFields.LanguageSeparator, StringComparison.Ordinal);
         if (separator <= 0 || field.IndexOf('.') >= 0)
@@ -386,7 +386,7 @@ public class SearchConsoleService
         if (!int.TryParse(suffix, NumberStyles.None, CultureInfo.InvariantCulture, out var languageId))
             return null;
         var baseName = field[..separator];
-        if (string.Equals(baseName, IndexFields.ProductNamePrefix, StringComparison.Ordinal))
+        if (string.Equals(baseName, IndexFields.AllParts, StringComparison.Ordinal))
             return IndexFields.PartsSearchAnalyzer(languageId);
         if (!PrefixLanguageFieldBases.Any(fieldBase => fieldBase.EndsWith('*') ? baseName.StartsWith(fieldBase.TrimEnd('*'), StringComparison.Ordinal) : fieldBase == baseName))
             return null;

@@ -144,48 +144,6 @@ public static class IndexFields
 
     public const string SubShingle = "shingle";
 
-    public const string Brands = Brand;
-
-    public const string Gtins = Gtin;
-
-    public const string CodeText = CodesPrefix;
-
-    public const string CodeNGrams = CodesTrigram;
-
-    public const string Compact = NameCompact;
-
-    public const string Desc = AllWithDescriptions;
-
-    public const string General = All;
-
-    public const string Exact = SubExact;
-
-    public const string HtmlDescription = FullDescription;
-
-    public const string MetaKeywords = Keywords;
-
-    public const string NameMisspelled = AllParts;
-
-    public const string Specifications = Specs;
-
-    public const string Substring = SubTrigram;
-
-    public const string Suggest = Name;
-
-    public const string Trigram = SubTrigram;
-
-    public const string Shingle = SubShingle;
-
-    public const string CategoryName = Categories;
-
-    public const string ManufacturerName = Brand;
-
-    public const string ProductName = Name;
-
-    public const string ProductNamePrefix = AllParts;
-
-    public const string PartsSuffix = AllParts;
-
     public const string LanguageSeparator = "_l";
 
     public const string SortNormalizer = "zendatra_sort_norm";

@@ -139,23 +139,23 @@ public static class RelevanceBuilder
             clauses.Add(QueryDsl.ConstantScore(QueryDsl.Terms(IndexFields.Codes, new[] { compact }, 0), ExactCodeBoost));
 
         if (query.GtinForms is not null && query.GtinForms.Count > 0)
-            clauses.Add(QueryDsl.ConstantScore(QueryDsl.Terms(IndexFields.Gtins, query.GtinForms, 0), ExactCodeBoost));
+            clauses.Add(QueryDsl.ConstantScore(QueryDsl.Terms(IndexFields.Gtin, query.GtinForms, 0), ExactCodeBoost));
 
         if (query.LooksLikeCode)
         {
             if (compact.Length >= NGramLength)
-                clauses.Add(QueryDsl.ConstantScore(QueryDsl.Match(IndexFields.CodeText, compact, false, 0, null, null, false), CodeMatchBoost));
+                clauses.Add(QueryDsl.ConstantScore(QueryDsl.Match(IndexFields.CodesPrefix, compact, false, 0, null, null, false), CodeMatchBoost));
 
             if (enableInfix && compact.Length >= MinFuzzyWordLength)
             {
-                var ngrams = NGramFilter(IndexFields.CodeNGrams, new[] { compact }, CodeNGramBoost);
+                var ngrams = NGramFilter(IndexFields.CodesTrigram, new[] { compact }, CodeNGramBoost);
                 if (ngrams is not null)
                     clauses.Add(ngrams);
             }
         }
 
         if (compact.Length >= NGramLength)
-            clauses.Add(QueryDsl.ConstantScore(QueryDsl.Term(IndexFields.Lang(IndexFields.Compact, languageId), compact), CompactTermBoost));
+            clauses.Add(QueryDsl.ConstantScore(QueryDsl.Term(IndexFields.Lang(IndexFields.NameCompact, languageId), compact), CompactTermBoost));
     }
 
     /// <summary>Score-only clauses: weighted fields, exact name phrase/match and compact n-grams.</summary>
@@ -166,25 +166,25 @@ public static class RelevanceBuilder
         var boosts = new JsonArray();
         var boostedFields = new JsonArray();
         Boost(boostedFields, IndexFields.Name, settings.NameBoost, lang);
-        Boost(boostedFields, IndexFields.Brands, settings.BrandBoost, lang);
+        Boost(boostedFields, IndexFields.Brand, settings.BrandBoost, lang);
         Boost(boostedFields, IndexFields.Variants, settings.VariantBoost, lang);
         Boost(boostedFields, IndexFields.Categories, settings.CategoryBoost, lang);
         Boost(boostedFields, IndexFields.Tags, settings.TagBoost, lang);
-        Boost(boostedFields, IndexFields.Specifications, settings.SpecBoost, lang);
+        Boost(boostedFields, IndexFields.Specs, settings.SpecBoost, lang);
         if (settings.SearchMetaKeywords)
-            Boost(boostedFields, IndexFields.MetaKeywords, settings.KeywordBoost, lang);
+            Boost(boostedFields, IndexFields.Keywords, settings.KeywordBoost, lang);
         if (options.ScoreShortDescription)
             Boost(boostedFields, IndexFields.ShortDescription, settings.ShortDescriptionBoost, lang);
         if (options.SearchDescriptions)
-            Boost(boostedFields, IndexFields.HtmlDescription, settings.FullDescriptionBoost, lang);
+            Boost(boostedFields, IndexFields.FullDescription, settings.FullDescriptionBoost, lang);
         if (boostedFields.Count > 0)
             boosts.Add(new JsonObject{["multi_match"]=new JsonObject{ ["query"] = query.Text,["type"]="best_fields", ["fields"]=boostedFields,["tie_breaker"]=TieBreaker}});
 
-        var exactName = IndexFields.Sub(IndexFields.Lang(IndexFields.Name, lang), IndexFields.Exact);
+        var exactName = IndexFields.Sub(IndexFields.Lang(IndexFields.Name, lang), IndexFields.SubExact);
         boosts.Add(QueryDsl.MatchPhrase(exactName, query.Text, 1, ExactPhraseBoost, false));
         boosts.Add(QueryDsl.Match(exactName, query.Text, true, ExactMatchBoost, null, null, false));
         if (query.CompactNGrams is not null && query.CompactNGrams.Count > 0)
-            boosts.Add(QueryDsl.Terms(IndexFields.Lang(IndexFields.Compact, lang), query.CompactNGrams, CompactNGramBoost));
+            boosts.Add(QueryDsl.Terms(IndexFields.Lang(IndexFields.NameCompact, lang), query.CompactNGrams, CompactNGramBoost));
         return boosts;
     }
 
@@ -196,9 +196,9 @@ public static class RelevanceBuilder
         var matchClauses = new JsonArray();
         matchClauses.Add(QueryDsl.Match(nameField, query.Text, true, 0, null, null, false));
         if (options.SearchDescriptions)
-            matchClauses.Add(QueryDsl.Match(IndexFields.Lang(IndexFields.Desc, lang), query.Text, true, 0, null, null, false));
+            matchClauses.Add(QueryDsl.Match(IndexFields.Lang(IndexFields.AllWithDescriptions, lang), query.Text, true, 0, null, null, false));
         matchClauses.Add(QueryDsl.Match(nameField, query.Text, true, 0, IndexFields.TextAnalyzer(lang), null, false));
-        matchClauses.Add(QueryDsl.Match(IndexFields.Lang(IndexFields.General, lang), query.Text, true, 0, null, null, false));
+        matchClauses.Add(QueryDsl.Match(IndexFields.Lang(IndexFields.All, lang), query.Text, true, 0, null, null, false));
         AddCodeClauses(matchClauses, query, lang, options.Settings.EnableInfixStage);
 
         var must = new JsonArray();
@@ -225,7 +225,7 @@ public static class RelevanceBuilder
     public static JsonObject? BuildFuzzy(NormalizedQuery query , RelevanceOptions options, JsonArray filters){
 
         var nameField = IndexFields.Lang(IndexFields.Name, options.LanguageId);
-        var nameMisspelled = IndexFields.Lang(IndexFields.NameMisspelled, options.LanguageId);
+        var nameMisspelled = IndexFields.Lang(IndexFields.AllParts, options.LanguageId);
 
         var words = QueryNormalizer.GetWords(query, UnitTokens(options));
         var perWord = new JsonArray();
@@ -257,8 +257,8 @@ public static class RelevanceBuilder
         int lang = options.LanguageId;
         bool enableInfix = options.Settings.EnableInfixStage;
         string nameField = IndexFields.Lang(IndexFields.Name, lang);
-        string nameMisspelled = IndexFields.Lang(IndexFields.NameMisspelled, lang);
-        string substringField = IndexFields.Sub(IndexFields.Lang(IndexFields.Name, lang), IndexFields.Substring);
+        string nameMisspelled = IndexFields.Lang(IndexFields.AllParts, lang);
+        string substringField = IndexFields.Sub(IndexFields.Lang(IndexFields.Name, lang), IndexFields.SubTrigram);
 
         IList<string> parts = enableInfix ? SplitAlphanumeric(query.Text) : new List<string>();
 
@@ -338,7 +338,7 @@ public static class RelevanceBuilder
     /// </summary>
     public static JsonObject BuildSuggest(NormalizedQuery query, int languageId, JsonArray visibilityFilters, DateTime nowUtc)
     {
-        string suggestField = IndexFields.Lang(IndexFields.Suggest, languageId);
+        string suggestField = IndexFields.Lang(IndexFields.Name, languageId);
         var collateMust = new JsonArray();
         collateMust.Add(QueryDsl.Match(IndexFields.Lang(IndexFields.Name, languageId), SuggestionPlaceholder, true, 0, null, null, false));
         JsonObject collateQuery = QueryDsl.Bool(visibilityFilters, collateMust, null, null, 0);
@@ -346,13 +346,13 @@ public static class RelevanceBuilder
         var generators = new JsonArray();
         generators.Add(new JsonObject
         {
-            ["field"] = IndexFields.Sub(suggestField, IndexFields.Trigram),
+            ["field"] = IndexFields.Sub(suggestField, IndexFields.SubTrigram),
             ["suggest_mode"] = "always"
         });
 
         var phrase = new JsonObject
         {
-            ["field"] = IndexFields.Sub(suggestField, IndexFields.Shingle),
+            ["field"] = IndexFields.Sub(suggestField, IndexFields.SubShingle),
             ["size"] = 1,
             ["max_errors"] = 2
         };

@@ -220,11 +220,11 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Query
 
                 if (query.Compact.Length >= 2)
                 {
-                    should.Add(QueryDsl.Terms(SearchFieldNames.Code, new[] { query.Compact }));
+                    should.Add(QueryDsl.Terms(IndexFields.Codes, new[] { query.Compact }));
                 }
                 if (query.GtinForms.Count > 0)
                 {
-                    should.Add(QueryDsl.Terms(SearchFieldNames.Gtin, query.GtinForms));
+                    should.Add(QueryDsl.Terms(IndexFields.Gtin, query.GtinForms));
                 }
 
                 if (should.Count == 0)
