@@ -70,6 +70,7 @@ namespace MelveVo.Plugin.Search.Elastic
 
         public const string StateRebuild = "rebuild.state";
 
+        /// <summary>Set when the index needs a rebuild; the value is the reason.</summary>
         public const string StateRebuildRequired = "rebuild.required";
 
         public const string StatePreviousIndex = "index.previous";

@@ -147,7 +147,7 @@ public sealed class PluginStartTests : IClassFixture<TestDatabase>, IClassFixtur
         // The rebuild-required flag warns while it is set and not after a completed rebuild clears it.
         foreach (var (flag, warned) in new[] { (IElasticStateStore.ValueTrue, true), (IElasticStateStore.ValueFalse, false) })
         {
-            await services.GetRequiredService<IElasticStateStore>().SetAsync(IElasticStateStore.RebuildRequiredKey, flag);
+            await services.GetRequiredService<IElasticStateStore>().SetAsync(ElasticDefaults.StateRebuildRequired, flag);
             warnings = new SystemWarningCreatedEvent(new List<SystemWarningModel>());
             await services.GetRequiredService<IEventPublisher>().PublishAsync(warnings);
             Assert.Equal(warned, warnings.SystemWarnings.Any(warning => warning.Text.Contains("the index must be rebuilt (reason: not specified)")));

@@ -27,7 +27,7 @@ public class SynonymServiceTests : IClassFixture<TestDatabase>
 
         await synonyms.InsertAsync(new ElasticSynonym { Rule = " sneaker ,  trainer ", Enabled = true });
         await synonyms.InsertAsync(new ElasticSynonym { Rule = "tee,t shirt=>tshirt", LanguageId = 2, Enabled = false });
-        Assert.StartsWith("synonyms changed", await scope.ServiceProvider.GetRequiredService<IElasticStateStore>().GetAsync(IElasticStateStore.RebuildRequiredKey));
+        Assert.StartsWith("synonyms changed", await scope.ServiceProvider.GetRequiredService<IElasticStateStore>().GetAsync(ElasticDefaults.StateRebuildRequired));
 
         var before = (await synonyms.GetAllAsync(false)).Select(s => (s.LanguageId, s.Rule, s.Enabled)).ToList();
         Assert.Equal(new[] { (0, "sneaker,trainer", true), (2, "tee,t shirt => tshirt", false) }, before);

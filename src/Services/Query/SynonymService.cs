@@ -114,7 +114,7 @@ public class SynonymService : ISynonymService
 
     private async Task SignalChangedAsync()
     {
-        await _elasticStateStore.SetAsync(IElasticStateStore.RebuildRequiredKey,
+        await _elasticStateStore.SetAsync(ElasticDefaults.StateRebuildRequired,
             $"{SignalTag} {System.DateTime.UtcNow.ToString("o", System.Globalization.CultureInfo.InvariantCulture)}");
     }
 

@@ -402,7 +402,7 @@ public class ProcessIndexQueueTask : IScheduleTask
             if (string.IsNullOrEmpty(watermark))
                 return;
 
-            var (intervalValue, lastRunUtc) = FullReconcileState.Parse(await _elasticStateStore.GetAsync("sync.reconcile.full"));
+            var (intervalValue, lastRunUtc) = FullReconcileState.Parse(await _elasticStateStore.GetAsync(ReconcileService.FullPassStateKey));
             if (intervalValue > 0 && lastRunUtc.HasValue && IsWithinBackoff(lastRunUtc.Value, FullReconcileState.ToInterval(intervalValue), DateTime.UtcNow))
                 return;
 

@@ -54,7 +54,7 @@ public class ReconcileIndexTask : IScheduleTask
             if (!_settings.AutoRebuild)
                 return;
 
-            var reason = await _stateStore.GetAsync(IElasticStateStore.RebuildRequiredKey);
+            var reason = await _stateStore.GetAsync(ElasticDefaults.StateRebuildRequired);
             if (string.IsNullOrWhiteSpace(reason))
                 return;
 

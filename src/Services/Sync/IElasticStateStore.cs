@@ -9,9 +9,6 @@ public interface IElasticStateStore
 
     const string ValueFalse = "false";
 
-    /// <summary>Set when the index needs a rebuild; the value is the reason.</summary>
-    const string RebuildRequiredKey = ElasticDefaults.StateRebuildRequired;
-
     Task<string> GetAsync(string key);
 
     Task SetAsync(string key, string value);

@@ -232,7 +232,7 @@ public partial class QueueProcessor
     /// </summary>
     private async Task RequestManualRebuildAsync(int pendingCount, int threshold)
     {
-        await _elasticStateStore.SetAsync(IElasticStateStore.RebuildRequiredKey,
+        await _elasticStateStore.SetAsync(ElasticDefaults.StateRebuildRequired,
             $"{MassChangeReason}: {ToInvariant(pendingCount)} > {ToInvariant(threshold)}");
     }
 
@@ -241,9 +241,9 @@ public partial class QueueProcessor
     /// </summary>
     private async Task ClearManualRebuildRequestAsync()
     {
-        var value = await _elasticStateStore.GetAsync(IElasticStateStore.RebuildRequiredKey);
+        var value = await _elasticStateStore.GetAsync(ElasticDefaults.StateRebuildRequired);
         if (value?.StartsWith(MassChangeReason, StringComparison.Ordinal) == true)
-            await _elasticStateStore.RemoveAsync(IElasticStateStore.RebuildRequiredKey);
+            await _elasticStateStore.RemoveAsync(ElasticDefaults.StateRebuildRequired);
     }
 
     #endregion

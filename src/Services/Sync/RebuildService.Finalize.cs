@@ -42,11 +42,11 @@ namespace MelveVo.Plugin.Search.Elastic.Services.Sync
 
             try
             {
-                string rebuildRequiredNow = await _stateStore.GetAsync(IElasticStateStore.RebuildRequiredKey);
+                string rebuildRequiredNow = await _stateStore.GetAsync(ElasticDefaults.StateRebuildRequired);
                 if (!string.IsNullOrEmpty(rebuildRequiredNow))
                 {
                     if (string.Equals(rebuildRequiredNow, rebuildRequiredAtStart, StringComparison.Ordinal))
-                        await _stateStore.RemoveAsync(IElasticStateStore.RebuildRequiredKey);
+                        await _stateStore.RemoveAsync(ElasticDefaults.StateRebuildRequired);
                     else
                         await DebugAsync("Rebuild: UI flag was updated during rebuild; preserving new value " + rebuildRequiredNow);
                 }

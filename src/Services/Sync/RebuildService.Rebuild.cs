@@ -33,7 +33,7 @@ public partial class RebuildService
         string indexName = null;
         try
         {
-            var rebuildRequiredAtStart = await _stateStore.GetAsync(IElasticStateStore.RebuildRequiredKey);
+            var rebuildRequiredAtStart = await _stateStore.GetAsync(ElasticDefaults.StateRebuildRequired);
             var fullPassRequestedAtStart = await _stateStore.GetAsync(ElasticDefaults.StateFullPassRequested);
             var snapshot = await GetQueueSnapshotAsync();
 

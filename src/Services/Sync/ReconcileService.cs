@@ -178,7 +178,7 @@ public class ReconcileService : IReconcileService
         var productIds = await FindDifferencesAsync(cancellationToken);
         var threshold = _settings.MassChangeRebuildThreshold;
         if (threshold > 0 && productIds.Count > threshold)
-            await _stateStore.SetAsync(IElasticStateStore.RebuildRequiredKey,
+            await _stateStore.SetAsync(ElasticDefaults.StateRebuildRequired,
                 $"reconcile: {productIds.Count.ToString(CultureInfo.InvariantCulture)} documents differ from the catalogue");
         else
             await _queueWriter.EnqueueProductsAsync(productIds);
